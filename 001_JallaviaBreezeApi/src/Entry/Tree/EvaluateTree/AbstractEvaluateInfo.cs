@@ -1,0 +1,19 @@
+using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
+
+namespace Jallavia.Breeze.Api.Entry.Tree.EvaluateTree
+{
+    public abstract class AbstractEvaluateInfo : AbstractBreezeFunctionInfo
+    {
+        protected AbstractEvaluateInfo()
+        {
+        }
+
+        /// <summary>
+        /// Marks every subclass as an evaluate function, whatever its concrete kind.
+        /// </summary>
+        public override FunctionType Type()
+        {
+            return FunctionType.Evaluate;
+        }
+    }
+}

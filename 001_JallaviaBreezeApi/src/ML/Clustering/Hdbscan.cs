@@ -1,0 +1,51 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Jallavia.Breeze.Api.ML.Clustering.Utils;
+using HdbscanSharp.Runner;
+using HdbscanSharp.Distance;
+
+namespace Jallavia.Breeze.Api.ML.Clustering
+{
+    public class Hdbscan : IClustering
+    {
+
+        public static void Compute(int numberOfClusters,
+              in List<ClusterXYArray> xMatrix, in int[] yMatrix, CancellationToken cancellationToken)
+        {
+            // Samples are ordered by SortValue, and each feature is widened to double for the
+            // distance function.
+            var input = xMatrix.OrderBy(xy => xy.SortValue()).Select(x => x.Array.Select(xx => (double)xx).ToArray()).ToArray();
+
+
+            // distance can be precalculated to use more memory in order to speed up processing
+            var result = HdbscanRunner.Run(new HdbscanParameters<double[]>
+            {
+                // dataset
+                DataSet = input,
+
+                // use manhattan distance to find similarities between data objects
+                DistanceFunction = new ManhattanDistance(),
+
+                //Specifies that all distances should be calculated and cached, this will improve speed but higher memory usage
+                CacheDistance = true,
+
+                //Maximum number of degrees of parallelism, (0 = 1 core, 1 = 2 cores, -1 = use all cores)
+                MaxDegreeOfParallelism = 0,
+
+                // Clustering parameters
+                MinPoints = 25,
+                MinClusterSize = 25
+            });
+
+            // Byte count is label count times four, the size of an int, and yMatrix must hold that
+            // many entries or BlockCopy throws. Labels follow the sorted order, so entry i belongs
+            // to the i-th sample by SortValue.
+            Buffer.BlockCopy(result.Labels, 0, yMatrix, 0, result.Labels.Length * 4);
+
+        }
+
+    }
+
+}

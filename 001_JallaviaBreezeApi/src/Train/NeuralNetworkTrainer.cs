@@ -1,0 +1,13 @@
+namespace Jallavia.Breeze.Api.Train
+{
+    /// <summary>
+    /// Holds no state or behaviour yet.
+    /// </summary>
+    public class NeuralNetworkTrainer
+    {
+
+        public NeuralNetworkTrainer()
+        {
+        }
+    }
+}

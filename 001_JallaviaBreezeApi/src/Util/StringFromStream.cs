@@ -1,0 +1,33 @@
+using System.IO;
+using System.Text;
+
+namespace Jallavia.Breeze.Api.Util
+{
+    public class StringFromStream
+    {
+        private readonly Stream _stream;
+        private readonly Encoding _encoding;
+
+        public StringFromStream(Stream stream, Encoding encoding)
+        {
+            _stream = stream;
+            _encoding = encoding;
+        }
+
+        private string Read()
+        {
+            // Disposing the reader also closes the stream, so the text can be read only once.
+            using var reader = new StreamReader(_stream, _encoding);
+            return reader.ReadToEnd();
+        }
+
+        /// <summary>
+        /// Each call reads from the stream's current position to its end.
+        /// </summary>
+        public override string ToString()
+        {
+            return Read();
+        }
+
+    }
+}

@@ -1,0 +1,57 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Jallavia.Breeze.Api;
+using Jallavia.Breeze.Runtime.ClientCamera.CameraCommands;
+
+namespace Jallavia.Breeze.Runtime.ClientCamera.Udp;
+
+public class UdpServer : UdpBase {
+    private readonly IPEndPoint _endPoint;
+
+    private UdpServer(IPEndPoint endPoint) {
+        _endPoint = endPoint;
+    }
+
+    public EndPoint EndPoint => _endPoint;
+
+    public void JoinMultiAndConnect(int packetSize) {
+        JoinMulticastGroup(MultiCastAddress);
+        Connect(_endPoint);
+        Client.SendBufferSize = packetSize;
+    }
+
+
+    public void Reply(string message, IPEndPoint endpoint) {
+        byte[] datagram = Encoding.ASCII.GetBytes(message);
+        Send(datagram, datagram.Length, endpoint);
+    }
+
+    public void BroadcastData(byte[] data) {
+        Send(data, data.Length, _endPoint);
+    }
+
+
+    public void MulticastData(byte[] data, int packetSize) {
+        for (int startPosition = 0; startPosition < data.Length; startPosition += packetSize) {
+            int byteCount = Math.Min(data.Length, startPosition + packetSize) - startPosition;
+            byte[] packet = new byte[byteCount];
+            Buffer.BlockCopy(data, startPosition, packet, 0, packet.Length);
+            MulticastData(packet);
+        }
+    }
+
+
+    public void MulticastData(byte[] data) {
+        Send(data, data.Length);
+    }
+
+    public static UdpServer MulticastAddress(int port) {
+        return new UdpServer(new IPEndPoint(MultiCastAddress, port));
+    }
+
+    public static UdpServer Discovery(IPAddress iPAddress) {
+        return new UdpServer(new IPEndPoint(iPAddress, CameraDiscovery.DiscoveryPort));
+    }
+}

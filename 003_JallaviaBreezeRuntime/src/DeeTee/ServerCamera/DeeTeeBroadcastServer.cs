@@ -1,0 +1,46 @@
+using Jallavia.Breeze.Runtime.DeeTee.Packet;
+using System.Net;
+using System.Net.Sockets;
+
+namespace Jallavia.Breeze.Runtime.DeeTee.ServerCamera;
+
+/// <summary>
+/// Answers the first discovery datagram with a fixed acknowledgement, then starts heartbeats.
+/// </summary>
+public class DeeTeeBroadcastServer : IDisposable
+{
+    private readonly UdpClient _udpClient;
+    private readonly DeeTeeCommandServer deeTeeCommandServer;
+
+    private readonly int sendPort;
+
+    public DeeTeeBroadcastServer(int port, int sendPort, DeeTeeCommandServer deeTeeCommandServer)
+    {
+        _udpClient = new UdpClient();
+        _udpClient.Client.Bind(new IPEndPoint(IPAddress.Any, port));
+        this.deeTeeCommandServer = deeTeeCommandServer;
+        this.sendPort = sendPort;
+    }
+    /// <summary>
+    /// async void: exceptions here are not observed by the caller and Start continues immediately.
+    /// </summary>
+    public async void WaitAndBroadCast() {
+
+        // Any datagram on the port counts as discovery; its content is ignored.
+        await _udpClient.ReceiveAsync();
+
+        // Advertises the local command port 3000 and stream port 4001 that the simulated camera
+        // uses.
+        var broadCastAckPacket = new BroadcastAckPacket("FEEDFACE", "127.0.0.1", 3000, 4001);
+        var sendBytes = broadCastAckPacket.ToBytes();
+
+        _udpClient.Send(sendBytes, sendBytes.Length, "127.0.0.1", sendPort);
+
+        deeTeeCommandServer.StartHeartBeat();
+    }
+
+    public void Dispose()
+    {
+        _udpClient.Dispose();
+    }
+}

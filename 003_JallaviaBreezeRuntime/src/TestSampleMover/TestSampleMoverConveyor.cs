@@ -1,0 +1,61 @@
+using System;
+using System.Threading.Tasks;
+using Jallavia.Hardware.Device;
+using Jallavia.Hardware.Device.Devices.Motors;
+using Jallavia.Hardware.Device.Util;
+
+namespace Jallavia.Breeze.Runtime.TestSampleMover;
+
+/// <summary>
+/// Simulated belt: position only advances while the base class reports IsRunning, stepping at a
+/// fixed rate from a background task.
+/// </summary>
+public class TestSampleMoverConveyor : BaseConveyor
+{
+    float _maxSpeedMn = 500;
+    float _position;
+
+    public override string GetName()
+    {
+        return "Test Sample Mover Conveyor";
+    }
+
+    public override void Initialize(CommandArgs arguments)
+    {
+        _maxSpeedMn = arguments.GetValueFloat("MaxSpeedMn", _maxSpeedMn);
+    }
+
+    public override float MaxSpeedMm => _maxSpeedMn;
+
+    public override float Position => _position;
+
+    protected override void StopBelt() { }
+
+    public override void AddSpecificProperties(MetaDictionary dictionary)
+    {
+        dictionary.Add("Position", Position.ToString(System.Globalization.CultureInfo.InvariantCulture));
+    }
+
+    public override void Dispose()
+    {
+    }
+
+    protected override void RunBelt(double speed)
+    {
+        var direction = MotorDirection.Forward; // Only simulate forwards direction for now
+        Task.Run(() =>
+        {
+            var rateKeeper = new RateKeeper(100, true, true);
+            // Step per tick is speed/100, so at the 100 Hz rate keeper speed 100 gives about 100
+            // units per second; the sign term only matters if a reverse direction is ever fed in.
+            float delta = ((float)speed / 100) * (direction.Equals(MotorDirection.Forward) ? 1 : -1);
+            while (IsRunning)
+            {
+                // Written from the background task and read by Position without locking; readers
+                // may see a slightly stale value.
+                _position += delta;
+                rateKeeper.WaitIfNeeded();
+            }
+        });
+    }
+}
