@@ -1,5 +1,5 @@
 using System;using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
-using Jallavia.Breeze.Api.PubSubMessages;using Jallavia.Breeze.Api.RealTime.BreezeFunction;using Jallavia.Breeze.Api.RealTime.Descriptor;using Jallavia.Breeze.Api.RealTime.Descriptor.Calculator;using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;using Jallavia.Breeze.Api.RealTime.Descriptor.VariableHolder;using Jallavia.Breeze.Api.Util;namespace Jallavia.Breeze.Api.RealTime.Descriptor
+using Jallavia.Breeze.Api.RealTime.Descriptor;using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;using Jallavia.Breeze.Api.Util;namespace Jallavia.Breeze.Api.RealTime.Descriptor
 {
     /// <summary>
     /// Adds no behaviour of its own; all work is inherited from FunctionDescriptor under the name
@@ -8,7 +8,7 @@ using Jallavia.Breeze.Api.PubSubMessages;using Jallavia.Breeze.Api.RealTime.Bree
     public class VegetationIndexDescriptor: FunctionDescriptor
     {
         public VegetationIndexDescriptor(AbstractDescriptorInfo info) : base(info) { }
-        public class DescriptorInfo : AbstractDescriptorInfo
+        public class VegetationIndexDescriptorInfo : AbstractDescriptorInfo
         {
             public override AbstractBreezeFunction CreateFunction()
             {

@@ -16,6 +16,7 @@ using Jallavia.Breeze.Runtime.Workspace;
 using Jallavia.Breeze.Runtime.Workspace.Settings;
 using Jallavia.BreezeDevice.Util;
 using Jallavia.Hardware.Device;
+using EventServerOptions = Jallavia.Breeze.Runtime.RemoteAccess.EventServerOptions;
 
 namespace Jallavia.Breeze.Runtime;
 

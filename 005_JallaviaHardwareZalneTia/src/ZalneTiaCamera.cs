@@ -8,14 +8,9 @@ using Jallavia.Hardware.Device.Devices;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Devices.Motors;
 using Jallavia.Hardware.Device.Diagnostic;
-using Jallavia.Hardware.Device.Exceptions;
 using Jallavia.Hardware.Device.Util;
 using Jallavia.Breeze.Api.ErrorHandling;
-using Jallavia.Breeze.Api.Recipes;
 using Jallavia.Breeze.Api.Util;
-using Jallavia.Hardware.Device.Commands.Sample;
-using Jallavia.Hardware.Device.Exceptions.Camera;
-using Jallavia.Hardware.Device.Util.Trace;
 
 namespace Jallavia.Hardware.ZalneTia;
 

@@ -1,6 +1,6 @@
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Devices.Motors;
-using Jallavia.Hardware.Device.Devices.Motors.MotorDriver;
+using static Jallavia.Hardware.Device.Devices.Motors.MotorDriver;
 using Jallavia.Hardware.Device.Util;
 using NLog;
 using System;

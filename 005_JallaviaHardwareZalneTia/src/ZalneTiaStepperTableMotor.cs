@@ -18,6 +18,9 @@ public class ZalneTiaStepperTableMotor : MotorDriver
 
     private StageWrapper? _translationStage;
     private StageWrapper? _focusStage;
+    private bool _isCoreScanner;
+    private bool _togglePushBroom;
+    private float _lineScannersLocation;
     
     
     ~ZalneTiaStepperTableMotor()
@@ -97,6 +100,28 @@ public class ZalneTiaStepperTableMotor : MotorDriver
             throw new StageNotFoundException("Unable to detect stage. Ensure that the stage is connected and that it is not in use by another application.");
     }
 
+    public override bool IsPositionReached(global::Jallavia.Hardware.Device.Devices.Cameras.Camera camera, float startPosition)
+    {
+        if (_isCoreScanner)
+        {
+            switch (camera.CameraId)
+            {
+                case 0:
+                case 1:
+                case 2:
+                    return true;
+                case 3:
+                case 4:
+                case 5:
+                    // Line-scanner cameras count as in position only during the constant-speed
+                    // pass, once the stage has reached or passed the line-scanner location.
+                    return _togglePushBroom && Position <= _lineScannersLocation;
+            }
+        }
+
+        return base.IsPositionReached(camera, startPosition);
+    }
+
     public override bool SupportVerticalMovement => _focusStage != null;
 
     public override float MaxSpeedMm => _translationStage!.MaxSpeedMm;
@@ -117,7 +142,7 @@ public class ZalneTiaStepperTableMotor : MotorDriver
 
     public Stage TranslationStage => _translationStage!.Stage;
 
-    public override (float AccelerationDistance, float DecelerationDistance) CalcDistance(float scanningSpeed)
+    public override (float accDistance, float decDistance) CalcDistance(float scanningSpeed)
     {
         return _translationStage!.CalcDistance(scanningSpeed);
     }

@@ -1,10 +1,10 @@
 using System.Globalization;
 using System.IO.Ports;
 using NLog;
-using Jallavia.HardwareSDK.Device;
-using Jallavia.HardwareSDK.Device.Devices.Motors;
+using Jallavia.Hardware.Device;
+using Jallavia.Hardware.Device.Devices.Motors;
 
-namespace Jallavia.HardwareSDK.Jallavia;
+namespace Jallavia.Hardware.Jallavia;
 
 /// <summary>
 /// Drives a frequency-inverter belt motor over a serial port. Speed goes out as an 8-digit hex

@@ -1,9 +1,9 @@
 using System.IO.Ports;
 using NLog;
-using Jallavia.HardwareSDK.Device;
-using Jallavia.HardwareSDK.Device.Devices.Motors;
+using Jallavia.Hardware.Device;
+using Jallavia.Hardware.Device.Devices.Motors;
 
-namespace Jallavia.HardwareSDK.Jallavia;
+namespace Jallavia.Hardware.Jallavia;
 
 public class CDE3000 : CDA3000
 {

@@ -2,11 +2,11 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using NLog;
-using Jallavia.HardwareSDK.Device.Devices.Motors;
-using Jallavia.HardwareSDK.Device.Util;
-using CommandArgs = Jallavia.HardwareSDK.Device.CommandArgs;
+using Jallavia.Hardware.Device.Devices.Motors;
+using Jallavia.Hardware.Device.Util;
+using CommandArgs = Jallavia.Hardware.Device.CommandArgs;
 
-namespace Jallavia.HardwareSDK.Jallavia;
+namespace Jallavia.Hardware.Jallavia;
 
 /// <summary>
 /// Sends each command as a JSON POST to one configured URI. The body holds a command name plus an
@@ -44,7 +44,7 @@ public class GenericHttpSampleMover : MotorDriver
         }
     }
 
-    public override bool Stop()
+    public override bool Stop(bool stopDemo = true)
     {
         base.Stop();
         return SendCommand("stop", Time.TenSeconds);

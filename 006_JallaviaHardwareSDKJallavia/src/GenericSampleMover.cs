@@ -1,8 +1,8 @@
-using Jallavia.HardwareSDK.Device;
-using Jallavia.HardwareSDK.Device.Devices.Motors;
-using Jallavia.HardwareSDK.Device.Util;
+using Jallavia.Hardware.Device;
+using Jallavia.Hardware.Device.Devices.Motors;
+using Jallavia.Hardware.Device.Util;
 
-namespace Jallavia.HardwareSDK.Jallavia;
+namespace Jallavia.Hardware.Jallavia;
 
 /// <summary>
 /// Forwards every call to an inner driver chosen by "MotorInterfaceType", either "lucidControl" or
@@ -34,7 +34,7 @@ public class GenericSampleMover : MotorDriver
         _motorDriver.Scan(mode, startLocation, length, speed, movementSpeed, maxSpeed, onScanStarted, onScanFinished, timeout);
     }
 
-    public override bool Stop()
+    public override bool Stop(bool stopDemo = true)
     {
         // The base Stop runs first. The inner driver's result is what gets returned.
         base.Stop();

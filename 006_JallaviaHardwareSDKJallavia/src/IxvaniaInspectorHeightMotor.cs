@@ -1,9 +1,10 @@
-using Jallavia.HardwareSDK.Device;
+using Jallavia.Hardware.Device;
+using Jallavia.Hardware.Device.Util;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 
-namespace Jallavia.HardwareSDK.Jallavia
+namespace Jallavia.Hardware.Jallavia
 {
     public class IxvaniaInspectorHeightMotor : Smci
     {
@@ -52,7 +53,7 @@ namespace Jallavia.HardwareSDK.Jallavia
             return (int)(mm * 200);
         }
 
-        public override void AddSpecificProperties(Dictionary<string, string> dictionary)
+        public override void AddSpecificProperties(MetaDictionary dictionary)
         {
             dictionary.Add("Height", Position.ToString(CultureInfo.InvariantCulture));
         }

@@ -1,8 +1,8 @@
-using Jallavia.HardwareSDK.Device;
-using Jallavia.HardwareSDK.Device.Devices.Motors;
+using Jallavia.Hardware.Device;
+using Jallavia.Hardware.Device.Devices.Motors;
 using System;
 
-namespace Jallavia.HardwareSDK.Jallavia
+namespace Jallavia.Hardware.Jallavia
 {
     public class IxvaniaInspectorWhiteRefMotor : Smci
     {

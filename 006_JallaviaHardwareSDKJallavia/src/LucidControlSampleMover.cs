@@ -1,10 +1,10 @@
 using NLog;
 using Jallavia.Breeze.Api.Util;
-using Jallavia.HardwareSDK.Device;
-using Jallavia.HardwareSDK.Device.Devices.Motors;
+using Jallavia.Hardware.Device;
+using Jallavia.Hardware.Device.Devices.Motors;
 using lucidio;
 
-namespace Jallavia.HardwareSDK.Jallavia;
+namespace Jallavia.Hardware.Jallavia;
 
 /// <summary>
 /// Switches a belt on and off through an analog or digital output box, depending on "isDigital".

@@ -1,13 +1,13 @@
-using Jallavia.HardwareSDK.Device;
-using Jallavia.HardwareSDK.Device.Devices.Cameras;
-using Jallavia.HardwareSDK.Device.Diagnostic;
-using Jallavia.HardwareSDK.Device.Util;
+using Jallavia.Hardware.Device;
+using Jallavia.Hardware.Device.Devices.Cameras;
+using Jallavia.Hardware.Device.Diagnostic;
+using Jallavia.Hardware.Device.Util;
 using System.Collections.Generic;
 using System.Management;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace Jallavia.HardwareSDK.Jallavia
+namespace Jallavia.Hardware.Jallavia
 {
     /// <summary>
     /// Camera that feeds a USB webcam's frames to the capture pipeline, either one row at a time
@@ -132,7 +132,7 @@ namespace Jallavia.HardwareSDK.Jallavia
         /// <summary>
         /// Frames are stored BGR, so red is band 2 and blue is band 0.
         /// </summary>
-        public override string RgbBands { get; } = "2;1;0";
+        public override string RgbBands { get; set; } = "2;1;0";
 
         public RateKeeper RateKeeper { get; } = new RateKeeper(100, false);
 

@@ -1,11 +1,11 @@
 using CommandsPD4I;
-using Jallavia.HardwareSDK.Device;
-using Jallavia.HardwareSDK.Device.Devices.Motors;
-using Jallavia.HardwareSDK.Device.Util;
+using Jallavia.Hardware.Device;
+using Jallavia.Hardware.Device.Devices.Motors;
+using Jallavia.Hardware.Device.Util;
 using System;
-using Time = Jallavia.HardwareSDK.Device.Util.Time;
+using Time = Jallavia.Hardware.Device.Util.Time;
 
-namespace Jallavia.HardwareSDK.Jallavia
+namespace Jallavia.Hardware.Jallavia
 {
     /// <summary>
     /// Base for Nanotec SMCI stepper drivers using the PD4I command set; subclasses supply step
@@ -195,7 +195,7 @@ namespace Jallavia.HardwareSDK.Jallavia
             };
         }
 
-        public override bool Stop()
+        public override bool Stop(bool stopDemo = true)
         {
             base.Stop();
             var result =  Motor.QuickStopTravelProfile();

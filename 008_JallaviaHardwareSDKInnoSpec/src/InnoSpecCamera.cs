@@ -1,11 +1,11 @@
-using Jallavia.HardwareSDK.Device;
-using Jallavia.HardwareSDK.Device.Devices.Cameras;
-using Jallavia.HardwareSDK.Device.Util;
+using Jallavia.Hardware.Device;
+using Jallavia.Hardware.Device.Devices.Cameras;
+using Jallavia.Hardware.Device.Util;
 using System;
 using System.Text;
-using static Jallavia.HardwareSDK.Device.Devices.Cameras.Camera;
+using static Jallavia.Hardware.Device.Devices.Cameras.Camera;
 
-namespace Jallavia.HardwareSDK.InnoSpec
+namespace Jallavia.Hardware.InnoSpec
 {
     /// <summary>
     /// Camera driver that forwards every hardware operation to Wrapper and builds the wavelength

@@ -1,10 +1,10 @@
 using Command.Constants;
 using CommandsPD4I;
 using NLog;
-using Jallavia.HardwareSDK.Device;
-using Jallavia.HardwareSDK.Device.Devices.Motors;
-using Jallavia.HardwareSDK.Device.Devices.Serial;
-using Jallavia.HardwareSDK.Device.Util;
+using Jallavia.Hardware.Device;
+using Jallavia.Hardware.Device.Devices.Motors;
+using Jallavia.Hardware.Device.Devices.Serial;
+using Jallavia.Hardware.Device.Util;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,7 +13,7 @@ using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
 
-namespace Jallavia.HardwareSDK.InnoSpec
+namespace Jallavia.Hardware.InnoSpec
 {
     /// <summary>
     /// Drives the stepper table over a serial port; Move blocks until the run ends, is stopped, or
@@ -40,7 +40,7 @@ namespace Jallavia.HardwareSDK.InnoSpec
         /// _speedMax is in the thousandths used by SpeedDesired, so integer division turns 25000
         /// into 25.
         /// </summary>
-        public override int MaxSpeedMm => _speedMax / 1000;
+        public override float MaxSpeedMm => _speedMax / 1000;
 
         private bool _isHoming;
         private int _speedMax;
@@ -297,7 +297,7 @@ namespace Jallavia.HardwareSDK.InnoSpec
             }
         }
 
-        public override bool Stop()
+        public override bool Stop(bool stopDemo = true)
         {
             // The wait event is signalled whether or not the quick stop succeeds, so a blocked
             // Move returns either way.

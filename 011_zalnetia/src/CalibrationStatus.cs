@@ -28,6 +28,18 @@ namespace zalnetia
         /// <summary>
         /// Data structure error (in HSI file), inconsistent or wrong information returned
         /// </summary>
-        FTIR_CALIBRATION_UNKNOWN = -5
+        FTIR_CALIBRATION_UNKNOWN = -5,
+        /// <summary>
+        /// Calibration status is unknown (same as FTIR_CALIBRATION_UNKNOWN)
+        /// </summary>
+        CALIBRATION_STATUS_UNKNOWN = FTIR_CALIBRATION_UNKNOWN,
+        /// <summary>
+        /// Calibration applied status
+        /// </summary>
+        CALIBRATION_STATUS_APPLIED = 5,
+        /// <summary>
+        /// Calibrated status
+        /// </summary>
+        CALIBRATION_STATUS_CALIBRATED = 6
     }
 }

@@ -1,10 +1,8 @@
 using MathNet.Numerics;
 using Jallavia.Breeze.Api.RealTime.Frames;
-using Jallavia.Breeze.Api.Util.Exceptions;
 using Jallavia.Breeze.Api.Util.Matrix;
 using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Util;
 using SkiaSharp;

@@ -9,8 +9,6 @@ using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.Util.References;
 using Jallavia.Breeze.Api.Util.Threads;
 using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.Breeze.Api.Util.Utils;
-using Jallavia.Breeze.Util.Assert;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Diagnostic;
 

@@ -1,4 +1,4 @@
-namespace Jallavia.Breeze.Api.Train
+namespace Jallavia.Breeze.Api.ML.Train
 {
     /// <summary>
     /// Holds no state or behaviour yet.

@@ -10,10 +10,10 @@ using Jallavia.Breeze.Api.Entry.Analyses;
 using Jallavia.Breeze.Api.RealTime.Module;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Client.Core.Commands;
-using Jallavia.HardwareSDK.Device.Util;
+using Jallavia.Hardware.Device.Util;
 using static Microsoft.ML.DataOperationsCatalog;
 
-namespace Jallavia.Breeze.Api.Train;
+namespace Jallavia.Breeze.Api.ML.Train;
 
 public partial class TrainHandler
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Jallavia.Breeze.Api.RealTime.Frames;
-using Jallavia.Breeze.Api.RealTime.Frames.RtFrameStackList;
+using static Jallavia.Breeze.Api.RealTime.Frames.RtFrameStackList;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics;
 using Jallavia.Breeze.Api.Util.Matrix;

@@ -1,7 +1,5 @@
 using MathNet.Numerics.LinearAlgebra.Single.Factorization;
 using MathNet.Numerics.RootFinding;
-using Jallavia.Breeze.Client.Net;
-using Jallavia.Breeze.Net.Proto;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 
 using Jallavia.Breeze.Api.ErrorHandling;
-using Jallavia.Breeze.Api.Messaging.Serialization;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Hardware.Device.Util;
 

@@ -18,7 +18,7 @@ using Jallavia.Breeze.Api.RealTime.Segmentation.Spatial;
 using Jallavia.Breeze.Runtime.RemoteAccess;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Image;
-using Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Breeze.Runtime.Util.Prediction.Line;
 using Jallavia.Breeze.Runtime.Util.Prediction.Format;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Jallavia.Breeze.Api;
 using Jallavia.Breeze.Api.Entry;
 using Jallavia.Breeze.Api.Entry.Tree;
+using FunctionTree = Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.RealTime;

@@ -17,6 +17,7 @@ using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Util;
 using static Jallavia.Breeze.Api.MultiCamera.MultiCamera;
+using EventServerOptions = Jallavia.Breeze.Runtime.RemoteAccess.EventServerOptions;
 
 namespace Jallavia.Breeze.Runtime.SimulatedCamera;
 

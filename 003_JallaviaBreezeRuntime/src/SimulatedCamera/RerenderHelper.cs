@@ -2,7 +2,7 @@ using Jallavia.Breeze.Api.RealTime;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.References;
 using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.Breeze.Api.Util.Type.IntegrationTime;
+using static Jallavia.Breeze.Api.Util.Type.IntegrationTime;
 using Jallavia.Breeze.Api.Entry.Measurements;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Runtime.PredictionModes;

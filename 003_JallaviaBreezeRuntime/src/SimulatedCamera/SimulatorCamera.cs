@@ -17,7 +17,8 @@ using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Breeze.Api.Entry.Measurements;
 using Jallavia.Breeze.Api.Util.Raw;
-using Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+using Diagnostic = Jallavia.Hardware.Device.Diagnostic;
 
 /// <summary>
 /// Simulator camera that uses a file instead of real hardware.

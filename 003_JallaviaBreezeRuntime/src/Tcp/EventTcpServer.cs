@@ -6,6 +6,7 @@ using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Runtime.RemoteAccess;
 using Jallavia.Breeze.Runtime.Util.Prediction;
 using NLog;
+using PredictionObject = Jallavia.Breeze.Api.Entry.Samples.PredictionObject;
 
 namespace Jallavia.Breeze.Runtime.Tcp;
 

@@ -9,6 +9,7 @@ using Jallavia.Breeze.Runtime.Util;
 using Jallavia.Breeze.Runtime.Util.Prediction.Line;
 using Jallavia.BreezeDevice.Util;
 using Jallavia.Hardware.Device.Devices.Cameras;
+using Jallavia.Hardware.Device.Util;
 
 namespace Jallavia.Breeze.Runtime.Tcp;
 

@@ -1,5 +1,4 @@
 using Jallavia.Breeze.Api.Frames;
-using Jallavia.Breeze.Api.ImageProcessing;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Breeze.Runtime.Tcp;

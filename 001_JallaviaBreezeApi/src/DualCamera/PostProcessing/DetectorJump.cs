@@ -1,7 +1,7 @@
 using Jallavia.Breeze.Api.Entry.Measurements;
 using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.HardwareSDK.Device.Util;
+using Jallavia.Hardware.Device.Util;
 
 namespace Jallavia.Breeze.Api.DualCamera.PostProcessing;
 

@@ -1,6 +1,4 @@
 using Jallavia.Breeze.Api.Frames;
-using Jallavia.Breeze.BreezeClientLib;
-using Jallavia.Breeze.DataContracts;
 using Google.Protobuf.Collections;
 using OpenCvSharp;
 using OpenCvSharp.Features2D;

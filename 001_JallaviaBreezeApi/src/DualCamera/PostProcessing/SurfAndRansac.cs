@@ -9,7 +9,7 @@ using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Breeze.Api.Util.Raw.ImageWriter;
 using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.HardwareSDK.Device.Util;
+using Jallavia.Hardware.Device.Util;
 using SkiaSharp;
 using System;
 using System.Collections.Generic;

@@ -2,8 +2,8 @@ using Jallavia.Breeze.Api.Entry.Measurements;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.HardwareSDK.Device;
-using Jallavia.HardwareSDK.Device.Util;
+using Jallavia.Hardware.Device;
+using Jallavia.Hardware.Device.Util;
 using System.Collections.Generic;
 
 namespace Jallavia.Breeze.Api.DualCamera.PostProcessing;

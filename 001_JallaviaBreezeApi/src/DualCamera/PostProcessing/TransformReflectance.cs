@@ -1,11 +1,11 @@
 using Jallavia.Breeze.Api.Entry.Measurements;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.Util;
-using Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
 using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.HardwareSDK.Device.Devices.Cameras;
-using Jallavia.HardwareSDK.Device.Util;
+using Jallavia.Hardware.Device.Devices.Cameras;
+using Jallavia.Hardware.Device.Util;
 
 namespace Jallavia.Breeze.Api.DualCamera.PostProcessing;
 

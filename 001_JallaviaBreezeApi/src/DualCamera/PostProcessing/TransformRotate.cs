@@ -4,7 +4,7 @@ using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Breeze.Api.Util.Raw.FrameCubes;
 using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.HardwareSDK.Device.Util;
+using Jallavia.Hardware.Device.Util;
 
 namespace Jallavia.Breeze.Api.DualCamera.PostProcessing;
 

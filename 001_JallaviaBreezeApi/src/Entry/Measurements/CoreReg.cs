@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
-using Entry.Workflows;
+using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.RealTime.Descriptor;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Spatial;
 using Jallavia.Breeze.Api.Util;

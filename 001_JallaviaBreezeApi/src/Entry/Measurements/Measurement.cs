@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Xml;
-using Entry.Workflows;
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.RealTime;
@@ -9,10 +8,11 @@ using Jallavia.Breeze.Api.RealTime.Descriptor;
 using Jallavia.Breeze.Api.Settings;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Image;
-using Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
 using Jallavia.Breeze.Api.Util.Performance;
 using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Breeze.Api.Util.XmlProperties;
+using Jallavia.Breeze.Runtime.Workspace;
 using Jallavia.Hardware.Device.Devices.Cameras;
 
 namespace Jallavia.Breeze.Api.Entry.Measurements;

@@ -150,6 +150,6 @@ public class PredictionObject
     /// <param name="IncludeChildObject">Binary prediction object will inlude a list of children that resulted binary segmentation</param>
     /// <param name="FlattenEvents">When <see cref="IncludeChildObject"/> is true, this will also include a
     /// flattened list containing all children ordered as: ParentObject, Child1, Child1.Child2, Child2 and so on.</param>
-    public record PreditionObjectEventSettings(bool IncludeChildObject = true,
+    public record PredictionObjectEventSettings(bool IncludeChildObject = true,
         bool FlattenEvents = false);
 }

@@ -7,7 +7,7 @@ using Jallavia.Breeze.Api.Entry.Factors.Category;
 using Jallavia.Breeze.Api.Entry.Measurements;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.RealTime.Descriptor;
-using Jallavia.Breeze.Api.RealTime.Descriptor.IndexOrderDescriptor;
+using static Jallavia.Breeze.Api.RealTime.Descriptor.IndexOrderDescriptor;
 using Jallavia.Breeze.Api.Util.Image;
 using Jallavia.Breeze.Api.Util.XmlProperties;
 

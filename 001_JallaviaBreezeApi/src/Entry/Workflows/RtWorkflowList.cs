@@ -1,24 +1,16 @@
 using System.Collections.Generic;
 using Jallavia.Breeze.Api.Entry.Analyses;
-using Jallavia.Breeze.Api.Entry.AutoSegmenter;
 using Jallavia.Breeze.Api.Entry.Measurements;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
-using Jallavia.Breeze.Api.Plugin.AnalyseAction;
-using Jallavia.Breeze.Api.Plugin.Optimizer;
 using Jallavia.Breeze.Api.RealTime;
-using Jallavia.Breeze.Api.RealTime.Descriptor.Action;
 using Jallavia.Breeze.Api.RealTime.RtOptimizer;
 using Jallavia.Breeze.Api.RealTime.Strategy;
 using Jallavia.Breeze.Api.Util;
-using Jallavia.Breeze.Api.Util.Buffer;
 using Jallavia.Breeze.Api.Util.Image;
 using Jallavia.Breeze.Api.Util.References;
-using Jallavia.Breeze.Api.Util.Settings;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Hardware.Device.Devices.Cameras;
-using Jallavia.Breeze.Client.Core.Intensities;
-using Jallavia.Breeze.Client.Core.Network;
 
 namespace Jallavia.Breeze.Api.Entry.Workflows
 {

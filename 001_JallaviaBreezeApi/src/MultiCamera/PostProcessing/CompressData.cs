@@ -1,5 +1,5 @@
 using Jallavia.Breeze.Api.Entry.Measurements;
-using Jallavia.Breeze.Api.Entry.Workflows.RtWorkflow;
+using static Jallavia.Breeze.Api.Entry.Workflows.RtWorkflow;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.Util.Matrix;
 using Jallavia.Breeze.Api.Util.Measure;

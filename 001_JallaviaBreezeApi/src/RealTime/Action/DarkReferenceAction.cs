@@ -38,7 +38,7 @@ public class DarkReferenceAction : AbstractActionFunction
         }
     }
 
-    public class Info : AbstractActionInfo
+    public class DarkReferenceActionInfo : AbstractActionInfo
     {
         public override AbstractBreezeFunction CreateFunction()
         {

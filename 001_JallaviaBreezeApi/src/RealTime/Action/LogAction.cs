@@ -24,7 +24,7 @@ public class LogAction : AbstractActionFunction
     private List<DescriptorTreeNode> _descriptorNodes;
     private System.IO.StreamWriter _writer;
 
-    public class Info : AbstractActionInfo
+    public class LogActionInfo : AbstractActionInfo
     {
         public override AbstractBreezeFunction CreateFunction()
         {

@@ -31,7 +31,7 @@ public class LucidControlAction : AbstractActionFunction
     private const int CurrentOutputDeviceTypeAo4 = 4352;
     private const int CurrentOutputDeviceTypeAo8 = 4353;
 
-    public class Info : AbstractActionInfo
+    public class LucidControlActionInfo : AbstractActionInfo
     {
         public override AbstractBreezeFunction CreateFunction()
         {

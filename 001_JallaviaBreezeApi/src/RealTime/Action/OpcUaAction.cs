@@ -52,7 +52,7 @@ namespace Jallavia.Breeze.Api.RealTime.Action
 		{
 		}
 
-		public class Info : AbstractActionInfo
+		public class OpcUaActionInfo : AbstractActionInfo
 		{
 			public override AbstractBreezeFunction CreateFunction()
 			{

@@ -12,7 +12,7 @@ using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Image;
-using Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
 using Jallavia.Breeze.Api.Util.Polynom;
 using Jallavia.Breeze.Api.Util.References;
 
@@ -148,7 +148,7 @@ namespace Jallavia.Breeze.Api.RealTime.Action
 			}
 		}
 
-		public class Info : AbstractActionInfo
+		public class WhiteReferenceActionInfo : AbstractActionInfo
 		{
 			public override AbstractBreezeFunction CreateFunction()
 			{

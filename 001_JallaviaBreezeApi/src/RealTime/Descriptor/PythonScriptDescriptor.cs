@@ -59,7 +59,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor
                 (List<RtFrame>)framesAndRefs.Frames.ReferenceOrRawFrameList(), spatialObject);
         }
 
-        public class Info : AbstractDescriptorInfo
+        public class PythonScriptDescriptorInfo : AbstractDescriptorInfo
         {
             public override AbstractBreezeFunction CreateFunction()
             {

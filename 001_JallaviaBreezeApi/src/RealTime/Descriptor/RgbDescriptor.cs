@@ -35,7 +35,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor
             return false;
         }
 
-        public class Info : AbstractDescriptorInfo
+        public class RgbDescriptorInfo : AbstractDescriptorInfo
         {
             public override AbstractBreezeFunction CreateFunction()
             {

@@ -76,7 +76,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor
             return true;
         }
 
-        public class Info : AbstractDescriptorInfo
+        public class SaturationDescriptorInfo : AbstractDescriptorInfo
         {
             public override AbstractBreezeFunction CreateFunction()
             {

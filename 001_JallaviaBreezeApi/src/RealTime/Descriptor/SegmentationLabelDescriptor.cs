@@ -53,7 +53,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor
             return null;
         }
 
-        public class Info : AbstractDescriptorInfo
+        public class SegmentationLabelDescriptorInfo : AbstractDescriptorInfo
         {
             public override AbstractBreezeFunction CreateFunction()
             {

@@ -5,9 +5,7 @@ using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Model;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
-using Jallavia.Breeze.Api.RealTime.Exceptions;
 using Jallavia.Breeze.Api.RealTime.Holder;
-using Jallavia.Breeze.Api.RealTime.Modules;
 using Jallavia.Breeze.Api.RealTime.Unmixing;
 using Jallavia.Breeze.Api.Util.Image;
 
@@ -111,7 +109,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor
             ModelHolder = null;
         }
 
-        public class DescriptorInfo : AbstractDescriptorInfo
+        public class SpectralAngleMapperDescriptorInfo : AbstractDescriptorInfo
         {
             public override AbstractBreezeFunction CreateFunction()
             {

@@ -128,7 +128,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor
 
         public override bool CalculatePixel => true;
 
-        public class DescriptorInfo : AbstractDescriptorInfo
+        public class TernaryRgbDescriptorInfo : AbstractDescriptorInfo
         {
             public override AbstractBreezeFunction CreateFunction()
             {

@@ -2,16 +2,13 @@ using System.Collections.Generic;
 using System.Linq;
 using Jallavia.Breeze.Api.Entry.Analyses;
 using Jallavia.Breeze.Api.Entry.Factors.Category;
-using Jallavia.Breeze.Api.RealTime.Descriptor.FactorSettings;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Model;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 using Jallavia.Breeze.Api.Entry.Workflows;
-using Jallavia.Breeze.Api.RealTime.Exceptions;
 using Jallavia.Breeze.Api.RealTime.Holder;
-using Jallavia.Breeze.Api.RealTime.Modules;
 using Jallavia.Breeze.Api.Util.Image;
 
 namespace Jallavia.Breeze.Api.RealTime.Descriptor
@@ -174,7 +171,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor
             return category.Uid.StartsWith("Usgs");
         }
 
-        public class DescriptorInfo : AbstractDescriptorInfo
+        public class UsgsDescriptorInfo : AbstractDescriptorInfo
         {
             public override AbstractBreezeFunction CreateFunction()
             {

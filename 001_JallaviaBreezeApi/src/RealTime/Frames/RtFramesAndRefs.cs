@@ -2,13 +2,14 @@ using System.Collections.Concurrent;
 using Jallavia.Breeze.Api.Entry.Measurements;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.MultiCamera;
-using Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+using Jallavia.Breeze.Api.RealTime.Frames;
+using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
 using Jallavia.Breeze.Api.Util.References;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Devices.Motors;
 
-namespace Jallavia.Breeze.Api.RealTime.Frames
+namespace Jallavia.Breeze.Api.RealTime
 {
     public partial class RtFramesAndRefs
     {

@@ -1,16 +1,15 @@
 using System.Buffers;
 using NLog;
 using Jallavia.Breeze.Api.Entry.Workflows;
-using Jallavia.Breeze.Api.Frames.Pixels;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Module;
 using Jallavia.Breeze.Api.RealTime.Worker;
-using Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
 using Jallavia.Breeze.Api.Util.Matrix;
 using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Breeze.Api.Util.References;
 using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.Breeze.Api.Util.Type.IntegrationTime;
+using static Jallavia.Breeze.Api.Util.Type.IntegrationTime;
 using Jallavia.Breeze.Api.Util.Variable;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using System;

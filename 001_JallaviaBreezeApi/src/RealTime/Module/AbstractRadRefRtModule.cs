@@ -5,10 +5,10 @@ using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.RealTime.Faults;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Matrix;
-using Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
 using Jallavia.Breeze.Api.Util.References;
 using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.Breeze.Api.Util.Type.IntegrationTime;
+using static Jallavia.Breeze.Api.Util.Type.IntegrationTime;
 
 namespace Jallavia.Breeze.Api.RealTime.Module
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Jallavia.Breeze.Api.Entry.Factors.Category;
 using Jallavia.Breeze.Api.Util.Matrix;
-using Jallavia.Breeze.Api.Util.State;
 
 namespace Jallavia.Breeze.Api.RealTime.Module
 {

@@ -1,5 +1,4 @@
 using Jallavia.Breeze.Api.Util.Matrix;
-using Jallavia.Breeze.Api.Util.State;
 
 namespace Jallavia.Breeze.Api.RealTime.Module
 {

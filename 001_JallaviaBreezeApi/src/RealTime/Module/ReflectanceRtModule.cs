@@ -1,6 +1,6 @@
 using Jallavia.Breeze.Api.Util.Matrix;
 using Jallavia.Breeze.Api.Entry.Workflows;
-using Jallavia.Breeze.Api.Util.Type.IntegrationTime;
+using static Jallavia.Breeze.Api.Util.Type.IntegrationTime;
 using Jallavia.Breeze.Api.Util.References;
 
 namespace Jallavia.Breeze.Api.RealTime.Module

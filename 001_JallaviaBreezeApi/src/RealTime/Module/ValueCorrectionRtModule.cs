@@ -1,7 +1,7 @@
 using MathNet.Numerics.Statistics;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Holder;
-using Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
 using Jallavia.Breeze.Api.Util.Matrix;
 using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Breeze.Api.Util.References;

@@ -1,6 +1,3 @@
-using Entry.Workflows;
-using Matrix;
-using Jallavia.Breeze.Api.Config;
 using Jallavia.Breeze.Api.Entry;
 using Jallavia.Breeze.Api.Entry.Analyses;
 using Jallavia.Breeze.Api.Entry.Measurements;
@@ -195,7 +192,7 @@ public class ConstrainedSpectralUnmixerSegmentation : AbstractHolderSegmentation
         }
     }
 
-    public class Info : AbstractSegmentationInfo
+    public class ConstrainedSpectralUnmixerSegmentationInfo : AbstractSegmentationInfo
     {
         public override AbstractBreezeFunction CreateFunction()
         {

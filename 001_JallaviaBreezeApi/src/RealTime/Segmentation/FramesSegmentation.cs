@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Entry.Workflows;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
@@ -17,7 +16,7 @@ namespace Jallavia.Breeze.Api.RealTime.Segmentation;
 /// </summary>
 public class FramesSegmentation : AbstractSegmentation, IRealtimeSampleDetectionSegmentation
 {
-    public class Info : AbstractSegmentationInfo
+    public class FramesSegmentationInfo : AbstractSegmentationInfo
     {
         public override AbstractBreezeFunction CreateFunction()
         {

@@ -1,4 +1,3 @@
-using Entry.Workflows;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
@@ -14,7 +13,7 @@ namespace Jallavia.Breeze.Api.RealTime.Segmentation;
 /// </summary>
 public class GroupSegmentation : AbstractSegmentation
 {
-    public class Info : AbstractSegmentationInfo
+    public class GroupSegmentationInfo : AbstractSegmentationInfo
     {
         public override AbstractBreezeFunction CreateFunction()
         {

@@ -133,7 +133,7 @@ public partial class PixelClassSegmentation : AbstractHolderSegmentation
         }
     }
 
-    public class Info : AbstractSegmentationInfo
+    public class PixelClassSegmentationInfo : AbstractSegmentationInfo
     {
         public override AbstractBreezeFunction CreateFunction()
         {

@@ -3,7 +3,7 @@ using OpenCvSharp;
 using Jallavia.Breeze.Api.RealTime.Segmentation;
 using Jallavia.Breeze.Api.RealTime.Strategy;
 
-namespace RealTime.Segmentation;
+namespace Jallavia.Breeze.Api.RealTime.Segmentation;
 
 /// <summary>
 /// Merges several detectors into one. The smallest MinArea and the largest Overlap are used, and a

@@ -1,7 +1,7 @@
 namespace Jallavia.Breeze.Api.RealTime.Segmentation;
 
 using Entry.Samples;
-using Entry.Samples.SamplePool;
+using static Entry.Samples.SamplePool;
 using Frames;
 using Util;
 using Util.Image;

@@ -1,7 +1,7 @@
 using SkiaSharp;
 using OpenCvSharp;
 
-namespace RealTime.Unmixing;
+namespace Jallavia.Breeze.Api.RealTime.Unmixing;
 
 
 public class ReferenceHelper

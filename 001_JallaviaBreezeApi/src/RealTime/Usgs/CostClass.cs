@@ -1,5 +1,5 @@
 using Jallavia.Breeze.Api.RealTime.Holder.Method;
-using RealTime.Usgs;
+using Jallavia.Breeze.Api.RealTime.Usgs;
 
 namespace Jallavia.Breeze.Api.RealTime.Usgs
 {
@@ -117,7 +117,7 @@ namespace Jallavia.Breeze.Api.RealTime.Usgs
                 float weightsum = 0;
                 float sumweightdepths = 0;
 
-                foreach (UsgsReference.UsgsFeature feature in features)
+                foreach (UsgsFeature feature in features)
                 {
                     Vector<float> dataFitted = feature.Data;
                     // Any failed constraint, zero R², depth with the wrong sign or out-of-range
@@ -327,7 +327,7 @@ namespace Jallavia.Breeze.Api.RealTime.Usgs
         }
 
         private static bool ApplyRelativeDepthConstraintForNotFeature(float depthvaluep, int relativepos, float relativefactor,
-            List<UsgsReference.UsgsFeature> features)
+            List<UsgsFeature> features)
         {
             if (features.Count < relativepos)
             {

@@ -1,5 +1,4 @@
 using MathNet.Numerics.LinearAlgebra;
-using Jallavia.Breeze.Api.RealTime.Continuum;
 using Jallavia.Breeze.Api.RealTime.Unmixing;
 using Jallavia.Breeze.Api.Util;
 using System;

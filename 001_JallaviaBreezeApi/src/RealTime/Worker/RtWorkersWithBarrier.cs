@@ -8,7 +8,7 @@ namespace Jallavia.Breeze.Api.RealTime.Worker
     /// Fixed pool where the calling thread is participant 0 and threads - 1 background workers join
     /// one shared barrier, so every Apply needs all of them to reach SignalAndWait.
     /// </summary>
-    public class RtWorkersWithBarrier : global::RealTime.Worker.IWorkers
+    public class RtWorkersWithBarrier : global::Jallavia.Breeze.Api.RealTime.Worker.IWorkers
     {
         private readonly int _threads;
 

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Jallavia.Breeze.Api.RealTime.RtModelParameters;
+using static Jallavia.Breeze.Api.RealTime.RtModelParameters;
 
 namespace Jallavia.Breeze.Api.Util.Arc;
 

@@ -4,7 +4,6 @@ using System.Collections.Immutable;
 using System.Linq;
 using JetBrains.Annotations;
 using Jallavia.Breeze.Api.Entry.Samples;
-using Jallavia.Breeze.Api.Util.RtDouble;
 using Jallavia.Breeze.Api.Util.Type;
 
 namespace Jallavia.Breeze.Api.Util.Image

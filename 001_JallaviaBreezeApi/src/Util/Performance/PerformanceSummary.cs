@@ -1,3 +1,5 @@
+using Jallavia.Breeze.Client.Core;
+
 namespace Jallavia.Breeze.Api.Util.Performance
 {
     /// <summary>

@@ -1,4 +1,5 @@
 using System.Text;
+using Jallavia.Breeze.Client.Core;
 
 namespace Jallavia.Breeze.Api.Util.Performance
 {

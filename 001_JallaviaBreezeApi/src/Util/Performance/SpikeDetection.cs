@@ -1,5 +1,5 @@
 using System;
-using Jallavia.HardwareSDK;
+using Device = Jallavia.Hardware.Device;
 
 namespace Jallavia.Breeze.Api.Util.Performance
 {

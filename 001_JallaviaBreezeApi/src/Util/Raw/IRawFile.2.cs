@@ -8,8 +8,6 @@ namespace Jallavia.Breeze.Api.Util.Raw;
 /// </summary>
 [JsonDerivedType(typeof(PredictionRawFile),nameof(PredictionRawFile))]
 [JsonPolymorphic(TypeDiscriminatorPropertyName = "type")]
-public interface IRawFile
+public partial interface IRawFile
 {
-    public string File { get; }
-    public string HeaderFile { get; }
 }

@@ -2,7 +2,7 @@ using Jallavia.Breeze.Api.Frames;
 
 namespace Jallavia.Breeze.Api.Util.Raw;
 
-public interface IRawFile
+public partial interface IRawFile
 {
     string File { get; }
 

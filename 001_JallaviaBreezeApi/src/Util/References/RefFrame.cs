@@ -4,7 +4,6 @@ using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.MultiCamera;
 using Jallavia.Breeze.Api.RealTime.Frames;
-using Jallavia.Breeze.Api.Util.Log;
 using Jallavia.Breeze.Api.Util.Matrix;
 using Jallavia.Breeze.Api.Util.Measure;
 using Jallavia.Breeze.Api.Util.Raw;

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Reflection;
 using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Breeze.Runtime.Devices.Cameras;
-using Jallavia.HardwareSDK.Device;
+using Jallavia.Hardware.Device;
 
 namespace Jallavia.Breeze.Runtime.RemoteAccess.Commands;
 
@@ -15,7 +15,7 @@ internal class GetCameraLenses : Command
         
         // Matches the camera type's short Name exactly and case-sensitively; the first match wins
         // if names repeat.
-        var type = CameraLoader.AvailableCameraTypes.FirstOrDefault(d => d.Name == deviceName);
+        var type = CameraTypes.ProductionCameraTypes.FirstOrDefault(d => d.Name == deviceName);
         if (type == null)
             throw new CodedException($"Cannot find camera type \"{deviceName}\"");
 

@@ -5,7 +5,6 @@ using System.Text.Json;
 using Jallavia.Breeze.Api.ErrorHandling;
 using NLog;
 using Jallavia.Breeze.Runtime.Devices.Cameras;
-using Jallavia.Breeze.Runtime.RemoteAccess.Devices.Cameras;
 using Jallavia.Hardware.Basler;
 using Jallavia.Hardware.Cubert;
 using Jallavia.Hardware.Device;

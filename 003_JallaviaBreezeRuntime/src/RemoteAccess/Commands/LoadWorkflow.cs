@@ -1,5 +1,5 @@
 using System.Text.Json;
-using Jallavia.Breeze.Api.Entry.Workflows.WorkflowInfo;
+using static Jallavia.Breeze.Api.Entry.Workflows.WorkflowInfo;
 using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Hardware.Device;
 

@@ -13,9 +13,7 @@ using Jallavia.Breeze.Runtime.Workflows;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Devices.Motors;
-using Jallavia.Hardware.Device.Devices.Motors.RefCode;
 using Jallavia.Hardware.Device.Util;
-using Jallavia.Hardware.Device.Util.Exceptions;
 
 namespace Jallavia.Breeze.Runtime.RemoteAccess.Commands;
 

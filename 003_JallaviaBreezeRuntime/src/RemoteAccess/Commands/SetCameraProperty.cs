@@ -3,9 +3,7 @@ using Jallavia.Breeze.Api;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Util;
-using Jallavia.Hardware.Device.Util.Exceptions;
 using System.Globalization;
-using Jallavia.Breeze.Api.CameraMetadata;
 using Jallavia.Breeze.Api.Util.References;
 using Jallavia.Hardware.Device.Diagnostic;
 

@@ -13,6 +13,7 @@ using Jallavia.Hardware.Device.Diagnostic;
 using Jallavia.Hardware.Device.Util;
 using Jallavia.Breeze.Api.Entry.Measurements;
 using Jallavia.Breeze.Api.Entry.Tree;
+using FunctionTree = Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 using Jallavia.Breeze.Api.MultiCamera;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Breeze.Runtime.PredictionModes;

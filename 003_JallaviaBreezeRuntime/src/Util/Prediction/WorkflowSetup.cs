@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 using System.Collections.Generic;
 using Jallavia.Breeze.Client.Core;
 using Jallavia.Breeze.Runtime.Util.Prediction.Format;
-using Jallavia.Breeze.Api.Entry.Workflows.RtWorkflow;
+using static Jallavia.Breeze.Api.Entry.Workflows.RtWorkflow;
 using Jallavia.Breeze.Api.Entry.Workflow;
 
 namespace Jallavia.Breeze.Runtime.Util.Prediction

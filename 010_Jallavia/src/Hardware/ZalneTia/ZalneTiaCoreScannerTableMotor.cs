@@ -11,7 +11,7 @@ using Jallavia.Breeze.Api.Util.Extensions;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Devices.Motors;
-using Jallavia.Hardware.Device.Devices.Motors.MotorDriver;
+using static Jallavia.Hardware.Device.Devices.Motors.MotorDriver;
 using Jallavia.Hardware.Device.Util;
 using NLog;
 

@@ -6,7 +6,6 @@ using Jallavia.Breeze.Api.Entry.Factors.Category;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.RealTime;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
-using Jallavia.Breeze.Api.RealTime.RtModels;
 using Jallavia.Breeze.Api.RealTime.RtOptimizer;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Image;
@@ -14,7 +13,6 @@ using Jallavia.Breeze.Api.Util.XmlProperties;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Util.Type;
 using NLog;
-using Jallavia.Breeze.Client.Core.Network;
 using System.Text;
 
 namespace Jallavia.Breeze.Api.Entry.Tree.FunctionTree

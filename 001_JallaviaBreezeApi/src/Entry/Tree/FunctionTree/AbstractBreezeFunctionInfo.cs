@@ -1,4 +1,3 @@
-using Jallavia.Breeze.Api.Entry.Segmentation;
 
 namespace Jallavia.Breeze.Api.Entry.Tree.FunctionTree
 {

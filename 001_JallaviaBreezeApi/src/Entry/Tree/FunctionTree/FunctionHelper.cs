@@ -106,7 +106,7 @@ namespace Jallavia.Breeze.Api.Entry.Tree.FunctionTree
             ++index;
             span[index] = new Jallavia.Breeze.Api.RealTime.Descriptor.Summary.CountSamplesDescriptor.CountSamplesDescriptorInfo();
             ++index;
-            span[index] = new Jallavia.Breeze.Api.Entry.Tree.AnalysisTree.NoneEvaluate.NoneEvaluateInfo();
+            span[index] = new Jallavia.Breeze.Api.Entry.Tree.EvaluateTree.impl.NoneEvaluate.NoneEvaluateInfo();
             ++index;
             span[index] = new Jallavia.Breeze.Api.RealTime.Descriptor.Summary.ReferenceDescriptor.ReferenceDescriptorInfo();
             ++index;
@@ -190,10 +190,7 @@ namespace Jallavia.Breeze.Api.Entry.Tree.FunctionTree
             ++index;
             span[index] = new Jallavia.Breeze.Api.RealTime.Segmentation.Spatial.DepthIntervalSegmentation.DepthIntervalSegmentationInfo();
             ++index;
-            // The global:: prefix is needed because this type lives in a top-level RealTime
-            // namespace. Without it, the name would resolve against Jallavia.Breeze.Api.RealTime
-            // from the enclosing namespaces and the type would not be found.
-            span[index] = new global::RealTime.Segmentation.Spatial.DepthDescriptor.DepthDescriptorInfo();
+            span[index] = new Jallavia.Breeze.Api.RealTime.Segmentation.Spatial.DepthDescriptor.DepthDescriptorInfo();
             ++index;
             span[index] = new Jallavia.Breeze.Api.RealTime.Descriptor.Model.PcaQuantificationDescriptor.PcaQuantificationDescriptorInfo();
             ++index;

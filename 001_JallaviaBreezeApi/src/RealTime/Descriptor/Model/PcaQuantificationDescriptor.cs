@@ -1,11 +1,9 @@
 using DeviceId;
 using Google.Protobuf;
 using Newtonsoft.Json;
-using Jallavia.Breeze.Api.Entry.Tree.DeviceTree;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 using Jallavia.Breeze.Api.RealTime;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
-using Jallavia.Breeze.Api.RealTime.Descriptor.Spectral;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Holder;
 using Jallavia.Breeze.Api.RealTime.Module;
@@ -128,7 +126,7 @@ public class PcaQuantificationDescriptor : AbstractDescriptor, RtOptimizer.IMode
 
     public override bool AddAnalysisToOutput => false;
 
-    public class IProducer : AbstractDescriptorInfo
+    public class PcaQuantificationDescriptorInfo : AbstractDescriptorInfo
     {
         public override AbstractBreezeFunction CreateFunction()
         {

@@ -2,18 +2,15 @@ using Newtonsoft.Json;
 using Jallavia.Breeze.Api.Entry.Factors.Category;
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
-using Jallavia.Breeze.Api.Entry.Tree.DeviceTree;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Spatial.expression;
-using Jallavia.Breeze.Api.RealTime.Descriptor.Spectral;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Holder;
 using Jallavia.Breeze.Api.RealTime.Module;
 using Jallavia.Breeze.Api.RealTime.Segmentation;
 using Jallavia.Breeze.Api.Util.Image;
 using MathNet.Numerics.LinearAlgebra;
-using Jallavia.Breeze.Api.Interface;
 using Jallavia.Breeze.Api.Util;
 
 using System;
@@ -275,7 +272,7 @@ public class PlsPredClassificationAreaDescriptor : AbstractModelDescriptor, ICla
         return false;
     }
 
-    public class IProducer : AbstractDescriptorInfo
+    public class PlsPredClassificationAreaDescriptorInfo : AbstractDescriptorInfo
     {
         public override AbstractBreezeFunction CreateFunction()
         {

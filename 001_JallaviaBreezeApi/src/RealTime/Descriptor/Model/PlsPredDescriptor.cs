@@ -7,7 +7,6 @@ using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Holder;
 using Jallavia.Breeze.Api.RealTime.Module;
-using Jallavia.Breeze.Api.RealTime.Spectra.Reader;
 using Jallavia.Breeze.Api.Util.Image;
 
 namespace Jallavia.Breeze.Api.RealTime.Descriptor.Model;
@@ -170,7 +169,7 @@ public sealed class PlsPredClassificationDescriptor : PlsPredDescriptor
 
     public override bool CalculatePixel => _calcPixelParameter.ValueBool;
 
-    public class IProducer : AbstractDescriptorInfo
+    public class PlsPredClassificationDescriptorInfo : AbstractDescriptorInfo
     {
         public override AbstractBreezeFunction CreateFunction()
         {

@@ -1,5 +1,6 @@
 using System;
 using Jallavia.Breeze.Api.Entry.Factors;
+using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
 using Jallavia.Breeze.Api.Util;
 
@@ -19,7 +20,7 @@ public class PlsPredQuantificationDescriptor : PlsPredDescriptor
 
     public override Entry.Analyses.Analyse.ModelType ModelType => Entry.Analyses.Analyse.ModelType.Quantification;
 
-    public class IProducer : AbstractDescriptorInfo
+    public class PlsPredQuantificationDescriptorInfo : AbstractDescriptorInfo
     {
         public override AbstractBreezeFunction CreateFunction()
         {
@@ -87,7 +88,7 @@ public sealed class PlsPredStatisticDescriptor : PlsPredQuantificationDescriptor
         }
     }
 
-    public class IProducer : AbstractDescriptorInfo
+    public class PlsPredStatisticDescriptorInfo : AbstractDescriptorInfo
     {
         public override AbstractBreezeFunction CreateFunction()
         {

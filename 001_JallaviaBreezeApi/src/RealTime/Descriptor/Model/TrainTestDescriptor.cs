@@ -1,9 +1,7 @@
 using Newtonsoft.Json;
-using Jallavia.Breeze.Api.Entry.Tree.DeviceTree;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 using Jallavia.Breeze.Api.RealTime;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
-using Jallavia.Breeze.Api.RealTime.Descriptor.Spectral;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Holder;
 using Jallavia.Breeze.Api.RealTime.Module;
@@ -30,7 +28,7 @@ public sealed class TrainTestDescriptor : AbstractDescriptor
     }
 
  
-    public class IProducer : AbstractDescriptorInfo
+    public class TrainTestDescriptorInfo : AbstractDescriptorInfo
     {
         public override AbstractBreezeFunction CreateFunction()
         {

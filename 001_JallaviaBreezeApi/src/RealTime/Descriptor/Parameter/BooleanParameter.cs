@@ -62,7 +62,7 @@ public class BooleanParameter : TextParameter
     }
 
     public object[] GetOptions(RtWorkflow rtWorkflow,
-        FunctionTree.FunctionTreeNode node)
+        Entry.Tree.FunctionTree.FunctionTreeNode node)
     {
         return new object[] { true, false };
     }

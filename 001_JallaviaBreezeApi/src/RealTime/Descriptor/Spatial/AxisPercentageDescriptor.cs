@@ -5,8 +5,6 @@ using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Spatial;
 using Jallavia.Breeze.Api.RealTime.Frames;
-using Jallavia.Breeze.Api.RealTime.Util.Filter;
-using Jallavia.Breeze.Api.RealTime.Util.Range;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Util.Image;
@@ -51,7 +49,7 @@ public sealed class AxisPercentageDescriptor : AbstractDescriptor
             return new[] {(float)positionPercentage};
         }
 
-        public class Info : AbstractDescriptorInfo
+        public class AxisPercentageDescriptorInfo : AbstractDescriptorInfo
         {
             public override AbstractBreezeFunction CreateFunction()
             {

@@ -3,10 +3,8 @@ using Jallavia.Breeze.Api.RealTime.Descriptor;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Spatial;
-using Jallavia.Breeze.Api.RealTime.Util.Range;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.Util;
-using Jallavia.Breeze.Api.RealTime.Util.Filter;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Util.Image;
@@ -83,7 +81,7 @@ public sealed class ChildDistributionDescriptor : AbstractDescriptor
             }
         }
         
-        public class Info : AbstractDescriptorInfo
+        public class ChildDistributionDescriptorInfo : AbstractDescriptorInfo
         {
             public override AbstractBreezeFunction CreateFunction()
             {

@@ -56,7 +56,7 @@ public sealed class MetaDataDescriptor : AbstractDescriptor
             DroppedFrames, FileSize
         }
 
-        public class Info : AbstractDescriptorInfo
+        public class MetaDataDescriptorInfo : AbstractDescriptorInfo
         {
             public override AbstractBreezeFunction CreateFunction()
             {

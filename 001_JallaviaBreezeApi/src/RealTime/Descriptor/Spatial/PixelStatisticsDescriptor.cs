@@ -4,8 +4,6 @@ using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Spatial;
 using Jallavia.Breeze.Api.RealTime.Frames;
-using Jallavia.Breeze.Api.RealTime.Util.Filter;
-using Jallavia.Breeze.Api.RealTime.Util.Range;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Util.Image;
@@ -42,7 +40,7 @@ public sealed class PixelStatisticsDescriptor : AbstractDescriptor
         return values;
     }
 
-    public class Info : AbstractDescriptorInfo
+    public class PixelStatisticsDescriptorInfo : AbstractDescriptorInfo
     {
         public override AbstractBreezeFunction CreateFunction()
         {

@@ -2,14 +2,10 @@ using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 using Jallavia.Breeze.Api.RealTime.Descriptor;
 using System;
 using Jallavia.Breeze.Api.Entry.Analyses;
-using Jallavia.Breeze.Api.Entry.Enums;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Spatial;
 using Jallavia.Breeze.Api.RealTime.Frames;
-using Jallavia.Breeze.Api.Entry.ModelParameters;
-using Jallavia.Breeze.Api.RealTime.TypeConversion;
-using Jallavia.Breeze.Api.RealTime.Util.Range;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Util.Image;
@@ -90,7 +86,7 @@ public sealed class PlsPredDistributionDescriptor : AbstractModelDescriptor
             }
         }
 
-        public class Info : AbstractDescriptorInfo
+        public class PlsPredDistributionDescriptorInfo : AbstractDescriptorInfo
         {
             public override AbstractBreezeFunction CreateFunction()
             {

@@ -3,10 +3,7 @@ using Jallavia.Breeze.Api.RealTime.Descriptor;
 using System;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Spatial;
 using Jallavia.Breeze.Api.Entry.Analyses;
-using Jallavia.Breeze.Api.Entry.Enums;
 using Jallavia.Breeze.Api.RealTime.Frames;
-using Jallavia.Breeze.Api.RealTime.NumEx;
-using Jallavia.Breeze.Api.RealTime.Util.Range;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Util.Image;
@@ -77,7 +74,7 @@ public sealed class PlsPredSpatialDescriptor : AbstractModelDescriptor
             return new[] { average, min, max, std };
         }
 
-        public class Info : AbstractDescriptorInfo
+        public class PlsPredSpatialDescriptorInfo : AbstractDescriptorInfo
         {
             public override AbstractBreezeFunction CreateFunction()
             {

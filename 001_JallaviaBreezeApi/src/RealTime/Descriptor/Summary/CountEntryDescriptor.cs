@@ -91,7 +91,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Summary
             return value;
         }
         
-        public class DescriptorInfo : AbstractDescriptorInfo
+        public class CountEntryDescriptorInfo : AbstractDescriptorInfo
         {
             public override AbstractBreezeFunction CreateFunction()
             {

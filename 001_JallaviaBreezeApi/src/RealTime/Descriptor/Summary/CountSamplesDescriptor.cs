@@ -40,7 +40,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Summary
             return value;
         }
         
-        public class DescriptorInfo : AbstractDescriptorInfo
+        public class CountSamplesDescriptorInfo : AbstractDescriptorInfo
         {
             public override AbstractBreezeFunction CreateFunction()
             {
@@ -68,7 +68,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Summary
             return new[] { Util.RtDataFormat.ToNumberFloat(node.Id) };
         }
         
-        public class DescriptorInfo : AbstractDescriptorInfo
+        public class IdForTestDescriptorInfo : AbstractDescriptorInfo
         {
             public override AbstractBreezeFunction CreateFunction()
             {

@@ -1,6 +1,5 @@
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
-using Jallavia.Breeze.Api.Math;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Type;
@@ -15,7 +14,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Summary
     /// </summary>
     public class ObjectDescriptor : AbstractDescriptor
     {
-        public new class Info : AbstractDescriptorInfo
+        public class ObjectDescriptorInfo : AbstractDescriptorInfo
         {
             public override AbstractBreezeFunction CreateFunction()
             {

@@ -17,7 +17,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Summary
     /// </summary>
     public class ReferenceDescriptor : AbstractDescriptor
     {
-        public new class Info : AbstractDescriptorInfo
+        public class ReferenceDescriptorInfo : AbstractDescriptorInfo
         {
             public override AbstractBreezeFunction CreateFunction()
             {

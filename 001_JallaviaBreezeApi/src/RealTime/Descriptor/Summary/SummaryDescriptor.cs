@@ -12,7 +12,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Summary
     /// </summary>
     public class SummaryDescriptor : AbstractDescriptor
     {
-        public new class Info : AbstractDescriptorInfo
+        public class SummaryDescriptorInfo : AbstractDescriptorInfo
         {
             public override AbstractBreezeFunction CreateFunction()
             {

@@ -10,7 +10,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Summary
     /// </summary>
     public class UniqueIdDescriptor : AbstractDescriptor
     {
-        public new class Info : AbstractDescriptorInfo
+        public class UniqueIdDescriptorInfo : AbstractDescriptorInfo
         {
             public override AbstractBreezeFunction CreateFunction()
             {

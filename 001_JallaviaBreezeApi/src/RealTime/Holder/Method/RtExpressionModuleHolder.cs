@@ -1,6 +1,6 @@
 using Jallavia.Breeze.Api.Entry.Analyses;
 using Jallavia.Breeze.Api.RealTime;
-using Jallavia.Breeze.Api.RealTime.Descriptor.FunctionDescriptor;
+using static Jallavia.Breeze.Api.RealTime.Descriptor.FunctionDescriptor;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Holder;
 using Jallavia.Breeze.Api.RealTime.Worker;
@@ -8,7 +8,7 @@ using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Breeze.Api.Util.Variable;
 using System.Collections.Generic;
 
-namespace RealTime.Holder.Method;
+namespace Jallavia.Breeze.Api.RealTime.Holder.Method;
 
 public class RtExpressionModuleHolder : RtModelModuleHolder
 {

@@ -2,11 +2,10 @@ using System;
 using System.Collections.Generic;
 using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Breeze.Api.RealTime.Frames;
-using Jallavia.Breeze.Api.RealTime.Holder.Module;
 using Jallavia.Breeze.Api.RealTime.Module;
 using Jallavia.Breeze.Api.RealTime.Worker;
 using Jallavia.Breeze.Api.Util.Type;
-using RealTime.Holder;
+using Jallavia.Breeze.Api.RealTime.Holder;
 
 namespace Jallavia.Breeze.Api.RealTime.Holder.Method;
 

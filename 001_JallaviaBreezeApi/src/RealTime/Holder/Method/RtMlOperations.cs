@@ -3,7 +3,7 @@ using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Module;
 using Jallavia.Breeze.Api.RealTime.Worker;
 using Jallavia.Breeze.Api.Util.Matrix;
-using RealTime.Holder;
+using Jallavia.Breeze.Api.RealTime.Holder;
 
 
 namespace Jallavia.Breeze.Api.RealTime.Holder.Method;

@@ -6,7 +6,6 @@ using Microsoft.ML.OnnxRuntime;
 using NLog;
 using Onnx;
 using Jallavia.Breeze.Api.ML;
-using Jallavia.Breeze.Api.RealTime.Base;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Module;
 using Jallavia.Breeze.Api.RealTime.Worker;
@@ -14,7 +13,7 @@ using Jallavia.Breeze.Api.Util;
 using static Jallavia.Breeze.Api.ML.OnnxUtils;
 using static Jallavia.Breeze.Api.RealTime.Holder.Method.RtModelParameters;
 using static Jallavia.Breeze.Api.Util.FileHelper;
-using SegmentationList = global::RealTime.Holder.SegmentationList;
+using SegmentationList = global::Jallavia.Breeze.Api.RealTime.Holder.SegmentationList;
 
 namespace Jallavia.Breeze.Api.RealTime.Holder.Method
 {

@@ -10,7 +10,7 @@ using Jallavia.Breeze.Api.RealTime.Worker;
 using Jallavia.Breeze.Api.Util.Matrix;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Breeze.Api.Util.Variable;
-using RealTime.Holder;
+using Jallavia.Breeze.Api.RealTime.Holder;
 
 namespace Jallavia.Breeze.Api.RealTime.Holder.Method
 {

@@ -9,7 +9,7 @@ using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Matrix;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Breeze.Api.Util.Variable;
-using RealTime.Holder;
+using Jallavia.Breeze.Api.RealTime.Holder;
 using se.jallavia.breeze.common.realtime.unmixing;
 using static Jallavia.Breeze.Api.RealTime.Unmixing.Sample;
 

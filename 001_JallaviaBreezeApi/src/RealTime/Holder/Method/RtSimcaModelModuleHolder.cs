@@ -9,7 +9,7 @@ using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Matrix;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Breeze.Api.Util.Variable;
-using RealTime.Holder;
+using Jallavia.Breeze.Api.RealTime.Holder;
 
 namespace Jallavia.Breeze.Api.RealTime.Holder.Method
 {

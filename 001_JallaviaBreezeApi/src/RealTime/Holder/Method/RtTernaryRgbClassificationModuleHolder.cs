@@ -4,10 +4,9 @@ using Jallavia.Breeze.Api.Entry.Analyses;
 using Jallavia.Breeze.Api.Entry.Factors;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Worker;
-using Jallavia.Breeze.Api.Segmentation.Segmenter;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Breeze.Api.Util.Variable;
-using RealTime.Holder;
+using Jallavia.Breeze.Api.RealTime.Holder;
 
 namespace Jallavia.Breeze.Api.RealTime.Holder.Method
 {

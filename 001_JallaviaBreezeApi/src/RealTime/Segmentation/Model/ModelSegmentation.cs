@@ -1,21 +1,15 @@
 using System.Text.Json.Nodes;
-using Jallavia.Breeze.Api.Entry.Analyses.Analyse;
+using static Jallavia.Breeze.Api.Entry.Analyses.Analyse;
 using Jallavia.Breeze.Api.Entry.Tree;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
-using Jallavia.Breeze.Api.Entry.Utils;
-using Jallavia.Breeze.Api.Entry.Utils.Trace;
 using Jallavia.Breeze.Api.Entry.Workflows;
-using Jallavia.Breeze.Api.Entry.Workflows.WorkflowInfos;
+using static Jallavia.Breeze.Api.Entry.Workflows.WorkflowInfos;
 using Jallavia.Breeze.Api.RealTime.Faults;
-using Jallavia.Breeze.Api.RealTime.Finalize;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Module;
-using Jallavia.Breeze.Api.RealTime.Outputs;
 using Jallavia.Breeze.Api.RealTime.Segmentation;
-using Jallavia.Breeze.Api.RealTime.Statistics;
 using Jallavia.Breeze.Api.RealTime.Strategy;
 using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.Breeze.Api.Entry.Tree.BreezeDescriptors;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
 
 namespace Jallavia.Breeze.Api.RealTime.Segmentation.Model
@@ -92,7 +86,7 @@ namespace Jallavia.Breeze.Api.RealTime.Segmentation.Model
 
         public override IList<ModelType> ModelTypes => [ModelType.Sample];
 
-        public class Info : AbstractSegmentationInfo
+        public class ModelSegmentationInfo : AbstractSegmentationInfo
         {
             public override AbstractBreezeFunction CreateFunction()
             {

@@ -1,9 +1,8 @@
 using Jallavia.Breeze.Api.Entry.Samples;
-using Jallavia.Breeze.Api.Entry.Samples.SamplePath;
+using static Jallavia.Breeze.Api.Entry.Samples.SamplePath;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
 using Jallavia.Breeze.Api.RealTime.Frames;
-using Jallavia.Breeze.Api.RealTime.Util;
 using Jallavia.Breeze.Api.Util.Image;
 using Jallavia.Breeze.Api.Util;
 
@@ -104,7 +103,7 @@ public class ManualSegmentation : AbstractSegmentation
         return objectList;
     }
 
-    public class ei : AbstractSegmentationInfo
+    public class ManualSegmentationInfo : AbstractSegmentationInfo
     {
         public override AbstractBreezeFunction CreateFunction() => new ManualSegmentation(this);
 

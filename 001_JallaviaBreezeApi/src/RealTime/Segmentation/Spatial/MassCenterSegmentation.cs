@@ -76,7 +76,7 @@ public class MassCenterSegmentation : AbstractSegmentation {
         return objectList;
     }
 
-    public class ek : AbstractSegmentationInfo {
+    public class MassCenterSegmentationInfo : AbstractSegmentationInfo {
         public override AbstractBreezeFunction CreateFunction() => new MassCenterSegmentation(this);
         public override string Name => "MassCenterSegmentation";
     }

@@ -4,7 +4,6 @@ using Jallavia.Breeze.Api.RealTime.Descriptor;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Strategy;
-using Jallavia.Breeze.Api.RealTime.Util;
 using Jallavia.Breeze.Api.Util.Image;
 
 namespace Jallavia.Breeze.Api.RealTime.Segmentation.Spatial;
@@ -79,7 +78,7 @@ public class PythonScriptSegmentation : AbstractHolderSegmentation
         return selectedFile;
     }
 
-    public class en : AbstractSegmentationInfo
+    public class PythonScriptSegmentationInfo : AbstractSegmentationInfo
     {
         public override AbstractBreezeFunction CreateFunction() => new PythonScriptSegmentation(this);
         public override string Name => "PythonSegmentation";

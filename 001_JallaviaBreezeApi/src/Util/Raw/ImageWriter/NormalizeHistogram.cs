@@ -1,4 +1,4 @@
-using Jallavia.Breeze.Api.Entry.Workflows.RtWorkflow;
+using static Jallavia.Breeze.Api.Entry.Workflows.RtWorkflow;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.Util.Measure;
 using Jallavia.Breeze.Api.Util.Type;

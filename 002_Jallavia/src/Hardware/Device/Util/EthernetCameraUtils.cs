@@ -23,7 +23,12 @@ namespace Jallavia.Hardware.Device.Util
             IDS,
             Vimba,
             Basler,
-            None
+            None,
+            EVINCE,
+            HaipNative,
+            Unknown,
+            Ids = IDS,
+            Default = None
         }
 
         /// <summary>

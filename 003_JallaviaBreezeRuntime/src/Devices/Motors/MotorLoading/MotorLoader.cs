@@ -1,6 +1,5 @@
 using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Breeze.Api.RealTime;
-using Jallavia.Breeze.Runtime.MessageQueuing;
 using Jallavia.Breeze.Runtime.RemoteAccess;
 using Jallavia.Breeze.Runtime.TestSampleMover;
 using Jallavia.Hardware.Device;

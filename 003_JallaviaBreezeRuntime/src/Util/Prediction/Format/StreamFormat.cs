@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Jallavia.Breeze.Runtime.Util.Prediction.Line;
+using static Jallavia.Breeze.Runtime.Runtime;
 using System.Collections.Generic;
 
 namespace Jallavia.Breeze.Runtime.Util.Prediction.Format

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Jallavia.Breeze.Runtime.Util.Json.Converters;
 
 namespace Jallavia.Breeze.Runtime.Util.Prediction.Line
 {

@@ -22,7 +22,7 @@ namespace Jallavia.Breeze.Api.Entry.Tree.EvaluateTree.impl
             return "Measurement";
         }
 
-        public class Info : AbstractEvaluateInfo
+        public class NoneEvaluateInfo : AbstractEvaluateInfo
         {
             public override AbstractBreezeFunction CreateFunction()
             {

@@ -8,8 +8,7 @@ using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Model;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
 using Jallavia.Breeze.Api.Util.Image;
-using RealTime.Descriptor.Parameter;
-using RealTime.Holder.Method;
+using Jallavia.Breeze.Api.RealTime.Holder.Method;
 
 namespace Jallavia.Breeze.Api.RealTime.Descriptor.Spatial.expression;
 
@@ -76,7 +75,7 @@ public class DataSlicingDescriptor : AbstractDescriptor
         return new[] { res };
     }
 
-    public class Info : AbstractDescriptorInfo
+    public class DataSlicingDescriptorInfo : AbstractDescriptorInfo
     {
         public override AbstractBreezeFunction CreateFunction()
         {

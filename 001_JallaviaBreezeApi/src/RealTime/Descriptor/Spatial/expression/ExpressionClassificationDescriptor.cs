@@ -50,7 +50,7 @@ public class ExpressionClassificationDescriptor : AbstractDescriptor, IExpressio
 
     public CategoryExpressionParameter Expression { get; }
 
-    public class Info : AbstractDescriptorInfo
+    public class ExpressionClassificationDescriptorInfo : AbstractDescriptorInfo
     {
         public override AbstractBreezeFunction CreateFunction()
         {

@@ -61,7 +61,7 @@ public sealed class ExpressionUpdateClassificationDescriptor : AbstractDescripto
         return Expression.GetVariables();
     }
 
-    public class Info : AbstractDescriptorInfo
+    public class ExpressionUpdateClassificationDescriptorInfo : AbstractDescriptorInfo
     {
         public override AbstractBreezeFunction CreateFunction()
         {

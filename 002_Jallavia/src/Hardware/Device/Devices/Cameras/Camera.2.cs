@@ -7,7 +7,22 @@ public enum StateType
 {
     Normal,
     DarkReference,
-    WhiteReference
+    WhiteReference,
+    Idle,
+    RUNNING,
+    DistroCorrection,
+    Raw = Normal,
+    On = Normal,
+    Data = Normal,
+    OpenShutter = Normal,
+    Measure = Normal,
+    Dark = DarkReference,
+    Pending = DarkReference,
+    Shutter = DarkReference,
+    CloseShutter = DarkReference,
+    Disabled = DarkReference,
+    White = WhiteReference,
+    TakeReferenceImage = WhiteReference
 }
 
 public enum AcquisitionState
@@ -15,13 +30,20 @@ public enum AcquisitionState
     NotInitialized,
     Started,
     Ready,
-    Stopped
+    Stopped,
+    PostCapture,
+    None = NotInitialized,
+    Active = Started
 }
 
 public enum CameraCaptureType
 {
     Snapshot,
-    Linescan
+    Linescan,
+    Push,
+    SpatialScan,
+    Line = Linescan,
+    LineScan = Linescan
 }
 
 public interface ITemperatureCamera

@@ -9,5 +9,20 @@ public enum DataSize
     Byte = 1,
     Short = 2,
     Float = 4,
-    Double = 8
+    Double = 8,
+    UINT8 = Byte,
+    UINT16 = Short,
+    UINT32 = Float,
+    UINT64 = Double,
+    U16 = Short,
+    Int16 = Short,
+    UInt16 = Short,
+    uint16 = Short,
+    _16Bit = Short,
+    Bit16 = Short,
+    BYTES_2 = Short,
+    SIZE_2 = Short,
+    Bytes4 = Float,
+    Bits32 = Float,
+    Float32Bit = Float
 }

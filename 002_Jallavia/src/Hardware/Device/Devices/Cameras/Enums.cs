@@ -8,11 +8,26 @@ public enum Interleave
     Bil = 1,
     Bip = 2,
     Bsq = 3,
-    BsqCol = 4
+    BsqCol = 4,
+    App = 5,
+    BAND = 6,
+    BIL = Bil,
+    BIP = Bip,
+    BSQ = Bsq,
+    Line = Bil,
+    Pixel = Bip,
+    InterleavedByLine = Bil,
+    InterleavedByPixel = Bip,
+    Sequential = Bsq,
+    band_sequential = Bsq
 }
 
 public enum ByteOrder
 {
     LittleEndian,
     BigEndian,
+    LITTLE_ENDIAN = LittleEndian,
+    BIG_ENDIAN = BigEndian,
+    Network = BigEndian,
+    Host = LittleEndian,
 }

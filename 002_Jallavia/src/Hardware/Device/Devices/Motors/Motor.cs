@@ -8,7 +8,16 @@ public enum MotorDriveMode
 	Relative,
 	Absolute,
 	Homing,
-	Continuous
+	Continuous,
+	Normal,
+	ToStart,
+	Velocity,
+	Position = Absolute,
+	GoTo = Absolute,
+	ToLocation = Absolute,
+	Home = Homing,
+	Found = Homing,
+	Scan = Continuous
 }
 
 public enum MotorDirection
@@ -17,7 +26,13 @@ public enum MotorDirection
     Forward,
     Reverse,
     Up,
-    Down
+    Down,
+    Clockwise,
+    Left,
+    Right,
+    Backward = Reverse,
+    Positive = Forward,
+    Negative = Reverse
 }
 
 public delegate void MotorRunCompletedEventHandler(Object sender, EventArgs e);

@@ -10,7 +10,9 @@ namespace Jallavia.Hardware.Device.Devices.Motors
         {
             Idle,
             Scanning,
-            Finished
+            Finished,
+            LoadImageSetting,
+            Returning
         }
 
         protected MotorDriver()

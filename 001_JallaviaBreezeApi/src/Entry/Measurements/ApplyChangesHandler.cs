@@ -6,10 +6,7 @@ using System.IO;
 using System.Linq;
 using MathNet.Numerics;
 using NLog;
-using Jallavia.Breeze.Api.Entry.RealTime;
 using Jallavia.Breeze.Api.Entry.Samples;
-using Jallavia.Breeze.Api.Entry.Settings;
-using Jallavia.Breeze.Api.Entry.Settings.WhiteBalance;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.Util;
@@ -19,13 +16,12 @@ using Jallavia.Breeze.Api.Util.Raw.ImageWriter;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Breeze.Api.Util.References;
 using Jallavia.Breeze.Api.RealTime;
-using Jallavia.Breeze.Api.Entry.Samples.Qualitys;
 using Jallavia.Breeze.Api.RealTime.Evaluate;
 using Jallavia.Breeze.Api.RealTime.Strategy;
-using Jallavia.Breeze.Api.Util.Type.IntegrationTime;
+using static Jallavia.Breeze.Api.Util.Type.IntegrationTime;
 using Jallavia.Breeze.Api.Util.XmlProperties;
 using Jallavia.Hardware.Device.Util;
-using Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
 using Jallavia.Breeze.Api.Util.Threads;
 using Jallavia.Breeze.Api.RealTime.Segmentation.Spatial;
 using Jallavia.Breeze.Api.RealTime.Frames;
@@ -33,7 +29,7 @@ using Jallavia.Breeze.Api.RealTime.Module;
 
 namespace Jallavia.Breeze.Api.Entry.Measurements;
 
-public static class ApplyChangesHandler2
+public static class ApplyChangesHandler
 {
 	private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 	public static int DefaultChunks = 5;

@@ -2,19 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.HardwareSDK.Device.Devices.Cameras;
+using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Breeze.Api.Frames;
 
 namespace Jallavia.Breeze.Api.Util.Raw
 {
-    public class RawFileImpl : IRawFile
+    public class RawFile : IRawFile
     {
 
         private List<RawFrame> frames;
 
         private RawHeader _header;
 
-        public RawFileImpl(string rawFile)
+        public RawFile(string rawFile)
         {
             File = rawFile;
         }

@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 
-namespace Jallavia.HardwareSDK.Dorvolor {
+namespace Jallavia.Hardware.Dorvolor {
     public class SpecSensorHelper {
         public static System.Version GetVersion() {
             var path = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "SpecSensor.dll");
