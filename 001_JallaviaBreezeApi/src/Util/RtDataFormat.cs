@@ -9,7 +9,7 @@ using System.Runtime.Intrinsics.X86;
 
 namespace Jallavia.Breeze.Api.Util
 {
-	public class RtDataFormat
+	public static class RtDataFormat
 	{
 		public static string ConvertDelimiters(string text)
 		{
@@ -139,7 +139,7 @@ namespace Jallavia.Breeze.Api.Util
 			return n;
 		}
 
-		public static string InitialLetter(string str)
+		public static string InitialLetter(this string str)
 		{
 			// An empty string throws here.
 			char firstLetter = Char.ToUpper(str[0]);
@@ -151,7 +151,7 @@ namespace Jallavia.Breeze.Api.Util
 			return !double.IsNaN(ToNumber(text));
 		}
 
-		public static int ToNumberInt(string text)
+		public static int ToNumberInt(this string text)
 		{
 			double value = ToNumber(text);
 			if (double.IsNaN(value))
@@ -163,7 +163,7 @@ namespace Jallavia.Breeze.Api.Util
 		/// Commas are turned into dots before parsing, so "1,5" parses as 1.5 and thousands
 		/// separators are not supported.
 		/// </summary>
-		public static float ToNumberFloat(string? text)
+		public static float ToNumberFloat(this string? text)
 		{
 			if (text == null)
 				return float.NaN;

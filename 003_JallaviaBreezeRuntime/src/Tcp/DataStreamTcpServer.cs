@@ -70,9 +70,9 @@ public class DataStreamTcpServer : TcpServer<string>
         var timestampAcquired = PrecisionTime.UtcTicks;
 
         var headerBytes = Header.Create(type, pixelLine, length, timestampAcquired);
-        var timestampBroadcasted = BroadcastData(headerBytes, predictionLines);
+        BroadcastData(headerBytes, predictionLines);
 
-        _outLogger?.OnFrame(pixelLine, timestampAcquired, PrecisionTime.UtcTicks, timestampBroadcasted);
+        _outLogger?.OnFrame(pixelLine, timestampAcquired, PrecisionTime.UtcTicks);
     }
 
     public void Broadcast(PixelLineWithTimestamp pixelLine, StreamType streamType)
@@ -82,9 +82,9 @@ public class DataStreamTcpServer : TcpServer<string>
 
         var timestampAcquired = PrecisionTime.UtcTicks;
         var headerBytes = Header.Create(streamType, pixelLine, pixelLine.PixelData.DataSize, timestampAcquired);
-        var timestampBroadcasted = BroadcastData(headerBytes, pixelLine.PixelData);
+        BroadcastData(headerBytes, pixelLine.PixelData);
 
-        _outLogger?.OnFrame(pixelLine, timestampAcquired, PrecisionTime.UtcTicks, timestampBroadcasted);
+        _outLogger?.OnFrame(pixelLine, timestampAcquired, PrecisionTime.UtcTicks);
     }
 
     public void BroadcastEvent(ServerEvent serverEvent)

@@ -5,6 +5,7 @@ using Jallavia.Breeze.Runtime.ClientCamera.Udp;
 using Jallavia.Breeze.Runtime.Devices.Cameras.Mmf;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Util;
+using Jallavia.Hardware.Device.Util.MemoryManagement;
 
 namespace Jallavia.Breeze.Runtime.ClientCamera.ServerCamera;
 

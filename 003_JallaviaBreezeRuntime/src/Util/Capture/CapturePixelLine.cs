@@ -202,7 +202,7 @@ public abstract class CapturePixelLine
         {
             // Only an exact CodedException is unwrapped to its innermost cause; subclasses are
             // logged as they are.
-            Logger.Error(exception.GetType() == typeof(CodedException) ? exception.GetInnermostException() : exception);
+            Logger.Error(exception.GetType() == typeof(CodedException) ? RuntimeEvent.GetInnermostException(exception) : exception);
         }
         catch (Exception ex)
         {

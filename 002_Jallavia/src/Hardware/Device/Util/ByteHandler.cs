@@ -6,7 +6,7 @@ namespace Jallavia.Hardware.Device.Util
     /// </summary>
     public static class ByteHandler
     {
-        public static int ToBytesIntBigEndian(byte[] buffer, int pos, uint value)
+        public static int ToBytesIntBigEndian(this byte[] buffer, int pos, uint value)
         {
             buffer[pos + 0] = (byte)(value >> 24);
             buffer[pos + 1] = (byte)(value >> 16);
@@ -22,14 +22,14 @@ namespace Jallavia.Hardware.Device.Util
             return data;
         }
 
-        public static int ToIntBigEndian(byte[] data, int pos = 0)
+        public static int ToIntBigEndian(this byte[] data, int pos = 0)
         {
             // Bytes are ORed as ints, so a top byte of 0x80 or more yields a negative result,
             // matching the signed value.
             return data[0 + pos] << 24 | data[1 + pos] << 16 | data[2 + pos] << 8 | data[3 + pos] << 0;
         }
 
-        public static int ToBytesShortBigEndian(byte[] buffer, int pos, short value)
+        public static int ToBytesShortBigEndian(this byte[] buffer, int pos, short value)
         {
             buffer[pos + 0] = (byte)(value >> 8);
             buffer[pos + 1] = (byte)value;
@@ -50,7 +50,7 @@ namespace Jallavia.Hardware.Device.Util
             return data;
         }
 
-        public static short ToShortBigEndian(byte[] data, int pos = 0)
+        public static short ToShortBigEndian(this byte[] data, int pos = 0)
         {
             // The cast to short restores the sign: bytes FF FE read as -2.
             return (short)(data[0 + pos] << 8 | data[1 + pos] << 0);
