@@ -131,7 +131,7 @@ public class ZalneTiaCamera : Device.Devices.Cameras.Camera, IModes, ITemperatur
     }
 
 
-    public static string[] GetAvailableDevices(CommandArgs arguments)
+    public static CameraTypeItem[] GetAvailableDevices(CommandArgs arguments)
     {
         var cameraTypes = new List<string>();
 
@@ -142,7 +142,7 @@ public class ZalneTiaCamera : Device.Devices.Cameras.Camera, IModes, ITemperatur
             cameraTypes.Add(camera.getId());
         }
 
-        return cameraTypes.ToArray();
+        return cameraTypes.Select(t => new CameraTypeItem(t)).ToArray();
     }
 
     /// <summary>
@@ -280,7 +280,7 @@ public class ZalneTiaCamera : Device.Devices.Cameras.Camera, IModes, ITemperatur
 
     public override float MaxSignal => _camera!.getMaxPixelValue();
 
-    public string ImageOption => _imageOption.ToString();
+    public override string ImageOption => _imageOption.ToString();
 
     public string SerialNumber
     {
@@ -442,6 +442,10 @@ public class ZalneTiaCamera : Device.Devices.Cameras.Camera, IModes, ITemperatur
     {
         return _camera!.getLensName();
     }
+
+    public int GetModeId() => (int)_camera!.getLensId();
+
+    public void SetModeId(int modeId) => SetMode(modeId.ToString());
 
     public override bool Shutter => _camera!.getShutterStatus() == ShutterStatus.OPEN;
 

@@ -417,4 +417,4 @@ public class ZalneTiaStepperTableMotor : MotorDriver
     }
 }
 
-public class StageNotFoundException(string msg) : Exception(msg);
+public class StageNotFoundException(string msg) : MotorNotFoundException(msg);

@@ -79,7 +79,7 @@ namespace Jallavia.Hardware.Jallavia
         /// Lists the Caption of every Image or Camera PnP device; the array order is used as the
         /// OpenCV device index in Initialize.
         /// </summary>
-        public static string[] GetAvailableDevices(CommandArgs args)
+        public static CameraTypeItem[] GetAvailableDevices(CommandArgs args)
         {
             List<string> devices = new List<string>();
             using (var searcher = new ManagementObjectSearcher
@@ -92,7 +92,7 @@ namespace Jallavia.Hardware.Jallavia
             }
 
             _availableCameras = devices.ToArray();
-            return _availableCameras;
+            return devices.Select(d => new CameraTypeItem(d)).ToArray();
         }
 
         public override int ImageWidth => _effectiveWidth;
@@ -225,7 +225,7 @@ namespace Jallavia.Hardware.Jallavia
         public override void OnTakeWhiteReference() => State = StateType.WhiteReference;
         public override void OnWhiteReferenceTaken() => State = StateType.Data;
 
-        public override void Dispose(bool freeManagedObjectsAlso)
+        protected override void Dispose(bool freeManagedObjectsAlso)
         {
             _cameraReader?.Stop();
             _camera?.Dispose();

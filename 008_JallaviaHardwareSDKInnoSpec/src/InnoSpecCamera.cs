@@ -16,9 +16,9 @@ namespace Jallavia.Hardware.InnoSpec
         private readonly Wrapper _wrapper;
         private string _wavelength;
 
-        public static String[] GetAvailableDevices(CommandArgs arguments)
+        public static CameraTypeItem[] GetAvailableDevices(CommandArgs arguments)
         {
-            return new[] { "RedEye" };
+            return new[] { new CameraTypeItem("RedEye") };
         }
 
         public override float FrameRate
@@ -88,7 +88,7 @@ namespace Jallavia.Hardware.InnoSpec
             _wrapper.PostCaptureFrames();
         }
 
-        public override void Dispose(bool freeManagedObjectsAlso)
+        protected override void Dispose(bool freeManagedObjectsAlso)
         {
             _wrapper.Dispose();
         }

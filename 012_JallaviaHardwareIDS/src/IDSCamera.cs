@@ -329,7 +329,7 @@ public class IDSCamera : Camera
         }
     }
 
-    public static string[] GetAvailableDevices(CommandArgs d)
+    public static CameraTypeItem[] GetAvailableDevices(CommandArgs d)
     {
         try
         {
@@ -339,7 +339,7 @@ public class IDSCamera : Camera
                 .Select(deviceDescriptor =>
                     (InterfaceName: deviceDescriptor.ParentInterface().DisplayName(), SerialNumber: deviceDescriptor.SerialNumber())).ToList()
                 .DistinctBy(ds => ds.SerialNumber)
-                .Select(ds => ds.InterfaceName.Replace('"','\'') + " S/N: " + ds.SerialNumber).ToArray();
+                .Select(ds => new CameraTypeItem(ds.InterfaceName.Replace('"','\'') + " S/N: " + ds.SerialNumber)).ToArray();
         }
         finally
         {

@@ -111,7 +111,7 @@ namespace Jallavia.Breeze.Api.DualCamera
 		public override void OnTakeWhiteReference() => Cameras.ForEach(c => c.OnTakeWhiteReference());
 		public override void OnWhiteReferenceTaken() => Cameras.ForEach(c => c.OnWhiteReferenceTaken());
 		public override bool HasReference => Cameras.All(c => c.HasReference);
-		public override void Dispose(bool freeManagedObjectsAlso)
+		protected override void Dispose(bool freeManagedObjectsAlso)
 		{
 		}
 

@@ -129,7 +129,7 @@ public abstract class MultiCamera : Camera
     /// </summary>
     public override bool HasReference => Cameras.All(c => c.HasReference);
 
-    public override void Dispose(bool freeManagedObjectsAlso)
+    protected override void Dispose(bool freeManagedObjectsAlso)
     {
     }
 

@@ -402,7 +402,7 @@ namespace Jallavia.Breeze.Runtime.ClientCamera
 			}
 		}
 
-		public override void Dispose(bool freeManagedObjectsAlso)
+		protected override void Dispose(bool freeManagedObjectsAlso)
 		{
 			Stop();
 		}

@@ -58,6 +58,17 @@ namespace Jallavia.Hardware.Device
             return PropertyFinder.FindProperty(obj, property => _arguments.ContainsKey(property.Name) && !property.Name.Equals("Id") && !property.Name.Equals("CameraId")); //exclude ID since its common for all parameters
         }
 
+        /// <summary>
+        /// The first property of obj named by an argument key, with that argument as text: numbers
+        /// are written with the invariant culture, so the caller converts back with it and parses
+        /// enums by name.
+        /// </summary>
+        public (PropertyInfo Property, string Value) GetPropertyValue(object obj)
+        {
+            var property = FindFirstProperty(obj);
+            return (property, Convert.ToString(_arguments[property.Name], CultureInfo.InvariantCulture));
+        }
+
         public bool IsSet(string key)
         {
             return GetValueOrNull(key) != null;
@@ -127,6 +138,11 @@ namespace Jallavia.Hardware.Device
             throw new Exception($"Could not find argument '{key}', please supply argument as such: '{key}=value'");
         }
 
+        public string? GetValueOrDefault(string key)
+        {
+            return GetValueOrDefault<string>(key);
+        }
+
         public T GetValueOrDefault<T>(string key)
         {
             if (_arguments.TryGetValue(key, out var val))
@@ -164,6 +180,11 @@ namespace Jallavia.Hardware.Device
         public Time.Seconds GetSec(string key, int fallbackValue)
         {
             return new Time.Seconds(GetValueInt(key, fallbackValue));
+        }
+
+        public int GetValueInt(string key)
+        {
+            return GetValueInt(key, 0);
         }
 
         public int GetValueInt(string key, int fallbackValue)
@@ -216,6 +237,11 @@ namespace Jallavia.Hardware.Device
             return _arguments.ContainsKey(key);
         }
 
+        public bool GetValueBool(string key)
+        {
+            return GetValueBool(key, false);
+        }
+
         public bool GetValueBool(string key, bool fallbackValue)
         {
             if (!_arguments.ContainsKey(key))
@@ -227,6 +253,11 @@ namespace Jallavia.Hardware.Device
             var val = GetValueOrDefault<string>(key);
             // Throws if the value is not "True" or "False" (case ignored), and on null.
             return bool.Parse(val);
+        }
+
+        public T GetValue<T>(string key)
+        {
+            return GetValue(key, default(T));
         }
 
         public T GetValue<T>(string key, T fallbackValue)

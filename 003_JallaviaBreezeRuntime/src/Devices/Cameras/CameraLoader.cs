@@ -99,7 +99,7 @@ public class CameraLoader : DeviceLoader, IDisposable
         }
         if (setting.FieldOfView != null)
         {
-            camera.FieldOfView = setting.FieldOfView.Value.Value;
+            camera.FieldOfView = setting.FieldOfView.Value;
         }
         if (setting.MaxLag != null)
         {

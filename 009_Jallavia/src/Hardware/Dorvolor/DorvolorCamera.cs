@@ -171,7 +171,7 @@ namespace Jallavia.Hardware.Dorvolor
         /// <summary>
         /// Gets the names of the currently available devices to open.
         /// </summary>
-        public static string[] GetAvailableDevices(CommandArgs arguments)
+        public static CameraTypeItem[] GetAvailableDevices(CommandArgs arguments)
         {
             var names = new List<string>();
             // A device count of zero yields an empty array, and Initialize then throws with an
@@ -182,7 +182,7 @@ namespace Jallavia.Hardware.Dorvolor
                 names.Add(SpecSensorLib.Instance().SI_GetEnumStringByIndex(SpecSensorLib.SiSystem, "DeviceName", i));
             }
 
-            return names.ToArray();
+            return names.Select(n => new CameraTypeItem(n)).ToArray();
         }
 
         private string GetEnumeration(string type)
@@ -296,7 +296,7 @@ namespace Jallavia.Hardware.Dorvolor
                 {
                     // The match is exact and case-sensitive, which is why the error text below
                     // asks for names with spaces removed.
-                    if (devices[i].Equals(cameraType))
+                    if (devices[i].CameraType.Equals(cameraType))
                     {
                         device = i;
                         break;
@@ -313,7 +313,7 @@ namespace Jallavia.Hardware.Dorvolor
                 stringBuilder.AppendLine("Available choices are:");
                 foreach (var t in devices)
                 {
-                    stringBuilder.AppendLine(" - " + t);
+                    stringBuilder.AppendLine(" - " + t.CameraType);
                 }
 
                 throw new Exception(stringBuilder.ToString());
@@ -516,7 +516,7 @@ namespace Jallavia.Hardware.Dorvolor
             Dispose(false);
         }
 
-        public override void Dispose(bool freeManagedObjectsAlso)
+        protected override void Dispose(bool freeManagedObjectsAlso)
         {
             if (_disposed)
             {

@@ -42,7 +42,7 @@ public class ZalneTiaTelopsCamera : Camera
 
     public StateType CameraState { get; set; }
 
-    public static string[] GetAvailableDevices(CommandArgs arguments)
+    public static CameraTypeItem[] GetAvailableDevices(CommandArgs arguments)
     {
         if (!arguments.Contains("settingsFile"))
         {
@@ -81,7 +81,7 @@ public class ZalneTiaTelopsCamera : Camera
             cameraManager.Dispose();
         }
 
-        return devices.ToArray();
+        return devices.Select(d => new CameraTypeItem(d)).ToArray();
     }
 
     public override int ImageWidth => (int)_camera.getPreviewWidth();

@@ -14,7 +14,7 @@ using Jallavia.Hardware.Device.Devices.Motors;
 
 namespace Jallavia.Hardware.Device.Devices.Cameras
 {
-    public abstract class Camera : IDisposable, IDevice
+    public abstract class Camera : IDisposable, IDevice, ICamera
     {
         /// <summary> Jallavia simulator camera name </summary>
         public const string SimulatorCameraName = "Jallavia Simulator Camera";
@@ -93,11 +93,27 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
 
         protected OnFrameCallback? OnFrameCallback;
 
-        public bool ShouldStopCapture = false;
+        public bool ShouldStopCapture { get; set; }
 
         protected static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
-        public static readonly Time DefaultTimeOut = new Time.Seconds(15);
+        protected virtual Time DefaultTimeOut => new Time.Seconds(15);
+
+        /// <summary>
+        /// Installer settings next to the program: the camera providers offered and the GPU
+        /// libraries installed.
+        /// </summary>
+        public static string IniFilePath => Path.Combine(AppContext.BaseDirectory, "BreezeRuntime.ini");
+
+        /// <summary>
+        /// Null for a camera made outside a runtime.
+        /// </summary>
+        protected IRuntime? Runtime { get; }
+
+        protected Camera(IRuntime? runtime = null)
+        {
+            Runtime = runtime;
+        }
 
         public abstract float IntegrationTime { get; set; }
 
@@ -135,7 +151,12 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
 
         public abstract void PostCaptureFrames();
 
-        public abstract void Dispose(bool freeManagedObjectsAlso);
+        /// <summary>
+        /// The base holds nothing to release; subclasses free their device and call this.
+        /// </summary>
+        protected virtual void Dispose(bool disposing)
+        {
+        }
 
         /// <summary>
         /// A capture is in progress exactly while a frame callback exists; Capture clears it in its
@@ -149,6 +170,17 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
         {
             OnFrameCallback?.ToggleIgnoreFrames();
         }
+
+        public void StopIgnoringFrames() => ToggleIgnoreFrames();
+
+        public int GetIgnoredFramesCount() => OnFrameCallback?.IgnoreFrameCount ?? 0;
+
+        /// <summary>
+        /// While waits are disabled, WaitUntilIgnoredFrames returns at once.
+        /// </summary>
+        public void DisableWaits() => _waitsDisabled = true;
+
+        public void EnableWaits() => _waitsDisabled = false;
 
         public bool CameraPushesFrames { get; set; }
 
@@ -264,6 +296,7 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
         /// </summary>
         public virtual void WaitUntilIgnoredFrames()
         {
+            if (_waitsDisabled) return;
             ThreadUtil.AwaitOrThrow(HasIgnoredFrames, new Time.MilliSeconds(10), DefaultTimeOut, "Timeout waiting for camera to start capturing (" + DefaultTimeOut.Compact() + ")");
         }
 
@@ -284,9 +317,27 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
         {
         }
 
+        /// <summary>
+        /// Sends the settings a stream client needs to read the frames as one CameraProperties
+        /// event, once the camera is initialized and has its id.
+        /// </summary>
+        public virtual void StartPublishingProperties()
+        {
+            Runtime?.SendEvent(System.Text.Json.JsonSerializer.Serialize(new
+            {
+                CameraId, DeviceName, CameraType = GetCameraType, ImageWidth, ImageHeight,
+                DataSize = DataSize.ToString(), Interleave = Interleave.ToString(), ByteOrder = ByteOrder.ToString(),
+                MaxSignal, FrameRate, IntegrationTime, Wavelengths
+            }, PropertiesJsonOptions), "CameraProperties");
+        }
+
+        private static readonly System.Text.Json.JsonSerializerOptions PropertiesJsonOptions =
+            new() { NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowNamedFloatingPointLiterals };
+
         public int SessionId { get; private set; }
 
         private string _customWavelength;
+        private bool _waitsDisabled;
         private string _reflectanceTargetFile;
 
         /// <summary>
@@ -353,6 +404,11 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
         public virtual void PreCaptureWarmup()
         {
         }
+
+        /// <summary>
+        /// Cameras whose warmup reports progress override this; the others warm up as without it.
+        /// </summary>
+        public virtual void PreCaptureWarmup(IBreezeProgress progress) => PreCaptureWarmup();
 
         /// <summary>
         /// A wavelength file line holding one token uses that token; otherwise the second
@@ -438,8 +494,14 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
             return base.ToString() + " (" + Uid + ")";
         }
 
-        public virtual void SetMotorForScan(MotorDriver motor)
+        /// <summary>
+        /// The motor of the scan in progress, null outside a scan.
+        /// </summary>
+        public MotorDriver? CurrentMotor { get; private set; }
+
+        public virtual void SetMotorForScan(MotorDriver? motor)
         {
+            CurrentMotor = motor;
         }
 
 
@@ -453,6 +515,32 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
         }
 
         public virtual bool NormalizeMin => true;
+
+        /// <summary>
+        /// Sample value that marks pixels without data in written headers; null when the camera has
+        /// none.
+        /// </summary>
+        public virtual int? DataIgnoreValue => null;
+
+        /// <summary>
+        /// Bad pixel indices joined by ';', empty when the camera reports none.
+        /// </summary>
+        public virtual string BadPixels => "";
+
+        /// <summary>
+        /// Number of frames a reference is taken from instead of the measurement setting; null
+        /// keeps the setting.
+        /// </summary>
+        public virtual int? DarkReferenceFrameCountOverride => null;
+
+        public virtual int? WhiteReferenceFrameCountOverride => null;
+
+        public string? MeasurementName { get; set; }
+
+        /// <summary>
+        /// The image option the camera delivers frames with, e.g. RAW.
+        /// </summary>
+        public virtual string ImageOption { get; set; } = "";
     }
 
     public class CameraException : Exception

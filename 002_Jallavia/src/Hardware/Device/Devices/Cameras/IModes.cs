@@ -5,12 +5,21 @@ namespace Jallavia.Hardware.Device.Devices.Cameras;
 /// </summary>
 public interface IModes
 {
+    /// <summary>
+    /// The name of the current mode.
+    /// </summary>
     string GetMode();
-    void SetMode(string modeId);
 
+    int GetModeId();
+
+    void SetModeId(int modeId);
+
+    /// <summary>
+    /// Reads the mode name; is set with a mode id, as GetModes lists them ("id#name").
+    /// </summary>
     string Mode
     {
         get => GetMode();
-        set => SetMode(value);
+        set => SetModeId(int.Parse(value, System.Globalization.CultureInfo.InvariantCulture));
     }
 }

@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Threading;
 using NLog;
+using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Util;
 
 namespace Jallavia.Hardware.Device.Devices.Motors
@@ -15,8 +18,114 @@ namespace Jallavia.Hardware.Device.Devices.Motors
             Returning
         }
 
+        /// <summary>
+        /// One scan as the Scan command hands it to the motor. Length includes the scan margin,
+        /// PathLength does not, for motors that add their own run-in and run-out to each run.
+        /// StartCamera starts the capture of one camera and returns the event set when it has its
+        /// frames.
+        /// </summary>
+        public record ScanDto(
+            string Mode,
+            float StartLocation,
+            float Length,
+            float PathLength,
+            float Speed,
+            float MovementSpeed,
+            float MaxSpeed,
+            Action OnScanStarted,
+            Action OnScanFinished,
+            Time TimeOut,
+            IReadOnlyList<int> CameraIds,
+            IRuntime Runtime,
+            Func<StartCameraArguments, ManualResetEventSlim?> StartCamera,
+            IBreezeProgress Progress,
+            int[] FrameCounts,
+            bool DisableWaits)
+        {
+            /// <summary>
+            /// The form the motors that run their cameras one by one take it in: the length without
+            /// margin, the cameras by id from the runtime, and the number of cameras the scan
+            /// expects.
+            /// </summary>
+            public void Deconstruct(out string mode, out float startLocation, out float pathLength, out float speed,
+                out float movementSpeed, out float maxSpeed, out Action onScanStarted, out Action onScanFinished,
+                out Time timeOut, out Func<StartCameraArguments, ManualResetEventSlim?> startCamera,
+                out Func<int?, ICamera> camera, out IBreezeProgress progress, out int[] frameCounts, out int cameraCount)
+            {
+                (mode, startLocation, pathLength, speed, movementSpeed, maxSpeed) = (Mode, StartLocation, PathLength, Speed, MovementSpeed, MaxSpeed);
+                (onScanStarted, onScanFinished, timeOut, startCamera) = (OnScanStarted, OnScanFinished, TimeOut, StartCamera);
+                (camera, progress, frameCounts, cameraCount) = (Runtime.GetCamera, Progress, FrameCounts, CameraIds.Count);
+            }
+        }
+
+        /// <summary>
+        /// Starts one camera for FrameCount frames; OmitCompleteAdding keeps its session open for a
+        /// further step of the same scan.
+        /// </summary>
+        public record StartCameraArguments(int CameraId, int FrameCount, bool OmitCompleteAdding = false);
+
         protected MotorDriver()
         {
+        }
+
+        public Guid Id { get; set; }
+
+        /// <summary>
+        /// Receives the motor's events as (event name, message); the loader points it at the
+        /// runtime's event clients.
+        /// </summary>
+        public Action<string, string>? EventBus { get; set; }
+
+        private bool _publishEvents;
+        private ScanState _state;
+
+        /// <summary>
+        /// From now on every change of State is sent on the EventBus, named after the motor.
+        /// </summary>
+        public virtual void StartEventPublication()
+        {
+            _publishEvents = true;
+        }
+
+        /// <summary>
+        /// The base motor has reached the camera's start once a scan is under way and the position
+        /// is at or past it.
+        /// </summary>
+        public virtual bool IsPositionReached(Camera camera, float startPosition)
+        {
+            return State != ScanState.Idle && Position >= startPosition;
+        }
+
+        /// <summary>
+        /// Lets a motor that stops at each step for snapshot cameras move on; the base motor does
+        /// not stop.
+        /// </summary>
+        public virtual void SignalMovement()
+        {
+        }
+
+        /// <summary>
+        /// Runs before a scan so the camera can settle; the base motor only warms up the camera.
+        /// </summary>
+        public virtual void PreCaptureWarmup(IBreezeProgress progress, ICamera camera)
+        {
+            camera.PreCaptureWarmup(progress);
+        }
+
+        /// <summary>
+        /// The least time a scan gets, as a single move gets by default.
+        /// </summary>
+        public virtual Time DefaultScanTimeOut => Time.ThirtySeconds;
+
+        /// <summary>
+        /// Runs the scan as a plain move over the length with margin and returns the motor status,
+        /// empty when the motor has none.
+        /// </summary>
+        public virtual string Scan(ScanDto scanDto)
+        {
+            Scan(scanDto.Mode, scanDto.StartLocation, scanDto.Length, scanDto.Speed, scanDto.MovementSpeed, scanDto.MaxSpeed,
+                scanDto.OnScanStarted, scanDto.OnScanFinished, scanDto.TimeOut);
+            return "";
         }
 
         protected static readonly Logger Logger = LogManager.GetCurrentClassLogger();
@@ -160,7 +269,18 @@ namespace Jallavia.Hardware.Device.Devices.Motors
 
         public abstract void Dispose();
 
-        public ScanState State { get; set; }
+        public ScanState State
+        {
+            get => _state;
+            set
+            {
+                _state = value;
+                if (_publishEvents)
+                {
+                    EventBus?.Invoke(GetName(), value.ToString());
+                }
+            }
+        }
 
         public static bool IsVertical(MotorDirection direction)
         {
