@@ -9,11 +9,11 @@ namespace Jallavia.Breeze.Api.Util
     /// </summary>
     public class RuntimeSettings
     {
-        public int CommandPort { get; } = 2000;
+        public int CommandPort { get; set; } = 2000;
 
-        public int EventPort { get; } = 2500;
+        public int EventPort { get; set; } = 2500;
 
-        public int StreamPort { get; } = 3000;
+        public int StreamPort { get; set; } = 3000;
 
         /// <summary>
         /// Stays -1 unless the file sets predictorThreads.
@@ -49,8 +49,6 @@ namespace Jallavia.Breeze.Api.Util
                     switch (element.Name)
                     {
                         case "commandPort":
-                            // Get-only properties can be assigned here only because this is a
-                            // constructor.
                             CommandPort = RtDataFormat.ToNumberInt(element.InnerText);
                             break;
                         case "eventPort":

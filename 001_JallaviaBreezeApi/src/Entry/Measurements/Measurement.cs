@@ -5,7 +5,6 @@ using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.RealTime;
 using Jallavia.Breeze.Api.RealTime.Descriptor;
-using Jallavia.Breeze.Api.Settings;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Image;
 using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;

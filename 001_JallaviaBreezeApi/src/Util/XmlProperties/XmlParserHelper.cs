@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Xml;
+using Jallavia.Breeze.Api.ErrorHandling;
 
 namespace Jallavia.Breeze.Api.Util.XmlProperties;
 
@@ -47,4 +48,55 @@ public static class XmlParserHelper
     /// </summary>
     public static void SetAttribute(this XmlNode node, string name, object? value) =>
         ((XmlElement)node).SetAttribute(name, Convert.ToString(value, CultureInfo.InvariantCulture));
+
+    /// <summary>
+    /// The top-level elements of the document (declarations and comments left out); with a name,
+    /// only those so named.
+    /// </summary>
+    public static XmlNodeList ParseXml(Stream stream, string? rootName)
+    {
+        var document = new XmlDocument();
+        document.Load(stream);
+        return document.SelectNodes(rootName == null ? "/*" : "/" + rootName)!;
+    }
+
+    public static XmlNodeList ParseXmlNodeListFromFile(string file)
+    {
+        using var stream = File.OpenRead(file);
+        return ParseXml(stream, null);
+    }
+
+    /// <summary>
+    /// The first node whose name is one of the names; throws when the file has none of them.
+    /// </summary>
+    public static XmlNode ParseXmlRoot(XmlNodeList nodeList, string[] rootNames) =>
+        nodeList.Cast<XmlNode>().FirstOrDefault(node => rootNames.Contains(node.Name))
+        ?? throw new CodedException(CodedMessage.PropertiesError, "Missing root element " + string.Join(" or ", rootNames));
+
+    public static XmlNode ParseXmlRootFromFile(string file, string[] rootNames) =>
+        ParseXmlRoot(ParseXmlNodeListFromFile(file), rootNames);
+
+    /// <summary>
+    /// Creates the document's root element.
+    /// </summary>
+    public static XmlElement AddRoot(string name, XmlDocument document) => (XmlElement)document.AddElement(name);
+
+    public static void Save(string file, XmlDocument document) => document.Save(file);
+
+    /// <summary>
+    /// The child elements with the name, as GetNodeList without a type.
+    /// </summary>
+    public static List<XmlNode> ParseChildNodes(XmlNode node, string name) => node.GetNodeList(name);
+
+    /// <summary>
+    /// The default when the attribute is missing; text that is no number gives 0.
+    /// </summary>
+    public static int GetIntAttribute(this XmlNode node, string name, int defaultValue = 0) =>
+        node.GetAttribute(name) is { } value ? value.ToNumberInt() : defaultValue;
+
+    /// <summary>
+    /// The default when the attribute is missing; text that is no number gives NaN.
+    /// </summary>
+    public static double GetDoubleAttribute(this XmlNode node, string name, double defaultValue = 0) =>
+        node.GetAttribute(name) is { } value ? RtDataFormat.ToNumber(value) : defaultValue;
 }
