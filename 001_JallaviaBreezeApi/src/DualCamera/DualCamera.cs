@@ -259,7 +259,7 @@ namespace Jallavia.Breeze.Api.DualCamera
 			public override int ImageHeight => Camera1.ImageHeight;
 			public override string Wavelengths => Camera1.Wavelengths;  
 			[MethodImpl(MethodImplOptions.AggressiveInlining)]
-			protected override void MergeFramesAccordingToStrategy(RawFrame f1, RawFrame f2) => f1.MergeParallel(f2, _baseFrame.PixelData.Data, ImageHeight);
+			protected override void MergeFramesAccordingToStrategy(RawFrame f1, RawFrame f2) => f1.MergeParallel(new[] { f2 }, _baseFrame.PixelData.Data, ImageHeight);
 		}
 		
 		public class DualCameraScale : DualCamera

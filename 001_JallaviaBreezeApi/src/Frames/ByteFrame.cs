@@ -26,6 +26,7 @@ namespace Jallavia.Breeze.Api.Frames
 
             switch (interleave)
             {
+                case Interleave.Bil:
                 case Interleave.BSQ:
                     // BSQ data already matches the stored layout, so it is copied as one block.
                     Buffer.BlockCopy(buffer.Data, buffer.DataStart, _origLine, 0, _origLine.Length);

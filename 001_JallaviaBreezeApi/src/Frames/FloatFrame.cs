@@ -28,6 +28,30 @@ namespace Jallavia.Breeze.Api.Frames
             }
         }
 
+        public FloatFrame(int rows, int columns) : this(new BandCount(rows), new LineWidth(columns), BandNames.FromIndex(rows))
+        {
+        }
+
+        public static FloatFrame CreateWithValue(int rows, int columns, float value)
+        {
+            var frame = new FloatFrame(rows, columns);
+            Array.Fill(frame.OrigLine, value);
+            return frame;
+        }
+
+        /// <summary>
+        /// A new frame holding 1 / value of every pixel; zeros give infinity.
+        /// </summary>
+        public FloatFrame Inverse()
+        {
+            var frame = new FloatFrame(Rows, Columns, BandNames);
+            for (int i = 0; i < OrigLine.Length; i++)
+            {
+                frame.OrigLine[i] = 1f / OrigLine[i];
+            }
+            return frame;
+        }
+
         /// <summary>
         /// Reports 4-byte pixels, so byte counts computed from DataType (copy sizes, ToByteArray)
         /// match float storage.
@@ -54,6 +78,7 @@ namespace Jallavia.Breeze.Api.Frames
                 case Interleave.BIL:
                     CopyDataFromBufferIntoLine(buffer, OrigLine);
                     break;
+                case Interleave.Bip:
                 case Interleave.BSQ:
                     // BSQ data arrives column by column: each column's rows run in turn, so it is
                     // read into a temporary array and then transposed.

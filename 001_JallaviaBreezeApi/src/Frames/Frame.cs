@@ -72,5 +72,20 @@ namespace Jallavia.Breeze.Api.Frames
         }
 
         public abstract void CopyToBuffer(Array dst, int srcOffset, int dstOffset, int count);
+
+        /// <summary>
+        /// Copies every pixel into the matrix at the same (row, column); the matrix must be at
+        /// least as large.
+        /// </summary>
+        public void CopyTo(FloatMatrix matrix)
+        {
+            for (int w = 0; w < Rows.Value; w++)
+            {
+                for (int p = 0; p < Columns.Value; p++)
+                {
+                    matrix[w, p] = this[w, p];
+                }
+            }
+        }
     }
 }

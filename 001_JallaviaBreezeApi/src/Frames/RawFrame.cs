@@ -30,7 +30,7 @@ namespace Jallavia.Breeze.Api.Frames
 
         public abstract void CopyFrameBlock(FloatMatrix matrix, int[] blockIndexMap);
 
-        public abstract void CopyFromBuffer(PixelLineWithTimestamp pixelLine, Interleave interleave, ByteOrder dataOrder);
+        public abstract void CopyFromBuffer(PixelLineWithTimestamp pixelLine, Interleave interleave, ByteOrder dataOrder = ByteOrder.LittleEndian);
 
         public abstract void FlipPixels();
 
@@ -63,6 +63,28 @@ namespace Jallavia.Breeze.Api.Frames
         }
 
         public abstract Array OrigArray { get; }
+
+        /// <summary>
+        /// A frame of the same kind and size with a copy of the pixels and the line's timestamps;
+        /// it goes back to the same reuse queue.
+        /// </summary>
+        public RawFrame Copy()
+        {
+            var copy = RawHelper.CreateFrame(DataType, Rows, Columns, BandNames, MultiCameraImageWidth);
+            Buffer.BlockCopy(OrigArray, 0, copy.OrigArray, 0, FrameSize * (int)DataType);
+            copy.PixelLine = PixelLine.Copy(true);
+            copy.ReuseQueue = ReuseQueue;
+            return copy;
+        }
+
+        /// <summary>
+        /// The pixels are kept row-major (band rows of Columns pixels), so this is a plain byte
+        /// copy; indices and count are in bytes.
+        /// </summary>
+        public void WriteToBufferInRowMajorFormat(byte[] buffer, int sourceIndex, int destinationIndex, int count)
+        {
+            CopyToBuffer(buffer, sourceIndex, destinationIndex, count);
+        }
 
         /// <summary>
         /// The indices and count here are in bytes, as Buffer.BlockCopy requires, not in elements.
@@ -121,6 +143,27 @@ namespace Jallavia.Breeze.Api.Frames
                 var copySize = frame.Columns.Value * frame.Rows.Value * (int)frame.DataType;
                 frame.CopyToBuffer(destinationArray, 0, index, copySize);
                 index += copySize;
+            }
+        }
+
+        /// <summary>
+        /// Puts the frames side by side: destination row r is row r of this frame followed by row
+        /// r of each frame in turn.
+        /// </summary>
+        public virtual void MergeParallel(in RawFrame[] frames, in byte[] destinationArray, int destinationRows)
+        {
+            int index = 0;
+            for (int r = 0; r < destinationRows; r++)
+            {
+                int rowBytes = Columns.Value * (int)DataType;
+                CopyToBuffer(destinationArray, r * rowBytes, index, rowBytes);
+                index += rowBytes;
+                foreach (var frame in frames)
+                {
+                    rowBytes = frame.Columns.Value * (int)frame.DataType;
+                    frame.CopyToBuffer(destinationArray, r * rowBytes, index, rowBytes);
+                    index += rowBytes;
+                }
             }
         }
 

@@ -5,7 +5,6 @@ using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Hardware.Device.Util;
-using OnnxSharp.Onnx;
 
 namespace Jallavia.Breeze.Api.Frames
 {

@@ -45,6 +45,7 @@ namespace Jallavia.Breeze.Api.Frames
                         // Count is bytes: OrigLine.Length * 2.
                         Buffer.BlockCopy(pd.Data, pd.DataStart, OrigLine, 0, OrigLine.Length * 2);
                         break;
+                    case Interleave.Bip:
                     case Interleave.Bsq:
                         for (var c = 0; c < Columns.Value; c++)
                         {
@@ -80,6 +81,7 @@ namespace Jallavia.Breeze.Api.Frames
                         }
 
                         break;
+                    case Interleave.Bip:
                     case Interleave.Bsq:
                         for (var c = 0; c < Columns.Value; c++)
                         {

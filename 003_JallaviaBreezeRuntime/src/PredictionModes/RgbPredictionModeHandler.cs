@@ -255,13 +255,13 @@ namespace Jallavia.Breeze.Runtime.PredictionModes
             // if the setter changes them meanwhile.
             AbstractHolderSegmentation segmentation = _segmentation;
             RtBasicVariable variable = _variable;
-            MathNet.Numerics.LinearAlgebra.Matrix<float> variableMatrix = variable.GetResultFrame(frameStack).GetFloatMatrix(blockInfo.Block).Matrix;
+            MathNet.Numerics.LinearAlgebra.Matrix<float> variableMatrix = variable.GetResultFrame(frameStack).GetMatrix(blockInfo.Block).Matrix;
 
             // Model variables are drawn through the colour scale. Other variables are drawn from
             // their own band values.
             if (variable.Model)
             {
-                MathNet.Numerics.LinearAlgebra.Matrix<float> rootMatrix = rootFrame.GetFloatMatrix(blockInfo.Block).Matrix;
+                MathNet.Numerics.LinearAlgebra.Matrix<float> rootMatrix = rootFrame.GetMatrix(blockInfo.Block).Matrix;
 
                 if (segmentation != null)
                 {

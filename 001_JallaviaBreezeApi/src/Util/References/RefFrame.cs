@@ -365,6 +365,11 @@ public sealed class RefFrame
             minAfterReftMatrix != null ? new RtFrame(minAfterReftMatrix, blocks) : null, temperature);
     }
 
+    public static FloatFrame CreateHeaderFrame(double[] array, ZalneTiaHeader header, bool applyBadPixels = false)
+    {
+        return FloatFrame.From(CreateHeaderMatrix(array, header, applyBadPixels));
+    }
+
     public static FloatMatrix CreateHeaderMatrix(double[] array, ZalneTiaHeader header, bool applyBadPixels)
     {
         FloatMatrix floats = new((int)header.spectralSize, (int)header.spatialSize);

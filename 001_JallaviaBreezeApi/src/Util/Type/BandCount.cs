@@ -8,4 +8,6 @@ public record BandCount(int Value)
     public BandNames IndexBands => BandNames.FromIndex(Value);
 
     public RgbBands RgbBands() => Type.RgbBands.FromDefault(this);
+
+    public static explicit operator int(BandCount bandCount) => bandCount.Value;
 }

@@ -83,7 +83,7 @@ public class PredictionObject
 				? new Dto.ShapeObject
 				{
 					Center = new[] { (ushort)CenterPoint.X, (ushort)(CenterPoint.Y - offsetCorrectionY) },
-					Border = BorderPoints.RtPixels.Take(BorderPoints.Length).Select(p => new[] { (ushort)p.X, (ushort)(p.Y - offsetCorrectionY) }).ToArray()
+					Border = BorderPoints.Pixels.Take(BorderPoints.Length).Select(p => new[] { (ushort)p.X, (ushort)(p.Y - offsetCorrectionY) }).ToArray()
 				}
 				: null
 		};

@@ -28,6 +28,7 @@ public enum ByteOrder
     BigEndian,
     LITTLE_ENDIAN = LittleEndian,
     BIG_ENDIAN = BigEndian,
-    Network = BigEndian,
+    // ShortFrame and DeeTeeCamera use Network for the cameras' own order, low byte first
+    Network = LittleEndian,
     Host = LittleEndian,
 }
