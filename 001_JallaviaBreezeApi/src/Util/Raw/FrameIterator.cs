@@ -97,6 +97,7 @@ public class FrameIterator : IDisposable
             {
                 _bandCount = new BandCount(_bands.Length);
                 _bandCountValue = _bands.Length;
+                _bandNames = _bandNames.GetPart(_bands);
                 _bufferSize = _bandCountValue * _lineWidthDataSize;
             }
         }
@@ -115,6 +116,23 @@ public class FrameIterator : IDisposable
 
         // Staging buffer for one band line, used only by the BSQ path.
         _readBuffer = new byte[_bandSize];
+    }
+
+    public int CurrentFrame => _currentFrame;
+
+    /// <summary>
+    /// The next frame read is the given one.
+    /// </summary>
+    public void SeekToFrame(int frame)
+    {
+        _currentFrame = frame;
+        _fs.Position = _headerOffset + (long)frame * _frameSize;
+    }
+
+    public Breeze.Api.Frames.RawFrame ReadFrameAt(int frame)
+    {
+        SeekToFrame(frame);
+        return NextFrame();
     }
 
     public bool HasMoreFrames()
@@ -195,7 +213,7 @@ public class FrameIterator : IDisposable
                 // 10 frames, frame 3, band 2 -> line 23.
                 var offset = _headerOffset + (long)(i * _frameCountValue + _currentFrame) * _lineWidthDataSize;
                 _fs.Seek(offset, SeekOrigin.Begin);
-                _fs.Read(_readBuffer, 0, _bandSize);
+                _fs.ReadExactly(_readBuffer, 0, _bandSize);
 
                 Buffer.BlockCopy(_readBuffer, 0, binaryData, i * _bandSize, _bandSize);
             }
@@ -209,7 +227,7 @@ public class FrameIterator : IDisposable
             {
                 // BIL and BIP frames are contiguous, so a sequential read picks up right after the
                 // previous frame without seeking.
-                _fs.Read(binaryData, 0, binaryData.Length);
+                _fs.ReadExactly(binaryData, 0, binaryData.Length);
             }
             else
             {
@@ -224,7 +242,7 @@ public class FrameIterator : IDisposable
                     _fs.Seek(offset + bandOffset, SeekOrigin.Begin);
                     // Selected bands are packed in the order given, one after another, whatever
                     // their positions in the file.
-                    _fs.Read(binaryData, k, _bandSize);
+                    _fs.ReadExactly(binaryData, k, _bandSize);
                     k += _bandSize;
                 }
             }
@@ -259,6 +277,20 @@ public class FrameIterator : IDisposable
             while (frameIterator.HasMoreFrames())
             {
                 yield return frameIterator.NextChunks();
+            }
+        }
+    }
+
+    /// <summary>
+    /// The frames one by one instead of in chunks.
+    /// </summary>
+    public static IEnumerable<Breeze.Api.Frames.RawFrame> SingleReadFramesIterator(string file, RawHeader header, int[] bands = null, long frameOffset = 0, bool reuseFrame = true)
+    {
+        foreach (var chunk in ReadFramesIterator(file, header, 1, bands, frameOffset, reuseFrame))
+        {
+            foreach (var frame in chunk)
+            {
+                yield return frame;
             }
         }
     }

@@ -19,6 +19,15 @@ namespace Jallavia.Breeze.Api.Util.Raw
             File = rawFile;
         }
 
+        /// <summary>
+        /// Frames and header already in memory; File is set by the caller.
+        /// </summary>
+        protected RawFile(List<RawFrame> frames, RawHeader header)
+        {
+            this.frames = frames;
+            _header = header;
+        }
+
         public RawHeader ReadHeader()
         {
             if (_header == null)
@@ -40,101 +49,35 @@ namespace Jallavia.Breeze.Api.Util.Raw
         /**
          * Loads incrementally instead of loading the whole file at once into memory
          */
-        public IEnumerable<List<RawFrame>> ReadFramesIterator(int chunks = 1, int[] bands = null)
+        public IEnumerable<List<RawFrame>> ReadFramesIterator(int chunks = 1, int[] bands = null, long frameOffset = 0)
         {
-            long rawBandOffset = ReadHeader().HeaderOffset;
-            using FileStream fileStream = new FileStream(File, FileMode.Open, FileAccess.Read, FileShare.Read);
-            fileStream.Position = rawBandOffset;
+            return ReadFramesIterator(chunks, bands, frameOffset, true);
+        }
 
-            // The header is cached by ReadHeader above, so _header is set from here on.
-            int bandCount = _header.BandCount.Value;
-            int lineWidth = _header.LineWidth.Value;
-            int dataSize = (int) _header.DataSize;
-
-            FrameCount frameCount = _header.FrameCount;
-            // One frame holds bandCount * lineWidth * dataSize bytes, for example 3 bands of 4
-            // pixels at 2 bytes is 24 bytes. Band skipping seeks by this full size even when fewer
-            // bands are kept.
-            int buffSize = bandCount * lineWidth * dataSize;
-
-            RawFrame[] rawFrames = new RawFrame[chunks];
-            bool readFully = true;
-            BandNames bandNames = _header.BandNames;
-            
-            int partialLine = lineWidth * dataSize;
-            int partialBuffSize = buffSize;
-            // Only pixel-interleaved files take the band subset. With any other interleave the
-            // full frames are read and the bands argument has no effect.
-            if (bands != null)
-            {
-                Interleave interleave = _header.Interleave;
-                if (interleave.Equals(Interleave.Pixel))
-                {
-                    bandCount = bands.Length;
-                    bandNames = bandNames.GetPart(bands);
-                    partialBuffSize = bandCount * _header.LineWidth.Value * dataSize;
-                    readFully = false;
-                }
-            }
-            // The same chunks frames and buffers are reused for every batch, so a yielded list is
-            // overwritten when the next batch is read. Copy the frames if they must outlive the
-            // iteration.
-            for (int i = 0; i < chunks; i++)
-            {
-                rawFrames[i] = RawHelper.CreateFrame(_header.DataSize, new BandCount(bandCount), _header.LineWidth, bandNames, 0);
-                byte[] buffer = new byte[partialBuffSize];
-                rawFrames[i].PixelLine.PixelData = new DataBuffer(ref buffer);
-            }
-
-            for (int frame = 0; frame < frameCount.Value;)
-            {
-                var ret = new List<RawFrame>();
-                for(int j = 0; j < chunks; j++)
-                {
-                    // The last batch may hold fewer than chunks frames when frameCount is not a
-                    // multiple of chunks.
-                    if(frame >= frameCount.Value)
-                    {
-                        break;
-                    }
-                    RawFrame rawFrame = rawFrames[j];
-                    byte[] buffer = rawFrame.PixelLine.PixelData.Data;
-                    if (readFully)
-                    {
-                        fileStream.Read(buffer, 0, buffer.Length);
-                    } else
-                    {
-
-                        int offset = 0;
-                        // Absolute start of this frame in the file, computed in long so that large
-                        // files do not overflow int.
-                        long currentOffset = rawBandOffset + (long)frame * buffSize;
-
-                        for(int i = 0; i < bands.Length; i++)
-                        {
-                            // Each chosen band is taken as one run of lineWidth * dataSize bytes
-                            // at bands[i] times that size from the frame start. The bands keep the
-                            // caller's order in the buffer.
-                            int index = bands[i] * partialLine;
-                            fileStream.Seek(currentOffset + index, SeekOrigin.Begin);
-                            fileStream.Read(buffer, offset, partialLine);
-                            offset += partialLine;
-                        }
-                    }
-                    
-                    rawFrame.PixelLine.FrameNumber = frame;
-                    rawFrame.PixelLine.PixelData.SetData(ref buffer);
-
-                    rawFrame.CopyFromBuffer(rawFrame.PixelLine, _header.Interleave, _header.ByteOrder);
-                    ret.Add(rawFrame);
-                    frame++;
-                }
-                yield return ret;
-            }
-            yield break;
+        public IEnumerable<List<RawFrame>> ReadFramesIterator(int chunks, int[] bands, long frameOffset, bool reuseFrame)
+        {
+            return FrameIterator.ReadFramesIterator(File, ReadHeader(), chunks, bands, frameOffset, reuseFrame);
         }
 
         public string File { get; set; }
+
+        public string HeaderFile => RawHeader.FindHeaderFileByRaw(File);
+
+        public bool Exists => System.IO.File.Exists(File);
+
+        public byte[] ReadRawHeader() => FrameListFromRaw.ReadRawHeader(File, ReadHeader());
+
+        public ZalneTiaHeader ZalneTiaHeader => ZalneTiaHeader.Parse(ReadRawHeader());
+
+        /// <summary>
+        /// Drops the frames and header held in memory; they are read again from the files when
+        /// asked for.
+        /// </summary>
+        public void CleanUp()
+        {
+            frames = null;
+            _header = null;
+        }
 
         public void Save(string file)
         {

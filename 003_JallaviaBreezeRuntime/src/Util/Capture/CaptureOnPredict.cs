@@ -224,7 +224,7 @@ namespace Jallavia.Breeze.Runtime.Util.Capture
                 var description = reference.File != null ? reference.Description : RawDescription;
 
                 reference.RawFile = RawFileWriter.WriteFramesAndHeader(folder, reference.Type().ToString().ToLower() + "ref_measurement",
-                    reference.ReadFrames(), cnames: BandNames, renames: RgbBands, description: description, referenceTarget: reference.ReferenceTarget);
+                    reference.ReadFrames(), bandNames: BandNames, rgbBands: RgbBands, description: description, referenceTarget: reference.ReferenceTarget);
                 return;
             }
 
