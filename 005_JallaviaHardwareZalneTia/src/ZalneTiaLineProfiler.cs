@@ -1,10 +1,24 @@
 using zalnetia;
 using NLog;
+using Jallavia.Hardware.Device;
+using Jallavia.Hardware.Device.Devices.Cameras;
+using Jallavia.Hardware.Stubs;
 
 namespace Jallavia.Hardware.ZalneTia;
 
-public class ZalneTiaLineProfiler(string settingsFolder)
+/// <summary>
+/// Captures height profiles for the core scanner table. It is also registered as a camera, but its
+/// camera driver is not part of this code base, so as a camera it lists none and refuses to
+/// initialize.
+/// </summary>
+public class ZalneTiaLineProfiler(string settingsFolder, IRuntime? runtime = null) : AbsentCamera(runtime, "ZalneTia Line Profiler")
 {
+    public ZalneTiaLineProfiler(IRuntime runtime) : this("", runtime)
+    {
+    }
+
+    public static CameraTypeItem[] GetAvailableDevices(CommandArgs arguments) => [];
+
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
     private const string SettingsFileName = "zalnetia_lineprofiler.json";

@@ -161,7 +161,7 @@ namespace Jallavia.Hardware.Jallavia
             }
         }
 
-        public RgbUsbCamera()
+        public RgbUsbCamera(IRuntime runtime) : base(runtime)
         {
             // Fills the static device list that Initialize searches, so Initialize requires a
             // constructed instance.

@@ -63,7 +63,7 @@ namespace Jallavia.Hardware.InnoSpec
 
         public override string GetCameraType => GetType().ToString();
 
-        public InnoSpecCamera()
+        public InnoSpecCamera(IRuntime runtime) : base(runtime)
         {
             _wrapper = new Wrapper(this);
         }

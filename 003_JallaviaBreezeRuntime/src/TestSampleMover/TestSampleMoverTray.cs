@@ -44,6 +44,9 @@ public class TestSampleMoverTray : MotorDriver
     {
         switch (driveMode)
         {
+            case MotorDriveMode.Relative:
+                motor.MoveTo(new Speed(speed), motor.Position + location, timeout);
+                break;
             case MotorDriveMode.ToLocation:
                 motor.MoveTo(new Speed(speed), location, timeout);
                 break;

@@ -163,7 +163,7 @@ namespace Jallavia.Hardware.Dorvolor
 
         #region Methods
 
-        public DorvolorCamera()
+        public DorvolorCamera(IRuntime runtime) : base(runtime)
         {
             _instance = this;
         }

@@ -13,6 +13,7 @@ namespace Jallavia.Hardware.Device.Util
 
         private long _totalFrameTimeTicks;
         private readonly bool _waitOnFirstCall;
+        private readonly bool _catchUp = true;
         private bool _abort;
 
         private readonly long ResetTimeInMs = 3600000; // 3600 sec = 1 hour
@@ -27,6 +28,16 @@ namespace Jallavia.Hardware.Device.Util
             _waitOnFirstCall = waitOnFirstCall;
 
             UpdateFrameRate(desiredFrequency);
+        }
+
+        /// <summary>
+        /// Unless it targets the average rate over the whole run and may catch up, a late call
+        /// moves the schedule to now, so the time lost is not made up by shorter later waits.
+        /// </summary>
+        public RateKeeper(double desiredFrequency, bool targetingAverageFpsOverWholeDuration, bool allowCatchup)
+            : this(desiredFrequency)
+        {
+            _catchUp = targetingAverageFpsOverWholeDuration && allowCatchup;
         }
 
         public void UpdateFrameRate(double desiredFrequency)
@@ -85,6 +96,11 @@ namespace Jallavia.Hardware.Device.Util
                 // Just wait if we should stop
                 elapsedStopWatchTimeTicks = _stopwatch.ElapsedTicks;
                 delayInTicksOrZero = _totalFrameTimeTicks - elapsedStopWatchTimeTicks;
+            }
+
+            if (!_catchUp && delayInTicksOrZero < 0)
+            {
+                _totalFrameTimeTicks = elapsedStopWatchTimeTicks;
             }
 
             // After an hour of accumulated schedule the clock restarts, keeping totals bounded;

@@ -10,12 +10,12 @@ public enum MotorDriveMode
 	Homing,
 	Continuous,
 	Normal,
-	ToStart,
 	Velocity,
 	Position = Absolute,
 	GoTo = Absolute,
 	ToLocation = Absolute,
 	Home = Homing,
+	ToStart = Homing,
 	Found = Homing,
 	Scan = Continuous
 }
