@@ -6,23 +6,23 @@ namespace Jallavia.Hardware.Device.Devices.Cameras;
 public enum StateType
 {
     Normal,
-    DarkReference,
-    WhiteReference,
-    Idle,
-    RUNNING,
-    DistroCorrection,
     Raw = Normal,
     On = Normal,
     Data = Normal,
     OpenShutter = Normal,
     Measure = Normal,
+    DarkReference,
     Dark = DarkReference,
     Pending = DarkReference,
     Shutter = DarkReference,
     CloseShutter = DarkReference,
     Disabled = DarkReference,
+    WhiteReference,
     White = WhiteReference,
-    TakeReferenceImage = WhiteReference
+    TakeReferenceImage = WhiteReference,
+    Idle,
+    RUNNING,
+    DistroCorrection
 }
 
 public enum AcquisitionState

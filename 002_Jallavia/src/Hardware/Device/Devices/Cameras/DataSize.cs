@@ -7,13 +7,9 @@ public enum DataSize
 {
     Null = 0,
     Byte = 1,
-    Short = 2,
-    Float = 4,
-    Double = 8,
     UINT8 = Byte,
+    Short = 2,
     UINT16 = Short,
-    UINT32 = Float,
-    UINT64 = Double,
     U16 = Short,
     Int16 = Short,
     UInt16 = Short,
@@ -22,7 +18,11 @@ public enum DataSize
     Bit16 = Short,
     BYTES_2 = Short,
     SIZE_2 = Short,
+    Float = 4,
+    UINT32 = Float,
     Bytes4 = Float,
     Bits32 = Float,
-    Float32Bit = Float
+    Float32Bit = Float,
+    Double = 8,
+    UINT64 = Double
 }
