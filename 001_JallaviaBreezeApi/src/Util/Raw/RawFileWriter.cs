@@ -57,6 +57,26 @@ namespace Jallavia.Breeze.Api.Util.Raw
             return WriteFramesAndHeader(folder, name, frames, header, boundingBox, binaryHeader);
         }
 
+        /// <summary>
+        /// Writes the frames of a file with that header under a new name; the band names are the
+        /// header's when the given ones do not fit its bands. A data ignore value marks the value
+        /// of pixels without data.
+        /// </summary>
+        public static CachedRawFile WriteFramesAndHeader(string folder, string name, RawHeader header, IEnumerable<RawFrame> frames,
+            BandNames bandNames, RgbBands rgbBands, String description, SKRect? boundingBox, RtReferenceTarget referenceTarget,
+            ZalneTiaHeader zalneTiaOriginalHeader = null, int? dataIgnoreValue = null)
+        {
+            var cachedRawFile = WriteFramesAndHeader(folder, name, frames.ToList(),
+                bandNames.Count == header.BandCount.Value ? bandNames : header.BandNames, rgbBands, description, boundingBox,
+                referenceTarget, 0, zalneTiaOriginalHeader);
+            if (dataIgnoreValue != null)
+            {
+                File.AppendAllText(cachedRawFile.HeaderFile, $"data ignore value = {dataIgnoreValue}\n");
+            }
+
+            return cachedRawFile;
+        }
+
         public static CachedRawFile WriteFramesAndHeader(string folder, string name, List<RawFrame> frames,
             RawHeader header, SKRect? boundingBox = null, byte[] binaryHeader = null)
         {

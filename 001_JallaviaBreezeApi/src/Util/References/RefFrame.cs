@@ -40,7 +40,7 @@ public sealed class RefFrame
         SpectralReference.DarkReference darkMatrices = references.DarkReference[cameraId];
         SpectralReference.WhiteReference whiteMatrices = references.WhiteReference[cameraId];
 
-        FloatMatrix avgDarkMatrix = darkMatrices != null ? AverageFloatMatrix.CreateCheckArray(darkMatrices) : null;
+        FloatMatrix avgDarkMatrix = darkMatrices != null ? darkMatrices.GetAverageMatrix() : null;
 
         // With no dark reference but a white one, a zero dark of the white's band and line size is
         // used, so the white is taken as already offset-free.
@@ -71,7 +71,7 @@ public sealed class RefFrame
             {
                 if (references.DarkReference[i] != null)
                 {
-                    minRefMatrixList.Add(AverageFloatMatrix.CreateCheckArray(references.DarkReference[i]));
+                    minRefMatrixList.Add(references.DarkReference[i].GetAverageMatrix());
                 }
             }
         }
@@ -270,7 +270,7 @@ public sealed class RefFrame
     /// <exception cref="Exception">throws exception when there is a mismatch of measured pixels in relation to reference</exception>
     private static AverageFloatMatrix CreateMaxRef(SpectralReference.WhiteReference whiteReference, FloatMatrix minRefMatrix, StrayLightManager strayLight, IntegrationTime integrationTime, int[] incIdxArray)
     {
-        AverageFloatMatrix maxRef = AverageFloatMatrix.CreateCheckArray(whiteReference);
+        AverageFloatMatrix maxRef = whiteReference.GetAverageMatrix();
 
         if (minRefMatrix.Rows != maxRef.Rows || minRefMatrix.Columns != maxRef.Columns)
         {
