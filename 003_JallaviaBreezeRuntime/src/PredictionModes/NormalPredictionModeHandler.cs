@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Jallavia.Breeze.Api.Entry;
-using Jallavia.Breeze.Api.Entry.RtPredictionMode;
+using static Jallavia.Breeze.Api.Entry.RtPredictionMode;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.RealTime.Frames;

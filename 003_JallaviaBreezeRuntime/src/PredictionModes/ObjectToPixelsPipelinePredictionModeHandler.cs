@@ -3,7 +3,7 @@ using Jallavia.Breeze.Api;
 using Jallavia.Breeze.Api.Entry;
 using Jallavia.Breeze.Api.Entry.Analyses;
 using Jallavia.Breeze.Api.Entry.Factors.Category;
-using Jallavia.Breeze.Api.Entry.RtPredictionMode;
+using static Jallavia.Breeze.Api.Entry.RtPredictionMode;
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Entry.Tree;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;

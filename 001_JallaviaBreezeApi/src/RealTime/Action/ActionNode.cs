@@ -1,3 +1,4 @@
+using System.Xml;
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
@@ -17,5 +18,18 @@ public class ActionNode : FunctionTreeNode
         ISpatialObject spatialObject)
     {
         ((AbstractActionFunction)Function).Perform(node, sample, framesAndRefs, spatialObject);
+    }
+
+    public override void Parse(XmlNode functionElement)
+    {
+        base.Parse(functionElement);
+        Function.Parse(functionElement);
+    }
+
+    public override XmlNode Save(XmlNode node)
+    {
+        var element = (XmlElement)base.Save(node);
+        Function.Save(element);
+        return element;
     }
 }

@@ -7,7 +7,7 @@ namespace Jallavia.Breeze.Api.Util.Type;
 /// The names of the bands of a frame, in band order: wavelengths for spectral cameras, 1-based
 /// indices when nothing better is known, analyse ids for prediction files.
 /// </summary>
-public class BandNames : List<string>
+public partial class BandNames : List<string>
 {
     public BandNames(IEnumerable<string> names) : base(names)
     {

@@ -3,7 +3,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
-using Jallavia.Breeze.Api.Entry.Workflow;
+using static Jallavia.Breeze.Api.Entry.Workflow;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.Util.Image;
 

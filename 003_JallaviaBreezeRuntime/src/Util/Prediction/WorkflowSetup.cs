@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Jallavia.Breeze.Client.Core;
 using Jallavia.Breeze.Runtime.Util.Prediction.Format;
 using static Jallavia.Breeze.Api.Entry.Workflows.RtWorkflow;
-using Jallavia.Breeze.Api.Entry.Workflow;
+using static Jallavia.Breeze.Api.Entry.Workflow;
 
 namespace Jallavia.Breeze.Runtime.Util.Prediction
 {

@@ -9,6 +9,16 @@ namespace Jallavia.Breeze.Api.Entry.Tree.EvaluateTree
         }
 
         /// <summary>
+        /// Evaluations are registered under the name they show in lists.
+        /// </summary>
+        public override string Name => ToString();
+
+        public override FunctionTreeNode CreateNode()
+        {
+            return new EvaluateNode();
+        }
+
+        /// <summary>
         /// Marks every subclass as an evaluate function, whatever its concrete kind.
         /// </summary>
         public override FunctionType Type()

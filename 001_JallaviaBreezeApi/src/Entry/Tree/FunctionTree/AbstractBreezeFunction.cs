@@ -148,6 +148,7 @@ namespace Jallavia.Breeze.Api.Entry.Tree.FunctionTree
         {
             var node = _info.CreateNode();
             node.Function = this;
+            Node = node;
             return node;
         }
 
@@ -253,6 +254,14 @@ namespace Jallavia.Breeze.Api.Entry.Tree.FunctionTree
         public virtual bool AddAnalysisToOutput => true;
 
         public virtual bool CalculatePixel => true;
+
+        /// <summary>
+        /// The text a node shows: the function name, or for an output index that output's name.
+        /// </summary>
+        public virtual string GetNodeString(FunctionTreeNode node, int index, bool simple)
+        {
+            return index < 0 ? Name : GetName(index);
+        }
 
         /// <summary>
         /// A factor's name is preferred; otherwise the output name is formatted with InitialLetter.

@@ -11,7 +11,7 @@ using Jallavia.Breeze.Api.RealTime.Module;
 using Jallavia.Breeze.Api.RealTime.Worker;
 using Jallavia.Breeze.Api.Util;
 using static Jallavia.Breeze.Api.ML.OnnxUtils;
-using static Jallavia.Breeze.Api.RealTime.Holder.Method.RtModelParameters;
+using static Jallavia.Breeze.Api.RealTime.RtModelParameters;
 using static Jallavia.Breeze.Api.Util.FileHelper;
 using SegmentationList = global::Jallavia.Breeze.Api.RealTime.Holder.SegmentationList;
 

@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using Jallavia.Breeze.Api.Entry.Workflow;
+using static Jallavia.Breeze.Api.Entry.Workflow;
 using System.Collections.Generic;
 
 namespace Jallavia.Breeze.Runtime.Util.Prediction.Format

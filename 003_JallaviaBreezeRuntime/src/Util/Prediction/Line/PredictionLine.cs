@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using Jallavia.Breeze.Api.Entry.Workflow;
+using static Jallavia.Breeze.Api.Entry.Workflow;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using System;
 using System.Collections.Generic;

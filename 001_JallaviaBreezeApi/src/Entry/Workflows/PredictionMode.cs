@@ -1,0 +1,9 @@
+namespace Jallavia.Breeze.Api.Entry.Workflows
+{
+    public enum PredictionMode
+    {
+        Regular,
+        ObjectToPixels,
+        Rgb
+    }
+}
