@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using zalnetia;
 using NLog;
+using Logger = NLog.Logger;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices;
 using Jallavia.Hardware.Device.Devices.Cameras;

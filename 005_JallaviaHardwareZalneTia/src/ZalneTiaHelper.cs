@@ -7,6 +7,7 @@ using Jallavia.Breeze.Api.Util;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Util;
 using Camera = zalnetia.Camera;
+using Logger = NLog.Logger;
 
 namespace Jallavia.Hardware.ZalneTia;
 

@@ -1,5 +1,6 @@
 using zalnetia;
 using NLog;
+using Logger = NLog.Logger;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Stubs;

@@ -20,7 +20,7 @@ public class ZalneTiaLoggerCallback : LoggerCallback
     private readonly List<Action<Exception>> _onErrorList = [];
     private string _lastMessage = "";
 
-    public static ZalneTiaLoggerCallback GetLoggerCallback(Action<Exception>? onError)
+    public static ZalneTiaLoggerCallback GetLoggerCallback(Action<Exception>? onError = null)
     {
         // We use a atomic integer to keep track of the number of active instances.
         // Once all instances are disposed we clear the static instance.

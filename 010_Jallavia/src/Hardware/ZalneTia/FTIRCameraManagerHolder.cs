@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Threading;
 using zalnetia;
 using NLog;
+using Logger = NLog.Logger;
 
 namespace Jallavia.Hardware.ZalneTia;
 

@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using zalnetia;
 using Jallavia.Breeze.Api.Util.Extensions;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
@@ -342,6 +341,39 @@ public class ZalneTiaCoreScannerTableMotor : ZalneTiaStepperTableMotor
 		};
 	}
 	
+	/// <summary>
+	/// A sensor runs when it is active and connected and the scan mode is one it serves: the
+	/// reflectivity modes measure the Telops reference targets (LWIR, MWIR), a white reference runs
+	/// the sensors that sweep the target at the line-scanner location (web cam, line scanners and the
+	/// profiler armed with them), and any other mode runs every active sensor. The cameras come from
+	/// cameraIdsInOrder, so the number of cameras the scan expects does not change the choice.
+	/// </summary>
+	private bool ShouldActiveSensor(Sensor sensor, string scanMode, int cameraCountExpected)
+	{
+		if (!_activeSensors.Contains(sensor))
+		{
+			return false;
+		}
+
+		if (GetReferenceTarget(scanMode) != null)
+		{
+			return sensor is Sensor.LWIR or Sensor.MWIR;
+		}
+
+		return scanMode != "WhiteReference" || sensor is Sensor.RgbUsb or Sensor.SWIR or Sensor.VNIR or Sensor.Profile;
+	}
+
+	/// <summary>
+	/// The external shutter state last set through SetMotorProperty; GetMotorProperty reads it back.
+	/// </summary>
+	public bool ExternalShutterOpen { get; private set; } = true;
+
+	public void ToggleExternalShutter(bool open)
+	{
+		Logger.Info($"External shutter {(open ? "opened" : "closed")}");
+		ExternalShutterOpen = open;
+	}
+
 	private void ActivateWebCam(float speed, string mode, float startLocationFromOptions, float length, float movementSpeed, Time timeout, Func<StartCameraArguments, ManualResetEventSlim> startSpecificCameraByCameraId,
 		int [] frameCounts, Action onScanStarted)
 	{

@@ -463,7 +463,7 @@ public class ZalneTiaTelopsCamera : Camera
         return celsius + 273.15f;
     }
 
-    private void PerformCalibration(IBreezeProgress progress)
+    public void PerformCalibration(IBreezeProgress progress)
     {
         Logger.Debug($"Start calibration - calibration state: {_camera.getCalibrationStatus()} [ID: {GetCameraType}]");
         var cancellationTokenSource = new CancellationTokenSource();
