@@ -1,4 +1,3 @@
-using Command.Constants;
 using CommandsPD4I;
 using NLog;
 using Jallavia.Hardware.Device;

@@ -6,6 +6,7 @@ using System.Text;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Raw;
+using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Diagnostic;
