@@ -268,6 +268,15 @@ namespace Jallavia.Breeze.Api.Frames
             }
         }
 
+        public static FloatFrame From(RawFrame rawFrame)
+        {
+            var frame = new FloatFrame(rawFrame.Rows, rawFrame.Columns, rawFrame.BandNames);
+            for (var w = 0; w < rawFrame.Columns.Value; w++)
+                for (var p = 0; p < rawFrame.Rows.Value; p++)
+                    frame[p, w] = rawFrame[p, w];
+            return frame;
+        }
+
         public static FloatFrame From(FloatMatrix floatMatrix)
         {   //Copy is done band by band due to matrix structure
             // Band names are left null, so RgbBands and Save must not rely on them for frames

@@ -172,7 +172,7 @@ namespace Jallavia.Breeze.Api.Util
 			return float.NaN;
 		}
 
-		public static double ToNumber(string? text)
+		public static double ToNumber(this string? text)
 		{
 			if (text == null)
 				return double.NaN;

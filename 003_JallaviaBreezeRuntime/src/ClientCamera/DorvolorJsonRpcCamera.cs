@@ -286,7 +286,7 @@ namespace Jallavia.Breeze.Runtime.ClientCamera
                 {
                     var timeoutExceptionMs = arguments.GetValueInt("TimeoutExceptionMs", 5000);
 
-                    _dataReaderClient = new StreamClient(device.Services.Multicast.Address, device.Services.Multicast.Port, host, dataSize, bufferSize, this, timeoutExceptionMs, arguments.OnError);
+                    _dataReaderClient = new StreamClient(arguments.GetValue("MulticastAddress", device.Services.Multicast.Address), device.Services.Multicast.Port, host, dataSize, bufferSize, this, timeoutExceptionMs, arguments.OnError);
                 }
                 else
                 {

@@ -58,7 +58,7 @@ namespace Jallavia.Breeze.Runtime.ClientCamera
 
 		private DiscoveryMessage _device;
 
-		public GenericCamera()
+		public GenericCamera(IRuntime? runtime = null) : base(runtime)
 		{
 			CameraPushesFrames = true;
 		}
@@ -72,7 +72,7 @@ namespace Jallavia.Breeze.Runtime.ClientCamera
 			if (_commandClient != null)
 			{
 				Streaming = false;
-				_commandClient.Stop();
+				_commandClient.Dispose();
 			}
 			_dataReaderClient?.Stop();
 			_serverCameraRpc20?.Stop();
@@ -164,7 +164,7 @@ namespace Jallavia.Breeze.Runtime.ClientCamera
 				DiscoveredDevices.Clear();
 				if (_serverCameraRpc20 == null)
 				{
-					_serverCameraRpc20 = new ServerCameraRpc20(arguments, new SimulatorCamera(), "[1,2,4,8]", "[1,2,4,8]", "127.0.0.1", "127.0.0.1");
+					_serverCameraRpc20 = new ServerCameraRpc20(arguments, new SimulatorCamera(null), "[1,2,4,8]", "[1,2,4,8]", "127.0.0.1", "127.0.0.1");
                 }
 			}
 
@@ -265,13 +265,13 @@ namespace Jallavia.Breeze.Runtime.ClientCamera
 				ThreadUtil.AwaitOrThrow(() => Initialized, new Time.MilliSeconds(100), initTimeOut,
 					$"Timeout ({initTimeOut.Compact()}) waiting for camera to be initialized");
 
-				Runtime.Instance.SendEvent("CameraIsInitialized");
+				Runtime?.SendEvent("CameraIsInitialized");
 
 				var stableTimeOut = arguments.GetSec("StableTimeOut", timeout);
 				ThreadUtil.AwaitOrThrow(() => Stable, new Time.MilliSeconds(100), stableTimeOut,
 					$"Timeout ({stableTimeOut.Compact()}) waiting for camera to be stable");
 
-				Runtime.Instance.SendEvent("CameraIsStable");
+				Runtime?.SendEvent("CameraIsStable");
 
 				if (IsTestImage)
 				{
@@ -280,7 +280,7 @@ namespace Jallavia.Breeze.Runtime.ClientCamera
 
 				}
 
-				Runtime.Instance.SendEvent("CameraTestImageOk");
+				Runtime?.SendEvent("CameraTestImageOk");
 
 				OpenShutter();
 
@@ -332,7 +332,7 @@ namespace Jallavia.Breeze.Runtime.ClientCamera
 				{
 					var timeoutMs = arguments.GetValueInt("TimeoutExceptionMs", 5000);
 
-					_dataReaderClient = new StreamClient(device.Services.Multicast.Address, device.Services.Multicast.Port,
+					_dataReaderClient = new StreamClient(arguments.GetValue("MulticastAddress", device.Services.Multicast.Address), device.Services.Multicast.Port,
 						hostIp, rawImageSize, bufferSize, this, timeoutMs, arguments.OnError);
 				}
 				else
@@ -343,7 +343,7 @@ namespace Jallavia.Breeze.Runtime.ClientCamera
 
 				_dataReaderClient.Start();
 
-				Runtime.Instance.SendEvent("CameraInitializationComplete");
+				Runtime?.SendEvent("CameraInitializationComplete");
 
 				// Warnings are checked against the device's first RPC address.
 				Warnings = String.Join(";", EthernetCameraUtils.GetEthernetWarnings(System.Net.IPAddress.Parse(_device.Services.Rpc.Addresses[0]), EthernetCameraUtils.Driver.EVINCE));

@@ -96,7 +96,8 @@ public class DataServerCamera : Camera, ICameraDevice
         // Each record on the wire is a 4-byte frame number followed by the buffer bytes, matching
         // DataClient.Send.
         _frameSize = _buffer.DataSize + 4;
-        _listener = new TcpListener(IPAddress.Any, port);
+        // All interfaces unless HostIp names one (tests and local runs use 127.0.0.1).
+        _listener = new TcpListener(IPAddress.Parse(arguments.GetValue("HostIp", IPAddress.Any.ToString())), port);
         _serverThread = new Thread(ServerLoop);
         _serverThread.Start();
         _serverStartedEvent.Wait();

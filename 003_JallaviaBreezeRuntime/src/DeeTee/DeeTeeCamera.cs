@@ -17,6 +17,7 @@ using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Util;
 using ByteOrder = Jallavia.Hardware.Device.Devices.Cameras.ByteOrder;
+using Udp = Jallavia.Breeze.Runtime.ClientCamera.Udp;
 
 namespace Jallavia.Breeze.Runtime.DeeTee 
 {
@@ -123,7 +124,8 @@ namespace Jallavia.Breeze.Runtime.DeeTee
                 // missed.
                 var udpReceiveTask = client.ReceiveAsync();
                 var dotPos = remoteHost.LastIndexOf(".", StringComparison.Ordinal);
-                var broadcastIp = remoteHost.Substring(0, dotPos) + ".255";
+                // BroadcastIp=127.0.0.1 keeps the discovery of a simulated camera on this machine.
+                var broadcastIp = arguments.GetValue("BroadcastIp", remoteHost.Substring(0, dotPos) + ".255");
                 Logger.Debug("Setting broadcast ip to: " + broadcastIp);
                 _ =client.SendAsync(bytes, bytes.Length, broadcastIp, broadcastPort);
                 
@@ -612,7 +614,7 @@ namespace Jallavia.Breeze.Runtime.DeeTee
         public void InitiateWithDefaultParameters()
         {
             _commandClient.SendToServer(
-                CommandPacket.Create(CommandPacket.CommandType.DefaultMainFlashParameters, null));
+                CommandPacket.Create(CommandPacket.CommandType.DefaultMainFlashParameters));
         }
 
         public override float IntegrationTime

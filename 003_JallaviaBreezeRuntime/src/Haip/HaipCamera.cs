@@ -21,7 +21,7 @@ namespace Jallavia.Breeze.Runtime.Haip
 
         private static HaipServer _server;
         public override float Temperature => _client.GetTemperature();
-        public override Interleave Interleave => Interleave.App;
+        public override Interleave Interleave => Interleave.Bil;
 
         public override string GetName => "HAIP Solutions";
 
@@ -78,13 +78,13 @@ namespace Jallavia.Breeze.Runtime.Haip
             {
                 if (!string.IsNullOrEmpty(arguments.GetValue("UseServerCameraForTest")) && _server == null)
                 {
-                    _server = new HaipServer(arguments.GetValue("HostIp"), 7892);
+                    _server = new HaipServer(arguments.GetValue("HostIp"), arguments.GetValue("Port", 7892));
                     _server.Start();
                 }
 
                 try
                 {
-                    var client = new HaipClient(arguments.GetValue("HostIp"));
+                    var client = new HaipClient(arguments.GetValue("HostIp"), arguments.GetValue("Port", 7892));
                     // Any failure to reach the camera is logged and reported as null, meaning no
                     // camera.
                     return client.Init();
@@ -107,7 +107,7 @@ namespace Jallavia.Breeze.Runtime.Haip
             }
 
             var pixelDataOffset = arguments.GetValue("PixelDataOffset", -1);
-            _client = new HaipClient(arguments.GetValue("HostIp"))
+            _client = new HaipClient(arguments.GetValue("HostIp"), arguments.GetValue("Port", 7892))
             {
                 PixelDataOffset = pixelDataOffset
             };
@@ -219,10 +219,13 @@ namespace Jallavia.Breeze.Runtime.Haip
         }
 
         /// <summary>
-        /// Columns are pixels along the line and rows are spectral bands.
+        /// Columns are pixels along the line (the camera's y) and rows are spectral bands (its x).
+        /// Read once per mode: a device request from the frame callback would stop the stream it
+        /// runs on.
         /// </summary>
-        public override int ImageWidth => (int)_client.GetResolution().cols;
-        public override int ImageHeight => (int)_client.GetResolution().rows;
+        private (uint width, uint height) _resolution;
+        public override int ImageWidth => (int)_resolution.height;
+        public override int ImageHeight => (int)_resolution.width;
         public override DataSize DataSize => DataSize.Bit16;
         public override string Wavelengths => BandNames.FromRange((float)_config.Modes[Mode].SpectralMin, (float)_config.Modes[Mode].SpectralMax, ImageHeight).ToWavelength();
         public override string RgbBands => $"{_config.Modes[Mode].RedChannelBandStd};{_config.Modes[Mode].GreenChannelBandStd};{_config.Modes[Mode].BlueChannelBandStd}";
@@ -277,6 +280,7 @@ namespace Jallavia.Breeze.Runtime.Haip
         public void SetModeId(int modeId)
         {
             Mode = modeId;
+            _resolution = _client.GetResolution();
         }
 
         protected override void Dispose(bool disposing)

@@ -10,7 +10,7 @@ using Jallavia.Breeze.Api.ErrorHandling;
 
 namespace Jallavia.Breeze.Runtime.Haip;
 
-public partial class HaipClient(string ipAddress = "192.168.7.1")
+public partial class HaipClient(string ipAddress = "192.168.7.1", int tcpPort = 7892)
 {
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
@@ -28,7 +28,6 @@ public partial class HaipClient(string ipAddress = "192.168.7.1")
         set => _headerSize = value == -1 ? Marshal.SizeOf<FrameHeader>() : Math.Clamp(value, 0, Marshal.SizeOf<FrameHeader>());
     }
     
-    private const int TcpPort = 7892;
     /// <summary>
     /// Every command and ack is 12 bytes: sensor, get/set, command low and high byte, then p1 and
     /// p2 as native-endian uint.
@@ -97,7 +96,7 @@ public partial class HaipClient(string ipAddress = "192.168.7.1")
                     NoDelay = true,
                     LingerState = new LingerOption(true, 0)
                 };
-                socket.Connect(new IPEndPoint(IPAddress.Parse(IpAddress), TcpPort));
+                socket.Connect(new IPEndPoint(IPAddress.Parse(IpAddress), tcpPort));
 
                 return socket;
             }

@@ -143,7 +143,15 @@ public partial class HaipClient
         /// <summary>
         /// Used as a zero parameter for get requests; equals m_SET numerically.
         /// </summary>
-        p_NONE = 0x00
+        p_NONE = 0x00,
+
+        // Names the simulator keeps its device state under.
+        GET_HW_GAIN = f_GAIN,
+        GET_INTEGRATIONTIME = f_EXPOSURE,
+        GET_CAMERA_FPS = f_FRAMERATE,
+        GET_SELECTEDMODE = f_MODE,
+        GET_NUMBER_OF_READOUTLINES = 100,
+        GET_LOW_CALIBRATION = 101,
     }
 
     /// <summary>

@@ -103,6 +103,11 @@ namespace Jallavia.Breeze.Runtime.SimulatedCamera
             SetMeasurements(measurements, useReferences);
         }
 
+        /// <summary>Replays the measurement in the default data folder.</summary>
+        public SimulatorCameraData(bool useReferences) : this([new Measurement(null) { Folder = DataFolder }], useReferences)
+        {
+        }
+
         private void SetMeasurements(List<Measurement> pMeasurements, bool useReferences)
         {
             // An empty or null list is rejected here, so later code can index measurements[0]

@@ -12,7 +12,6 @@ using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Devices.Motors;
 using Jallavia.Hardware.Device.Diagnostic;
 using Jallavia.Hardware.Device.Util;
-using Jallavia.Hardware.Device.Util.BreezeDataIO;
 
 namespace Jallavia.Breeze.Runtime.TestSampleMover;
 
@@ -189,7 +188,7 @@ public class CameraIndexSampleMover : Camera, IModes
         }
 
         ImageOption = arguments.GetValue("ImageOption", "RAW");
-        var badPixels = arguments.GetValueList<int>("BadPixels");
+        var badPixels = arguments.GetValueList<int>("BadPixels") ?? [];
         _badPixels = new BadPixels(
             ZalneTiaHelper.GetBadPixelMap(badPixels.ToArray(), badPixels.Count, _imageWidth, _imageHeight), true);
         // Bad pixels are zeroed in the recorded frames once here, so every replayed frame shows
@@ -431,7 +430,7 @@ public class CameraIndexSampleMover : Camera, IModes
 
     public override float Temperature => 20.0f;
     public override DataSize DataSize => DataSize.Int16;
-    public override Interleave Interleave => Interleave.Bip;
+    public override Interleave Interleave => Interleave.Bil;
 
     public override string GetName => "CameraIndexSampleMover";
     public override string GetCameraType => _cameraType;

@@ -275,6 +275,8 @@ public class Measurement : DataEntry
 
     public bool HasReferences => !ReferenceType().Equals(RtFramePredictor.ReferenceTypeEnum.None);
 
+    public bool HasBothReferences => ReferenceType().Equals(RtFramePredictor.ReferenceTypeEnum.Both);
+
     public bool HasData()
     {
         return RawFile != null && File.Exists(RawFile.File);

@@ -278,6 +278,8 @@ public class ServerCameraCommandServer : TcpServer<string> {
 
     protected override void Dispose(bool disposing) {
         if (!_isDisposed) {
+            // Set first: disposing the Rpc20 server disposes this server again.
+            _isDisposed = true;
             if (disposing) {
                 try {
                     Stop();
@@ -288,8 +290,6 @@ public class ServerCameraCommandServer : TcpServer<string> {
                 _serverCameraRpc20.Dispose();
                 _camera.Dispose();
             }
-
-            _isDisposed = true;
         }
 
         base.Dispose(disposing);

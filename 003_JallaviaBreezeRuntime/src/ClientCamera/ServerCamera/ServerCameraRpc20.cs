@@ -18,6 +18,7 @@ public class ServerCameraRpc20 : IDisposable {
     private UdpServer? _udpServer;
     private readonly int _commandPort;
     private readonly int _streamPort;
+    private readonly string _multicastAddress;
     private bool _stop;
     private Task? _broadcastTask;
 
@@ -31,7 +32,9 @@ public class ServerCameraRpc20 : IDisposable {
         _commandPort = random.Next(9000, 9500);
         _streamPort = random.Next(9501, 10000);
         _commandServer = new ServerCameraCommandServer(this, _commandPort, Camera, packetSize, validSpectralBinnings, validSpatialBinnings);
-        _streamServer = new ServerCameraStream(_streamPort, Camera, OnError, packetSize);
+        // The group the stream goes to; MulticastAddress=127.0.0.1 keeps it on this machine.
+        _multicastAddress = arguments.GetValue("MulticastAddress", UdpBase.MultiCastAddress.ToString());
+        _streamServer = new ServerCameraStream(_streamPort, _multicastAddress, Camera, OnError, packetSize);
         StartBroadcastDiscoveryMessage(arguments.GetValue("CameraName", "FileReader"), IPAddress.Parse(localIpAddress),
             IPAddress.Parse(discoverySendIpAddress));
         Start();
@@ -49,7 +52,7 @@ public class ServerCameraRpc20 : IDisposable {
             }
 
             _logger.Info("Broadcasting discovery complete");
-        });
+        }, null);
     }
 
     private DiscoveryMessage CreateDiscoveryMessage(string cameraName, IPAddress localIpAddress) {
@@ -75,7 +78,7 @@ public class ServerCameraRpc20 : IDisposable {
             },
             Services = new Services {
                 Multicast = new Multicast {
-                    Address = "239.255.31.251",
+                    Address = _multicastAddress,
                     Port = _streamPort
                 },
                 Rpc = new AddressInfo {

@@ -24,10 +24,10 @@ public class ServerCameraStream : IDisposable {
     private MmfServer? _mmfServer;
     private readonly CameraReader _cameraReader = new();
 
-    public ServerCameraStream(int port, Camera camera, Action<Exception> errorEventHandler, int packetSize) {
+    public ServerCameraStream(int port, string address, Camera camera, Action<Exception> errorEventHandler, int packetSize) {
         _camera = camera;
         _errorEventHandler = errorEventHandler;
-        _udpServer = UdpServer.MulticastAddress(port);
+        _udpServer = UdpServer.MulticastAddress(port, address);
         _udpServer.JoinMultiAndConnect(packetSize);
         _logger.Info($"Starting stream server on {_udpServer.EndPoint}");
         _packetSize = packetSize;

@@ -17,7 +17,9 @@ public class UdpServer : UdpBase {
     public EndPoint EndPoint => _endPoint;
 
     public void JoinMultiAndConnect(int packetSize) {
-        JoinMulticastGroup(MultiCastAddress);
+        if (IsMulticast(_endPoint.Address)) {
+            JoinMulticastGroup(_endPoint.Address);
+        }
         Connect(_endPoint);
         Client.SendBufferSize = packetSize;
     }
@@ -47,8 +49,8 @@ public class UdpServer : UdpBase {
         Send(data, data.Length);
     }
 
-    public static UdpServer MulticastAddress(int port) {
-        return new UdpServer(new IPEndPoint(MultiCastAddress, port));
+    public static UdpServer MulticastAddress(int port, string address) {
+        return new UdpServer(new IPEndPoint(IPAddress.Parse(address), port));
     }
 
     public static UdpServer Discovery(IPAddress iPAddress) {

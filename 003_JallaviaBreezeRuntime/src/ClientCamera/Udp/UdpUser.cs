@@ -19,6 +19,10 @@ public class UdpUser : UdpBase {
     }
 
     public static UdpUser ConnectToMultiCast(string multicastIp, int port, string hostIp) {
+        // A stream sent to one host is received there without joining a group.
+        if (!IsMulticast(IPAddress.Parse(multicastIp))) {
+            return ConnectToMultiCast(new IPEndPoint(IPAddress.Parse(multicastIp), port));
+        }
         if (hostIp.Equals("127.0.0.1")) {
             UdpUser udpUserLocal = ConnectToMultiCast(new IPEndPoint(IPAddress.Any, port));
             IPAddress ipAddress1 = IPAddress.Parse(multicastIp);

@@ -61,6 +61,12 @@ public class CommandPacket : DeeTeePacket
     {
     }
 
+    /// <summary>The error byte of a reply.</summary>
+    public static class ErrorType
+    {
+        public const byte Ok = 0;
+    }
+
     public static CommandPacket Create(CommandType commandType, byte[] data = null)
     {
         // Length is cast to a byte, so payloads over 255 bytes store a wrapped size in the header.

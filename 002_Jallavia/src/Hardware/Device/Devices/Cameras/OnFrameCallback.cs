@@ -62,7 +62,7 @@ public class OnFrameCallback
     /// <summary>
     /// Reuses one shared line object, so the callback must copy anything it keeps beyond the call.
     /// </summary>
-    public bool OnFrame(DataBuffer data, long inTime, long frameNumber, int bufferSize, float temperature)
+    public bool OnFrame(DataBuffer data, long inTime, long frameNumber, int bufferSize = 0, float temperature = 0)
     {
 	    _pixelLine.PixelData = data;
 	    _pixelLine.InTime = inTime;

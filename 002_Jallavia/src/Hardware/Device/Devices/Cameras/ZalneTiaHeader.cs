@@ -119,6 +119,20 @@ public class ZalneTiaHeader : ZalneTiaHelper
     public byte[] availableMatrices = new byte[32];
     public byte[] methodUsed = new byte[16];
     public byte[] rest = new byte[104];
+    // Kept with the header in memory only; the binary layout has no place for them.
+    public int data_ignore_value;
+    public Hyspexdate_t acquisition_date;
+    public Hyspextime_t acquisition_starttime;
+
+    public record struct Hyspexdate_t(int Year, int Month, int Day)
+    {
+        public static Hyspexdate_t Now => new(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day);
+    }
+
+    public record struct Hyspextime_t(int Hour, int Minute, int Second)
+    {
+        public static Hyspextime_t Now => new(DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second);
+    }
 
     /// <summary>
     /// Returns null for a null or empty array and for any exception thrown while parsing, so
