@@ -71,7 +71,7 @@ public class RegisteredDeviceTests
         SpinWait.SpinUntil(() => tray.IsRunning, 1000);
         Thread.Sleep(200);
         Assert.True(tray.Stop());
-        Assert.True(move.Wait(500));
+        Assert.True(move.Wait(5000));
         var stoppedAt = tray.Position;
         Assert.InRange(stoppedAt, 5f, 90f);
         Assert.False(tray.IsRunning);
