@@ -247,7 +247,7 @@ public static class Program
 
     private static void SetUpWindowsService(ConfigurationData serviceConfiguration, IWorkspace workspace)
     {
-        Logger.Info("Running service as AD user: " + WindowsIdentity.GetCurrent().Name);
+        Logger.Info("Running service as AD user: " + (OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().Name : Environment.UserName));
         Logger.Info("Loading service workflow and commands from file: " + serviceConfiguration.ConfigurationFilePath);
 
         // The first workflow matching either the name or the id wins. If none matches, the

@@ -82,6 +82,8 @@ namespace Jallavia.Hardware.Jallavia
         public static CameraTypeItem[] GetAvailableDevices(CommandArgs args)
         {
             List<string> devices = new List<string>();
+            // WMI exists only on Windows; elsewhere no device is listed.
+            if (OperatingSystem.IsWindows())
             using (var searcher = new ManagementObjectSearcher
                 ("SELECT * FROM Win32_PnPEntity WHERE (PNPClass = 'Image' OR PNPClass = 'Camera')"))
             {

@@ -67,13 +67,16 @@ public class MmfBase
                     if (openExisting)
                     {
                         fs = null;
-                        return MemoryMappedFile.OpenExisting(file);
+                        // Named maps are Windows-only; elsewhere the file itself is mapped whole.
+                        return OperatingSystem.IsWindows()
+                            ? MemoryMappedFile.OpenExisting(file)
+                            : MemoryMappedFile.CreateFromFile(file, FileMode.Open);
                     }
 
                     fs = File.Open(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     // The map is opened read-only and leaves the stream open; the caller owns and
                     // closes fs.
-                    return MemoryMappedFile.CreateFromFile(fs, file, length,
+                    return MemoryMappedFile.CreateFromFile(fs, OperatingSystem.IsWindows() ? file : null, length,
                         MemoryMappedFileAccess.Read,
                         HandleInheritability.None, true);
                 }

@@ -21,7 +21,7 @@ public class MmfClient : MmfBase
         _bufferLines = bufferLines;
 
         MmfResponse = MemoryMappedFile.CreateFromFile(ResponseFile, FileMode.OpenOrCreate,
-            ResponseFile,
+            OperatingSystem.IsWindows() ? ResponseFile : null,
             8,
             MemoryMappedFileAccess.ReadWrite);
         ResponseAccessor = MmfResponse.CreateViewAccessor(0, 8, MemoryMappedFileAccess.ReadWrite);

@@ -36,7 +36,7 @@ public class MmfServer : MmfBase
         // The data file is truncated and sized to lineSize * bufferLines before mapping, e.g.
         // 1020033 * 10 bytes.
         SetFileLength(dataFile, _lineSize * _bufferLines);
-        MmfData = MemoryMappedFile.CreateFromFile(dataFile, FileMode.Open, dataFile,
+        MmfData = MemoryMappedFile.CreateFromFile(dataFile, FileMode.Open, OperatingSystem.IsWindows() ? dataFile : null,
             _lineSize * _bufferLines,
             MemoryMappedFileAccess.ReadWrite);
 
