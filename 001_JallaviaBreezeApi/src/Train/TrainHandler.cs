@@ -129,7 +129,7 @@ public partial class TrainHandler
 					LabelFeaturized = RtDataFormat.ToNumberFloat(r[0]),
 					Features = r[1..].Select(RtDataFormat.ToNumberFloat).ToArray()
 				}),
-			schema: schema);
+			schemaDefinition: schema);
 	}
 
 	public List<EvaluationResult> Perform(IBreezeProgress pManager, string versionString = "TEST")
@@ -141,7 +141,7 @@ public partial class TrainHandler
 				.Select(x =>
 					x with
 					{
-						AlgorithmName = x.AlgorithmName == "Scda" ? RegressionTrainer.StochasticDualCoordinateAscent.ToString() : x.AlgorithmName
+						AlgorithmName = x.AlgorithmName == "Sdca" ? RegressionTrainer.StochasticDualCoordinateAscent.ToString() : x.AlgorithmName
 					})
 				.ToList(),
 			_ => throw new NotImplementedException()

@@ -70,7 +70,7 @@ namespace Jallavia.Breeze.Api.ML.Clustering
             };
 
             var data =
-                ctx.Data.LoadFromEnumerable(ClusteringModelGenerator(), schema);
+                ctx.Data.LoadFromEnumerable(ClusteringModelGenerator(xMatrix), schema);
 
             var kmeansTrainerEstimator = ctx.Transforms
                 .ProjectToPrincipalComponents("Features",
@@ -121,7 +121,7 @@ namespace Jallavia.Breeze.Api.ML.Clustering
 
             // Lazily enumerated by ML.NET, possibly after predictOnObject is in use; relies on the
             // cache checkpoint.
-            IEnumerable<ClusteringModel> ClusteringModelGenerator()
+            IEnumerable<ClusteringModel> ClusteringModelGenerator(List<ClusterXYArray> xMatrix)
             {
                 for (var i = 0; i < xMatrix.Count; i++)
                 {

@@ -7,7 +7,6 @@ using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using Onnx;
 using Jallavia.Breeze.Api.ML;
-using static Jallavia.Breeze.Api.ML.REGops;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Hardware.Device;
 
