@@ -42,7 +42,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor
                 {
                     return new float[] { spatialRectangleObject.Label, spatialRectangleObject.Confidence };
                 }
-                if (sample.SpatialObject is RtIdentifiedObject identifiedObject)
+                if (sample.SpatialObject is IdentifiedObject identifiedObject)
                 {
                     return new float[] { identifiedObject.Label, identifiedObject.Confidence };
                 }

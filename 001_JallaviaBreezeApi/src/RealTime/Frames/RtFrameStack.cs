@@ -28,6 +28,11 @@ public partial class RtFrameStack
 
     public long FrameNumber => CameraFrame!.FrameNumber;
 
+    /// <summary>
+    /// When the camera took the line.
+    /// </summary>
+    public long UtcTicks => CameraFrame!.UtcTicks;
+
     public RtFrame? RawFrame { get; set; }
     public RtFrame? ReflectanceFrame { get; set; }
     public RtFrame? AbsorbanceFrame { get; set; }

@@ -48,7 +48,7 @@ public class ConstrainedSpectralUnmixerSegmentation : AbstractHolderSegmentation
         public List<int>? Prepare(int cameraId, ConstrainedSpectralUnmixerSetting setting, FunctionTreeNode node)
         {
             ModelExpression.Prepare(setting);
-            return PrepareVariables(cameraId, node);
+            return PrepareVariables(cameraId, node, node.Function.BandNames);
         }
 
         public void Set(string expression)

@@ -118,13 +118,13 @@ public class FramesSegmentation : AbstractSegmentation, IRealtimeSampleDetection
         // An area no taller than one block plus its overlap is returned as a single rectangle.
         if (boundingBox.Height > _framesOverlap)
         {
-            List<RtIdentifiedObject> sobjects = [];
+            List<IdentifiedObject> sobjects = [];
             {
                 // Reserves one object for each period, rounding up so a partial period at the
                 // bottom still gets one. A height of 25 with a period of 12 gives 3 objects.
                 int dist = (int)MathF.Ceiling((float)boundingBox.Height / _total);
                 for (int i = 0; i < dist; i++)
-                    sobjects.Add(new RtIdentifiedObject());
+                    sobjects.Add(new IdentifiedObject());
             }
 
             baseArea.ForEveryPixel(
@@ -144,7 +144,7 @@ public class FramesSegmentation : AbstractSegmentation, IRealtimeSampleDetection
             ObjectModes oModes = new(ObjectMode.Border);
             for (int i = 0; i < sobjects.Count; i++)
             {
-                RtIdentifiedObject so = sobjects[i];
+                IdentifiedObject so = sobjects[i];
                 if (so.Count > 0)
                 {
                     so.AnalyseObject(oModes);

@@ -3,7 +3,6 @@ using static Jallavia.Breeze.Api.Entry.Analyses.Analyse;
 using Jallavia.Breeze.Api.Entry.Tree;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 using Jallavia.Breeze.Api.Entry.Workflows;
-using static Jallavia.Breeze.Api.Entry.Workflows.WorkflowInfos;
 using Jallavia.Breeze.Api.RealTime.Faults;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Module;

@@ -24,7 +24,7 @@ namespace Jallavia.Breeze.Api.RealTime.Segmentation.Spatial
         /// </summary>
         public IdentifiedShapeObject(string[] image, ObjectModes objectModes = null) : base(0)
         {
-            var matrix = new SegmentationMatrix(UniqueUid.UniqueId, image.Length, image[0].Length);
+            var matrix = new SegmentationMatrix(0, UniqueUid.UniqueId, image.Length, image[0].Length);
             for (var y = 0; y < image.Length; y++)
             {
                 for (var x = 0; x < image[y].Length; x++)
@@ -50,7 +50,7 @@ namespace Jallavia.Breeze.Api.RealTime.Segmentation.Spatial
                 shape.Draw(paintToFillWith, canvas);
             }
 
-            var matrix = new SegmentationMatrix(UniqueUid.UniqueId, (int) wh.Height, (int) wh.Width);
+            var matrix = new SegmentationMatrix(0, UniqueUid.UniqueId, (int) wh.Height, (int) wh.Width);
             for (var y = 0; y < (int) wh.Height; y++)
             {
                 for (var x = 0; x < (int) wh.Width; x++)

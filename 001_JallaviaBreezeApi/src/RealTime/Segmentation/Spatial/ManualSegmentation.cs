@@ -55,9 +55,9 @@ public class ManualSegmentation : AbstractSegmentation
                         return;
                     }
                     var selectionPaths = sample.SamplePath.Paths;
-                    var rtObjectList = new List<RtIdentifiedObject>();
+                    var rtObjectList = new List<IdentifiedObject>();
                     foreach (var path in selectionPaths) {
-                        var rtObject = new RtIdentifiedObject(0);
+                        var rtObject = new IdentifiedObject(0);
                         var pixels = SamplePath.GetShapePixels(SamplePath.CreateGraphicsPath(path));
                         if (pixels.Count < minArea) {
                             continue;

@@ -54,7 +54,7 @@ public class MassCenterSegmentation : AbstractSegmentation {
         PointF massCenter = AxisPercentageSegmentation.CalculateMassCenter(pixelPresence, bbox.Width, bbox.Height);
         var localMassCenterX = (int)(massCenter.X - _halfWidth);
         var localMassCenterY = (int)(massCenter.Y - _halfHeight);
-        var obj = new RtIdentifiedObject(0);
+        var obj = new IdentifiedObject(0);
         // Only rectangle cells that fall inside the box and on a base area pixel are added, so the
         // object can be smaller than width times height or empty.
         for (var yLocal = 0; yLocal < _height; yLocal++) {
