@@ -16,6 +16,7 @@ using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Spatial;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.RealTime.Holder.Method;
+using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Image;
 using Jallavia.Breeze.Api.Util.Matrix;
 using Jallavia.Breeze.Api.Util.Polynom;
@@ -271,6 +272,11 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor
             {
                 private readonly Entry.Factors.Factor factor;
 
+                public FactorPolyNode(Entry.Factors.Factor factor) : base(StringHelper.VariableName(factor.Name))
+                {
+                    this.factor = factor;
+                }
+
                 public void SetValue(Sample sample)
                 {
                     // A missing factor value evaluates as 0.
@@ -291,6 +297,13 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor
                 private readonly Analyse analyse;
                 private FloatMatrix resultFrame;
                 private readonly int factorIndex;
+
+                public DescriptorPolyNode(DescriptorTreeNode node) : base(StringHelper.VariableName(node.AliasOrNodeString))
+                {
+                    this.node = node;
+                    analyse = node.Analyse;
+                    factorIndex = analyse?.FactorHolder.GetFactorIndex(node.Factor) ?? 0;
+                }
 
                 public void SetValue(Sample sample)
                 {

@@ -269,7 +269,7 @@ public class RtPolynomParser : IRtPolynomInterface
             UMinus => -RecExecute(node.Right),
             Num => node.Num,
             Id => node.Num,
-            Variable => node.Num,
+            RtPolynomInterfaceFields.Variable => node.Num,
             RANGE => RecExecute(node.Left)/node.Right.Num,
             _ => 0
         };
@@ -297,7 +297,7 @@ public class RtPolynomParser : IRtPolynomInterface
         return id switch
         {
             Method => "Method",
-            Variable => "Variable",
+            RtPolynomInterfaceFields.Variable => "Variable",
             VariableArray => "Variable Array",
             Tag => "Tag",
             If => "If",

@@ -50,7 +50,7 @@ public sealed class PlsPredStatisticDescriptor : PlsPredQuantificationDescriptor
     public override Entry.Analyses.Analyse.ModelType ModelType => Entry.Analyses.Analyse.ModelType.Quantification;
 
     public override void Init(Entry.Workflows.RtWorkflow? workflow, Entry.Workflows.WorkflowInfo? workflowInfo,
-        Entry.Tree.FunctionTree.FunctionTreeNode? node, RealTime.Holder.RtModuleHolder? holder)
+        Entry.Tree.FunctionTree.FunctionTreeNode? node, RtModuleHolder? holder)
     {
         base.Init(workflow, workflowInfo, node, holder);
         // Matches by original uid because the workflow keeps its own copy of the model factor.

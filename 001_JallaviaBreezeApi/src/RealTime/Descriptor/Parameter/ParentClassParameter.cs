@@ -31,7 +31,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Parameter
 
             // The cast assumes the classification factor is always a CategoryFactor and throws
             // otherwise.
-            CategoryFactor factor = (CategoryFactor)((PlsPredClassificationDescriptor)descriptorTreeNode.Function).Factor;
+            CategoryFactor factor = (CategoryFactor)((PlsPredClassificationDescriptor)descriptorTreeNode.Function).Factor(0);
 
             // One option per class, holding the class names in class order.
             object[] options = new object[factor.ClassCount];

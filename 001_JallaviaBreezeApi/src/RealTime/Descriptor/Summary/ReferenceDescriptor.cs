@@ -44,7 +44,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Summary
         {
             // Any type other than exactly "dark", including the empty default, selects the white
             // reference.
-            var reference = _typeParameter.ValueStr.Equals("dark") ? framesAndRefs.DarkReference : framesAndRefs.WhiteReference;
+            var reference = _typeParameter.ValueStr.Equals("dark") ? (SpectralReference?)framesAndRefs.DarkReference : framesAndRefs.WhiteReference;
             if (reference == null)
             {
                 // No reference frame loaded means no output values.
