@@ -118,6 +118,9 @@ namespace Jallavia.Breeze.Api.RealTime
             public float GetScalarFloat(string name, float defaultValue) =>
                 Value("scalar", name) is { } n ? RtDataFormat.ToNumberFloat(n.GetAttribute("value")!) : defaultValue;
 
+            public double GetScalar(string name, double defaultValue) =>
+                Value("scalar", name) is { } n ? double.Parse(n.GetAttribute("value")!, CultureInfo.InvariantCulture) : defaultValue;
+
             public int GetScalarInt(string name, int defaultValue) =>
                 Value("scalar", name) is { } n ? n.GetAttribute("value")!.ToNumberInt() : defaultValue;
 
@@ -136,6 +139,10 @@ namespace Jallavia.Breeze.Api.RealTime
                 Numbers(ValueOrThrow("vector", name).InnerText).Select(v => (double)v).ToArray();
 
             public float[] GetVectorFloat(string name) => Numbers(ValueOrThrow("vector", name).InnerText);
+
+            public int[] GetVectorInt(string name) => GetVectorFloat(name).Select(v => (int)v).ToArray();
+
+            public bool HasVector(string name) => Value("vector", name) != null;
 
             public FloatMatrix GetMatrix(string name)
             {

@@ -29,4 +29,23 @@ public static partial class FileHelper
             File.Copy(file, Path.Combine(targetFolder, Path.GetRelativePath(sourceFolder, file)), true);
         }
     }
+
+    /// <summary>
+    /// A new empty file in the temp folder, deleted again on Dispose.
+    /// </summary>
+    public static DisposableFile CreateDisposableFile(string prefix, string extension) =>
+        new(System.IO.Path.Combine(System.IO.Path.GetTempPath(), prefix + "_" + Guid.NewGuid().ToString("N") + extension));
+
+    public sealed class DisposableFile : IDisposable
+    {
+        public DisposableFile(string path)
+        {
+            Path = path;
+            File.Create(path).Dispose();
+        }
+
+        public string Path { get; }
+
+        public void Dispose() => File.Delete(Path);
+    }
 }

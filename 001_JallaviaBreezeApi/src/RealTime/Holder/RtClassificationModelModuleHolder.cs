@@ -16,7 +16,7 @@ namespace Jallavia.Breeze.Api.RealTime.Holder
         private readonly RtModelFramePool _classificationFramePool;
 
         protected RtClassificationModelModuleHolder(Analyse analyse, RtModelParameters modelParameter,
-            BandCount bandCount, LineWidth frameColumns, BandNames bandNames, int blocks, SegmentationList segmentations)
+            BandCount bandCount, LineWidth frameColumns, BandNames bandNames, int blocks, SegmentationList segmentations = null)
             : base(analyse, modelParameter, bandCount, frameColumns, bandNames,
                 blocks, segmentations)
         {

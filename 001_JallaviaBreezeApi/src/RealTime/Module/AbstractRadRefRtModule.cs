@@ -181,6 +181,33 @@ namespace Jallavia.Breeze.Api.RealTime.Module
         }
 
 
+        /// <summary>
+        /// Values that are not numbers become 0 when pixels are repaired or converted to absorbance,
+        /// so both see them as missing; with checkMaxValue, values above MaximumReflectance are
+        /// capped there.
+        /// </summary>
+        protected void CheckData(FloatMatrix xMatrix, int block, bool checkMaxValue)
+        {
+            if (!_checkData && !checkMaxValue)
+            {
+                return;
+            }
+
+            var data = xMatrix.Data;
+            for (int i = 0; i < data.Length; i++)
+            {
+                float value = data[i];
+                if (_checkData && !float.IsFinite(value))
+                {
+                    data[i] = 0;
+                }
+                else if (checkMaxValue && value > MaximumReflectance)
+                {
+                    data[i] = MaximumReflectance;
+                }
+            }
+        }
+
         public RefFrame? SetLatestReferences(RtReference references, int blocks, int[] incIdxArray, int cameraId = 0,
             IntegrationTimes? integrationTimes = null)
         {

@@ -44,5 +44,13 @@ namespace Jallavia.Breeze.Api.Entry.Factors.Property
         /// One band name per property, "analyseUid_propertyUid", the form the model frames carry.
         /// </summary>
         public List<string> GetVariableNames(Analyse analyse) => this.Select(p => analyse.Uid + "_" + p.Uid).ToList();
+
+        public PropertyFactor? GetByName(string name) => Find(p => p.Name == name);
+
+        /// <summary>
+        /// The band names of the properties named by a model's variables, in the variables' order.
+        /// </summary>
+        public List<string> GetVariableNames(Analyse analyse, IList<string> variables) =>
+            variables.Select(v => analyse.Uid + "_" + (GetByName(v) ?? throw new KeyNotFoundException("No property " + v)).Uid).ToList();
     }
 }

@@ -44,7 +44,7 @@ namespace Jallavia.Breeze.Api.RealTime.Holder.Method
             RtModelHolderHelper.AddModulesFromSetupList(model.Reverse, _reverseModules, blocks);
         }
 
-        private void AddRealtimeVariables(RtModelParameters.RtModuleSetup plsModuleSetup, PropertyList propertyList)
+        private void AddRealtimeVariables(RtModelParameters.RtModuleSetup plsModuleSetup, PropertyFactorList propertyList)
         {
             List<string> variables = plsModuleSetup.GetStringArray("variables");
             for (int i = 0; i < variables.Count; i++)
