@@ -66,14 +66,14 @@ public class RegisteredDeviceTests
         tray.Move(40, Enum.Parse<MotorDriveMode>("Homing"), MotorDirection.Forward, 1000, Time.TenSeconds);
         Assert.Equal(0f, tray.Position);
 
-        // 100 units at 100 per second take a second; Stop ends the move where the tray is.
-        var move = Task.Run(() => tray.Move(100, MotorDriveMode.Absolute, MotorDirection.Forward, 100, Time.TenSeconds));
-        SpinWait.SpinUntil(() => tray.IsRunning, 1000);
+        // 100 units at 20 per second take five seconds; Stop ends the move where the tray is.
+        var move = Task.Run(() => tray.Move(100, MotorDriveMode.Absolute, MotorDirection.Forward, 20, Time.TenSeconds));
+        Assert.True(SpinWait.SpinUntil(() => tray.IsRunning, 5000));
         Thread.Sleep(200);
         Assert.True(tray.Stop());
         Assert.True(move.Wait(5000));
         var stoppedAt = tray.Position;
-        Assert.InRange(stoppedAt, 5f, 90f);
+        Assert.InRange(stoppedAt, 1f, 90f);
         Assert.False(tray.IsRunning);
         Thread.Sleep(50);
         Assert.Equal(stoppedAt, tray.Position);
