@@ -65,7 +65,7 @@ namespace Jallavia.Breeze.Api.RealTime
             {
                 // With no usable tree, the root becomes the default "None" function and no holders
                 // are created, so Empty returns true.
-                predictor.WorkflowInfo.AnalyseTree = predictor.AnalyseTree = new EvaluationTree(null)
+                predictor.WorkflowInfo.AnalyseTree = predictor.AnalyseTree = new EvaluationTree((string)null)
                 {
                     Root = FunctionHelper.CreateDefaultFunction("None")
                 };

@@ -1,6 +1,7 @@
 using Jallavia.Breeze.Api.Entry.Measurements;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.Util;
+using Jallavia.Breeze.Api.Util.Measure;
 using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
 using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Breeze.Api.Util.Type;

@@ -34,6 +34,22 @@ namespace Jallavia.Breeze.Api.RealTime
         public MetaDataProperties MetaDataProperties { get; }
 
         /// <summary>
+        /// The metadata found are those of the measurement, a set of their own without one.
+        /// </summary>
+        public RtFramesAndRefs(RtFrameStackList frameStackList, WhiteReference whiteReference, DarkReference darkReference,
+            Measurement measurement = null, Camera camera = null, InitializedMotors motors = null, ReferenceHandler referenceHandler = null)
+        {
+            Frames = frameStackList;
+            WhiteReference = whiteReference;
+            DarkReference = darkReference;
+            Measurement = measurement;
+            Camera = camera;
+            Motors = motors;
+            ReferenceHandler = referenceHandler;
+            MetaDataProperties = measurement?.MetaDataProperties ?? new MetaDataProperties();
+        }
+
+        /// <summary>
         /// References are indexed by camera id, using entry 0 when no camera is given.
         /// </summary>
         public RtFramesAndRefs(

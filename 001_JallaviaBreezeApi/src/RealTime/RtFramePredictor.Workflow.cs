@@ -1,0 +1,47 @@
+using Jallavia.Breeze.Api.Entry.Workflows;
+using Jallavia.Breeze.Api.RealTime.Holder;
+using Jallavia.Breeze.Api.RealTime.Worker;
+using Jallavia.Breeze.Api.Util.References;
+using Jallavia.Breeze.Api.Util.Type;
+using Jallavia.Hardware.Device.Util;
+
+namespace Jallavia.Breeze.Api.RealTime
+{
+    public partial class RtFramePredictor
+    {
+        /// <summary>
+        /// The raw holder is the root; the holders the workflow's analyse tree builds run on its frame.
+        /// </summary>
+        public RtFramePredictor(IBreezeProgress pManager, RtWorkflow workflow, WorkflowInfo workflowInfo,
+            BandCount bandCount, LineWidth lineWidth, BandNames bandNames, RgbBands rgbBands, MaxSignal maxSignal,
+            IntegrationTime.IntegrationTimes integrationTimes, ReferenceHandler? referenceHandler, int chunks,
+            Action<Exception>? errorEventHandler)
+        {
+            Workflow = workflow;
+            WorkflowInfo = workflowInfo;
+            BandCount = bandCount;
+            LineWidth = lineWidth;
+            BandNames = bandNames;
+            ReferenceHandler = referenceHandler;
+            Chunks = chunks;
+            Threads = Math.Max(1, DefaultThreadCount);
+            Blocks = Threads * Math.Max(1, DefaultBlockFactor);
+
+            RawHolder = new RtRawModuleHolder(bandCount, lineWidth, bandNames, maxSignal, chunks, Blocks,
+                workflowInfo.KeepRawFramesInPool(workflow));
+            foreach (var holder in new RtWorkflowHelper(pManager, this))
+            {
+                RawHolder.Holders.Add(holder);
+            }
+            AddToHolderList(RawHolder);
+
+            _work = new PredictWork(this);
+            _workers = new RtWorkersWithBarrier(Threads, errorEventHandler ?? (e => Logger.Error(e, "Prediction failed")));
+            if (referenceHandler != null)
+            {
+                SetReferences(referenceHandler.References);
+            }
+            Logger.Debug($"Predictor: {chunks} chunks, {Threads} threads, {Blocks} blocks, {HolderList.Count} holders");
+        }
+    }
+}
