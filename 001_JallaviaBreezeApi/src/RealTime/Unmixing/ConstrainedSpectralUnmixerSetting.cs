@@ -1,5 +1,5 @@
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
-using Jallavia.Breeze.Api.RealTime.Segmentation;
+using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 
 namespace Jallavia.Breeze.Api.RealTime.Unmixing;
 
@@ -12,7 +12,7 @@ public class ConstrainedSpectralUnmixerSetting : MembersSetting
 {
     private readonly NumberParameter _scatterCorrectionParameter;
 
-    public ConstrainedSpectralUnmixerSetting(ConstrainedSpectralUnmixerSegmentation function) : base(function)
+    public ConstrainedSpectralUnmixerSetting(AbstractBreezeFunction function) : base(function)
     {
         function.AddParameter(_scatterCorrectionParameter = new NumberParameter("scattercorrection", 0));
     }

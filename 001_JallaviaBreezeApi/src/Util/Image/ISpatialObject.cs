@@ -26,6 +26,11 @@ namespace Jallavia.Breeze.Api.Util.Image
         /// </summary>
         float Resolution { get; }
 
+        /// <summary>
+        /// The main axis, computed once by the first descriptor that needs it.
+        /// </summary>
+        AxisPercentages? AxisPercentages { get; set; }
+
         void ForEveryPixel(Action<int, int> pixelCallback);
 
         void ForEveryPixelWithZ(Action<int, int, int> pixelCallback);

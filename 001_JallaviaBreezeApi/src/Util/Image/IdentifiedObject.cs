@@ -36,6 +36,7 @@ namespace Jallavia.Breeze.Api.Util.Image
             _id = newId;
             PointList.Reset();
             Sample = null;
+            AxisPercentages = null;
             Min = Max = 0;
         }
 
@@ -201,6 +202,8 @@ namespace Jallavia.Breeze.Api.Util.Image
         public float D2 => _rtObjectValues.D2;
 
         public Sample Sample { get; set; }
+
+        public AxisPercentages? AxisPercentages { get; set; }
 
         public int Label { get; init; }
         public float Confidence { get; init; }

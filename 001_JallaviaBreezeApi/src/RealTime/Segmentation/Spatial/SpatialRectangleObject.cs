@@ -29,6 +29,8 @@ public class SpatialRectangleObject : ISpatialObject
 
     public float Resolution => 1f;
 
+    public AxisPercentages? AxisPercentages { get; set; }
+
     public void ForEveryPixel(Action<int, int> pixelCallback)
     {
         for (int y = BoundingBox.Y; y < BoundingBox.Y + BoundingBox.Height; y++)

@@ -1,0 +1,45 @@
+using Jallavia.Breeze.Api.Entry.Samples;
+using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
+using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
+using Jallavia.Breeze.Api.Entry.Workflows;
+using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
+using Jallavia.Breeze.Api.RealTime.Descriptor.Summary;
+using Jallavia.Breeze.Api.RealTime.Holder;
+using Jallavia.Breeze.Api.Util.Image;
+
+namespace Jallavia.Breeze.Api.RealTime.Descriptor;
+
+/// <summary>
+/// The number of child samples that the classification descriptor "id" put in the chosen class.
+/// </summary>
+public class CountEntryByClassDescriptor : AbstractDescriptor
+{
+    private readonly IdParameter _idParameter;
+    private readonly ClassParameter _classParameter;
+    private int _classIndex = -1;
+
+    public CountEntryByClassDescriptor(AbstractDescriptorInfo info) : base(info)
+    {
+        AddParameter(_idParameter = new IdParameter("id"));
+        AddParameter(_classParameter = new ClassParameter("class", "", _idParameter));
+        AddOutput("count");
+    }
+
+    public override void Init(RtWorkflow workflow, WorkflowInfo workflowInfo, FunctionTreeNode node, RtModuleHolder holder)
+    {
+        base.Init(workflow, workflowInfo, node, holder);
+        _classIndex = _classParameter.GetCatClass(node)?.ValueIdx ?? -1;
+    }
+
+    public override float[] Perform(DescriptorTreeNode node, Sample sample, RtFramesAndRefs framesAndRefs, ISpatialObject spatialObject)
+    {
+        var count = sample.ChildList.Count(child => (int)child.DescriptorHolder[_idParameter.Id] == _classIndex);
+        return [count];
+    }
+
+    public class CountEntryByClassDescriptorInfo : AbstractDescriptorInfo
+    {
+        public override AbstractBreezeFunction CreateFunction() => new CountEntryByClassDescriptor(this);
+        public override string Name => "CountEntryByClass";
+    }
+}
