@@ -11,7 +11,7 @@ using Jallavia.Hardware.Device.Util;
 
 namespace Jallavia.Breeze.Api.MultiCamera;
 
-public abstract class MultiCamera : Camera
+public abstract partial class MultiCamera : Camera
 {
     public readonly Camera Camera1;
     public readonly List<Camera> Cameras;
@@ -24,6 +24,7 @@ public abstract class MultiCamera : Camera
     public enum MultiCameraMode
     {
         None,
+        NONE = None,
         Parallel,
         ScaleUp,
         ScaleDown,
