@@ -10,7 +10,7 @@ namespace Jallavia.Breeze.Api.RealTime.Usgs;
 /// but support is for ModuleSetups, and an additional constructor is needed for supporting unique coupling between
 /// runtime modeling and usgs features
 /// </summary>
-public class UsgsFeature
+public class UsgsFeature : UsgsReference.AbstractFeature
 {
     #region Parameters
 
@@ -73,7 +73,8 @@ public class UsgsFeature
         Weight = weight;
 
         Data = CreateVector.Dense<float>(RightPos - LeftPos + 1);
-        ContinuumRemoval.RemoveContinuum(reference.Matrix.ToColumnMatrix(), LeftPos, RightPos, Data);
+        ContinuumRemoval.RemoveContinuum(reference.Data.ToColumnMatrix(), LeftPos, RightPos, Data);
+        InitContinuum(reference.Wavelength, reference.Data, LeftPos, LeftPos, RightPos, RightPos);
 
         CalculateMinimumDepthAndPosFromContinuumRemoved();
 
