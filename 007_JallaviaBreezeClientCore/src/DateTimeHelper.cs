@@ -19,6 +19,11 @@ namespace Jallavia.Breeze.Client.Core
             return new DateTimeOffset(Jan1St1970Utc.Ticks + sec * 10 * 1000 * 1000 + (uint)Math.Round(nsec / 100.0), TimeSpan.Zero).ToLocalTime();
         }
 
+        /// <summary>
+        /// Milliseconds since 1970-01-01 UTC.
+        /// </summary>
+        public static long CurrentUnixTimeMillis() => (long)(DateTime.UtcNow - Jan1St1970Utc).TotalMilliseconds;
+
         private static readonly DateTime Jan1St1970Utc = new(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
     }
 }

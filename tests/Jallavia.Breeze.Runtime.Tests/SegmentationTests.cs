@@ -39,7 +39,7 @@ public class SegmentationTests
         {
             var frame = new RtFrame(new BandCount(1), new LineWidth(row.Length), BandNames.FromIndex(1), 2);
             for (int x = 0; x < row.Length; x++) frame[0, x] = row[x] == 'x' ? 1 : 0;
-            frames.Add(new RtFrameStack(null) { Frame = frame });
+            frames.Add(new RtFrameStack(null) { Frame = frame, RawFrame = frame });
         }
         return frames;
     }

@@ -138,6 +138,8 @@ namespace Jallavia.Breeze.Api.RealTime
             public double[] GetVector(string name) =>
                 Numbers(ValueOrThrow("vector", name).InnerText).Select(v => (double)v).ToArray();
 
+            public double GetVector(string name, int index) => GetVector(name)[index];
+
             public float[] GetVectorFloat(string name) => Numbers(ValueOrThrow("vector", name).InnerText);
 
             public int[] GetVectorInt(string name) => GetVectorFloat(name).Select(v => (int)v).ToArray();

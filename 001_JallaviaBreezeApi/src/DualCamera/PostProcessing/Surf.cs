@@ -18,7 +18,7 @@ namespace Jallavia.Breeze.Api.DualCamera.PostProcessing
         {
             var cams = GetGrayImg(rawFile);
 
-            using (var detector = SIFT.Create(nfeatures: 50, nOctaveLayers:3, contrastThreshold:0.04, edgeThreshold:10, sigma: 1.6))
+            using (var detector = SIFT.Create(nFeatures: 50, nOctaveLayers:3, contrastThreshold:0.04, edgeThreshold:10, sigma: 1.6))
             using (var descriptors1 = OutputArray.Create(new Mat()))
             using (var descriptors2 = OutputArray.Create(new Mat()))
             {

@@ -88,7 +88,7 @@ public static class SurfAndRansac
         // RANSAC with a 5 pixel reprojection threshold, at most 2000 iterations and 0.995
         // confidence.
         using var transformer = Cv2.FindHomography(point2FLeft, point2FRight, HomographyMethods.Ransac, 5, null, 2000, 0.995);
-        transformer.GetArray(out var transformerMatrix);
+        transformer.GetArray(out double[] transformerMatrix);
 
         var lineWidth = rawHeader.LineWidth.Value;
         var frameCount = rawHeader.FrameCount.Value;

@@ -269,6 +269,8 @@ namespace Jallavia.Breeze.Api.Entry.Workflows
             public ImageHistogram Update(bool isXray) =>
                 isXray ? new ImageHistogram(Percentage, BucketSize, false, false, Range) : this;
 
+            public ImageHistogram Update(Jallavia.Hardware.Device.Devices.Cameras.ICamera camera) => Update(camera.IsXrayCamera());
+
             internal static ImageHistogram Parse(XmlNode? node)
             {
                 if (node == null) return new ImageHistogram();

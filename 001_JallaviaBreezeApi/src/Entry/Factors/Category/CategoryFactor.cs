@@ -50,6 +50,25 @@ namespace Jallavia.Breeze.Api.Entry.Factors.Category
         /// </summary>
         public int GetNoClassIndex() => AllClasses().FirstOrDefault(c => !c.IsIncluded())?.ValueIdx ?? -1;
 
+        /// <summary>
+        /// For a USGS category, every class of a group (its extra info) answers with the index of
+        /// the group's first class, the index UsgsDescriptor.GetGroups lists the group under;
+        /// another category is returned as it is.
+        /// </summary>
+        public CategoryFactor ToUsgsGroups()
+        {
+            if (!RealTime.Descriptor.UsgsDescriptor.IsUsgsCategory(this))
+            {
+                return this;
+            }
+            var classes = AllClasses().ToList();
+            var grouped = new CategoryFactor(Name);
+            grouped.Classes.Clear();
+            grouped.Classes.AddRange(classes.Select(c => new CatClass(c.Name, string.IsNullOrEmpty(c.ExtraInfo)
+                ? c.ValueIdx : classes.First(g => g.ExtraInfo == c.ExtraInfo).ValueIdx)));
+            return grouped;
+        }
+
         public CatClass AddClass(string name)
         {
             var catClass = new CatClass(name, MaxSize()) { Added = true };

@@ -29,6 +29,8 @@ namespace Jallavia.Breeze.Api.Entry.Tree.FunctionTree
 
         public Analyse? Analyse => Function?.Analyse;
 
+        public Entry.Factors.Factor? Factor => Function?.Factor(0);
+
         public string AliasOrNodeString => string.IsNullOrEmpty(Alias) ? GetNodeString(true) : Alias;
 
         /// <summary>

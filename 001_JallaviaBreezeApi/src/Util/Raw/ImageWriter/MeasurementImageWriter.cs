@@ -87,7 +87,7 @@ public class MeasurementImageWriter : ImageWriter<Measurement>
         {
             foreach (var frameStack in frameStacks)
             {
-                AddFrame(frameStack.ReflectanceOrRawFrame);
+                AddFrame(frameStack.ReferenceOrRawFrame);
             }
         }
 

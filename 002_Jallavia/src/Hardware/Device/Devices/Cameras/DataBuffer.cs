@@ -86,6 +86,16 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
             };
         }
 
+        /// <summary>
+        /// Copies the filled bytes into the target's own array, which must be at least Length long.
+        /// </summary>
+        public void CopyTo(DataBuffer target)
+        {
+            Buffer.BlockCopy(Data, 0, target.Data, 0, Length);
+            target.DataStart = DataStart;
+            target.Length = Length;
+        }
+
         public DataBuffer Reset()
         {
             DataStart = 0;
