@@ -256,7 +256,7 @@ public static class Program
                         throw new FileNotFoundException("Could not find workflow with name:" + serviceConfiguration.Workflow.Name + " id:" + serviceConfiguration.Workflow.Id);
 
         // The camera is initialized and the workflow loaded before any configured command runs.
-        _runtime.InitializeCamera(new CommandArgs(null, null));
+        _runtime.InitializeCamera(new CommandArgs());
         _runtime.LoadWorkflow(new WorkflowInfo.LoadWorkflowCommandWithSource { WorkflowId = workflow.EntryData.Uid }, BreezeProgressImpl.CreateEmpty());
 
         // Commands run in file order, so references are taken in the order listed, relative to

@@ -415,7 +415,7 @@ namespace Jallavia.Breeze.Runtime {
             // None below so the references match the single camera that is actually used.
             MultiCamera.MultiCameraMode multiCameraMode = ReferenceHandler.References.MultiCameraMode = EnumUtil.ToEnum(command.MultiCameraMode, _cameraLoader.MultiCameraSetting.Mode);
             if (_cameraLoader.HasMultiCameras(multiCameraMode)) {
-                camera = MultiCamera.Create(this, multiCameraMode, CameraLoader.GetCameras(), sampleMover.FirstOrDefault());
+                camera = MultiCamera.Create(multiCameraMode, CameraLoader.GetCameras().Cast<Camera>().ToList(), sampleMover.FirstOrDefault());
             } else {
                 camera = GetCamera(command.CameraId);
                 if (MultiCamera.IsMulti(multiCameraMode)) {

@@ -30,7 +30,10 @@ public abstract partial class MultiCamera : Camera
         ScaleDown,
         Single,
         SeparateFiles,
-        Sequentiel
+        LineScanners = SeparateFiles,
+        Sequentiel,
+        Sequential = Sequentiel,
+        Successive = Sequentiel
     }
 
     /// <summary>
@@ -527,6 +530,11 @@ public abstract partial class MultiCamera : Camera
             _concurrentQueue.CompleteAdding();
         }
     }
+
+    /// <summary>
+    /// The scan speed that gives square pixels at the frame rate, as MetaDataProperties records it.
+    /// </summary>
+    public Speed GetRecordingSpeed() => new(new Resolution(new FieldOfView(FieldOfView), new LineWidth(ImageWidth)).Value * FrameRate);
 
     /// <summary>
     /// Only the four merge modes can be built. None, Single and Sequentiel throw.

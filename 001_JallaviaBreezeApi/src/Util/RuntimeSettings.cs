@@ -63,6 +63,9 @@ namespace Jallavia.Breeze.Api.Util
                             // constructor fails.
                             UseHardwareAcceleration = bool.Parse(element.InnerText);
                             break;
+                        case "saveOnnxInputImages":
+                            SaveOnnxInputImages = bool.Parse(element.InnerText);
+                            break;
                         case "predictorThreads":
                             PredictorThreads = RtDataFormat.ToNumberInt(element.InnerText);
                             break;
@@ -76,5 +79,7 @@ namespace Jallavia.Breeze.Api.Util
         /// If not, this is false (default).
         /// </summary>
         public bool UseHardwareAcceleration { get; }
+
+        public bool SaveOnnxInputImages { get; }
     }
 }

@@ -8,10 +8,12 @@ namespace Jallavia.Breeze.Runtime.RemoteAccess;
 /// </summary>
 public class CommandResult
 {
-    public CommandResult(string message = null, bool log = true)
+    /// <param name="cacheable">Whether a client may reuse the result for a repeated command; the
+    /// server itself keeps no cache.</param>
+    public CommandResult(string output = null, bool log = true, bool cacheable = false)
     {
         Success = true;
-        Message = message;
+        Message = output;
         Log = log;
     }
 
@@ -48,8 +50,8 @@ public class CommandResult
     [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
     public string StackTrace { get; set; }
 
-    public string ToJsonString(bool indented = false)
+    public string ToJsonString(bool indent = false)
     {
-        return JsonConvert.SerializeObject(this, indented ? Formatting.Indented : Formatting.None);
+        return JsonConvert.SerializeObject(this, indent ? Formatting.Indented : Formatting.None);
     }
 }

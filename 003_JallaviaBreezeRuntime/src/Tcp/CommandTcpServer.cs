@@ -30,7 +30,7 @@ public class CommandTcpServer : TcpServer<string>
     private Command? _currentCommand;
 
     public CommandTcpServer(Runtime runtime, int port)
-        : base("Command", port, false, inputSize: 1000000)
+        : base("Command", port, false, maxElementsInSendQueue: 1000000)
     {
         _runtime = runtime;
 

@@ -1,7 +1,6 @@
 using Jallavia.Breeze.Api;
 using Jallavia.Breeze.Api.Entry;
 using static Jallavia.Breeze.Api.Entry.MasterCache;
-using Jallavia.Breeze.Api.Entry.Raw;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 using Jallavia.Breeze.Api.Entry.Workflows;
@@ -289,7 +288,7 @@ namespace Jallavia.Breeze.Runtime.Workflows
             if (runWithMotor)
             {
                 var motorPosition = motor.Position;
-                Logger.Info("Start capture on motor position " + ((double?) motorPosition).ToString(6));
+                Logger.Info("Start capture on motor position " + DataFormat.ToString(motorPosition, 6));
 
                 // All cameras must be through their ignored frames before the motor sync begins.
                 Sessions.ForEach(x => x.Camera.WaitUntilIgnoredFrames());
@@ -388,7 +387,7 @@ namespace Jallavia.Breeze.Runtime.Workflows
             }
         }
 
-        public List<FunctionTreeNode> GetNodesById(string nodeId, bool includeSessions)
+        public List<FunctionTreeNode> GetNodesById(string nodeId, bool includeSessions = false)
         {
             List<FunctionTreeNode> nodes = [];
 

@@ -21,6 +21,7 @@ namespace Jallavia.Breeze.Runtime.Workspace
             RuntimePath = System.IO.Path.Combine(WsPath, "Data","Runtime");
             ReferencesPath = System.IO.Path.Combine(RuntimePath, "References");
             TempPath = System.IO.Path.Combine(path, "Data","Temp");
+            RecycledPath = System.IO.Path.Combine(path, "Data", "Recycled");
             // ReferencesPath is not created here; it and its subfolders appear only when
             // GetReferenceFolderPath is first called.
             System.IO.Directory.CreateDirectory(WsPath);
@@ -34,6 +35,8 @@ namespace Jallavia.Breeze.Runtime.Workspace
         public string PropertiesFilePath { get; }
         
         public string TempPath { get; }
+
+        public string RecycledPath { get; }
 
         public string GetReferenceFolderPath(ReferenceType referenceType, ReferenceState referenceState)
         {

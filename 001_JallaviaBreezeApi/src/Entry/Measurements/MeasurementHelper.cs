@@ -71,7 +71,11 @@ public class MeasurementHelper
         throw new Exception(folder + " is no Breeze folder with measurement.xml and measurement.raw/hdr files");
     }
 
-    public static List<Measurement> LoadMeasurementFiles(IBreezeProgress progress, List<String> paths, RtWorkflow workflow, string outputFolder, PerformanceLogger performanceLogger)
+    /// <summary>
+    /// External files are plain ENVI files; otherwise each path is a file of a Breeze measurement
+    /// folder, which is loaded as such.
+    /// </summary>
+    public static List<Measurement> LoadMeasurementFiles(IBreezeProgress progress, List<String> paths, RtWorkflow workflow, string outputFolder, bool external, PerformanceLogger performanceLogger)
     {
         var measurements = new List<Measurement>();
         progress.InfoText = "Loading measurement(s)";
@@ -79,7 +83,8 @@ public class MeasurementHelper
 
         foreach (var path in paths)
         {
-            var measurement = GetOrCreateMeasurementFile(workflow, path.Trim(), outputFolder);
+            var measurement = external ? GetOrCreateMeasurementFile(workflow, path.Trim(), outputFolder)
+                : GetOrCreateMeasurement(workflow, Path.GetDirectoryName(Path.GetFullPath(path.Trim()))!);
             if (measurement.HasData())
             {
                 measurements.Add(measurement);

@@ -58,7 +58,7 @@ namespace Jallavia.Breeze.Api.Entry.Workflows
 
         public bool LiveAverage { get; set; } = true;
 
-        public Camera Camera { get; set; } = null;
+        public ICamera Camera { get; set; } = null;
 
         public InitializedMotors Motors { get; } = null;
 
@@ -91,9 +91,11 @@ namespace Jallavia.Breeze.Api.Entry.Workflows
         public int DynCalNbBlockSaved { get; set; } = 0;
 
         public bool UseHardwareAcceleration { get; set; } = false;
+
+        public bool SaveOnnxInputImages { get; set; }
         public string RuntimeVersion { get; set; } = "4.0.30319";
 
-        public WorkflowInfo(Camera camera, LoadWorkflowCommand command, InitializedMotors motors = null)
+        public WorkflowInfo(ICamera camera, LoadWorkflowCommand command, InitializedMotors motors = null)
             : this(camera.HasReference, new FieldOfView(camera.FieldOfView), camera)
         {
             Camera = camera;
@@ -158,7 +160,7 @@ namespace Jallavia.Breeze.Api.Entry.Workflows
         /// The camera's image height is used as the band count and its image width as the line
         /// width.
         /// </summary>
-        public WorkflowInfo(bool useReferences, FieldOfView fieldOfView, Camera camera)
+        public WorkflowInfo(bool useReferences, FieldOfView fieldOfView, ICamera camera)
             : this(useReferences, fieldOfView, new LineWidth(camera.ImageWidth), new BandCount(camera.ImageHeight),
                 BandNames.FromCamera(camera), RgbBands.FromCamera(camera), new MaxSignal(camera.MaxSignal))
         {

@@ -21,7 +21,7 @@ namespace Jallavia.Breeze.Api.RealTime.Holder
 
         private readonly int _chunksOffset;
         private readonly ReferenceHandler _referenceHandler;
-        private readonly Camera _camera;
+        private readonly ICamera _camera;
         private int dynamicMatrixIndex = -1;
         private readonly RtFrame[] dynamicFrames;
         private readonly float _threshold;

@@ -74,6 +74,8 @@ public abstract partial class SpectralReference : IRawFile
 
     public SpectralReferenceQuality? Quality { get; protected set; }
 
+    public void AssessQuality(MaxSignal maxSignal) => Quality = new SpectralReferenceQuality(ReadFrames(), maxSignal);
+
     public ZalneTiaHeader? ZalneTiaHeader { get; set; }
 
     public RawHeader ReadHeader() => RawFile.ReadHeader();
@@ -173,7 +175,9 @@ public abstract partial class SpectralReference : IRawFile
 
     public static DarkReference LoadDark(ReferenceType referenceType, RawFile rawFile, MaxSignal maxSignal, MeasurementSettings measurementSettings)
     {
-        return new DarkReference(rawFile, referenceType);
+        var darkReference = new DarkReference(rawFile, referenceType);
+        darkReference.AssessQuality(maxSignal);
+        return darkReference;
     }
 
     /// <summary>
@@ -225,6 +229,7 @@ public abstract partial class SpectralReference : IRawFile
 
         public WhiteReference(RawFile rawFile, MaxSignal maxSignal, MeasurementSettings measurementSettings) : base(rawFile)
         {
+            AssessQuality(maxSignal);
         }
 
         public WhiteReference(List<RawFrame> frames, RtReferenceTarget? referenceTarget = null) : base(frames, referenceTarget)
@@ -242,6 +247,7 @@ public abstract partial class SpectralReference : IRawFile
     {
         public WhiteIntensityReference(RawFile rawFile, MaxSignal maxSignal, MeasurementSettings measurementSettings) : base(rawFile)
         {
+            AssessQuality(maxSignal);
         }
 
         public WhiteIntensityReference(List<RawFrame> frames) : base(frames)
@@ -259,6 +265,7 @@ public abstract partial class SpectralReference : IRawFile
     {
         public WhiteDynCalReference(List<RawFrame> frames, MaxSignal maxSignal, MeasurementSettings measurementSettings) : base(frames)
         {
+            AssessQuality(maxSignal);
         }
 
         public override ReferenceType Type() => ReferenceType.WhiteDynCal;

@@ -108,7 +108,7 @@ namespace Jallavia.Breeze.Api.Util.Raw
             }
         }
         
-        public static void UpdateDefaultDescription(String file, Camera camera, String projectId,
+        public static void UpdateDefaultDescription(String file, ICamera camera, String projectId,
             StringBuilder extra = null,
             float? integrationTime = null)
         {
@@ -118,7 +118,7 @@ namespace Jallavia.Breeze.Api.Util.Raw
             rawHeader.Save(null);
         }
 
-        public static string CreateDefaultDescription(Camera camera, String projectId,
+        public static string CreateDefaultDescription(ICamera camera, String projectId,
             StringBuilder extra = null,
             float? integrationTime = null)
         {
@@ -128,19 +128,24 @@ namespace Jallavia.Breeze.Api.Util.Raw
             raw.Append('\n');
             raw.Append("  Jallavia - Breeze Runtime\n");
             raw.Append("  Date = "+ time +"\n");
-            raw.Append("  Camera name = " + camera.GetName + "\n");
-            raw.Append("  Camera type = " + camera.GetCameraType + "\n");
-            raw.Append("  Camera id = " + camera.CameraId + "\n");
-            
-            if (camera is IModes moded)
+            // Without a camera (a reference file updated offline) the camera lines are left out and the
+            // temperature is empty.
+            if (camera != null)
             {
-                raw.Append("  Camera mode = " + moded.GetMode() + "\n");
+                raw.Append("  Camera name = " + camera.GetName + "\n");
+                raw.Append("  Camera type = " + camera.GetCameraType + "\n");
+                raw.Append("  Camera id = " + camera.CameraId + "\n");
+            
+                if (camera is IModes moded)
+                {
+                    raw.Append("  Camera mode = " + moded.GetMode() + "\n");
+                }
             }
             
             // An explicit integration time overrides the camera's current value; invariant culture
             // keeps a dot as the decimal separator.
-            raw.Append("  Integration time = " + (integrationTime ?? camera.IntegrationTime).ToString(CultureInfo.InvariantCulture) + "\n");
-            raw.Append("  Temperature = " + camera.Temperature.ToString(CultureInfo.InvariantCulture) + "\n");
+            raw.Append("  Integration time = " + (integrationTime ?? camera?.IntegrationTime)?.ToString(CultureInfo.InvariantCulture) + "\n");
+            raw.Append("  Temperature = " + camera?.Temperature.ToString(CultureInfo.InvariantCulture) + "\n");
             // A null project id is written as an empty value so the line is always present.
             raw.Append("  Project id = " + (projectId ?? "") + "\n");
             if (extra != null)

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Globalization;
+using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.Util.License;
@@ -121,6 +122,7 @@ public partial class ReferenceHandler
         }
 
         var darkReference = new DarkReference(frames, referenceType);
+        darkReference.AssessQuality(new MaxSignal(camera.MaxSignal));
         SetDarkReference(darkReference, referenceType, camera.CameraId);
         if (action != ReferenceAction.Memory)
         {
@@ -169,6 +171,7 @@ public partial class ReferenceHandler
     public WhiteReference TakeWhiteReference(ICamera camera, ReferenceAction action, List<RawFrame> frames)
     {
         var whiteReference = new WhiteReference(frames, (camera as Camera)?.ReflectanceTarget);
+        whiteReference.AssessQuality(new MaxSignal(camera.MaxSignal));
         SetWhiteReference(whiteReference, camera.CameraId);
         bool write = action != ReferenceAction.Memory;
         if (write)

@@ -55,7 +55,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Summary
             return [top95Percent.Min, top95Percent.Mean, top95Percent.Median, top95Percent.Max,  top95Percent.Std, top95Percent.StdError];
         }
 
-        private static float[] CalculateTop95MaxValues(Frame frame)
+        internal static float[] CalculateTop95MaxValues(Frame frame)
         {
             BandCount rows = frame.Rows;
             int numCols = frame.Columns.Value;

@@ -14,7 +14,7 @@ public class MeasurementImageWriter : ImageWriter<Measurement>
     /// A supplied histogram is refreshed from the camera before use; a null one stays null and the
     /// base falls back to defaults.
     /// </summary>
-    public MeasurementImageWriter(Camera camera, SKRect? boundingBox = null, ImageHistogram? histogram = null)
+    public MeasurementImageWriter(ICamera camera, SKRect? boundingBox = null, ImageHistogram? histogram = null)
         : base(
             new LineWidth(camera.ImageWidth),
             RgbBands.FromCamera(camera),

@@ -6,11 +6,20 @@ namespace Jallavia.Hardware.Device.Util
     {
         private readonly long _intervalMs;
         private readonly Stopwatch stopwatch;
+        private bool _firstIsNext;
 
         public TimeInterval(Time interval)
         {
             _intervalMs = interval.Ms;
             stopwatch = Stopwatch.StartNew();
+        }
+
+        /// <summary>
+        /// With firstIsNext the first call is true at once, then once per interval.
+        /// </summary>
+        public TimeInterval(Time interval, bool firstIsNext) : this(interval)
+        {
+            _firstIsNext = firstIsNext;
         }
         
         /// <summary>
@@ -19,8 +28,9 @@ namespace Jallavia.Hardware.Device.Util
         /// </summary>
         public bool IsNextInterval()
         {
-            if (stopwatch.ElapsedMilliseconds > _intervalMs)
+            if (_firstIsNext || stopwatch.ElapsedMilliseconds > _intervalMs)
             {
+                _firstIsNext = false;
                 stopwatch.Restart();
                 return true;
             }

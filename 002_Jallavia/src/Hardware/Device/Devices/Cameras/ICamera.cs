@@ -22,6 +22,7 @@ public interface ICamera
     float IntegrationTime { get; }
     float FieldOfView { get; }
     float Offset { get; }
+    int BaseLineOffset { get; }
     float MaxSignal { get; }
     float Temperature { get; }
     string Wavelengths { get; }
