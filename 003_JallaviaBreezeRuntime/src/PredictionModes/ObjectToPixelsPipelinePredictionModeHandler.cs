@@ -79,6 +79,16 @@ namespace Jallavia.Breeze.Runtime.PredictionModes
                 }
             }
 
+            /// <summary>
+            /// Paints the sample's pixels with its class, the descriptor node's value mapped to its
+            /// stream value.
+            /// </summary>
+            public void PaintPredictionObject(Sample sample, DescriptorTreeNode descriptorNode, byte[] sampleMap)
+            {
+                var value = sampleMap[(int)sample.DescriptorHolder[descriptorNode.Id]];
+                sample.SpatialObject.ForEveryPixel((x, y) => Lines[y][x] = value);
+            }
+
 
             public void UnlockAndReleaseIfNoUsage()
             {

@@ -32,6 +32,11 @@ namespace Jallavia.Breeze.Api.Entry.Factors.Category
         /// </summary>
         public IEnumerable<CatClass> AllClasses() => Classes.SelectMany(c => c.AllClasses());
 
+        /// <summary>
+        /// The classes without sub classes.
+        /// </summary>
+        public IEnumerable<CatClass> Leafs() => AllClasses().Where(c => c.SubClasses.Count == 0);
+
         public int MaxSize() => AllClasses().Select(c => c.ValueIdx).DefaultIfEmpty(-1).Max() + 1;
 
         public CatClass? GetClass(int valueIdx) => AllClasses().FirstOrDefault(c => c.ValueIdx == valueIdx);
@@ -132,6 +137,11 @@ namespace Jallavia.Breeze.Api.Entry.Factors.Category
         public bool Included { get; set; } = true;
         public bool Added { get; set; }
         public List<CatClass> SubClasses { get; } = [];
+
+        /// <summary>
+        /// The first class, index 0: the values no other class claims.
+        /// </summary>
+        public bool NoClass => ValueIdx == 0;
 
         public bool IsIncluded() => Included;
 

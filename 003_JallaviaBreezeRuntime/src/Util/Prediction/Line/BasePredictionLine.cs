@@ -13,8 +13,11 @@ namespace Jallavia.Breeze.Runtime.Util.Prediction.Line
         {
             SampleClassificationVector = 1,
             ClassificationVector = 2,
+            NoMethod = ClassificationVector,
             QuantificationVector = 3,
-            RgbVector = 4
+            NoPropertyMethod = QuantificationVector,
+            RgbVector = 4,
+            Red = RgbVector
         }
 
         /**
