@@ -25,7 +25,8 @@ namespace Jallavia.Breeze.Api.RealTime
             ReferenceHandler = referenceHandler;
             Chunks = chunks;
             Threads = Math.Max(1, DefaultThreadCount);
-            Blocks = Threads * Math.Max(1, DefaultBlockFactor);
+            // At least one column per block.
+            Blocks = Math.Min(Threads * Math.Max(1, DefaultBlockFactor), lineWidth.Value);
 
             RawHolder = new RtRawModuleHolder(bandCount, lineWidth, bandNames, maxSignal, chunks, Blocks,
                 workflowInfo.KeepRawFramesInPool(workflow));

@@ -82,7 +82,7 @@ namespace Jallavia.Breeze.Api.RealTime
                 return 0;
             }
 
-            int num = (SupportNode(node, predictor) ? 1 : 0);
+            int num = (SupportNode(node, predictor.WorkflowInfo) ? 1 : 0);
             foreach (FunctionTreeNode childList in node.ChildList)
             {
                 num += CountSupportedNodes(childList, predictor);
@@ -112,7 +112,7 @@ namespace Jallavia.Breeze.Api.RealTime
             {
                 // A disabled or unsupported node skips its whole subtree and does not advance
                 // progress.
-                if (!SupportNode(node, predictor)) return;
+                if (!SupportNode(node, predictor.WorkflowInfo)) return;
 
                 pManager.IncStep(1);
 
@@ -224,12 +224,12 @@ namespace Jallavia.Breeze.Api.RealTime
         /// Disabled nodes are never supported. A camera segmentation depends on the workflow info,
         /// and every other enabled node is supported.
         /// </summary>
-        private static bool SupportNode(FunctionTreeNode node, RtFramePredictor predictor)
+        public static bool SupportNode(FunctionTreeNode node, WorkflowInfo workflowInfo)
         {
             if (!node.Enabled) return false;
             if (node.Function is CameraSegmentation cameraSegmentation)
             {
-                return cameraSegmentation.Support(predictor.WorkflowInfo);
+                return cameraSegmentation.Support(workflowInfo);
             }
             return true;
         }

@@ -26,7 +26,7 @@ public class CommandHandler
                 // Registers only direct, non-abstract subclasses of a type whose full name
                 // contains this text. Subclasses of CommandDelayedResult match too, because its
                 // full name contains the same prefix.
-                if (baseType != null && baseType.FullName.Contains("Runtime.RemoteAccess.Command") && !type.IsAbstract)
+                if (baseType?.FullName?.Contains("Runtime.RemoteAccess.Command") == true && !type.IsAbstract)
                 {
                     try
                     {

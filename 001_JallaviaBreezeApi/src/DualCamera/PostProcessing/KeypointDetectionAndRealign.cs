@@ -30,8 +30,12 @@ public static class KeypointDetectionAndRealign
     public enum KeypointDetectionAlgorithm
     {
         Surf,
+        SurfLensAlign = Surf,
         Sift,
-        Orb
+        SiftLensAlign = Sift,
+        Orb,
+        OrbLensAlign = Orb,
+        IntensityMoment
     }
     
     static KeypointDetectionAndRealign()
@@ -77,9 +81,9 @@ public static class KeypointDetectionAndRealign
 
         // Set 1 always comes from the reference camera, so the homography maps reference
         // coordinates into the other camera's image.
-        feature2D.DetectAndCompute(firstReference ? camera1GrayColInImg : camera2GrayColInImg, null,
+        DetectAndCompute(feature2D, firstReference ? camera1GrayColInImg : camera2GrayColInImg,
             out var keyPoints1, descriptors1);
-        feature2D.DetectAndCompute(firstReference ? camera2GrayColInImg : camera1GrayColInImg, null,
+        DetectAndCompute(feature2D, firstReference ? camera2GrayColInImg : camera1GrayColInImg,
             out var keyPoints2, descriptors2);
 
         // The FLANN KD-tree index takes only float descriptors, while ORB produces 8-bit binary
@@ -213,14 +217,14 @@ public static class KeypointDetectionAndRealign
         rawFileWriter.WriteFrames(frames);
     }
 
-    private static Feature2D GetKeyPointAlgorithm(
+    private static Feature2D? GetKeyPointAlgorithm(
         KeypointDetectionAlgorithm keypointDetectionAlgorithm,
         string keypointDetectionOptions)
     {
         Logger.Info($"Using key point detection algorithm '{keypointDetectionAlgorithm}' with {keypointDetectionOptions}");
         // Options are positional: SURF takes 3 values, SIFT 5 and ORB 8. Fewer values throw
-        // IndexOutOfRangeException.
-        var split = keypointDetectionOptions.Split(";");
+        // IndexOutOfRangeException. Intensity moments take none.
+        var split = keypointDetectionOptions?.Split(";");
         return keypointDetectionAlgorithm switch
         {
             KeypointDetectionAlgorithm.Surf => SURF.Create(RtDataFormat.ToNumber(split[0]), RtDataFormat.ToNumberInt(split[1]), 
@@ -230,8 +234,59 @@ public static class KeypointDetectionAndRealign
             KeypointDetectionAlgorithm.Orb => ORB.Create(RtDataFormat.ToNumberInt(split[0]), RtDataFormat.ToNumberFloat(split[1]), 
                 RtDataFormat.ToNumberInt(split[2]), RtDataFormat.ToNumberInt(split[3]), RtDataFormat.ToNumberInt(split[4]), RtDataFormat.ToNumberInt(split[5]), 
                 ORBScoreType.Harris, RtDataFormat.ToNumberInt(split[6]), RtDataFormat.ToNumberInt(split[7])),
+            KeypointDetectionAlgorithm.IntensityMoment => null,
             _ => throw new ArgumentOutOfRangeException(nameof(keypointDetectionAlgorithm), keypointDetectionAlgorithm, null)
         };
+    }
+
+    /// <summary>
+    /// Detects with the given algorithm or, without one (intensity moments), takes each bright
+    /// contour of the Otsu-thresholded image as a keypoint at the centroid of its gray values,
+    /// described by the seven Hu moments of those values.
+    /// </summary>
+    private static void DetectAndCompute(Feature2D? feature2D, Mat image, out KeyPoint[] keyPoints, Mat descriptors)
+    {
+        if (feature2D != null)
+        {
+            feature2D.DetectAndCompute(image, null, out keyPoints, descriptors);
+            return;
+        }
+
+        using var binary = new Mat();
+        Cv2.Threshold(image, binary, 0, 255, ThresholdTypes.Binary | ThresholdTypes.Otsu);
+        Cv2.FindContours(binary, out var contours, out _, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
+        var points = new List<KeyPoint>();
+        var huMoments = new List<double[]>();
+        foreach (var contour in contours)
+        {
+            var box = Cv2.BoundingRect(contour);
+            using var mask = new Mat(box.Size, MatType.CV_8UC1, Scalar.All(0));
+            Cv2.DrawContours(mask, [contour], 0, Scalar.All(255), -1, offset: new Point(-box.X, -box.Y));
+            using var region = new Mat(image, box);
+            using var values = new Mat();
+            region.CopyTo(values, mask);
+            var moments = Cv2.Moments(values);
+            // A contour over only zero values has no centroid.
+            if (moments.M00 <= 0)
+            {
+                continue;
+            }
+
+            points.Add(new KeyPoint((float)(box.X + moments.M10 / moments.M00), (float)(box.Y + moments.M01 / moments.M00),
+                (float)Math.Sqrt(box.Width * box.Height)));
+            // Hu moments span many orders of magnitude, so they are compared on a log scale.
+            huMoments.Add(moments.HuMoments().Select(h => h == 0 ? 0 : -Math.Sign(h) * Math.Log10(Math.Abs(h))).ToArray());
+        }
+
+        keyPoints = points.ToArray();
+        descriptors.Create(huMoments.Count, 7, MatType.CV_32FC1);
+        for (var i = 0; i < huMoments.Count; i++)
+        {
+            for (var j = 0; j < 7; j++)
+            {
+                descriptors.Set(i, j, (float)huMoments[i][j]);
+            }
+        }
     }
 
     /// <summary>

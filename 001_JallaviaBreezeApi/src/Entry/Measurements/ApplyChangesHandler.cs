@@ -41,7 +41,9 @@ public static class ApplyChangesHandler
 		bool updatePredictionFiles = true,
 		bool updateThumbnails = true,
 		bool updateRootSpectrum = true,
-		bool useHardwareAcceleration = false)
+		bool useHardwareAcceleration = false,
+		bool reuse = false,
+		bool saveOnnxInputImages = false)
 	{
 		// Guard before anything else: the first measurement with raw data sets up the header,
 		// workflow, bands and max signal shared by every measurement in the list.
@@ -59,8 +61,8 @@ public static class ApplyChangesHandler
 		MaxSignal maxSignal = GetOrCalculateMaxSignal(firstMeasurement, rgbBands, isXray);
 		IntegrationTimes integrationTimes = new IntegrationTimes(firstMeasurement.MetaDataProperties.IntegrationTime());
 
-		using WorkflowInfo workflowInfo = new WorkflowInfo(measurements, rgbBands, maxSignal, visualization: true, fastFlatField: false, hyperOptimization: true, liveAverage: false, isXray: isXray)
-			{ UseHardwareAcceleration = useHardwareAcceleration, BandNames = rawHeader.BandNames };
+		using WorkflowInfo workflowInfo = new WorkflowInfo(measurements, rgbBands, maxSignal, xRayData: isXray)
+			{ LiveAverage = false, UseHardwareAcceleration = useHardwareAcceleration, SaveOnnxInputImages = saveOnnxInputImages, BandNames = rawHeader.BandNames };
 		
 		using RtFramePredictor predictor = new RtFramePredictor(
 			pManager,
@@ -81,6 +83,7 @@ public static class ApplyChangesHandler
 		// samples and average spectra.
 		predictor.AnalyseTree.Root.ChangeObjectMode(ObjectMode.ObjectShape, true);
 		predictor.AnalyseTree.Root.ChangeObjectMode(ObjectMode.Averages, true);
+		workflowInfo.OptimizerRgbBands = rgbBands.FromActual(predictor.Optimizer.ActualBandArray);
 
 		EvaluateWorker evaluateWorker = new EvaluateWorker(ResolutionFromMeasurement(MeasurementWithDataOrThrow(measurements)), new ExceptionHandlingThread.ThreadExceptionCallback(_ => false), predictor.WorkflowInfo);
 		RtModuleHolder holder = predictor.AverageHolder();
@@ -128,6 +131,9 @@ public static class ApplyChangesHandler
 				holder.SetAverageRtModule(null);
 				rootSpectrum = measurementRootSpectrum;
 			}
+
+			if (reuse)
+				predictor.SetMeasurementForReuse(measurement);
 
 			var indexText = $"{i++} of {measurements.Count}";
 			ApplyChangesToMeasurement(pManager, predictor, evaluateWorker, liveWriter, 
@@ -195,7 +201,10 @@ public static class ApplyChangesHandler
 			if (pManager.IsAborted())
 				break;
 
-			var outputFrames = predictor.Apply(chunk, references, pManager);
+			// The chunk holds its stacks until the thumbnail has read them; then those that no
+			// object measurement holds go back to their pools.
+			var outputFrames = new RtFrameStackList(chunk.Count);
+			predictor.Apply(chunk, references, pManager).ForEach(outputFrames.Add);
 			for (int i = 0; i < outputFrames.Count; i++)
 			{
 				var measurementEndInformation = measurementIdentification.ApplyFrameAndReturnMeasurementEnd(outputFrames[i]);
@@ -220,6 +229,7 @@ public static class ApplyChangesHandler
 
 			if (generateThumbnail)
 				liveWriter.AddFrames(outputFrames);
+			outputFrames.ReleaseFrameStacks();
 		}
 		
 		// Finish runs even after an abort or when no frames were added.
@@ -353,7 +363,7 @@ public static class ApplyChangesHandler
 
 		if (!isXray)
 		{
-			return MaxSignal.FromMaxValue(measurement, rgbBands, true);
+			return MaxSignal.FromMaxValue(measurement.RawFile.ReadFrames(), rgbBands, MaxSignal.MaxSignalRounding.CeilingUlp);
 		}
 
 		// X-ray data falls back to the full 16-bit range.

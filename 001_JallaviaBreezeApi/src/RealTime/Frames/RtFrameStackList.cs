@@ -54,13 +54,14 @@ public partial class RtFrameStackList : IEnumerable<RtFrameStack>
     }
 
     /// <summary>
-    /// Releases the frames of every stack and empties the list.
+    /// Lets go of every stack, releasing the frames of those no other list holds, and empties the
+    /// list.
     /// </summary>
     public void ReleaseFrameStacks()
     {
         foreach (var frameStack in _stacks)
         {
-            frameStack.ReleaseFrames();
+            frameStack.UnlockAndReleaseIfNoUsage();
         }
         _stacks.Clear();
     }

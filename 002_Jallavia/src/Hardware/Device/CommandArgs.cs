@@ -271,6 +271,12 @@ namespace Jallavia.Hardware.Device
 
                 try
                 {
+                    // Enums are parsed by name, which Convert.ChangeType cannot do.
+                    if (typeof(T).IsEnum)
+                    {
+                        return (T)Enum.Parse(typeof(T), val.ToString());
+                    }
+
                     var culture = CultureInfo.InvariantCulture;
                     return (T)Convert.ChangeType(val, typeof(T), culture);
                 }

@@ -10,18 +10,34 @@ using System.Collections.Generic;
 
 namespace Jallavia.Breeze.Api.MultiCamera.PostProcessing
 {
-    public class TransformMaskSpectrum
+    public class TransformCropSpectrum
     {
         /// <summary>
         /// Removes the listed band indexes from the measurement and from both references so that
         /// they stay the same shape; an empty Band list is not a no-op, because one empty entry is
         /// still parsed.
         /// </summary>
-        public static void TransformImages(IBreezeProgress progress, Measurement measurement, CommandArgs arguments)
+        public static void Mask(IBreezeProgress progress, Measurement measurement, CommandArgs arguments)
+        {
+            Mask(progress, measurement, GetBand(arguments.GetValueOrThrowException("Band")), "SpectrumMask");
+        }
+
+        /// <summary>
+        /// Keeps the bands from the first to the last index of the Band list, for example 2;5 keeps
+        /// bands 2, 3, 4 and 5, and removes the others as Mask does.
+        /// </summary>
+        public static void Crop(IBreezeProgress progress, Measurement measurement, CommandArgs arguments)
+        {
+            var band = GetBand(arguments.GetValueOrThrowException("Band"));
+            var bandCount = measurement.RawFile.ReadHeader().BandCount.Value;
+            var maskedBands = Enumerable.Range(0, bandCount).Where(b => b < band[0] || b > band[^1]).ToArray();
+            Mask(progress, measurement, maskedBands, "SpectrumCrop");
+        }
+
+        static void Mask(IBreezeProgress progress, Measurement measurement, int[] maskedBands, string transform)
         {
             var header = measurement.RawFile.ReadHeader();
             var bandNames = header.BandNames;
-            var maskedBands = GetBand(arguments.GetValueOrThrowException("Band"));
             if (maskedBands.Length > 0)
             {
                 progress.InfoText = "Applying mask to " + measurement.Name;
@@ -36,9 +52,9 @@ namespace Jallavia.Breeze.Api.MultiCamera.PostProcessing
                     Mask(progress, measurement.DarkReference, adjustedBandNames, bandKeeped);
                     Mask(progress, measurement.WhiteReference, adjustedBandNames, bandKeeped);
                 }
-                // The value recorded is the band count read before masking.
+                // The header is the one that masking changed, so this is the band count left.
                 measurement.MetaDataProperties.Add("Wavelength", header.BandCount.Value.ToString());
-                measurement.MetaDataProperties.Add("Transform", "SpectrumMask");
+                measurement.MetaDataProperties.Add("Transform", transform);
                 measurement.Save();
                 measurement.CleanUp();
             }

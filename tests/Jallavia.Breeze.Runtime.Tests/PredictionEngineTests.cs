@@ -1,0 +1,172 @@
+using System.Runtime.CompilerServices;
+using Jallavia.Breeze.Api;
+using Jallavia.Breeze.Api.Entry;
+using Jallavia.Breeze.Api.Entry.Measurements;
+using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
+using Jallavia.Breeze.Api.Entry.Workflows;
+using Jallavia.Breeze.Api.Frames;
+using Jallavia.Breeze.Api.RealTime;
+using Jallavia.Breeze.Api.RealTime.Evaluate;
+using Jallavia.Breeze.Api.RealTime.Frames;
+using Jallavia.Breeze.Api.RealTime.Segmentation.Spatial;
+using Jallavia.Breeze.Api.RealTime.Strategy;
+using Jallavia.Breeze.Api.Util;
+using Jallavia.Breeze.Api.Util.Image;
+using Jallavia.Breeze.Api.Util.License;
+using Jallavia.Breeze.Api.Util.References;
+using Jallavia.Breeze.Api.Util.Type;
+using Jallavia.Hardware.Device.Devices.Cameras;
+using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
+
+namespace Jallavia.Breeze.Runtime.Tests;
+
+/// <summary>
+/// The evaluation hook is static, so these tests run alone.
+/// </summary>
+[CollectionDefinition(nameof(PredictionEngineTests), DisableParallelization = true)]
+public class PredictionEngineCollection;
+
+[Collection(nameof(PredictionEngineTests))]
+public class PredictionEngineTests : IDisposable
+{
+    private const int Width = 8, Bands = 4;
+    private readonly string _folder = Directory.CreateTempSubdirectory("breeze-engine").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    private static string Workspace([CallerFilePath] string source = "") =>
+        Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "003_JallaviaBreezeRuntime", "workspace");
+
+    private RtWorkflow Workflow(string graph, string settings = "", string analyses = "")
+    {
+        var file = Path.Combine(_folder, "workflow.xml");
+        File.WriteAllText(file, $"""
+            <workflow id="w1" name="Objects"><settings {settings}/><analyses>{analyses}</analyses>
+            <graph type="evaluation"><function type="None">{graph}</function></graph></workflow>
+            """);
+        var workflow = new RtWorkflow(file);
+        MasterCache.Instance.SetMasterCacheInterface(workflow);
+        return workflow;
+    }
+
+    private static RtFramePredictor Predictor(RtWorkflow workflow) => new(BreezeProgressImpl.CreateEmpty(), workflow,
+        new WorkflowInfo(false, new FieldOfView(4), new LineWidth(Width), new BandCount(Bands), new MaxSignal(4095)),
+        new BandCount(Bands), new LineWidth(Width), BandNames.FromIndex(Bands), new RgbBands(0, 1, 2), new MaxSignal(4095),
+        new IntegrationTime.IntegrationTimes(null), null, 1, null);
+
+    /// <summary>
+    /// Camera lines numbered from 100, 'x' a pixel of 1000 in every band, '.' one of 0.
+    /// </summary>
+    private static List<RawFrame> Lines(params string[] rows) => rows.Select((row, line) =>
+    {
+        var frame = RawHelper.CreateFrame(DataSize.Short, new BandCount(Bands), new LineWidth(Width), BandNames.FromIndex(Bands));
+        frame.PixelLine = new PixelLineWithTimestamp(100 + line);
+        for (var b = 0; b < Bands; b++)
+            for (var p = 0; p < Width; p++)
+                frame[b, p] = row[p] == 'x' ? 1000 : 0;
+        return frame;
+    }).ToList();
+
+    [Fact]
+    public void MeasurementsEndByLengthAndLetGoOfTheirLinesWhenHandedOn()
+    {
+        var stacks = Lines(Enumerable.Repeat("........", 7).ToArray()).Select(frame => new RtFrameStack(frame)).ToList();
+        var identification = new RtObjectIdentification(new RtWorkflow(), new WorkflowInfo(), new ByLengthMeasurementStrategy(3));
+
+        var ends = stacks.Select(identification.ApplyFrameAndReturnMeasurementEnd).ToList();
+
+        Assert.Equal(new[] { false, false, true, false, false, true, false }, ends.Select(e => e.MeasurementEnded));
+        Assert.Equal((3, 100L, 103L), (ends[2].FrameStackList!.Count, ends[2].FrameNumber, ends[5].FrameNumber));
+        Assert.Equal(new RtRectangle(0, 0, Width, 3), ends[2].BaseArea!.BoundingBox);
+        // The line after the last end is held until the measurement is ended by force.
+        var last = identification.EndMeasurement();
+        Assert.Equal((1, 106L), (last.FrameStackList!.Count, last.FrameNumber));
+        ends[2].FrameStackList!.ReleaseFrameStacks();
+        Assert.Null(stacks[0].CameraFrame);
+
+        // A measurement without end holds no lines.
+        var endless = new RtObjectIdentification(new RtWorkflow(), new WorkflowInfo(), new ByLengthMeasurementStrategy(-1));
+        Assert.DoesNotContain(stacks.Skip(3), s => endless.ApplyFrameAndReturnMeasurementEnd(s).MeasurementEnded);
+        Assert.False(endless.EndMeasurement().MeasurementEnded);
+    }
+
+    [Fact]
+    public void AnObjectIsCutFromItsFirstToItsLastLineWithSamplesAndEvaluated()
+    {
+        var workflow = Workflow("""
+            <function type="IntensitySegmentation" id="s1"><param name="min">500</param><param name="max">5000</param>
+            <param name="minarea">3</param><function type="DefaultSegmentationPort"/></function>
+            """);
+        using var predictor = Predictor(workflow);
+        var identification = new RtObjectIdentification(workflow, predictor.WorkflowInfo, new ByObjectParallelIdentificationMeasurementStrategy());
+
+        var ends = Lines("........", "xx......", "........", "...xxx..", "..xxxx..", "........", "......xx")
+            .Select(line => identification.ApplyFrameAndReturnMeasurementEnd(predictor.Apply([line], new RtReference())[0]))
+            .ToList();
+
+        // The two pixels of line 1 are fewer than the minimum area; lines 3 and 4 are the object.
+        var end = Assert.Single(ends, e => e.MeasurementEnded);
+        Assert.Same(end, ends[5]);
+        Assert.Equal((2, 103L), (end.FrameStackList!.Count, end.FrameNumber));
+
+        WorkflowEvaluation? evaluation = null;
+        new EvaluateJob(new RtFramesAndRefs(end.FrameStackList, (WhiteReference)null!, (DarkReference)null!), end.BaseArea!,
+            end.FrameNumber, e => evaluation = e).DoJob(new Resolution(0.5f), predictor.WorkflowInfo);
+
+        Assert.True(evaluation!.FoundSamples);
+        var sample = Assert.Single(evaluation.RootSample.ChildList);
+        Assert.Equal(("s1", 103L, 105L), (sample.SegmentationId, sample.StartLine, sample.EndLine));
+        Assert.Equal((7, 0.5f), (sample.SpatialObject.Count, sample.SpatialObject.Resolution));
+    }
+
+    [Fact]
+    public void TheTestHookFailsTheNextEvaluationOnce()
+    {
+        var evaluation = new WorkflowEvaluation(new FunctionTreeNode(), new Resolution(1), null);
+        var framesAndRefs = new RtFramesAndRefs(new RtFrameStackList(), (WhiteReference)null!, (DarkReference)null!);
+        var area = new SpatialRectangleObject(0, 0, Width, 1);
+
+        WorkflowEvaluation.IntegrationTestThrowNpeOnNext = true;
+
+        Assert.Throws<NullReferenceException>(() => evaluation.Analyse(framesAndRefs, 0, area));
+        evaluation.Analyse(framesAndRefs, 0, area);
+        Assert.False(evaluation.FoundSamples);
+    }
+
+    [Fact]
+    public void BreezeApiRefusesToPredictWithoutAVerifiedLicence()
+    {
+        Assert.Throws<BreezeLicense.LicenseException>(() => new BreezeApi(new BreezeLicense(), new RtWorkflow(),
+            new WorkflowInfo(), _ => { }, null, 0, _ => { }));
+    }
+
+    [Fact]
+    public void ApplyingChangesToTheExampleMeasurementSavesTheObjectItFinds()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_folder, "scan")).FullName;
+        foreach (var file in Directory.GetFiles(Path.Combine(Workspace(), "Data", "Simulator")))
+        {
+            File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+        }
+        var workflow = Workflow("""
+            <function type="ModelExpressionSegmentation" id="s1"><param name="analyse">a1</param><param name="expression">INDEX&gt;0.5</param>
+            <function type="DefaultSegmentationPort"><function type="Function" id="d1"><param name="analyse">a1</param>
+            <param name="expression"><expression>(B800 - B650) / (B800 + B650)</expression></param></function></function></function>
+            """, "convertto=\"None\" segmentationlevel=\"1\"", """
+            <analyse id="a1" name="Index" method="QuantificationExpression" version="1"><property id="p1" name="Index" min="-1" max="1"/>
+            <model bands="500;530;560;590;620;650;680;710;740;770;800;830;860;890;920;950"/></analyse>
+            """);
+
+        ApplyChangesHandler.Perform(BreezeProgressImpl.CreateEmpty(), [new Measurement(workflow, folder)]);
+
+        // The object cut from lines 10 to 29 is a child of the measurement, and the vegetation
+        // found in it (columns 8 to 23) is its object.
+        var saved = new Measurement(folder, workflow);
+        var cut = Assert.Single(saved.RootSample.ChildList);
+        var found = Assert.Single(cut.ChildList);
+        Assert.Equal("s1", found.SegmentationId);
+        Assert.Equal(16, found.SamplePath.GetAverageProfile()!.Length);
+        Assert.InRange(found.DescriptorHolder["d1"], 0.5f, 1f);
+        Assert.True(File.Exists(saved.ThumbnailFile()));
+    }
+}
