@@ -165,6 +165,13 @@ public class ReferenceTests : IDisposable
         AssertAverage(reloaded.GetWhiteReference(1), 1, false);
         Assert.Equal(handler.GetDarkReference(0)!.File, reloaded.GetDarkReference(0)!.File);
 
+        // Taken references are assessed; a value at the max signal makes one an Error.
+        var white = handler.GetWhiteReference(1)!;
+        Assert.Equal(SpectralReferenceQuality.ReferenceState.Ok, white.Quality!.State);
+        Assert.Equal(8, white.Quality.CreateResultFields().Length);
+        white.AssessQuality(new MaxSignal(white.Quality.MaxValues.Max));
+        Assert.Equal(SpectralReferenceQuality.ReferenceState.Error, white.Quality.State);
+
         // Memory references are set but not written.
         handler.TakeDarkReference(null, cameras[1], ReferenceHandler.ReferenceAction.Memory);
         Assert.Null(handler.GetDarkReference(1)!.File);

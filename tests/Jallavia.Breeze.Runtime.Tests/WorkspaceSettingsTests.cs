@@ -4,6 +4,7 @@ using Jallavia.Breeze.Api.RealTime;
 using Jallavia.Breeze.Api.Settings;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Runtime.TestSampleMover;
+using Jallavia.Breeze.Runtime.Workspace;
 using Jallavia.Breeze.Runtime.Workspace.Settings;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
@@ -48,6 +49,10 @@ public class WorkspaceSettingsTests : IDisposable
         var measurement = new MeasurementSettings(Properties);
         Assert.Equal((7, 100, true, TimeSpan.Zero), (measurement.RuntimeQueueSize, measurement.WhiteReferenceFrames, measurement.UsePipelineRateKeeper, measurement.DarkReferenceValid));
     }
+
+    [Fact]
+    public void WorkspaceWithoutBreezePropertiesIsRefused() =>
+        Assert.Throws<WorkspaceInformationException>(() => new DefaultWorkspace(new WorkspacePath(_workspace), false));
 
     [Fact]
     public void MeasurementSettingsSetAtRunTimeStayUntilTheFileChanges()
