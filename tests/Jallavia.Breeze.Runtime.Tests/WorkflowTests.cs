@@ -43,6 +43,12 @@ public class WorkflowTests : IDisposable
         Assert.Equal(("p1", -1f, 1f), (property.Uid, property.Min, property.Max));
         Assert.Equal(["a1_p1"], analyse.PropertyFactors.GetVariableNames(analyse));
 
+        // The tree: the expression descriptor under the root, with its parameters.
+        var descriptor = workflow.AnalyseTree.GetNodeById("d1");
+        Assert.Same(workflow.AnalyseTree.Root, descriptor.Parent);
+        Assert.Equal("a1", descriptor.Function.GetParameterByName("analyse").ValueStr);
+        Assert.Equal("1", descriptor.Function.GetParameterByName("max").ValueStr);
+
         // The model keeps the bands it was made for: the example camera's sixteen bands pass, others fail.
         var bands = "500;530;560;590;620;650;680;710;740;770;800;830;860;890;920;950";
         analyse.ModelParameters.AssertCompatible(analyse, new BandCount(16), Bands(bands));
