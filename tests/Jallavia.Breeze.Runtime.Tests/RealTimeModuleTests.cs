@@ -7,7 +7,14 @@ using Jallavia.Breeze.Api.RealTime.Holder;
 using Jallavia.Breeze.Api.RealTime.Module;
 using Jallavia.Breeze.Api.RealTime.Worker;
 using Jallavia.Breeze.Api.Util.Matrix;
+using Jallavia.Breeze.Api.Entry.Workflows;
+using Jallavia.Breeze.Api.Frames;
+using Jallavia.Breeze.Api.Util;
+using Jallavia.Breeze.Api.Util.Raw;
+using Jallavia.Breeze.Api.Util.References;
 using Jallavia.Breeze.Api.Util.Type;
+using Jallavia.Hardware.Device.Devices.Cameras;
+using static Jallavia.Breeze.Api.Util.Measure.SpectralReference;
 
 namespace Jallavia.Breeze.Runtime.Tests;
 
@@ -40,6 +47,29 @@ public class RealTimeModuleTests
         pls.Apply(x, y, 0, 0);
 
         Assert.Equal([2 + 2 - 1, 2, 0 + 0 - 3, 6], y.Data);
+    }
+
+    private static RawFrame Frame(float value)
+    {
+        var frame = RawHelper.CreateFrame(DataSize.Short, new BandCount(2), new LineWidth(4), BandNames.FromIndex(2));
+        for (var i = 0; i < 8; i++) frame[i / 4, i % 4] = value;
+        return frame;
+    }
+
+    [Fact]
+    public void PredictorConvertsRawFramesWithTheReferencesToReflectanceThenAbsorbance()
+    {
+        var info = new WorkflowInfo(true, new FieldOfView(4), new LineWidth(4), new BandCount(2), new MaxSignal(4095))
+            { ConvertTo = RtWorkflow.ReferenceConvertTo.Absorbance };
+        using var predictor = new RtFramePredictor(BreezeProgressImpl.CreateEmpty(), new RtWorkflow(), info, new BandCount(2),
+            new LineWidth(4), BandNames.FromIndex(2), new RgbBands(0, 1, 1), new MaxSignal(4095),
+            new IntegrationTime.IntegrationTimes(null), null, 1, null);
+
+        var stack = predictor.Apply([Frame(600)], new RtReference(new WhiteReference([Frame(1100)]), new DarkReference([Frame(100)])))[0];
+
+        // (600 - 100) / (1100 - 100) = 0.5, and -log10(0.5) = 0.30103.
+        Assert.All(Enumerable.Range(0, 8).Select(i => stack.ReflectanceFrame![i / 4, i % 4]), v => Assert.Equal(0.5f, v, 4));
+        Assert.All(Enumerable.Range(0, 8).Select(i => stack.AbsorbanceFrame![i / 4, i % 4]), v => Assert.Equal(0.30103f, v, 4));
     }
 
     [Fact]

@@ -30,9 +30,31 @@ namespace Jallavia.Breeze.Api.RealTime
 
             RawHolder = new RtRawModuleHolder(bandCount, lineWidth, bandNames, maxSignal, chunks, Blocks,
                 workflowInfo.KeepRawFramesInPool(workflow));
+            // With references the raw frames are converted first (reflectance, then absorbance when
+            // asked for, or radiance); the workflow's holders work on the last conversion.
+            RtModuleHolder parent = RawHolder;
+            var convertTo = workflowInfo.GetConvertTo();
+            if (convertTo is RtWorkflow.ReferenceConvertTo.Reflectance or RtWorkflow.ReferenceConvertTo.Absorbance
+                or RtWorkflow.ReferenceConvertTo.Radiance)
+            {
+                var keepInPool = workflow.HasSegmentation;
+                RtModuleHolder radRef = convertTo == RtWorkflow.ReferenceConvertTo.Radiance
+                    ? new RtRadianceModuleHolder(bandCount, lineWidth, bandNames, maxSignal, workflowInfo, referenceHandler!,
+                        chunks, Blocks, keepInPool, workflow, integrationTimes)
+                    : new RtReflectanceModuleHolder(bandCount, lineWidth, bandNames, maxSignal, workflowInfo, referenceHandler!,
+                        chunks, Blocks, keepInPool, workflow, integrationTimes);
+                parent.Holders.Add(radRef);
+                parent = radRef;
+                if (convertTo == RtWorkflow.ReferenceConvertTo.Absorbance)
+                {
+                    var absorbance = new RtAbsorbanceModuleHolder(bandCount, lineWidth, bandNames, chunks, Blocks, keepInPool, 300);
+                    parent.Holders.Add(absorbance);
+                    parent = absorbance;
+                }
+            }
             foreach (var holder in new RtWorkflowHelper(pManager, this))
             {
-                RawHolder.Holders.Add(holder);
+                parent.Holders.Add(holder);
             }
             AddToHolderList(RawHolder);
 

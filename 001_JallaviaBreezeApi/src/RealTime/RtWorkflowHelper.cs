@@ -39,7 +39,7 @@ namespace Jallavia.Breeze.Api.RealTime
             var tree = predictor.Workflow?.AnalyseTree;
             // The tree is used only when the workflow has one and UseAnalyseTree is set. Otherwise
             // a default tree is installed, so AnalyseTree is never left null.
-            if (tree != null && predictor.WorkflowInfo.UseAnalyseTree)
+            if (tree?.Root != null && predictor.WorkflowInfo.UseAnalyseTree)
             {
                 // With CloneAnalyseTree the copy is walked and initialised. Info and predictor
                 // both point at the tree that is walked.

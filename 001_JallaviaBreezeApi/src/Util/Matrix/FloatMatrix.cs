@@ -126,7 +126,8 @@ namespace Jallavia.Breeze.Api.Util.Matrix
 
         public FloatMatrix Divi(float value)
         {
-            Matrix.Divide(value, Matrix);
+            // Element by element, so dividing by zero gives infinity or NaN as float division does.
+            Matrix.MapInplace(v => v / value);
             return this;
         }
 
