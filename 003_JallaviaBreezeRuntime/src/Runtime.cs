@@ -978,6 +978,9 @@ namespace Jallavia.Breeze.Runtime {
         /// </summary>
         protected virtual void Dispose(bool disposing) {
             if (!_isDisposed) {
+                // Marked first: Exit disposes on its own task and Program disposes again once the
+                // token is cancelled, so a second call must not run the steps again.
+                _isDisposed = true;
                 if (disposing) {
                     try {
                         StopPredict();
@@ -1004,8 +1007,6 @@ namespace Jallavia.Breeze.Runtime {
                         ConsoleUtil.ExitWithFatalException(Logger, e, "Runtime.Dispose");
                     }
                 }
-
-                _isDisposed = true;
             }
         }
 

@@ -59,13 +59,12 @@ public class RegisteredDeviceTests
         var tray = new TestSampleMoverTray();
         tray.Initialize(new CommandArgs());
 
-        // The simulated move waits on a millisecond timer that can end up to 1 ms (1 unit here) early.
         tray.Move(10, MotorDriveMode.Absolute, MotorDirection.Forward, 1000, Time.TenSeconds);
-        Assert.Equal(10f, tray.Position, 1f);
+        Assert.Equal(10f, tray.Position, 0.01f);
         tray.Move(5, MotorDriveMode.Relative, MotorDirection.Forward, 1000, Time.TenSeconds);
-        Assert.Equal(15f, tray.Position, 1f);
+        Assert.Equal(15f, tray.Position, 0.01f);
         tray.Move(40, Enum.Parse<MotorDriveMode>("Homing"), MotorDirection.Forward, 1000, Time.TenSeconds);
-        Assert.Equal(0f, tray.Position, 1f);
+        Assert.Equal(0f, tray.Position);
 
         // 100 units at 20 per second take five seconds; Stop ends the move where the tray is.
         var move = Task.Run(() => tray.Move(100, MotorDriveMode.Absolute, MotorDirection.Forward, 20, Time.TenSeconds));

@@ -98,7 +98,7 @@ public class WorkspaceSettingsTests : IDisposable
         tray.Initialize(new CommandArgs(new Dictionary<string, string> { ["MaxSpeedMm"] = "1000" }));
         mover.Motors.Add(tray);
         Assert.Equal("at 40", mover.TakeWhiteReference(progress, camera, () => "at " + tray.Position));
-        Assert.Equal(0f, tray.Position, 1f);
+        Assert.Equal(0f, tray.Position);
     }
 
     [Fact]

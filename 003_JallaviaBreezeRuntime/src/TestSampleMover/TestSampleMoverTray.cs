@@ -163,6 +163,8 @@ public class TestSampleMoverTray : MotorDriver
             {
             }
 
+            // The millisecond timer can end the wait early; the move returns once it is done.
+            SpinWait.SpinUntil(() => !IsRunning);
             _ = Position;
         }
 
