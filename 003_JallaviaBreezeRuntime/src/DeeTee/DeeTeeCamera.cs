@@ -175,8 +175,8 @@ namespace Jallavia.Breeze.Runtime.DeeTee
                 }
             }
             
-            // The local command port defaults to the port announced in the ack but can be
-            // overridden; the remote side always uses the ack's port.
+            // The client listens on the port announced in the ack and sends to CommandPort, which
+            // defaults to that port (the simulated server listens on its own CommandPort).
             var commandPort = arguments.GetValueInt("CommandPort", ackPack.CommandPort);
             
             // Default heartbeat set as max low values

@@ -115,12 +115,11 @@ public class EventTcpClient(Action<Exception> errorHandler, EventServerOptions e
                     {
                         if (_tcpClient != null)
                         {
-                            // Incoming data is never read, so once anything arrives this check
-                            // stays true and the loop spins while holding the lock without
-                            // sleeping.
+                            // Incoming data is not used; it is read and dropped so that the
+                            // check below sees only a closed connection.
                             if (_tcpClient.Available > 0)
                             {
-                                continue;
+                                _tcpClient.Client.Receive(new byte[_tcpClient.Available]);
                             }
                             // A socket readable with no data pending means the peer closed the
                             // connection.

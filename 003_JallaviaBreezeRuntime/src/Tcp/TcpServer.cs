@@ -129,7 +129,8 @@ public abstract class TcpServer<T> : IDisposable
             }
         }
 
-        SendQueue.Clear();
+        // Under the client lock, as a closing client's RemoveClient changes the same client list.
+        lock (_connectedClients) SendQueue.Clear();
 
 
         // Rethrows (wrapped) any socket error that ended the listener, so Stop can throw; Dispose

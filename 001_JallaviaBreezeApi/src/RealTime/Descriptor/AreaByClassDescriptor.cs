@@ -1,3 +1,4 @@
+using Jallavia.Breeze.Api.Entry.Factors.Category;
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
@@ -31,7 +32,9 @@ public class AreaByClassDescriptor : AbstractDescriptor
     public override void Init(RtWorkflow workflow, WorkflowInfo workflowInfo, FunctionTreeNode node, RtModuleHolder holder)
     {
         base.Init(workflow, workflowInfo, node, holder);
-        _classIndex = _classParameter.GetCatClass(node)?.ValueIdx ?? -1;
+        // The classifier is a descriptor of the child objects, below a sibling segmentation.
+        var classifier = node.Parent!.GetDescriptorNodes(false, true).FirstOrDefault(d => d.Id == _idParameter.Id);
+        _classIndex = _classParameter.GetCatClass(classifier?.Factor as CategoryFactor)?.ValueIdx ?? -1;
     }
 
     public override float[] Perform(DescriptorTreeNode node, Sample sample, RtFramesAndRefs framesAndRefs, ISpatialObject spatialObject)

@@ -20,7 +20,7 @@ public class UdpServer : UdpBase {
         if (IsMulticast(_endPoint.Address)) {
             JoinMulticastGroup(_endPoint.Address);
         }
-        Connect(_endPoint);
+        // Not connected: a connected socket streaming to one host fails once that host has no reader yet.
         Client.SendBufferSize = packetSize;
     }
 
@@ -46,7 +46,7 @@ public class UdpServer : UdpBase {
 
 
     public void MulticastData(byte[] data) {
-        Send(data, data.Length);
+        Send(data, data.Length, _endPoint);
     }
 
     public static UdpServer MulticastAddress(int port, string address) {

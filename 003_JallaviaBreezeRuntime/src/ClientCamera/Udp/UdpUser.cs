@@ -90,7 +90,7 @@ public class UdpUser : UdpBase {
     }
 
     public void Send(byte[] message) {
-        Send(message, message.Length);
+        Send(message, message.Length, _ipEndPoint);
     }
 
 

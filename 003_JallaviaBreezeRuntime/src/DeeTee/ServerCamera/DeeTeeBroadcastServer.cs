@@ -13,13 +13,11 @@ public class DeeTeeBroadcastServer : IDisposable
     private readonly DeeTeeCommandServer deeTeeCommandServer;
 
     private readonly int sendPort;
-    private readonly int commandPort;
 
-    public DeeTeeBroadcastServer(int port, int sendPort, DeeTeeCommandServer deeTeeCommandServer, int commandPort)
+    public DeeTeeBroadcastServer(int port, int sendPort, DeeTeeCommandServer deeTeeCommandServer)
     {
         _udpClient = new UdpClient();
         _udpClient.Client.Bind(new IPEndPoint(IPAddress.Loopback, port));
-        this.commandPort = commandPort;
         this.deeTeeCommandServer = deeTeeCommandServer;
         this.sendPort = sendPort;
     }
@@ -31,8 +29,9 @@ public class DeeTeeBroadcastServer : IDisposable
         // Any datagram on the port counts as discovery; its content is ignored.
         await _udpClient.ReceiveAsync();
 
-        // Advertises the local command port and stream port 4001 that the simulated camera uses.
-        var broadCastAckPacket = new BroadcastAckPacket("FEEDFACE", "127.0.0.1", (short)commandPort, 4001);
+        // Advertises port 3000, which the client binds and the heartbeats go to (the server itself
+        // listens on its CommandPort), and stream port 4001 that the simulated camera uses.
+        var broadCastAckPacket = new BroadcastAckPacket("FEEDFACE", "127.0.0.1", 3000, 4001);
         var sendBytes = broadCastAckPacket.ToBytes();
 
         _udpClient.Send(sendBytes, sendBytes.Length, "127.0.0.1", sendPort);

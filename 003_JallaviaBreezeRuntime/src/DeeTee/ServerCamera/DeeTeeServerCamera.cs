@@ -30,7 +30,7 @@ public class DeeTeeServerCamera : IDisposable
         // Streams to a fixed local port 4001, matching the address in the broadcast
         // acknowledgement.
         StreamServer = new DeeTeeStreamServer("127.0.0.1", 4001, Camera, OnError, packetSize);
-        BroadcastServer = new DeeTeeBroadcastServer(broadCastPort, broadCastSendPort, CommandServer, commandPort);
+        BroadcastServer = new DeeTeeBroadcastServer(broadCastPort, broadCastSendPort, CommandServer);
         // Servers start from the constructor, so the instance is live once constructed.
         Start();
     }

@@ -33,7 +33,7 @@ public class DeeTeeStreamServer
         _camera = camera;
         _errorEventHandler = errorEventHandler;
         _udpUser = new UdpUser(ipAddress, port);
-        _udpUser.Connect(ipAddress, port);
+        // Not connected: on one machine a connected socket fails once the client is not yet listening.
         _logger.Info($"Starting stream server to {ipAddress}:{port}");
         _packetSize = packetSize;
         // Two bytes per pixel times DataSize; sent in the leader header as the client's line-size

@@ -10,7 +10,7 @@ public enum Interleave
     Bsq = 3,
     BsqCol = 4,
     App = 5,
-    BAND = 6,
+    BAND = Bil,
     BIL = Bil,
     BIP = Bip,
     BSQ = Bsq,
