@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using Jallavia.Breeze.Api;
 using Jallavia.Breeze.Api.Entry;
 using Jallavia.Breeze.Api.Entry.Measurements;
+using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Frames;
@@ -13,6 +14,7 @@ using Jallavia.Breeze.Api.RealTime.Strategy;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Image;
 using Jallavia.Breeze.Api.Util.License;
+using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Breeze.Api.Util.References;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Hardware.Device.Devices.Cameras;
@@ -117,6 +119,42 @@ public class PredictionEngineTests : IDisposable
         var sample = Assert.Single(evaluation.RootSample.ChildList);
         Assert.Equal(("s1", 103L, 105L), (sample.SegmentationId, sample.StartLine, sample.EndLine));
         Assert.Equal((7, 0.5f), (sample.SpatialObject.Count, sample.SpatialObject.Resolution));
+    }
+
+    [Fact]
+    public void ExampleWorkflowGivesItsIndexPerPixelAndTheObjectCarriesItsDescriptor()
+    {
+        var file = Path.Combine(_folder, "example.xml");
+        File.Copy(Path.Combine(Workspace(), "Data", "Runtime", "ExampleIndex.xml"), file);
+        var workflow = new RtWorkflow(file);
+        MasterCache.Instance.SetMasterCacheInterface(workflow);
+        var bands = BandNames.FromSemiColonSeparatedWavelengthList(string.Join(";", Enumerable.Range(0, 16).Select(i => 500 + 30 * i)));
+        var info = new WorkflowInfo(false, new FieldOfView(2), new LineWidth(2), new BandCount(16), bands, new RgbBands(0, 1, 2), new MaxSignal(4095));
+        using var predictor = new RtFramePredictor(BreezeProgressImpl.CreateEmpty(), workflow, info, new BandCount(16), new LineWidth(2),
+            bands, new RgbBands(0, 1, 2), new MaxSignal(4095), new IntegrationTime.IntegrationTimes(null), null, 2, null);
+
+        // B650 is band 5 and B800 band 10: pixel 0 gives (300 - 100) / 400 = 0.5, pixel 1 (300 - 200) / 500 = 0.2.
+        var lines = Enumerable.Range(0, 2).Select(line =>
+        {
+            var frame = RawHelper.CreateFrame(DataSize.Short, new BandCount(16), new LineWidth(2), bands);
+            frame.PixelLine = new PixelLineWithTimestamp(line);
+            (frame[5, 0], frame[10, 0], frame[5, 1], frame[10, 1]) = (100, 300, 200, 300);
+            return frame;
+        }).ToList();
+        var stacks = predictor.Apply(lines, new RtReference());
+        var index = stacks[0].ModelFrame("a1")!;
+        Assert.Equal((0.5f, 0.2f), (MathF.Round(index[0, 0], 4), MathF.Round(index[0, 1], 4)));
+
+        var identification = new RtObjectIdentification(workflow, info, new ByLengthMeasurementStrategy(2));
+        var end = stacks.Select(identification.ApplyFrameAndReturnMeasurementEnd).ToList()[^1];
+        WorkflowEvaluation? evaluation = null;
+        new EvaluateJob(new RtFramesAndRefs(end.FrameStackList!, (WhiteReference)null!, (DarkReference)null!), end.BaseArea!,
+            end.FrameNumber, e => evaluation = e).DoJob(new Resolution(1), info);
+        var nodes = predictor.AnalyseTree.GetDescriptorNodes(workflow.SegmentationLevel, false);
+        var predictionObject = new PredictionObject(0, evaluation!.RootSample, end.FrameStackList!, nodes, false, false);
+        // The object's index is that of its average spectrum: (300 - 150) / 450.
+        var descriptor = Assert.Single(predictionObject.ValueDescriptors);
+        Assert.Equal(1 / 3f, descriptor.Value, 4);
     }
 
     [Fact]
