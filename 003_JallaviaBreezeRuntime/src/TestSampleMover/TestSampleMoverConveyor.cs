@@ -14,6 +14,7 @@ public class TestSampleMoverConveyor : BaseConveyor
 {
     float _maxSpeedMn = 500;
     float _position;
+    Task? _belt;
 
     public override string GetName()
     {
@@ -22,14 +23,15 @@ public class TestSampleMoverConveyor : BaseConveyor
 
     public override void Initialize(CommandArgs arguments)
     {
-        _maxSpeedMn = arguments.GetValueFloat("MaxSpeedMn", _maxSpeedMn);
+        _maxSpeedMn = arguments.GetValueFloat("MaxSpeedMm", _maxSpeedMn);
     }
 
     public override float MaxSpeedMm => _maxSpeedMn;
 
     public override float Position => _position;
 
-    protected override void StopBelt() { }
+    // Waits for the belt task to end, so a following move does not run two belts.
+    protected override void StopBelt() => _belt?.Wait();
 
     public override void AddSpecificProperties(MetaDictionary dictionary)
     {
@@ -43,7 +45,7 @@ public class TestSampleMoverConveyor : BaseConveyor
     protected override void RunBelt(double speed)
     {
         var direction = MotorDirection.Forward; // Only simulate forwards direction for now
-        Task.Run(() =>
+        _belt = Task.Run(() =>
         {
             var rateKeeper = new RateKeeper(100, true, true);
             // Step per tick is speed/100, so at the 100 Hz rate keeper speed 100 gives about 100

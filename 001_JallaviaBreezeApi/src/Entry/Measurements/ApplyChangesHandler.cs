@@ -91,7 +91,8 @@ public static class ApplyChangesHandler
 		// is a fixed pool with live averaging on; otherwise averageRtModule stays null and no
 		// spectrum is computed.
 		bool addMeasurementMetaData = updateMeasurementXmls && holder.IsFixedPool && predictor.WorkflowInfo.LiveAverage;
-		MeasurementImageWriter.Live liveWriter = new MeasurementImageWriter.Live(
+		// Each measurement gets its own thumbnail writer, so one thumbnail holds only its frames.
+		Func<MeasurementImageWriter.Live> newLiveWriter = () => new MeasurementImageWriter.Live(
 			rawHeader.LineWidth, 
 			workflowInfo.OptimizerRgbBands,
 			workflowInfo.MaxSignalForVisualization,
@@ -136,7 +137,7 @@ public static class ApplyChangesHandler
 				predictor.SetMeasurementForReuse(measurement);
 
 			var indexText = $"{i++} of {measurements.Count}";
-			ApplyChangesToMeasurement(pManager, predictor, evaluateWorker, liveWriter, 
+			ApplyChangesToMeasurement(pManager, predictor, evaluateWorker, newLiveWriter(), 
 				averageRtModule, measurement, rootSpectrum, 
 				updateMeasurementXmls, updatePredictionFiles, updateThumbnails, indexText, maxSignal);
 			pManager.IncStepGroup();

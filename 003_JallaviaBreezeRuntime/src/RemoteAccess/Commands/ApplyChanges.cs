@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Jallavia.Breeze.Api.Entry;
 using Jallavia.Breeze.Api.Entry.Measurements;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.ErrorHandling;
@@ -23,6 +24,7 @@ namespace Jallavia.Breeze.Runtime.RemoteAccess.Commands
             var setup = JsonSerializer.Deserialize<ApplyChangesCommand>(arguments.JsonLine);
             Logger.Info("Starting");
             var workflow = new RtWorkflow(setup.XmlFile);
+            MasterCache.Instance.SetMasterCacheInterface(workflow);
             var p = new PerformanceLogger();
             var progress = arguments.ProgressManager;
             List<Measurement> loadedMeasurements;

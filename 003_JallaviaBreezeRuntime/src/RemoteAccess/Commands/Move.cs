@@ -12,8 +12,8 @@ public class Move : CommandDelayedResult
     public override CommandResult Execute(CommandArgs args, Runtime runtime)
     {
         string motorId = args.GetValueOrThrowException("MotorId");
-        // The lookup happens before the license check, but a missing motor is only reported after
-        // the license is asserted.
+        // The lookup happens before the license check and throws for an unknown motor, so that is
+        // reported before the license.
         MotorDriver? motor = runtime.GetInitializedMotor(motorId);
         runtime.AssertLicense();
 

@@ -1,3 +1,4 @@
+using Jallavia.Breeze.Api.Entry;
 using Jallavia.Breeze.Api.Entry.Measurements;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.ErrorHandling;
@@ -13,6 +14,7 @@ internal class ReRender : CommandDelayedResult
     public override CommandResult Execute(CommandArgs arguments, Runtime runtime)
     {
         var rtWorkflow = new RtWorkflow(arguments.GetValueOrThrowException("XmlFile"), 0);
+        MasterCache.Instance.SetMasterCacheInterface(rtWorkflow);
         var performanceLogger = new PerformanceLogger(0);
         var progress = arguments.ProgressManager;
         // A cached measurement for the UID takes priority; the folder is loaded only when the

@@ -28,8 +28,8 @@ public class Scan : CommandDelayedResult
         var motorId = args.GetValueOrThrowException("MotorId");
         var motor = runtime.GetInitializedMotor(motorId);
         runtime.AssertLicense();
-        // The license assertion runs before this null check, so an unlicensed call fails on the
-        // license even when the motor ID is unknown.
+        // The lookup above throws for an unknown motor ID before the license is asserted; this
+        // null check is left for a lookup that returns null.
         if (motor is null)
         {
             throw new CodedException($"Could not find loaded motor with ID {motorId}");

@@ -1,0 +1,222 @@
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Xml.Linq;
+using Jallavia.Breeze.Api.Entry.Measurements;
+using Jallavia.Breeze.Api.Entry.Workflows;
+using Jallavia.Breeze.Api.Frames;
+using Jallavia.Breeze.Api.Util;
+using Jallavia.Breeze.Api.Util.Raw;
+using Jallavia.Breeze.Runtime.Devices.Cameras;
+using Jallavia.Breeze.Runtime.RemoteAccess;
+using Jallavia.Breeze.Runtime.Tcp;
+using Jallavia.Breeze.Runtime.Util;
+using Jallavia.Breeze.Runtime.Workspace;
+using Jallavia.Hardware.Device;
+using Jallavia.Hardware.Device.Util;
+using SkiaSharp;
+
+namespace Jallavia.Breeze.Runtime.Tests;
+
+/// <summary>
+/// The offline jobs on copies of the example measurement, run as the command server runs them on a
+/// runtime over a copy of the example workspace (without a licence).
+/// </summary>
+public class OfflineJobTests : IDisposable
+{
+    private static readonly CommandHandler Commands = new();
+    private readonly string _workspace = RuntimeServerTests.CopyExampleWorkspace(
+        RuntimeServerTests.FreePort(), RuntimeServerTests.FreePort(), RuntimeServerTests.FreePort());
+    private readonly string _root = Directory.CreateTempSubdirectory("breeze-jobs").FullName;
+    private readonly Runtime _runtime;
+
+    public OfflineJobTests()
+    {
+        var owned = new OwnedDisposable<IWorkspace>(() => new DefaultWorkspace(new WorkspacePath(_workspace), false));
+        _runtime = new Runtime(owned.HandOver(), new EventServerOptions(), CameraTypes.ProductionCameraTypes);
+    }
+
+    public void Dispose()
+    {
+        _runtime.Dispose();
+        Directory.Delete(_workspace, true);
+        Directory.Delete(_root, true);
+    }
+
+    private string Workflow => Path.Combine(_workspace, "Data", "Runtime", "ExampleIndex.xml");
+
+    private static string Example([CallerFilePath] string source = "") =>
+        Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "003_JallaviaBreezeRuntime", "workspace", "Data", "Simulator");
+
+    private string CopyExample(string name)
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_root, name)).FullName;
+        foreach (var file in Directory.GetFiles(Example()))
+        {
+            File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+        }
+
+        return folder;
+    }
+
+    private CommandResult Run(string command, object arguments)
+    {
+        var line = JsonSerializer.Serialize(arguments).TrimStart('{');
+        var args = new CommandArgs($"{{\"Command\":\"{command}\",\"Id\":\"1\",\"Delayed\":false,{line}", null!,
+            _runtime.OnError, new EventBreezeProgress(_runtime));
+        try
+        {
+            return Commands.GetCommand(command).Execute(args, _runtime);
+        }
+        catch (Exception e)
+        {
+            return new CommandResult(new RuntimeEvent(e));
+        }
+    }
+
+    private static void AssertDone(CommandResult result) => Assert.True(result.Success, result.Error + ": " + result.Message);
+
+    private static void AssertRefused(CommandResult result, string error, string message)
+    {
+        Assert.False(result.Success);
+        Assert.Equal(error, result.Error);
+        Assert.True(result.Message.Contains(message), result.Error + ": " + result.Message);
+    }
+
+    private static List<RawFrame> Frames(string folder, string name = "measurement") =>
+        new RawFile(Path.Combine(folder, name + ".raw")).ReadFrames();
+
+    private static RawHeader Header(string folder, string name = "measurement") => new(Path.Combine(folder, name + ".hdr"));
+
+    private static float Average(List<RawFrame> frames, int band, int pixel) => frames.Average(f => f[band, pixel]);
+
+    // (B800 - B650) / (B800 + B650) of the reflectance (800 nm is band 10, 650 nm band 5), to 3 places.
+    private static float Index(string folder, int frame, int pixel)
+    {
+        var (raw, dark, white) = (Frames(folder)[frame], Frames(folder, "darkref_measurement"), Frames(folder, "whiteref_measurement"));
+        float Reflectance(int band) => (raw[band, pixel] - Average(dark, band, pixel)) / (Average(white, band, pixel) - Average(dark, band, pixel));
+        return (float)Math.Round((Reflectance(10) - Reflectance(5)) / (Reflectance(10) + Reflectance(5)), 3);
+    }
+
+    [Fact]
+    public void ApplyChangesPredictsEachFormOfItsMeasurementsAndSavesTheirXml()
+    {
+        var (first, second, third) = (CopyExample("a"), CopyExample("b"), CopyExample("c"));
+        var external = Directory.CreateDirectory(Path.Combine(_root, "external")).FullName;
+        File.Copy(Path.Combine(first, "measurement.raw"), Path.Combine(external, "scan.raw"));
+        File.Copy(Path.Combine(first, "measurement.hdr"), Path.Combine(external, "scan.hdr"));
+        var output = Path.Combine(_root, "output");
+        // The example index on the objects whose mean reflectance is above 0.34 (the example has one
+        // from frame 10 to 29, pixel 8 to 23).
+        var workflow = Path.Combine(_root, "objects.xml");
+        File.WriteAllText(workflow, File.ReadAllText(Workflow).Replace("segmentationlevel=\"0\"", "segmentationlevel=\"1\"")
+            .Replace("<function type=\"Function\" id=\"d1\">", "<function type=\"IntensitySegmentation\" id=\"s1\"><param name=\"min\">0.34</param>" +
+                "<param name=\"max\">1</param><param name=\"minarea\">3</param><function type=\"DefaultSegmentationPort\"><function type=\"Function\" id=\"d1\">")
+            .Replace("</function>\n    </function>\n  </graph>", "</function></function></function>\n    </function>\n  </graph>"));
+
+        AssertDone(Run("ApplyChanges", new { XmlFile = workflow, FoldersList = new[] { first } }));
+        AssertDone(Run("ApplyChanges", new { XmlFile = workflow, Folders = second + ";" + third }));
+        AssertDone(Run("ApplyChanges", new { XmlFile = workflow, Files = new[] { Path.Combine(external, "scan.raw") }, OutputFolder = output, External = true }));
+
+        // The saved measurement is named after its folder, converted as the workflow says (the external
+        // file has no references, so it stays unconverted), with the ceiling of the raw values in the
+        // RGB bands (7, 3, 0) as its maximum signal, its object with the index of its reflectance, and
+        // a thumbnail of its own frames.
+        var maxSignal = Frames(first).Max(f => new[] { 7, 3, 0 }.Max(b => Enumerable.Range(0, 32).Max(p => f[b, p])));
+        foreach (var (folder, name, convertedTo) in new[] { (first, "a", "Reflectance"), (second, "b", "Reflectance"), (third, "c", "Reflectance"), (external, "scan", "None") })
+        {
+            var saved = XDocument.Load(Path.Combine(folder, (name.Length == 1 ? "measurement" : name) + ".xml")).Root!;
+            Assert.Equal(name, saved.Attribute("name")!.Value);
+            var metadata = saved.Element("metadata")!.Elements().ToDictionary(e => e.Attribute("name")!.Value, e => e.Value);
+            Assert.Equal(convertedTo, metadata["ConvertedTo"]);
+            Assert.Equal(maxSignal, float.Parse(metadata["MaxSignal"], System.Globalization.CultureInfo.InvariantCulture), 0.01);
+            var objects = saved.Descendants("sample").Where(e => e.Attribute("segmentation")?.Value == "s1");
+            Assert.Equal(convertedTo == "None" ? [] : new[] { Index(folder, 15, 12) },
+                objects.Select(o => (float)Math.Round(float.Parse(o.Descendants("descriptor").Single().Attribute("value")!.Value, System.Globalization.CultureInfo.InvariantCulture), 3)));
+            using var png = SKBitmap.Decode(Path.Combine(folder, (name.Length == 1 ? "measurement" : name) + ".png"));
+            Assert.Equal((32, 40), (png.Width, png.Height));
+        }
+
+        AssertRefused(Run("ApplyChanges", new { XmlFile = workflow, FoldersList = new[] { Path.Combine(_root, "missing") } }),
+            "UnknownError", "is no Breeze folder with measurement.xml");
+        AssertRefused(Run("ApplyChanges", new { XmlFile = workflow, Files = new[] { Path.Combine(external, "missing.raw") }, External = true }),
+            "UnknownError", "is no valid Breeze measurement path");
+    }
+
+    private CommandResult Transform(string method, string folder, object? more = null)
+    {
+        var arguments = JsonSerializer.SerializeToNode(new { Method = method, Folders = new[] { folder }, Backup = false, ConvertTo = "NoConversion" })!.AsObject();
+        if (more != null)
+        {
+            foreach (var (key, value) in JsonSerializer.SerializeToNode(more)!.AsObject().ToList())
+            {
+                arguments[key] = value!.DeepClone();
+            }
+        }
+
+        return Run("TransformData", arguments);
+    }
+
+    [Fact]
+    public void TransformDataMethodsNotYetCoveredChangeTheMeasurementAsNamed()
+    {
+        var folder = CopyExample("scan");
+        var before = Frames(folder);
+
+        AssertDone(Transform("RotateLeft", folder));
+        // Old frame 7, pixel 5 becomes new frame 32 - 1 - 5, pixel 7.
+        Assert.Equal((40, 32), (Header(folder).LineWidth.Value, Header(folder).FrameCount.Value));
+        Assert.Equal(before[7][3, 5], Frames(folder)[26][3, 7]);
+        AssertDone(Transform("RotateRight", folder));
+        Assert.Equal(before[7][3, 5], Frames(folder)[7][3, 5]);
+
+        AssertDone(Transform("SpectrumMask", folder, new { Band = "0;15" }));
+        Assert.Equal(14, Header(folder).BandCount.Value);
+        Assert.Equal(before[7][1, 9], Frames(folder)[7][0, 9]);
+        Assert.Equal(14, Header(folder, "whiteref_measurement").BandCount.Value);
+
+        AssertDone(Transform("Smooth", folder));
+        // The median of the 3 x 3 pixels and frames around frame 7, pixel 9.
+        var around = from f in new[] { 6, 7, 8 } from p in new[] { 8, 9, 10 } select before[f][2, p];
+        Assert.Equal(around.Order().ElementAt(4), Frames(folder)[7][1, 9]);
+
+        var dark = Frames(folder, "darkref_measurement");
+        AssertDone(Transform("CompressReferences", folder));
+        Assert.Equal(1, Header(folder, "darkref_measurement").FrameCount.Value);
+        Assert.Equal(Average(dark, 4, 9), Frames(folder, "darkref_measurement")[0][4, 9], 3);
+
+        // A second detector repeating 620 and 650 nm: the overlap is cut and the bands after it scaled.
+        File.WriteAllText(Path.Combine(folder, "measurement.hdr"), File.ReadAllText(Path.Combine(folder, "measurement.hdr"))
+            .Replace("wavelength = {530, 560, 590, 620, 650, 680,", "wavelength = {530, 560, 590, 620, 650, 620,"));
+        var jumped = Frames(folder)[7];
+        AssertDone(Transform("DetectorJump", folder));
+        Assert.Equal(12, Header(folder).BandCount.Value);
+        // The file keeps its 16-bit integers.
+        Assert.Equal(MathF.Floor(jumped[6, 9] * jumped[3, 9] / jumped[5, 9]), Frames(folder)[7][4, 9]);
+        Assert.Equal("True", new Measurement(folder, new RtWorkflow()).MetaDataProperties.GetValue("DetectorJumpAdjustment"));
+
+        AssertRefused(Transform("MergeSeparateFiles", folder, new { XmlFile = Workflow }), "InvalidLicense", "");
+        AssertRefused(Transform("RotateLeft", Path.Combine(_root, "missing")), "UnknownError", "is no Breeze folder with measurement.xml");
+    }
+
+    [Fact]
+    public void MergeAndReRenderAreRefusedWithoutALicenceOrAMeasurementAndTrainMachineLearningAnswersItsStub()
+    {
+        var (first, second) = (CopyExample("scan_1"), CopyExample("scan_2"));
+        var rgb = Path.Combine(_root, "rgb.xml");
+        File.WriteAllText(rgb, File.ReadAllText(Workflow).Replace("segmentationlevel=\"0\" />", "segmentationlevel=\"0\"><predictionmode mode=\"Rgb\" /></settings>"));
+
+        // Merge replays the measurements through simulator cameras that its own runtime initialises.
+        // ReRender draws with the analyses of the workflow loaded in the runtime, and loading one
+        // builds the licensed BreezeApi, so without a licence it answers an error before streaming.
+        AssertRefused(Run("Merge", new { XmlFile = Workflow, Folders = new[] { first, second }, Type = "ScaleUp", OutputFile = Path.Combine(_root, "merged") }),
+            "InvalidLicense", "");
+        AssertRefused(Run("Merge", new { XmlFile = Workflow, Folders = new[] { first, Path.Combine(_root, "missing") }, Type = "ScaleUp", OutputFile = Path.Combine(_root, "merged") }),
+            "UnknownError", "is no Breeze folder with measurement.xml");
+        Assert.False(Directory.Exists(Path.Combine(_root, "merged")));
+        AssertRefused(Run("ReRender", new { XmlFile = rgb, Folder = first, VisualizationVariable = "Gray#10" }), "UnknownError", "");
+        AssertRefused(Run("ReRender", new { XmlFile = rgb, Folder = Path.Combine(_root, "missing"), VisualizationVariable = "Gray#10" }),
+            "UnknownError", "is no Breeze folder with measurement.xml");
+        Assert.Equal("Results:100", Run("TrainMachineLearning", new { HiddenLayers = 2, NumberOfClasses = 3, NumberOfEpochs = 10 }).Message);
+    }
+}
