@@ -163,6 +163,8 @@ public class WorkflowJobTests : IDisposable
         AssertRefused(Run("SetProperty", ",\"NodeId\":\"d1\",\"Key\":\"k\",\"Value\":\"1\""), "InvalidLicense");
         Assert.True(File.GetLastWriteTimeUtc(WorkflowFile) > new DateTime(2021, 1, 1));
         Assert.Equal("Example index", new RtWorkflow(WorkflowFile).Name);
+        // Without a predictor the node's analyse has no holder to read from.
+        AssertRefused(Run("GetProperty", ",\"NodeId\":\"d1\",\"Property\":\"Name\""), "PropertiesError", "Cannot find analyse with id a1");
 
         // Below the gate: the reply of a load is the setup LoadWorkflow builds for the camera.
         var command = new LoadWorkflowCommandWithSource { WorkflowId = ExampleId };

@@ -155,6 +155,7 @@ namespace Jallavia.Breeze.Runtime.RemoteAccess.Commands
 				else
 				{
 					var predictor = _runtime.Predictor;
+					o = null;
 					if (predictor != null)
 					{
 						o = predictor.GetHolderByAnalyseId(nodeParent.AnalyseUid);
