@@ -222,14 +222,8 @@ public class DiagnosticJobTests : IDisposable
 
     private static (int, string) RunProgram(string home, params string[] args)
     {
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        info.ArgumentList.Add(typeof(Program).Assembly.Location);
-        foreach (var arg in args) info.ArgumentList.Add(arg);
-        info.Environment["HOME"] = home;
-        using var process = Process.Start(info)!;
-        var error = process.StandardError.ReadToEndAsync();
-        var output = process.StandardOutput.ReadToEnd();
-        Assert.True(process.WaitForExit(60000));
-        return (process.ExitCode, output + error.Result);
+        var output = new System.Text.StringBuilder();
+        var code = RuntimeServerTests.ExitCode(RuntimeServerTests.StartProgram(home, output, args));
+        return (code, output.ToString());
     }
 }

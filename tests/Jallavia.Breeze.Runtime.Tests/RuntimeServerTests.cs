@@ -110,7 +110,7 @@ public class RuntimeServerTests
     }
 
     /// <summary>Runs the built program with a home folder of its own (pid file, no licence).</summary>
-    private static Process StartProgram(string home, System.Text.StringBuilder output, params string[] args)
+    internal static Process StartProgram(string home, System.Text.StringBuilder output, params string[] args)
     {
         var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         info.ArgumentList.Add(typeof(Program).Assembly.Location);
@@ -124,7 +124,7 @@ public class RuntimeServerTests
         return process;
     }
 
-    private static int ExitCode(Process process)
+    internal static int ExitCode(Process process)
     {
         var exited = process.WaitForExit(30000);
         if (!exited) process.Kill();
