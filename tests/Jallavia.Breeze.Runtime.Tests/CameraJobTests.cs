@@ -30,7 +30,6 @@ public class CameraJobTests : IDisposable
     // One line of the example measurement (32 pixels x 16 bands, 16 bit); its first ten lines are
     // background, the sample follows.
     private const int FrameBytes = 32 * 16 * 2;
-    private static readonly CommandHandler Commands = new();
     private readonly string _workspace = RuntimeServerTests.CopyExampleWorkspace(
         RuntimeServerTests.FreePort(), RuntimeServerTests.FreePort(), RuntimeServerTests.FreePort());
     private readonly Runtime _runtime;
@@ -56,19 +55,7 @@ public class CameraJobTests : IDisposable
         Directory.Delete(_workspace, true);
     }
 
-    private CommandResult Run(string command, string arguments = "")
-    {
-        var args = new CommandArgs($"{{\"Command\":\"{command}\",\"Id\":\"1\",\"Delayed\":false{arguments}}}", null!,
-            _runtime.OnError, new EventBreezeProgress(_runtime));
-        try
-        {
-            return Commands.GetCommand(command).Execute(args, _runtime);
-        }
-        catch (Exception e)
-        {
-            return new CommandResult(new RuntimeEvent(e));
-        }
-    }
+    private CommandResult Run(string command, string arguments = "") => CommandTests.Run(_runtime, command, arguments);
 
     private static void AssertRefused(CommandResult result, string error, string message)
     {

@@ -38,13 +38,18 @@ public class CommandTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    private CommandResult Run(string command, string arguments = "")
+    private CommandResult Run(string command, string arguments = "") => Run(_runtime, command, arguments);
+
+    /// <summary>
+    /// As the command server runs a line: synchronously, an exception becoming the error reply.
+    /// </summary>
+    internal static CommandResult Run(Runtime runtime, string command, string arguments = "")
     {
         var args = new CommandArgs($"{{\"Command\":\"{command}\",\"Id\":\"1\",\"Delayed\":false{arguments}}}", null!,
-            _runtime.OnError, new EventBreezeProgress(_runtime));
+            runtime.OnError, new EventBreezeProgress(runtime));
         try
         {
-            return Commands.GetCommand(command).Execute(args, _runtime);
+            return Commands.GetCommand(command).Execute(args, runtime);
         }
         catch (Exception e)
         {

@@ -24,7 +24,6 @@ namespace Jallavia.Breeze.Runtime.Tests;
 /// </summary>
 public class DiagnosticJobTests : IDisposable
 {
-    private static readonly CommandHandler Commands = new();
     private readonly string _workspace = RuntimeServerTests.CopyExampleWorkspace(
         RuntimeServerTests.FreePort(), RuntimeServerTests.FreePort(), RuntimeServerTests.FreePort());
     private readonly Runtime _runtime;
@@ -41,19 +40,7 @@ public class DiagnosticJobTests : IDisposable
         Directory.Delete(_workspace, true);
     }
 
-    private CommandResult Run(string command, string arguments = "")
-    {
-        var args = new CommandArgs($"{{\"Command\":\"{command}\",\"Id\":\"1\",\"Delayed\":false{arguments}}}", null!,
-            _runtime.OnError, new EventBreezeProgress(_runtime));
-        try
-        {
-            return Commands.GetCommand(command).Execute(args, _runtime);
-        }
-        catch (Exception e)
-        {
-            return new CommandResult(new RuntimeEvent(e));
-        }
-    }
+    private CommandResult Run(string command, string arguments = "") => CommandTests.Run(_runtime, command, arguments);
 
     private string Get(string property) => Run("GetProperty", $",\"Property\":\"{property}\"").Message;
 

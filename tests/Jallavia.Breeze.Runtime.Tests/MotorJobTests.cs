@@ -23,7 +23,6 @@ namespace Jallavia.Breeze.Runtime.Tests;
 [Collection("CameraIndexSampleMover.Motor")]
 public class MotorJobTests : IDisposable
 {
-    private static readonly CommandHandler Commands = new();
     private readonly int _eventPort = RuntimeServerTests.FreePort();
     private readonly string _workspace;
     private readonly Runtime _runtime;
@@ -41,19 +40,7 @@ public class MotorJobTests : IDisposable
         Directory.Delete(_workspace, true);
     }
 
-    private CommandResult Run(string command, string arguments = "")
-    {
-        var args = new CommandArgs($"{{\"Command\":\"{command}\",\"Id\":\"1\",\"Delayed\":false{arguments}}}", null!,
-            _runtime.OnError, new EventBreezeProgress(_runtime));
-        try
-        {
-            return Commands.GetCommand(command).Execute(args, _runtime);
-        }
-        catch (Exception e)
-        {
-            return new CommandResult(new RuntimeEvent(e));
-        }
-    }
+    private CommandResult Run(string command, string arguments = "") => CommandTests.Run(_runtime, command, arguments);
 
     private static void AssertRefused(CommandResult result, string error, string message)
     {

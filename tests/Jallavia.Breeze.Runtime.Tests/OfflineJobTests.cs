@@ -24,7 +24,6 @@ namespace Jallavia.Breeze.Runtime.Tests;
 /// </summary>
 public class OfflineJobTests : IDisposable
 {
-    private static readonly CommandHandler Commands = new();
     private readonly string _workspace = RuntimeServerTests.CopyExampleWorkspace(
         RuntimeServerTests.FreePort(), RuntimeServerTests.FreePort(), RuntimeServerTests.FreePort());
     private readonly string _root = Directory.CreateTempSubdirectory("breeze-jobs").FullName;
@@ -59,20 +58,8 @@ public class OfflineJobTests : IDisposable
         return folder;
     }
 
-    private CommandResult Run(string command, object arguments)
-    {
-        var line = JsonSerializer.Serialize(arguments).TrimStart('{');
-        var args = new CommandArgs($"{{\"Command\":\"{command}\",\"Id\":\"1\",\"Delayed\":false,{line}", null!,
-            _runtime.OnError, new EventBreezeProgress(_runtime));
-        try
-        {
-            return Commands.GetCommand(command).Execute(args, _runtime);
-        }
-        catch (Exception e)
-        {
-            return new CommandResult(new RuntimeEvent(e));
-        }
-    }
+    private CommandResult Run(string command, object arguments) =>
+        CommandTests.Run(_runtime, command, "," + JsonSerializer.Serialize(arguments).TrimStart('{').TrimEnd('}'));
 
     private static void AssertDone(CommandResult result) => Assert.True(result.Success, result.Error + ": " + result.Message);
 

@@ -35,7 +35,6 @@ namespace Jallavia.Breeze.Runtime.Tests;
 public class WorkflowJobTests : IDisposable
 {
     private const string ExampleId = "5f0c2a7e9b3d4c1e8a6f2b0d9e7c4a13";
-    private static readonly CommandHandler Commands = new();
     private readonly string _workspace = RuntimeServerTests.CopyExampleWorkspace(
         RuntimeServerTests.FreePort(), RuntimeServerTests.FreePort(), RuntimeServerTests.FreePort());
     private readonly string _testWorkflowId = Guid.NewGuid().ToString("N");
@@ -68,19 +67,7 @@ public class WorkflowJobTests : IDisposable
         Directory.Delete(_workspace, true);
     }
 
-    private CommandResult Run(string command, string arguments = "")
-    {
-        var args = new CommandArgs($"{{\"Command\":\"{command}\",\"Id\":\"1\",\"Delayed\":false{arguments}}}", null!,
-            _runtime.OnError, new EventBreezeProgress(_runtime));
-        try
-        {
-            return Commands.GetCommand(command).Execute(args, _runtime);
-        }
-        catch (Exception e)
-        {
-            return new CommandResult(new RuntimeEvent(e));
-        }
-    }
+    private CommandResult Run(string command, string arguments = "") => CommandTests.Run(_runtime, command, arguments);
 
     private string Property(string name) => Run("GetProperty", $",\"Property\":\"{name}\"").Message;
 
