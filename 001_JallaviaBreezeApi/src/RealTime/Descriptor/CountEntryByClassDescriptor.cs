@@ -1,11 +1,6 @@
-using Jallavia.Breeze.Api.Entry.Factors.Category;
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
 using Jallavia.Breeze.Api.Entry.Tree.FunctionTree;
-using Jallavia.Breeze.Api.Entry.Workflows;
-using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
-using Jallavia.Breeze.Api.RealTime.Descriptor.Summary;
-using Jallavia.Breeze.Api.RealTime.Holder;
 using Jallavia.Breeze.Api.Util.Image;
 
 namespace Jallavia.Breeze.Api.RealTime.Descriptor;
@@ -13,30 +8,16 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor;
 /// <summary>
 /// The number of child samples that the classification descriptor "id" put in the chosen class.
 /// </summary>
-public class CountEntryByClassDescriptor : AbstractDescriptor
+public class CountEntryByClassDescriptor : AbstractByClassDescriptor
 {
-    private readonly IdParameter _idParameter;
-    private readonly ClassParameter _classParameter;
-    private int _classIndex = -1;
-
     public CountEntryByClassDescriptor(AbstractDescriptorInfo info) : base(info)
     {
-        AddParameter(_idParameter = new IdParameter("id"));
-        AddParameter(_classParameter = new ClassParameter("class", "", _idParameter));
         AddOutput("count");
-    }
-
-    public override void Init(RtWorkflow workflow, WorkflowInfo workflowInfo, FunctionTreeNode node, RtModuleHolder holder)
-    {
-        base.Init(workflow, workflowInfo, node, holder);
-        // The classifier is a descriptor of the child objects, below a sibling segmentation.
-        var classifier = node.Parent!.GetDescriptorNodes(false, true).FirstOrDefault(d => d.Id == _idParameter.Id);
-        _classIndex = _classParameter.GetCatClass(classifier?.Factor as CategoryFactor)?.ValueIdx ?? -1;
     }
 
     public override float[] Perform(DescriptorTreeNode node, Sample sample, RtFramesAndRefs framesAndRefs, ISpatialObject spatialObject)
     {
-        var count = sample.ChildList.Count(child => (int)child.DescriptorHolder[_idParameter.Id] == _classIndex);
+        var count = sample.ChildList.Count(InClass);
         return [count];
     }
 
