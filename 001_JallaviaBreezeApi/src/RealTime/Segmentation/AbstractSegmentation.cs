@@ -56,4 +56,30 @@ public abstract class AbstractSegmentation : AbstractBreezeFunction
             descriptor.AddObjectModes(ObjectModes);
         }
     }
+
+    /// <summary>
+    /// The pixels of area that keep holds, as one analysed object with the given id; null when it
+    /// holds for none.
+    /// </summary>
+    protected IdentifiedObject? ObjectOf(ISpatialObject area, Func<int, int, bool> keep, int id = 0)
+    {
+        var obj = new IdentifiedObject(id);
+        area.ForEveryPixel((x, y) =>
+        {
+            if (keep(x, y)) obj.Add(x, y);
+        });
+        if (obj.Count == 0) return null;
+        obj.AnalyseObject(ObjectModes);
+        return obj;
+    }
+
+    /// <summary>
+    /// The list of the one object ObjectOf finds, empty when it finds none.
+    /// </summary>
+    protected SpatialObjectList SingleObjectOf(ISpatialObject area, Func<int, int, bool> keep)
+    {
+        var objectList = new SpatialObjectList();
+        if (ObjectOf(area, keep) is { } obj) objectList.Add(obj);
+        return objectList;
+    }
 }

@@ -72,18 +72,7 @@ public class SegmentAnythingSegmentation : AbstractSegmentation
         // The first output holds the masks, 1 x masks x height x width, at the box's size.
         var masks = decoded.First().AsTensor<float>();
         var threshold = _thresholdParameter.GetValueFloat();
-        var obj = new IdentifiedObject(0);
-        baseArea.ForEveryPixel((x, y) =>
-        {
-            if (masks[0, 0, y - box.Y, x - box.X] > threshold) obj.Add(x, y);
-        });
-        var objectList = new SpatialObjectList();
-        if (obj.Count > 0)
-        {
-            obj.AnalyseObject(ObjectModes);
-            objectList.Add(obj);
-        }
-        return objectList;
+        return SingleObjectOf(baseArea, (x, y) => masks[0, 0, y - box.Y, x - box.X] > threshold);
     }
 
     public override void CleanUp()

@@ -29,22 +29,11 @@ public class AxisPercentageSegmentation : AbstractSegmentation
         baseArea.ForEveryPixel((x, y) => pixelPresence[x - bbox.X, y - bbox.Y] = true);
         var axis = CalculateAxisPercentages(pixelPresence, bbox.Width, bbox.Height);
         double from = _fromParameter.GetValue(), to = _toParameter.GetValue();
-        var obj = new IdentifiedObject(0);
-        baseArea.ForEveryPixel((x, y) =>
+        return SingleObjectOf(baseArea, (x, y) =>
         {
             var percentage = CalculatePositionPercentage(new Point(x - bbox.X, y - bbox.Y), axis.StartPoint, axis.EndPoint, axis.Rad);
-            if (percentage >= from && percentage <= to)
-            {
-                obj.Add(x, y);
-            }
+            return percentage >= from && percentage <= to;
         });
-        var objectList = new SpatialObjectList();
-        if (obj.Count > 0)
-        {
-            obj.AnalyseObject(ObjectModes);
-            objectList.Add(obj);
-        }
-        return objectList;
     }
 
     /// <summary>

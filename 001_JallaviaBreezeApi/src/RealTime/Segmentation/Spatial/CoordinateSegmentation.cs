@@ -30,18 +30,7 @@ public class CoordinateSegmentation : AbstractSegmentation
         var bbox = baseArea.BoundingBox;
         int left = bbox.X + _xParameter.ValueInt, top = bbox.Y + _yParameter.ValueInt;
         int right = left + _widthParameter.ValueInt, bottom = top + _heightParameter.ValueInt;
-        var obj = new IdentifiedObject(0);
-        baseArea.ForEveryPixel((x, y) =>
-        {
-            if (x >= left && x < right && y >= top && y < bottom) obj.Add(x, y);
-        });
-        var objectList = new SpatialObjectList();
-        if (obj.Count > 0)
-        {
-            obj.AnalyseObject(ObjectModes);
-            objectList.Add(obj);
-        }
-        return objectList;
+        return SingleObjectOf(baseArea, (x, y) => x >= left && x < right && y >= top && y < bottom);
     }
 
     public class CoordinateSegmentationInfo : AbstractSegmentationInfo

@@ -24,19 +24,11 @@ public class DepthSegmentation : AbstractSegmentation
     public override SpatialObjectList Perform(RtFramesAndRefs framesAndRefs, ISpatialObject baseArea, string segmentationId)
     {
         double from = _fromParameter.GetValue(), to = _toParameter.GetValue();
-        var obj = new IdentifiedObject(0);
-        baseArea.ForEveryPixel((x, y) =>
+        return SingleObjectOf(baseArea, (x, y) =>
         {
             var depth = DepthDescriptor.Depth(framesAndRefs.Measurement, y, baseArea.Resolution);
-            if (depth >= from && depth < to) obj.Add(x, y);
+            return depth >= from && depth < to;
         });
-        var objectList = new SpatialObjectList();
-        if (obj.Count > 0)
-        {
-            obj.AnalyseObject(ObjectModes);
-            objectList.Add(obj);
-        }
-        return objectList;
     }
 
     public class DepthSegmentationInfo : AbstractSegmentationInfo

@@ -38,14 +38,7 @@ public class HorizontalIntervalSegmentation : AbstractSegmentation
         var objectList = new SpatialObjectList();
         foreach (var interval in Intervals)
         {
-            var obj = new IdentifiedObject(0);
-            baseArea.ForEveryPixel((x, y) =>
-            {
-                if (x >= interval[0] && x < interval[1]) obj.Add(x, y);
-            });
-            if (obj.Count == 0) continue;
-            obj.AnalyseObject(ObjectModes);
-            objectList.Add(obj);
+            if (ObjectOf(baseArea, (x, _) => x >= interval[0] && x < interval[1]) is { } obj) objectList.Add(obj);
         }
         return objectList;
     }

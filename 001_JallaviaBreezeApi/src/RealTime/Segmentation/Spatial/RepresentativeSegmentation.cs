@@ -25,8 +25,7 @@ public class RepresentativeSegmentation : AbstractSegmentation
         var bbox = baseArea.BoundingBox;
         var presence = new bool[bbox.Width, bbox.Height];
         baseArea.ForEveryPixel((x, y) => presence[x - bbox.X, y - bbox.Y] = true);
-        var obj = new IdentifiedObject(0);
-        baseArea.ForEveryPixel((x, y) =>
+        return SingleObjectOf(baseArea, (x, y) =>
         {
             int lx = x - bbox.X, ly = y - bbox.Y;
             for (var dy = -border; dy <= border; dy++)
@@ -34,18 +33,11 @@ public class RepresentativeSegmentation : AbstractSegmentation
                 for (var dx = -border; dx <= border; dx++)
                 {
                     int nx = lx + dx, ny = ly + dy;
-                    if (nx < 0 || ny < 0 || nx >= bbox.Width || ny >= bbox.Height || !presence[nx, ny]) return;
+                    if (nx < 0 || ny < 0 || nx >= bbox.Width || ny >= bbox.Height || !presence[nx, ny]) return false;
                 }
             }
-            obj.Add(x, y);
+            return true;
         });
-        var objectList = new SpatialObjectList();
-        if (obj.Count > 0)
-        {
-            obj.AnalyseObject(ObjectModes);
-            objectList.Add(obj);
-        }
-        return objectList;
     }
 
     public class RepresentativeSegmentationInfo : AbstractSegmentationInfo

@@ -36,14 +36,7 @@ public class ShapefileSegmentation : AbstractSegmentation
         var objectList = new SpatialObjectList();
         foreach (var rings in _polygons)
         {
-            var obj = new IdentifiedObject(objectList.Count);
-            baseArea.ForEveryPixel((x, y) =>
-            {
-                if (Inside(rings, x + 0.5, y + 0.5)) obj.Add(x, y);
-            });
-            if (obj.Count == 0) continue;
-            obj.AnalyseObject(ObjectModes);
-            objectList.Add(obj);
+            if (ObjectOf(baseArea, (x, y) => Inside(rings, x + 0.5, y + 0.5), objectList.Count) is { } obj) objectList.Add(obj);
         }
         return objectList;
     }
