@@ -16,6 +16,7 @@ using Jallavia.Breeze.Runtime.Util.Capture;
 using Jallavia.Breeze.Runtime.Workspace;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
+using static Jallavia.Breeze.Runtime.Tests.CommandTests;
 
 namespace Jallavia.Breeze.Runtime.Tests;
 
@@ -56,13 +57,6 @@ public class CameraJobTests : IDisposable
     }
 
     private CommandResult Run(string command, string arguments = "") => CommandTests.Run(_runtime, command, arguments);
-
-    private static void AssertRefused(CommandResult result, string error, string message)
-    {
-        Assert.False(result.Success);
-        Assert.Equal(error, result.Error);
-        Assert.True(result.Message.StartsWith(message), result.Error + ": " + result.Message);
-    }
 
     private Camera FromSlot(int id) =>
         (Camera)_runtime.CameraLoader.InitializeCamera(new CommandArgs(new Dictionary<string, string> { ["CameraId"] = id.ToString() }),

@@ -57,7 +57,7 @@ public class CommandTests : IDisposable
         }
     }
 
-    private static void AssertRefused(CommandResult result, string error, string message)
+    internal static void AssertRefused(CommandResult result, string error, string message = "")
     {
         Assert.False(result.Success);
         Assert.Equal(error, result.Error);

@@ -13,6 +13,7 @@ using Jallavia.Breeze.Runtime.Workspace;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Motors;
 using Jallavia.Hardware.Device.Util;
+using static Jallavia.Breeze.Runtime.Tests.CommandTests;
 
 namespace Jallavia.Breeze.Runtime.Tests;
 
@@ -41,13 +42,6 @@ public class MotorJobTests : IDisposable
     }
 
     private CommandResult Run(string command, string arguments = "") => CommandTests.Run(_runtime, command, arguments);
-
-    private static void AssertRefused(CommandResult result, string error, string message)
-    {
-        Assert.False(result.Success);
-        Assert.Equal(error, result.Error);
-        Assert.True(result.Message.StartsWith(message), result.Error + ": " + result.Message);
-    }
 
     private string Property(string id, string property) =>
         Run("GetMotorProperty", $",\"MotorId\":\"{id}\",\"Property\":\"{property}\"").Message;

@@ -23,6 +23,7 @@ using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Util;
 using static Jallavia.Breeze.Api.Entry.Workflows.WorkflowInfo;
+using static Jallavia.Breeze.Runtime.Tests.CommandTests;
 
 namespace Jallavia.Breeze.Runtime.Tests;
 
@@ -70,13 +71,6 @@ public class WorkflowJobTests : IDisposable
     private CommandResult Run(string command, string arguments = "") => CommandTests.Run(_runtime, command, arguments);
 
     private string Property(string name) => Run("GetProperty", $",\"Property\":\"{name}\"").Message;
-
-    private static void AssertRefused(CommandResult result, string error, string message = "")
-    {
-        Assert.False(result.Success);
-        Assert.Equal(error, result.Error);
-        Assert.True(result.Message.StartsWith(message), result.Error + ": " + result.Message);
-    }
 
     private ICamera InitializeCamera()
     {
