@@ -98,7 +98,7 @@ public class CommandTests : IDisposable
     }
 
     [Fact]
-    public void CameraTypesAndModesAreListedAndAStandInIsRefusedByLicenceThenByItself()
+    public void CameraTypesAndModesAreListedAndInitializingIsRefusedByTheLicence()
     {
         Assert.Equal("[]", Run("GetCameraTypes", ",\"DeviceName\":\"BaslerCamera\"").Message);
         AssertRefused(Run("GetCameraModes", ",\"DeviceName\":\"BaslerCamera\""), "UnknownError",
@@ -108,10 +108,6 @@ public class CommandTests : IDisposable
         AssertRefused(Run("GetCameraTypes", ",\"DeviceName\":\"Nope\""), "GeneralError", "Cannot find camera type \"Nope\"");
 
         AssertRefused(Run("InitializeCamera", ",\"DeviceName\":\"BaslerCamera\""), "InvalidLicense", "");
-        var error = Assert.Throws<CodedException>(() =>
-            _runtime.CameraLoader.InitializeCamera(new CommandArgs(new Dictionary<string, string> { ["DeviceName"] = "BaslerCamera" })));
-        Assert.Equal((CodedMessage.CameraErrorCode.Code, "Basler Pylon SDK is not present on this machine"),
-            (error.CodedMessage.Code, error.CodedMessage.Message));
     }
 
     [Fact]

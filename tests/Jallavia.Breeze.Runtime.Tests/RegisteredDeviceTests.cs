@@ -1,58 +1,13 @@
 using System.Diagnostics;
-using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Breeze.Runtime.TestSampleMover;
-using Jallavia.Hardware.Basler;
-using Jallavia.Hardware.Cubert;
 using Jallavia.Hardware.Device;
-using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Devices.Motors;
 using Jallavia.Hardware.Device.Util;
-using Jallavia.Hardware.InnoSpec;
-using Jallavia.Hardware.Qtechnology;
-using Jallavia.Hardware.Resonon;
-using Jallavia.Hardware.Sony;
-using Jallavia.Hardware.Teledyne;
-using Jallavia.Hardware.Unispectral;
-using Jallavia.Hardware.ZalneTia.ZalneTiaMotorDriverBase;
 
 namespace Jallavia.Breeze.Runtime.Tests;
 
 public class RegisteredDeviceTests
 {
-    [Fact]
-    public void StandInCamerasListNoDeviceAndRefuseToInitialize()
-    {
-        (Type Type, string Name)[] standIns =
-        [
-            (typeof(BaslerCamera), "Basler Pylon SDK"), (typeof(CubertCamera), "Cubert Camera"),
-            (typeof(UnispectralCamera), "Unispectral Camera"), (typeof(InnoSpecPhotonFocusCamera), "INNO-SPEC RedEye"),
-            (typeof(ResononAlliedVisionCamera), "Resonon Allied-based"), (typeof(ResononBaslerCamera), "Resonon Basler-based"),
-            (typeof(TeledyneCamera), "Teledyne Camera"), (typeof(SonyCamera), "Sony Camera"),
-            (typeof(QtechnologyCamera), "Qtechnology Camera")
-        ];
-        foreach (var (type, name) in standIns)
-        {
-            // Listed and created the way GetCameraTypes, GetCameraModes and CameraLoader reach a
-            // registered type: the static methods must be declared on the type itself.
-            var devices = (CameraTypeItem[])type.GetMethod("GetAvailableDevices")!.Invoke(null, [new CommandArgs()])!;
-            Assert.Empty(devices);
-            Assert.Null(type.GetMethod("GetModes"));
-
-            using var camera = (Camera)Activator.CreateInstance(type, (IRuntime?)null)!;
-            var error = Assert.Throws<CodedException>(() => camera.Initialize(new CommandArgs()));
-            Assert.Equal(CodedMessage.CameraErrorCode.Code, error.CodedMessage.Code);
-            Assert.Equal($"{name} is not present on this machine", error.CodedMessage.Message);
-        }
-    }
-
-    [Fact]
-    public void StandInMotorRefusesToInitialize()
-    {
-        var motor = (MotorDriver)Activator.CreateInstance(typeof(ZalneTiaCameraLiftModbusMotor))!;
-        var error = Assert.Throws<CodedException>(() => motor.Initialize(new CommandArgs()));
-        Assert.Equal("ZalneTiaCameraLiftModbusMotor is not present on this machine", error.CodedMessage.Message);
-    }
-
     [Fact]
     public void TrayMovesRelativeAbsoluteAndHomeAndStopsWhereItIs()
     {

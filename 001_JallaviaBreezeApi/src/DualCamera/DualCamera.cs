@@ -3,10 +3,10 @@ using System.Runtime.CompilerServices;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.Hardware.Device;
-using Jallavia.Hardware.Device.Devices.Cameras;
-using Jallavia.Hardware.Device.Devices.Motors;
-using Jallavia.Hardware.Device.Util;
+using Jallavia.HardwareSDK.Device;
+using Jallavia.HardwareSDK.Device.Devices.Cameras;
+using Jallavia.HardwareSDK.Device.Devices.Motors;
+using Jallavia.HardwareSDK.Device.Util;
 
 namespace Jallavia.Breeze.Api.DualCamera
 {
@@ -111,7 +111,7 @@ namespace Jallavia.Breeze.Api.DualCamera
 		public override void OnTakeWhiteReference() => Cameras.ForEach(c => c.OnTakeWhiteReference());
 		public override void OnWhiteReferenceTaken() => Cameras.ForEach(c => c.OnWhiteReferenceTaken());
 		public override bool HasReference => Cameras.All(c => c.HasReference);
-		protected override void Dispose(bool freeManagedObjectsAlso)
+		public override void Dispose(bool freeManagedObjectsAlso)
 		{
 		}
 
@@ -259,7 +259,7 @@ namespace Jallavia.Breeze.Api.DualCamera
 			public override int ImageHeight => Camera1.ImageHeight;
 			public override string Wavelengths => Camera1.Wavelengths;  
 			[MethodImpl(MethodImplOptions.AggressiveInlining)]
-			protected override void MergeFramesAccordingToStrategy(RawFrame f1, RawFrame f2) => f1.MergeParallel(new[] { f2 }, _baseFrame.PixelData.Data, ImageHeight);
+			protected override void MergeFramesAccordingToStrategy(RawFrame f1, RawFrame f2) => f1.MergeParallel(f2, _baseFrame.PixelData.Data, ImageHeight);
 		}
 		
 		public class DualCameraScale : DualCamera

@@ -3,7 +3,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using Jallavia.Breeze.Api.Entry.Samples;
 using Jallavia.Breeze.Api.Entry.Tree.AnalysisTree;
-using static Jallavia.Breeze.Api.Entry.Workflow;
+using Jallavia.Breeze.Api.Entry.Workflow;
 using Jallavia.Breeze.Api.RealTime.Frames;
 using Jallavia.Breeze.Api.Util.Image;
 
@@ -83,7 +83,7 @@ public class PredictionObject
 				? new Dto.ShapeObject
 				{
 					Center = new[] { (ushort)CenterPoint.X, (ushort)(CenterPoint.Y - offsetCorrectionY) },
-					Border = BorderPoints.Pixels.Take(BorderPoints.Length).Select(p => new[] { (ushort)p.X, (ushort)(p.Y - offsetCorrectionY) }).ToArray()
+					Border = BorderPoints.RtPixels.Take(BorderPoints.Length).Select(p => new[] { (ushort)p.X, (ushort)(p.Y - offsetCorrectionY) }).ToArray()
 				}
 				: null
 		};
