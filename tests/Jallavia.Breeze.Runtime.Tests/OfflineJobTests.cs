@@ -85,6 +85,19 @@ public class OfflineJobTests : IDisposable
         return (float)Math.Round((Reflectance(10) - Reflectance(5)) / (Reflectance(10) + Reflectance(5)), 3);
     }
 
+    // The example index on the objects whose mean reflectance is above 0.34 (the example has one
+    // from frame 10 to 29, pixel 8 to 23), with the functions given before the segmentation and
+    // before the index.
+    private string ObjectsWorkflow(string rootFunctions = "", string objectFunctions = "")
+    {
+        var workflow = Path.Combine(_root, "objects.xml");
+        File.WriteAllText(workflow, File.ReadAllText(Workflow).Replace("segmentationlevel=\"0\"", "segmentationlevel=\"1\"")
+            .Replace("<function type=\"Function\" id=\"d1\">", rootFunctions + "<function type=\"IntensitySegmentation\" id=\"s1\"><param name=\"min\">0.34</param>" +
+                "<param name=\"max\">1</param><param name=\"minarea\">3</param><function type=\"DefaultSegmentationPort\">" + objectFunctions + "<function type=\"Function\" id=\"d1\">")
+            .Replace("</function>\n    </function>\n  </graph>", "</function></function></function>\n    </function>\n  </graph>"));
+        return workflow;
+    }
+
     [Fact]
     public void ApplyChangesPredictsEachFormOfItsMeasurementsAndSavesTheirXml()
     {
@@ -93,13 +106,7 @@ public class OfflineJobTests : IDisposable
         File.Copy(Path.Combine(first, "measurement.raw"), Path.Combine(external, "scan.raw"));
         File.Copy(Path.Combine(first, "measurement.hdr"), Path.Combine(external, "scan.hdr"));
         var output = Path.Combine(_root, "output");
-        // The example index on the objects whose mean reflectance is above 0.34 (the example has one
-        // from frame 10 to 29, pixel 8 to 23).
-        var workflow = Path.Combine(_root, "objects.xml");
-        File.WriteAllText(workflow, File.ReadAllText(Workflow).Replace("segmentationlevel=\"0\"", "segmentationlevel=\"1\"")
-            .Replace("<function type=\"Function\" id=\"d1\">", "<function type=\"IntensitySegmentation\" id=\"s1\"><param name=\"min\">0.34</param>" +
-                "<param name=\"max\">1</param><param name=\"minarea\">3</param><function type=\"DefaultSegmentationPort\"><function type=\"Function\" id=\"d1\">")
-            .Replace("</function>\n    </function>\n  </graph>", "</function></function></function>\n    </function>\n  </graph>"));
+        var workflow = ObjectsWorkflow();
 
         AssertDone(Run("ApplyChanges", new { XmlFile = workflow, FoldersList = new[] { first } }));
         AssertDone(Run("ApplyChanges", new { XmlFile = workflow, Folders = second + ";" + third }));
@@ -128,6 +135,25 @@ public class OfflineJobTests : IDisposable
             "UnknownError", "is no Breeze folder with measurement.xml");
         AssertRefused(Run("ApplyChanges", new { XmlFile = workflow, Files = new[] { Path.Combine(external, "missing.raw") }, External = true }),
             "UnknownError", "is no valid Breeze measurement path");
+    }
+
+    [Fact]
+    public void ApplyChangesMeasuresTheWholeScanItsLineRangesAndItsObjectsInTheUnitOfTheFieldOfView()
+    {
+        var folder = CopyExample("fov");
+        var workflow = ObjectsWorkflow("<function type=\"SpatialDescriptor\" id=\"sp0\" />", "<function type=\"SpatialDescriptor\" id=\"sp1\" />");
+        AssertDone(Run("ApplyChanges", new { XmlFile = workflow, FoldersList = new[] { folder } }));
+        // A field of view of 64 over the example's 32 pixels makes a pixel 2 wide, so an area 4 per pixel.
+        var xml = Path.Combine(folder, "measurement.xml");
+        var saved = XDocument.Load(xml);
+        saved.Root!.Element("metadata")!.Add(new XElement("property", new XAttribute("name", "FieldOfView"), "64"));
+        saved.Save(xml);
+        AssertDone(Run("ApplyChanges", new { XmlFile = workflow, FoldersList = new[] { folder } }));
+
+        // The whole scan (32 x 40 pixels), the line range above the object (20 lines) and the object (16 x 20).
+        var areas = XDocument.Load(xml).Descendants("descriptor").Where(d => d.Attribute("id")!.Value.StartsWith("sp"))
+            .Select(d => float.Parse(d.Attribute("value")!.Value, System.Globalization.CultureInfo.InvariantCulture));
+        Assert.Equal([1280f * 4, 640f * 4, 320f * 4], areas);
     }
 
     private CommandResult Transform(string method, string folder, object? more = null)

@@ -5,6 +5,7 @@ using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.RealTime.Action;
 using Jallavia.Breeze.Api.RealTime.Descriptor;
 using Jallavia.Breeze.Api.RealTime.Segmentation;
+using Jallavia.Breeze.Api.RealTime.Segmentation.Spatial;
 using Jallavia.Breeze.Api.Util.Image;
 using Jallavia.Breeze.Api.Util.Type;
 
@@ -81,6 +82,10 @@ public class WorkflowEvaluation
         }
 
         FrameAndRefs = framesAndRefs;
+        if (baseArea is SpatialRectangleObject rectangle)
+        {
+            rectangle.Resolution = _resolution.Value;
+        }
         RootSample = new Sample(baseArea);
         RootSample.Clear(baseArea, frameNumber, null!);
         // A spectrum given with the frames (e.g. the measurement's average) is the root's.
@@ -125,6 +130,10 @@ public class WorkflowEvaluation
             {
                 identifiedObject.Resolution = _resolution.Value;
                 identifiedObject.Sample = sample;
+            }
+            else if (spatialObject is SpatialRectangleObject rectangle)
+            {
+                rectangle.Resolution = _resolution.Value;
             }
 
             if (port != null)

@@ -27,7 +27,7 @@ public class SpatialRectangleObject : ISpatialObject
 
     public int Height => BoundingBox.Height;
 
-    public float Resolution => 1f;
+    public float Resolution { get; set; } = 1f;
 
     public AxisPercentages? AxisPercentages { get; set; }
 
