@@ -4,16 +4,13 @@ using System.Net.Sockets;
 using Jallavia.Breeze.Api;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.MultiCamera;
-using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Breeze.Api.Util.References;
 using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.Breeze.Runtime.Devices.Cameras;
 using Jallavia.Breeze.Runtime.RemoteAccess;
 using Jallavia.Breeze.Runtime.Tcp;
 using Jallavia.Breeze.Runtime.Util;
 using Jallavia.Breeze.Runtime.Util.Capture;
-using Jallavia.Breeze.Runtime.Workspace;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using static Jallavia.Breeze.Runtime.Tests.CommandTests;
@@ -46,8 +43,7 @@ public class CameraJobTests : IDisposable
                 $"<rawFile>{Example("measurement")}</rawFile><darkRefFile>{Example("darkref_measurement")}</darkRefFile>")
             .Replace("</cameras>", $"</cameras><cameras2 selected=\"JallaviaTest\" mode=\"Parallel\"><JallaviaTest>" +
                 $"<rawFile>{Example("whiteref_measurement")}</rawFile></JallaviaTest></cameras2>"));
-        var owned = new OwnedDisposable<IWorkspace>(() => new DefaultWorkspace(new WorkspacePath(_workspace), false));
-        _runtime = new Runtime(owned.HandOver(), new EventServerOptions(), CameraTypes.ProductionCameraTypes);
+        _runtime = RuntimeOver(_workspace);
     }
 
     public void Dispose()

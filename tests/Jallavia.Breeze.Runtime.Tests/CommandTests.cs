@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.Json;
-using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Runtime.Devices.Cameras;
 using Jallavia.Breeze.Runtime.RemoteAccess;
@@ -27,8 +26,7 @@ public class CommandTests : IDisposable
 
     public CommandTests()
     {
-        var owned = new OwnedDisposable<IWorkspace>(() => new DefaultWorkspace(new WorkspacePath(_workspace), false));
-        _runtime = new Runtime(owned.HandOver(), new EventServerOptions(), CameraTypes.ProductionCameraTypes);
+        _runtime = RuntimeOver(_workspace);
     }
 
     public void Dispose()
@@ -39,6 +37,13 @@ public class CommandTests : IDisposable
     }
 
     private CommandResult Run(string command, string arguments = "") => Run(_runtime, command, arguments);
+
+    /// <summary>
+    /// A runtime over the workspace folder, made as Program makes it (without the file watcher).
+    /// </summary>
+    internal static Runtime RuntimeOver(string workspace) =>
+        new(new OwnedDisposable<IWorkspace>(() => new DefaultWorkspace(new WorkspacePath(workspace), false)).HandOver(),
+            new EventServerOptions(), CameraTypes.ProductionCameraTypes);
 
     /// <summary>
     /// As the command server runs a line: synchronously, an exception becoming the error reply.

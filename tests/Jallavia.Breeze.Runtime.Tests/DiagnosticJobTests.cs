@@ -6,10 +6,8 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using Jallavia.Breeze.Api;
-using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Runtime.Devices.Cameras;
 using Jallavia.Breeze.Runtime.RemoteAccess;
-using Jallavia.Breeze.Runtime.Tcp;
 using Jallavia.Breeze.Runtime.Util;
 using Jallavia.Breeze.Runtime.Workspace;
 using Jallavia.Hardware.Device;
@@ -30,8 +28,7 @@ public class DiagnosticJobTests : IDisposable
 
     public DiagnosticJobTests()
     {
-        var owned = new OwnedDisposable<IWorkspace>(() => new DefaultWorkspace(new WorkspacePath(_workspace), false));
-        _runtime = new Runtime(owned.HandOver(), new EventServerOptions(), CameraTypes.ProductionCameraTypes);
+        _runtime = CommandTests.RuntimeOver(_workspace);
     }
 
     public void Dispose()

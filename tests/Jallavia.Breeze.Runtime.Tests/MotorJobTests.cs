@@ -2,14 +2,10 @@ using System.IO.Ports;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
-using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Type;
-using Jallavia.Breeze.Runtime.Devices.Cameras;
 using Jallavia.Breeze.Runtime.RemoteAccess;
-using Jallavia.Breeze.Runtime.Tcp;
 using Jallavia.Breeze.Runtime.TestSampleMover;
 using Jallavia.Breeze.Runtime.Util;
-using Jallavia.Breeze.Runtime.Workspace;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Motors;
 using Jallavia.Hardware.Device.Util;
@@ -31,8 +27,7 @@ public class MotorJobTests : IDisposable
     public MotorJobTests()
     {
         _workspace = RuntimeServerTests.CopyExampleWorkspace(RuntimeServerTests.FreePort(), _eventPort, RuntimeServerTests.FreePort());
-        var owned = new OwnedDisposable<IWorkspace>(() => new DefaultWorkspace(new WorkspacePath(_workspace), false));
-        _runtime = new Runtime(owned.HandOver(), new EventServerOptions(), CameraTypes.ProductionCameraTypes);
+        _runtime = RuntimeOver(_workspace);
     }
 
     public void Dispose()

@@ -5,11 +5,8 @@ using System.Xml.Linq;
 using Jallavia.Breeze.Api.Entry.Measurements;
 using Jallavia.Breeze.Api.Entry.Workflows;
 using Jallavia.Breeze.Api.Frames;
-using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Raw;
-using Jallavia.Breeze.Runtime.Devices.Cameras;
 using Jallavia.Breeze.Runtime.RemoteAccess;
-using Jallavia.Breeze.Runtime.Tcp;
 using Jallavia.Breeze.Runtime.Util;
 using Jallavia.Breeze.Runtime.Workspace;
 using Jallavia.Hardware.Device;
@@ -31,8 +28,7 @@ public class OfflineJobTests : IDisposable
 
     public OfflineJobTests()
     {
-        var owned = new OwnedDisposable<IWorkspace>(() => new DefaultWorkspace(new WorkspacePath(_workspace), false));
-        _runtime = new Runtime(owned.HandOver(), new EventServerOptions(), CameraTypes.ProductionCameraTypes);
+        _runtime = CommandTests.RuntimeOver(_workspace);
     }
 
     public void Dispose()

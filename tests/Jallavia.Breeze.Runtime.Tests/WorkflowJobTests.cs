@@ -18,7 +18,6 @@ using Jallavia.Breeze.Runtime.Tcp;
 using Jallavia.Breeze.Runtime.Util;
 using Jallavia.Breeze.Runtime.Util.Prediction.Line;
 using Jallavia.Breeze.Runtime.Workflows;
-using Jallavia.Breeze.Runtime.Workspace;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
 using Jallavia.Hardware.Device.Util;
@@ -52,8 +51,7 @@ public class WorkflowJobTests : IDisposable
         File.WriteAllText(testWorkflow, File.ReadAllText(WorkflowFile).Replace(ExampleId, _testWorkflowId));
         try
         {
-            var owned = new OwnedDisposable<IWorkspace>(() => new DefaultWorkspace(new WorkspacePath(_workspace), false));
-            _runtime = new Runtime(owned.HandOver(), new EventServerOptions(), CameraTypes.ProductionCameraTypes);
+            _runtime = RuntimeOver(_workspace);
         }
         finally
         {
