@@ -121,17 +121,27 @@ public class PredictionEngineTests : IDisposable
         Assert.Equal((7, 0.5f), (sample.SpatialObject.Count, sample.SpatialObject.Resolution));
     }
 
-    [Fact]
-    public void ExampleWorkflowGivesItsIndexPerPixelAndTheObjectCarriesItsDescriptor()
+    /// <summary>
+    /// The example workflow, with the functions given after its Function, predicting lines of 2 pixels in chunks of 2.
+    /// </summary>
+    private (RtWorkflow, WorkflowInfo, RtFramePredictor, BandNames) Example(string afterFunction = "")
     {
         var file = Path.Combine(_folder, "example.xml");
-        File.Copy(Path.Combine(Workspace(), "Data", "Runtime", "ExampleIndex.xml"), file);
+        File.WriteAllText(file, File.ReadAllText(Path.Combine(Workspace(), "Data", "Runtime", "ExampleIndex.xml"))
+            .Replace("</function>\n    </function>\n  </graph>", "</function>" + afterFunction + "\n    </function>\n  </graph>"));
         var workflow = new RtWorkflow(file);
         MasterCache.Instance.SetMasterCacheInterface(workflow);
         var bands = BandNames.FromSemiColonSeparatedWavelengthList(string.Join(";", Enumerable.Range(0, 16).Select(i => 500 + 30 * i)));
         var info = new WorkflowInfo(false, new FieldOfView(2), new LineWidth(2), new BandCount(16), bands, new RgbBands(0, 1, 2), new MaxSignal(4095));
-        using var predictor = new RtFramePredictor(BreezeProgressImpl.CreateEmpty(), workflow, info, new BandCount(16), new LineWidth(2),
-            bands, new RgbBands(0, 1, 2), new MaxSignal(4095), new IntegrationTime.IntegrationTimes(null), null, 2, null);
+        return (workflow, info, new RtFramePredictor(BreezeProgressImpl.CreateEmpty(), workflow, info, new BandCount(16), new LineWidth(2),
+            bands, new RgbBands(0, 1, 2), new MaxSignal(4095), new IntegrationTime.IntegrationTimes(null), null, 2, null), bands);
+    }
+
+    [Fact]
+    public void ExampleWorkflowGivesItsIndexPerPixelAndTheObjectCarriesItsDescriptor()
+    {
+        var (workflow, info, predictor, bands) = Example();
+        using var _ = predictor;
 
         // B650 is band 5 and B800 band 10: pixel 0 gives (300 - 100) / 400 = 0.5, pixel 1 (300 - 200) / 500 = 0.2.
         var lines = Enumerable.Range(0, 2).Select(line =>
@@ -155,6 +165,30 @@ public class PredictionEngineTests : IDisposable
         // The object's index is that of its average spectrum: (300 - 150) / 450.
         var descriptor = Assert.Single(predictionObject.ValueDescriptors);
         Assert.Equal(1 / 3f, descriptor.Value, 4);
+    }
+
+    [Fact]
+    public void ALogActionAfterTheExampleFunctionWritesARowWithItsValueForEachMeasurement()
+    {
+        var log = Path.Combine(_folder, "log.csv");
+        var (workflow, info, predictor, bands) = Example($"<function type=\"LogAction\"><param name=\"file\">{log}</param></function>");
+        using var _ = predictor;
+        info.FrameCounts = [2];
+        var identification = new RtObjectIdentification(workflow, info, info.CreateMeasurementStrategy(workflow, 0));
+
+        // Two measurements of two lines: B650 100 then 200 against B800 300.
+        foreach (var b650 in new[] { 100, 200 })
+        {
+            var lines = Enumerable.Range(0, 2).Select(_ => RawHelper.CreateFrame(DataSize.Short, new BandCount(16), new LineWidth(2), bands)).ToList();
+            lines.ForEach(frame => (frame[5, 0], frame[10, 0], frame[5, 1], frame[10, 1]) = (b650, 300, b650, 300));
+            var end = predictor.Apply(lines, new RtReference()).Select(identification.ApplyFrameAndReturnMeasurementEnd).ToList()[^1];
+            new EvaluateJob(new RtFramesAndRefs(end.FrameStackList!, (WhiteReference)null!, (DarkReference)null!), end.BaseArea!,
+                end.FrameNumber, _ => { }).DoJob(new Resolution(1), info);
+        }
+
+        var rows = File.ReadAllLines(log).Select(row => row.Split(';')).ToList();
+        Assert.Equal(["Timestamp", "Function"], rows[0]);
+        Assert.Equal([0.5f, 0.2f], rows.Skip(1).Select(row => MathF.Round(float.Parse(row[1], System.Globalization.CultureInfo.InvariantCulture), 4)));
     }
 
     [Fact]

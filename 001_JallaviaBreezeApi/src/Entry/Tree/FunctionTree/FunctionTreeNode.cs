@@ -49,10 +49,10 @@ namespace Jallavia.Breeze.Api.Entry.Tree.FunctionTree
         }
 
         /// <summary>
-        /// The children of this node's parent; a root has only itself.
+        /// The descriptor nodes among the children of this node's parent; a root has only itself.
         /// </summary>
-        public List<FunctionTreeNode> GetSiblingNodes(bool includeSelf) =>
-            (Parent?.ChildList ?? [this]).Where(n => includeSelf || n != this).ToList();
+        public List<DescriptorTreeNode> GetSiblingNodes(bool includeSelf) =>
+            (Parent?.ChildList ?? [this]).OfType<DescriptorTreeNode>().Where(n => includeSelf || n != this).ToList();
 
         public FunctionTreeNode GetFirstSegmentationPortOrRoot() => SegmentationNode.GetFirstSegmentationPortOrRoot(this);
 

@@ -55,8 +55,6 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Summary
         public DescriptorTreeNode? GetNode(FunctionTreeNode node)
         {
             var id = Id;
-            // Every sibling is cast to DescriptorTreeNode, so a sibling of another type throws
-            // here.
             foreach (var sibling in node.GetSiblingNodes(false))
             {
                 var descriptor = (DescriptorTreeNode)sibling;
