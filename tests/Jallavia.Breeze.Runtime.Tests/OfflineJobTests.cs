@@ -73,13 +73,18 @@ public class OfflineJobTests : IDisposable
 
     private static float Average(List<RawFrame> frames, int band, int pixel) => frames.Average(f => f[band, pixel]);
 
-    // (B800 - B650) / (B800 + B650) of the reflectance (800 nm is band 10, 650 nm band 5), to 3 places.
-    private static float Index(string folder, int frame, int pixel)
+    // (B800 - B650) / (B800 + B650), or another formula of the two, of the mean reflectance of the pixels
+    // in the frames (800 nm is band 10, 650 nm band 5), to 3 places.
+    private static float Index(string folder, Range frames, Range pixels, Func<float, float, float>? formula = null)
     {
-        var (raw, dark, white) = (Frames(folder)[frame], Frames(folder, "darkref_measurement"), Frames(folder, "whiteref_measurement"));
-        float Reflectance(int band) => (raw[band, pixel] - Average(dark, band, pixel)) / (Average(white, band, pixel) - Average(dark, band, pixel));
-        return (float)Math.Round((Reflectance(10) - Reflectance(5)) / (Reflectance(10) + Reflectance(5)), 3);
+        var (raw, dark, white) = (Frames(folder), Frames(folder, "darkref_measurement"), Frames(folder, "whiteref_measurement"));
+        var area = (from f in raw.Take(frames) from p in Enumerable.Range(0, 32).Take(pixels) select (f, p)).ToList();
+        float Reflectance(int band) => area.Average(x => (x.f[band, x.p] - Average(dark, band, x.p)) / (Average(white, band, x.p) - Average(dark, band, x.p)));
+        return (float)Math.Round((formula ?? ((b800, b650) => (b800 - b650) / (b800 + b650)))(Reflectance(10), Reflectance(5)), 3);
     }
+
+    private static float Value(XElement sample, string id) => (float)Math.Round(float.Parse(sample.Elements("descriptors").Elements()
+        .Single(d => d.Attribute("id")!.Value == id).Attribute("value")!.Value, System.Globalization.CultureInfo.InvariantCulture), 3);
 
     // The example index on the objects whose mean reflectance is above 0.34 (the example has one
     // from frame 10 to 29, pixel 8 to 23), with the functions given before the segmentation and
@@ -121,7 +126,7 @@ public class OfflineJobTests : IDisposable
             Assert.Equal(convertedTo, metadata["ConvertedTo"]);
             Assert.Equal(maxSignal, float.Parse(metadata["MaxSignal"], System.Globalization.CultureInfo.InvariantCulture), 0.01);
             var objects = saved.Descendants("sample").Where(e => e.Attribute("segmentation")?.Value == "s1");
-            Assert.Equal(convertedTo == "None" ? [] : new[] { Index(folder, 15, 12) },
+            Assert.Equal(convertedTo == "None" ? [] : new[] { Index(folder, 15..16, 12..13) },
                 objects.Select(o => (float)Math.Round(float.Parse(o.Descendants("descriptor").Single().Attribute("value")!.Value, System.Globalization.CultureInfo.InvariantCulture), 3)));
             using var png = SKBitmap.Decode(Path.Combine(folder, (name.Length == 1 ? "measurement" : name) + ".png"));
             Assert.Equal((32, 40), (png.Width, png.Height));
@@ -150,6 +155,17 @@ public class OfflineJobTests : IDisposable
         var areas = XDocument.Load(xml).Descendants("descriptor").Where(d => d.Attribute("id")!.Value.StartsWith("sp"))
             .Select(d => float.Parse(d.Attribute("value")!.Value, System.Globalization.CultureInfo.InvariantCulture));
         Assert.Equal([1280f * 4, 640f * 4, 320f * 4], areas);
+    }
+
+    [Fact]
+    public void TwoFunctionsBesideEachOtherGiveTheirOwnValues()
+    {
+        var folder = CopyExample("two");
+        var workflow = ObjectsWorkflow("", "<function type=\"Function\" id=\"d2\"><param name=\"analyse\">a1</param><param name=\"type\">Pixels</param>" +
+            "<param name=\"expression\"><expression>B800 / B650</expression></param></function>");
+        AssertDone(Run("ApplyChanges", new { XmlFile = workflow, FoldersList = new[] { folder } }));
+        var found = Assert.Single(XDocument.Load(Path.Combine(folder, "measurement.xml")).Descendants("sample"), e => e.Attribute("segmentation")?.Value == "s1");
+        Assert.Equal((Index(folder, 10..30, 8..24), Index(folder, 10..30, 8..24, (b800, b650) => b800 / b650)), (Value(found, "d1"), Value(found, "d2")));
     }
 
     private CommandResult Transform(string method, string folder, object? more = null)

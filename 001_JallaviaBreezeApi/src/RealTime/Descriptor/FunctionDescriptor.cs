@@ -302,7 +302,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor
                 {
                     this.node = node;
                     analyse = node.Analyse;
-                    factorIndex = analyse?.FactorHolder.GetFactorIndex(node.Factor) ?? 0;
+                    factorIndex = Math.Max(analyse?.FactorHolder.GetFactorIndex(node.Factor) ?? 0, 0);
                 }
 
                 public void SetValue(Sample sample)
