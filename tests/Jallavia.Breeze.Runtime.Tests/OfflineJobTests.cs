@@ -158,6 +158,29 @@ public class OfflineJobTests : IDisposable
     }
 
     [Fact]
+    public void ApplyChangesEvaluatesTheMeasurementStillRunningAtTheLastLineFromTheLinesAsTheyCameIn()
+    {
+        // The example workflow has no segmentation: its whole scan of 40 lines, over eight chunks of 5, is one measurement.
+        var folder = CopyExample("scan");
+        AssertDone(Run("ApplyChanges", new { XmlFile = Workflow, FoldersList = new[] { folder } }));
+        Assert.Equal(Index(folder, .., ..), Value(XDocument.Load(Path.Combine(folder, "measurement.xml")).Descendants("sample").First(), "d1"));
+        // Without references, of the raw lines.
+        var raw = CopyExample("raw");
+        foreach (var reference in Directory.GetFiles(raw, "*ref_measurement.*")) File.Delete(reference);
+        AssertDone(Run("ApplyChanges", new { XmlFile = Workflow, FoldersList = new[] { raw } }));
+        float Mean(int band) => Frames(raw).Average(f => Enumerable.Range(0, 32).Average(p => f[band, p]));
+        Assert.Equal((float)Math.Round((Mean(10) - Mean(5)) / (Mean(10) + Mean(5)), 3), Value(XDocument.Load(Path.Combine(raw, "measurement.xml")).Descendants("sample").First(), "d1"));
+
+        // Cut after line 24, the object of lines 10 to 29 reaches the last line.
+        var cut = CopyExample("cut");
+        File.WriteAllText(Path.Combine(cut, "measurement.hdr"), File.ReadAllText(Path.Combine(cut, "measurement.hdr")).Replace("lines = 40", "lines = 25"));
+        File.WriteAllBytes(Path.Combine(cut, "measurement.raw"), File.ReadAllBytes(Path.Combine(cut, "measurement.raw"))[..(25 * 16 * 32 * 2)]);
+        AssertDone(Run("ApplyChanges", new { XmlFile = ObjectsWorkflow(), FoldersList = new[] { cut } }));
+        var found = Assert.Single(XDocument.Load(Path.Combine(cut, "measurement.xml")).Descendants("sample"), e => e.Attribute("segmentation")?.Value == "s1");
+        Assert.Equal(Index(cut, 15..16, 12..13), Value(found, "d1"));
+    }
+
+    [Fact]
     public void TwoFunctionsBesideEachOtherGiveTheirOwnValues()
     {
         var folder = CopyExample("two");

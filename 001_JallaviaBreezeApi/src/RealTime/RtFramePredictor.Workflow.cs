@@ -37,7 +37,8 @@ namespace Jallavia.Breeze.Api.RealTime
             if (convertTo is RtWorkflow.ReferenceConvertTo.Reflectance or RtWorkflow.ReferenceConvertTo.Absorbance
                 or RtWorkflow.ReferenceConvertTo.Radiance)
             {
-                var keepInPool = workflow.HasSegmentation;
+                // Without a live average the held lines are averaged from their frames, so they are kept.
+                var keepInPool = workflow.HasSegmentation || !workflowInfo.LiveAverage;
                 RtModuleHolder radRef = convertTo == RtWorkflow.ReferenceConvertTo.Radiance
                     ? new RtRadianceModuleHolder(bandCount, lineWidth, bandNames, maxSignal, workflowInfo, referenceHandler!,
                         chunks, Blocks, keepInPool, workflow, integrationTimes)

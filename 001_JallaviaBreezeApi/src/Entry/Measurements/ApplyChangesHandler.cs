@@ -197,6 +197,26 @@ public static class ApplyChangesHandler
 		var measurementIdentification = new RtObjectIdentification(predictor.Workflow, predictor.WorkflowInfo, new ByObjectParallelIdentificationMeasurementStrategy());
 		List<Sample> rootSamples = new();
 
+		void EvaluateIfEnded(RtObjectIdentification.MeasurementEndInformation measurementEndInformation)
+		{
+			if (measurementEndInformation.MeasurementEnded)
+			{
+				RtFramesAndRefs framesAndRefs =
+					new RtFramesAndRefs(measurementEndInformation.FrameStackList, white, dark, measurement);
+
+				// The callback may run on the worker thread. It collects the finished object
+				// samples, which the root job then attaches.
+				var measurementEndEvaluateJob = new EvaluateJob(framesAndRefs, measurementEndInformation.BaseArea, measurementEndInformation.FrameNumber,
+					evaluation =>
+					{
+						evaluation.FrameAndRefs.CleanUp();
+						rootSamples.Add(evaluation.RootSample);
+					});
+
+				evaluateWorker.QueueJob(measurementEndEvaluateJob);
+			}
+		}
+
 		foreach (var chunk in measurement.RawFile.ReadFramesIterator(predictor.Chunks))
 		{
 			if (pManager.IsAborted())
@@ -208,30 +228,15 @@ public static class ApplyChangesHandler
 			predictor.Apply(chunk, references, pManager).ForEach(outputFrames.Add);
 			for (int i = 0; i < outputFrames.Count; i++)
 			{
-				var measurementEndInformation = measurementIdentification.ApplyFrameAndReturnMeasurementEnd(outputFrames[i]);
-
-				if (measurementEndInformation.MeasurementEnded)
-				{
-					RtFramesAndRefs framesAndRefs =
-						new RtFramesAndRefs(measurementEndInformation.FrameStackList, white, dark, measurement);
-
-					// The callback may run on the worker thread. It collects the finished object
-					// samples, which the root job then attaches.
-					var measurementEndEvaluateJob = new EvaluateJob(framesAndRefs, measurementEndInformation.BaseArea, measurementEndInformation.FrameNumber,
-						evaluation =>
-						{
-							evaluation.FrameAndRefs.CleanUp();
-							rootSamples.Add(evaluation.RootSample);
-						});
-
-					evaluateWorker.QueueJob(measurementEndEvaluateJob);
-				}
+				EvaluateIfEnded(measurementIdentification.ApplyFrameAndReturnMeasurementEnd(outputFrames[i]));
 			}
 
 			if (generateThumbnail)
 				liveWriter.AddFrames(outputFrames);
 			outputFrames.ReleaseFrameStacks();
 		}
+		// The measurement still running after the last line ends with the file.
+		EvaluateIfEnded(measurementIdentification.EndMeasurement());
 		
 		// Finish runs even after an abort or when no frames were added.
 		liveWriter.Finish(measurement);

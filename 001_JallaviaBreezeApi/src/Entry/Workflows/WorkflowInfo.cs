@@ -293,8 +293,8 @@ namespace Jallavia.Breeze.Api.Entry.Workflows
         }
 
         /// <summary>
-        /// Raw frames stay pooled for continuous saving runs, or when segmentation has to work on
-        /// raw frames because there are no references.
+        /// Raw frames stay pooled for continuous saving runs, or when segmentation (or an average
+        /// not taken live) has to work on raw frames because there are no references.
         /// </summary>
         public bool KeepRawFramesInPool(RtWorkflow workflow)
         {
@@ -303,7 +303,7 @@ namespace Jallavia.Breeze.Api.Entry.Workflows
                 return true;
             }
 
-            return !UseReferences && workflow.HasSegmentation;
+            return !UseReferences && (workflow.HasSegmentation || !LiveAverage);
         }
 
         public RtWorkflow.ReferenceConvertTo GetConvertTo()
