@@ -83,6 +83,10 @@ public class OfflineJobTests : IDisposable
         return (float)Math.Round((formula ?? ((b800, b650) => (b800 - b650) / (b800 + b650)))(Reflectance(10), Reflectance(5)), 3);
     }
 
+    private static IEnumerable<XElement> Samples(string folder) => XDocument.Load(Path.Combine(folder, "measurement.xml")).Descendants("sample");
+
+    private static XElement TheObject(string folder) => Assert.Single(Samples(folder), e => e.Attribute("segmentation")?.Value == "s1");
+
     private static float Value(XElement sample, string id) => (float)Math.Round(float.Parse(sample.Elements("descriptors").Elements()
         .Single(d => d.Attribute("id")!.Value == id).Attribute("value")!.Value, System.Globalization.CultureInfo.InvariantCulture), 3);
 
@@ -163,21 +167,21 @@ public class OfflineJobTests : IDisposable
         // The example workflow has no segmentation: its whole scan of 40 lines, over eight chunks of 5, is one measurement.
         var folder = CopyExample("scan");
         AssertDone(Run("ApplyChanges", new { XmlFile = Workflow, FoldersList = new[] { folder } }));
-        Assert.Equal(Index(folder, .., ..), Value(XDocument.Load(Path.Combine(folder, "measurement.xml")).Descendants("sample").First(), "d1"));
+        Assert.Equal(Index(folder, .., ..), Value(Samples(folder).First(), "d1"));
         // Without references, of the raw lines.
         var raw = CopyExample("raw");
         foreach (var reference in Directory.GetFiles(raw, "*ref_measurement.*")) File.Delete(reference);
         AssertDone(Run("ApplyChanges", new { XmlFile = Workflow, FoldersList = new[] { raw } }));
-        float Mean(int band) => Frames(raw).Average(f => Enumerable.Range(0, 32).Average(p => f[band, p]));
-        Assert.Equal((float)Math.Round((Mean(10) - Mean(5)) / (Mean(10) + Mean(5)), 3), Value(XDocument.Load(Path.Combine(raw, "measurement.xml")).Descendants("sample").First(), "d1"));
+        var rawFrames = Frames(raw);
+        float Mean(int band) => rawFrames.Average(f => Enumerable.Range(0, 32).Average(p => f[band, p]));
+        Assert.Equal((float)Math.Round((Mean(10) - Mean(5)) / (Mean(10) + Mean(5)), 3), Value(Samples(raw).First(), "d1"));
 
         // Cut after line 24, the object of lines 10 to 29 reaches the last line.
         var cut = CopyExample("cut");
         File.WriteAllText(Path.Combine(cut, "measurement.hdr"), File.ReadAllText(Path.Combine(cut, "measurement.hdr")).Replace("lines = 40", "lines = 25"));
         File.WriteAllBytes(Path.Combine(cut, "measurement.raw"), File.ReadAllBytes(Path.Combine(cut, "measurement.raw"))[..(25 * 16 * 32 * 2)]);
         AssertDone(Run("ApplyChanges", new { XmlFile = ObjectsWorkflow(), FoldersList = new[] { cut } }));
-        var found = Assert.Single(XDocument.Load(Path.Combine(cut, "measurement.xml")).Descendants("sample"), e => e.Attribute("segmentation")?.Value == "s1");
-        Assert.Equal(Index(cut, 15..16, 12..13), Value(found, "d1"));
+        Assert.Equal(Index(cut, 15..16, 12..13), Value(TheObject(cut), "d1"));
     }
 
     [Fact]
@@ -187,7 +191,7 @@ public class OfflineJobTests : IDisposable
         var workflow = ObjectsWorkflow("", "<function type=\"Function\" id=\"d2\"><param name=\"analyse\">a1</param><param name=\"type\">Pixels</param>" +
             "<param name=\"expression\"><expression>B800 / B650</expression></param></function>");
         AssertDone(Run("ApplyChanges", new { XmlFile = workflow, FoldersList = new[] { folder } }));
-        var found = Assert.Single(XDocument.Load(Path.Combine(folder, "measurement.xml")).Descendants("sample"), e => e.Attribute("segmentation")?.Value == "s1");
+        var found = TheObject(folder);
         Assert.Equal((Index(folder, 10..30, 8..24), Index(folder, 10..30, 8..24, (b800, b650) => b800 / b650)), (Value(found, "d1"), Value(found, "d2")));
     }
 
