@@ -152,7 +152,7 @@ namespace Jallavia.Breeze.Api.DualCamera
 			}
 			else
 			{
-				Cameras.ForEach(c => c.SynchronizeWithMotor(Motor!, motorPosition + c.Offset));
+				Cameras.ForEach(c => c.SynchronizeWithMotor(motor, motorPosition + c.Offset));
 			}
 		}
 
@@ -390,10 +390,12 @@ namespace Jallavia.Breeze.Api.DualCamera
 			/// A Reduce queue reads _factor frames per output line, so it asks the camera for more.
 			/// The ceiling of _factor is added on top so a final Take does not block. For example,
 			/// frameCount 100 with _factor 2 gives 202. In Normal mode _factor is 0, so frameCount
-			/// passes through unchanged, including -1.
+			/// passes through unchanged. -1 (capture until stopped) is passed on in every mode.
 			/// </summary>
 			private int GetFrameCount(int frameCount)
 			{
+				if (frameCount == -1)
+					return -1;
 				float factor = 1;
 				if (_mode == TakeMode.Reduce)
 					factor = _factor;
