@@ -99,15 +99,14 @@ public class DetectorJump
                         secondSum /= second;
 
                         // A mean that is zero, negative or NaN is never divided by, and that
-                        // column is not written for this frame.
-                        if (!(secondSum > 0))
+                        // column is then written with its upper bands unscaled.
+                        var factor = 1.0f;
+                        if (secondSum > 0)
                         {
-                            continue;
+                            // Scaling the upper bands by lower mean over upper mean lines the
+                            // detectors up. For example, means 200 and 250 give 0.8.
+                            factor = firstSum / secondSum;
                         }
-
-                        // Scaling the upper bands by lower mean over upper mean lines the
-                        // detectors up. For example, means 200 and 250 give 0.8.
-                        var factor = firstSum / secondSum;
 
                         var src = 0;
                         // Layout is band-major (band * columns + column), so stepping by columns
