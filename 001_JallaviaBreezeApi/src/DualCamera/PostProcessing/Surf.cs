@@ -73,13 +73,17 @@ namespace Jallavia.Breeze.Api.DualCamera.PostProcessing
             int scaleCam1 = 255;
             int scaleCam2 = 255;
 
-            Mat img1 = new Mat(img1Rows, img1Cols, MatType.CV_8UC1);
-            Mat img2 = new Mat(img2Rows, img2Cols, MatType.CV_8UC1);
+            Mat img1 = new Mat(img1Rows, img1Cols, MatType.CV_8UC1, Scalar.All(0));
+            Mat img2 = new Mat(img2Rows, img2Cols, MatType.CV_8UC1, Scalar.All(0));
             int count = 0;
             // Each item read fills one image row, so count must not exceed the 1060 rows
             // allocated.
             foreach (List<RawFrame> frame in rawFile.ReadFramesIterator(1, _bands.Cast<int>().ToArray()))
             {
+                if (count >= img1Rows || count >= img2Rows)
+                {
+                    break;
+                }
                 RawFrame rawframe = frame[0];
                 for (int c = 0; c < img1.Cols; c++)
                 {
