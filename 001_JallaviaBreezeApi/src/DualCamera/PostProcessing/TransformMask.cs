@@ -45,7 +45,7 @@ public class TransformMask
         }
 
         measurement.MetaDataProperties.Add("Masked", "True");
-        measurement.MetaDataProperties.Add("Wavelength", header.BandCount.Value.ToString());
+        measurement.MetaDataProperties.Add("Wavelength", bandKeeped.Length.ToString());
         measurement.Save();
         measurement.CleanUp();
     }
