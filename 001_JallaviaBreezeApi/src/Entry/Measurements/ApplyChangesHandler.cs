@@ -145,12 +145,18 @@ public static class ApplyChangesHandler
 		
 		// All queued jobs must finish, including each measurement's root job and its save, before
 		// the predictor is disposed and the sample pool is cleared.
-		evaluateWorker.WaitOrThrow(pManager.Token);
-		evaluateWorker.StopAndWaitUntilFinished();
-		predictor.Dispose();
-		
-		SamplePool.ClearInstance();
-		MemoryDiagnostics.ForceGC();
+		try
+		{
+			evaluateWorker.WaitOrThrow(pManager.Token);
+		}
+		finally
+		{
+			evaluateWorker.StopAndWaitUntilFinished();
+			predictor.Dispose();
+			
+			SamplePool.ClearInstance();
+			MemoryDiagnostics.ForceGC();
+		}
 	}
 	
 	/// <summary>
