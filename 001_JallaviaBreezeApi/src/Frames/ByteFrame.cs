@@ -36,7 +36,7 @@ namespace Jallavia.Breeze.Api.Frames
                     // scattered into their band rows.
                     for (var step = 0; step < Columns.Value; step++)
                     {
-                        var offset = step * Rows.Value;
+                        var offset = buffer.DataStart + step * Rows.Value;
                         for (var i = 0; i < Rows.Value; i++)
                         {
                             _origLine[i * Columns.Value + step] = buffer.Data[offset + i];
