@@ -239,8 +239,8 @@ namespace Jallavia.Breeze.Api.Frames
                     {
                         int pixel = r * Columns.Value + (int)(i);
                         // ScaleDown averages each sampled pixel with its right neighbour; the
-                        // pixel < max check keeps the final pixel from reading past the array.
-                        if (strategy == CombinationStrategy.ScaleDown && pixel < max)
+                        // column check keeps the last pixel of a row from reading into the next row.
+                        if (strategy == CombinationStrategy.ScaleDown && pixel < max && (int)(i) < Columns.Value - 1)
                         {
                             _multiCameraBuffer[p++] = (float)((OrigLine[pixel] + OrigLine[pixel + 1]) * 0.5);
                         }
