@@ -43,7 +43,7 @@ namespace Jallavia.Breeze.Api.Frames
 
         public override string ToString()
         {
-            return base.ToString() + ", " + UtcTicks.ToString("O");
+            return base.ToString() + ", " + UtcTicks.ToString();
         }
 
         public RtConcurrentQueue<RawFrame> ReuseQueue { get; set; }
