@@ -35,7 +35,7 @@ namespace Jallavia.Breeze.Api.ML.Clustering
                 ParallelOptions = new ParallelOptions
                 {
                     CancellationToken = cancellationToken,
-                    MaxDegreeOfParallelism = Environment.ProcessorCount / 2 // use half of the processors to avoid machine being non responsive
+                    MaxDegreeOfParallelism = Math.Max(1, Environment.ProcessorCount / 2) // use half of the processors to avoid machine being non responsive
                 },
                 Token = cancellationToken,
                 Options = new NormalOptions
