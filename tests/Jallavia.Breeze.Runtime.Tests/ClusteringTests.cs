@@ -42,5 +42,5 @@ public class ClusteringTests
     public void KMeansSplitsTwoGroups() => AssertSplitsIntoTwo<KMeans>(false);
 
     [Fact]
-    public void HdbscanSplitsTwoGroupsInSortedOrder() => AssertSplitsIntoTwo<Hdbscan>(true);
+    public void HdbscanSplitsTwoGroupsInListOrder() => AssertSplitsIntoTwo<Hdbscan>(false);
 }

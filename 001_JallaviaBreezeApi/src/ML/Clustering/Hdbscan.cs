@@ -17,6 +17,8 @@ namespace Jallavia.Breeze.Api.ML.Clustering
             // Samples are ordered by SortValue, and each feature is widened to double for the
             // distance function.
             var input = xMatrix.OrderBy(xy => xy.SortValue()).Select(x => x.Array.Select(xx => (double)xx).ToArray()).ToArray();
+            // Original index of each sample in sorted order, used to place labels back.
+            var order = xMatrix.Select((xy, i) => (Key: xy.SortValue(), Index: i)).OrderBy(p => p.Key).Select(p => p.Index).ToArray();
 
 
             // distance can be precalculated to use more memory in order to speed up processing
@@ -39,10 +41,10 @@ namespace Jallavia.Breeze.Api.ML.Clustering
                 MinClusterSize = 25
             });
 
-            // Byte count is label count times four, the size of an int, and yMatrix must hold that
-            // many entries or BlockCopy throws. Labels follow the sorted order, so entry i belongs
-            // to the i-th sample by SortValue.
-            Buffer.BlockCopy(result.Labels, 0, yMatrix, 0, result.Labels.Length * 4);
+            // yMatrix must hold one entry per label. Labels follow the sorted order, so each label
+            // is written back at the caller's index of its sample.
+            for (var i = 0; i < result.Labels.Length; i++)
+                yMatrix[order[i]] = result.Labels[i];
 
         }
 
