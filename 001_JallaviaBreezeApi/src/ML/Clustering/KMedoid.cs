@@ -32,7 +32,7 @@ namespace Jallavia.Breeze.Api.ML.Clustering
                 ParallelOptions = new ParallelOptions
                 {
                     CancellationToken = cancellationToken,
-                    MaxDegreeOfParallelism = Environment.ProcessorCount / 2 // use half of the processors to avoid machine being non responsive
+                    MaxDegreeOfParallelism = Math.Max(1, Environment.ProcessorCount / 2) // use half of the processors to avoid machine being non responsive
                 },
                 Token = cancellationToken,
                 Tolerance = 0.2,// Stopping criterion: difference of medoids between two iterations
