@@ -100,11 +100,10 @@ public class DetectorJump
 
                     // The factor scales the bands after the overlap so that their mean matches the
                     // mean of the bands before it. For example, 1200 before and 1000 after gives
-                    // 1.2. The check skips a zero or negative mean, which would make the division
-                    // meaningless.
-                    if (afterOverlapAverage > 0)
+                    // 1.2. A zero or negative mean leaves the bands unscaled, since it would make the
+                    // division meaningless.
                     {
-                        float adjustment = beforeOverlapAverage / afterOverlapAverage;
+                        float adjustment = afterOverlapAverage > 0 ? beforeOverlapAverage / afterOverlapAverage : 1;
 
                         int outputBand = 0;
 
