@@ -91,7 +91,7 @@ public class LucidControlAction : AbstractActionFunction
 
         var state = device.Identify(0);
 
-        // If Identify fails, the failure is logged and the port is closed, but Init continues.
+        // If Identify fails, the failure is logged, the port is closed and Init throws.
         if (state == lucidio.IoReturn.IoOk)
         {
             _isCurrent = device.GetDeviceTypeGeneral() is CurrentOutputDeviceTypeAo4 or CurrentOutputDeviceTypeAo8;
@@ -106,6 +106,7 @@ public class LucidControlAction : AbstractActionFunction
         {
             Logger.Error("Identify Failed");
             LucidControlDeviceHolder.Instance.CloseDeviceOnPort(portString);
+            throw new ArgumentException($"Failed to identify device: PORT={portString} MODEL=AO(4|8)");
         }
 
         // The output range comes from the device type name. The parts after the first underscore
@@ -117,7 +118,7 @@ public class LucidControlAction : AbstractActionFunction
 
         if (_minOutputValue == _maxOutputValue)
         {
-            _minInputValue = -_minInputValue;
+            _minOutputValue = -_minOutputValue;
         }
 
         if (_isClassification)
@@ -129,18 +130,18 @@ public class LucidControlAction : AbstractActionFunction
         else
         {
             var groupings = _groupingsParameter.Text;
-            // The first two numbers are the input minimum and maximum, parsed with the current
+            // The first two numbers are the input minimum and maximum, parsed with the invariant
             // culture.
-            _minInputValue = float.Parse(groupings.Split(';', '-')[0]);
-            _maxInputValue = float.Parse(groupings.Split(';', '-')[1]);
+            _minInputValue = float.Parse(groupings.Split(';', '-')[0], System.Globalization.CultureInfo.InvariantCulture);
+            _maxInputValue = float.Parse(groupings.Split(';', '-')[1], System.Globalization.CultureInfo.InvariantCulture);
 
             // An optional part after '=' gives the output range to scale into. Without it, the
             // device's own range is used.
             if(groupings.Contains('='))
             {
                 var outputRange = groupings.Split('=').Last().Split(';','-');
-                _specifiedMinOutputValue = float.Parse(outputRange[0]);
-                _specifiedMaxOutputValue = float.Parse(outputRange[1]);
+                _specifiedMinOutputValue = float.Parse(outputRange[0], System.Globalization.CultureInfo.InvariantCulture);
+                _specifiedMaxOutputValue = float.Parse(outputRange[1], System.Globalization.CultureInfo.InvariantCulture);
             }
             else
             {
