@@ -278,7 +278,7 @@ namespace Jallavia.Breeze.Api.RealTime
 						if (value.Length > 0)
 						{
 							//Try first by parent path
-							string valuePath = Path.Combine(_workspacePath, value);
+							string valuePath = Path.Combine(_workspacePath ?? string.Empty, value);
 							if (File.Exists(valuePath))
 							{
 								//Use this path
@@ -287,7 +287,7 @@ namespace Jallavia.Breeze.Api.RealTime
 							else
 							{
 								//Try by path+Data
-								valuePath = Path.Combine(_workspacePath, "Data", value);
+								valuePath = Path.Combine(_workspacePath ?? string.Empty, "Data", value);
 								if (File.Exists(valuePath))
 								{
 									//Use this path
