@@ -34,7 +34,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Parameter
             {
                 return;
             }
-            // The allowed types may be null from the constructor; Contains would then fail.
+            // The allowed types may be null from the constructor; any type is then accepted.
             var analyses= GetCompatibleAnalyseList(_ppInfos);
             if (analyses.Count > 0)
             {
@@ -54,7 +54,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Parameter
             List<object> analyses = [];
             foreach(var analyse in MasterCache.Instance.AnalyseList.Cast<Analyse>())
             {
-                if (types.Contains(analyse.Method.Type))
+                if (types == null || types.Contains(analyse.Method.Type))
                 {
                     analyses.Add(analyse);
                 }
