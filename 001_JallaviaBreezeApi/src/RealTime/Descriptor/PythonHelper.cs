@@ -35,15 +35,16 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor
                 };
             using var process = new Process { StartInfo = startInfo };
             process.Start();
-            // Stdout is read to the end before waiting, so the child cannot block on a full output
-            // pipe while this side waits for it to exit.
+            // Stderr is read in the background and stdout to the end before waiting, so the child
+            // cannot block on a full output pipe while this side waits for it to exit.
+            var pythonError = process.StandardError.ReadToEndAsync();
             var pythonOutput = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             if (process.ExitCode != 0)
             {
-                // Stderr is read only after exit, so the exception message holds whatever the
-                // script wrote there.
-                throw new ExternalException(process.StandardError.ReadToEnd());
+                // Stderr is read while the script runs, so the exception message holds whatever
+                // the script wrote there.
+                throw new ExternalException(pythonError.Result);
             }
 
             return ParsePythonOutput(pythonOutput);
@@ -100,6 +101,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor
         public static float[] ExecutePythonScriptWithParamsInFile(string interpreter, string scriptPath, string file)
         {
             StringBuilder pythonOutput = new StringBuilder();
+            string errorLine = null;
 
             Process process = new Process
             {
@@ -118,9 +120,10 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor
                 {
                     if (outLine.Data.StartsWith("Error"))
                     {
-                        // Output starting with "Error" raises inside the output event handler, on
-                        // the thread that reads output, not on the thread that called this method.
-                        throw new ExternalException(outLine.Data);
+                        // Output starting with "Error" is recorded here and raised on the thread
+                        // that called this method once the script has exited.
+                        errorLine ??= outLine.Data;
+                        return;
                     }
 
                     pythonOutput.Append(outLine.Data);
@@ -135,6 +138,11 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor
             // is complete before it is parsed.
             process.WaitForExit();
             process.Close();
+
+            if (errorLine != null)
+            {
+                throw new ExternalException(errorLine);
+            }
 
             return pythonOutput.ToString()
                 .Replace(" ", "")
