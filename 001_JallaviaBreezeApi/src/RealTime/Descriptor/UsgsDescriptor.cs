@@ -143,7 +143,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor
             if (IsUsgsCategory(category))
             {
                 var test = category.AllClasses()
-                    .GroupBy(x => x.ExtraInfo).Where(x => x.Key != null)
+                    .GroupBy(x => x.ExtraInfo).Where(x => !string.IsNullOrEmpty(x.Key))
                     .ToDictionary(x => x.Key, x => x.ToList());
                 
                 Dictionary<string, IReadOnlyList<int>> result = new Dictionary<string, IReadOnlyList<int>>();
@@ -155,7 +155,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor
                         result.Add(cat.Name, list);                    }
                 }
                 
-                foreach (var item in category.AllClasses().Where(c => c.ExtraInfo == null))
+                foreach (var item in category.AllClasses().Where(c => string.IsNullOrEmpty(c.ExtraInfo)))
                 {
                     result.Add(item.Name, new SingleReadOnlyList<int>(item.ValueIdx));
                 }
