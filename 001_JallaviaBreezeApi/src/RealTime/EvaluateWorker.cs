@@ -29,6 +29,7 @@ namespace Jallavia.Breeze.Api.RealTime
         /// count before blocking.
         /// </summary>
         private readonly ManualResetEventSlim _waitFinished = new ManualResetEventSlim(true, 2047);
+        private readonly object _waitLock = new object();
 
         public EvaluateWorker(Resolution resolution, ExceptionHandlingThread.ThreadExceptionCallback exceptionCallback, WorkflowInfo workflowInfo)
         {
@@ -48,12 +49,18 @@ namespace Jallavia.Breeze.Api.RealTime
                         stopwatch.Restart();
                         analyseJob.DoJob(resolution, workflowInfo);
                         objectLogger.OnFrame(_objectNumber++, _objectQueue.Count, stopwatch.Elapsed.Ticks);
-                        // Set after each job, so a waiter can wake while later jobs are still
-                        // queued.
-                        _waitFinished.Set();
+                        // Set only once the queue is empty, so a waiter wakes when the queue
+                        // has drained.
+                        lock (_waitLock)
+                        {
+                            if (_objectQueue.Count == 0)
+                            {
+                                _waitFinished.Set();
+                            }
+                        }
                     }
                 }
-                catch (InvalidOperationException)
+                catch (InvalidOperationException) when (_objectQueue.IsCompleted)
                 {
                     // this must be because the collection has been closed so ignore it and go home
                 }
@@ -84,7 +91,11 @@ namespace Jallavia.Breeze.Api.RealTime
                 }
             }
 
-            _objectQueue.Add(analyseJob);
+            lock (_waitLock)
+            {
+                _waitFinished.Reset();
+                _objectQueue.Add(analyseJob);
+            }
         }
 
         public void WaitOrThrow(CancellationToken token)
