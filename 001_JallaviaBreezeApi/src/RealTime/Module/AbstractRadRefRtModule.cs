@@ -67,7 +67,7 @@ namespace Jallavia.Breeze.Api.RealTime.Module
                 // The start weight falls linearly from 1 at the first frame to 0 at the last. With
                 // 5 frames, frame 0 gives 1.0, frame 2 gives 0.5 and frame 4 gives 0.0. The end
                 // weight is always the remainder, so the two weights add up to 1.
-                _percent = (double)(_frameCount - 1 - frameNumber) / (_frameCount - 1);
+                _percent = _frameCount > 1 ? (double)(_frameCount - 1 - frameNumber) / (_frameCount - 1) : 1.0;
                 _percentAfter = 1.0 - _percent;
 
                 // The vector weights are filled only for the widest instruction set available,
