@@ -15,7 +15,7 @@ namespace Jallavia.Breeze.Api.RealTime.Module
     {
         /// <summary>
         /// One scratch buffer per block, so blocks processed in parallel never share a buffer;
-        /// sized on first use from the first matrix seen for that block.
+        /// sized on first use and reallocated when a taller matrix arrives.
         /// </summary>
         private float[][] _rowValuesBlock;
 
@@ -65,9 +65,9 @@ namespace Jallavia.Breeze.Api.RealTime.Module
                 int left = Left;
                 int right = Right;
                 float[] coefficients = Coefficients;
-                // The buffer is allocated once per block; a later matrix with more rows than the
-                // first would overrun it.
-                if (_rowValuesBlock[block] == null)
+                // The buffer is allocated per block and reallocated when a matrix needs more room
+                // than the current buffer holds.
+                if (_rowValuesBlock[block] == null || _rowValuesBlock[block].Length < rows + left + right)
                 {
                     // Room for the column plus Left padding before it and Right padding after it.
                     _rowValuesBlock[block] = new float[rows + left + right];
@@ -124,7 +124,7 @@ namespace Jallavia.Breeze.Api.RealTime.Module
                 int left = Left;
                 int right = Right;
                 float[] coefficients = Coefficients;
-                if (_rowValuesBlock[block] == null)
+                if (_rowValuesBlock[block] == null || _rowValuesBlock[block].Length < rows + left + right)
                 {
                     _rowValuesBlock[block] = new float[rows + left + right];
                 }
@@ -217,7 +217,7 @@ namespace Jallavia.Breeze.Api.RealTime.Module
             int left = Left;
             int right = Right;
             float[] coefficients = Coefficients;
-            if (_rowValuesBlock[block] == null)
+            if (_rowValuesBlock[block] == null || _rowValuesBlock[block].Length < rows)
             {
                 // Only Rows floats here; if the same block was first used by the padded variant
                 // the buffer is larger, which is harmless.
