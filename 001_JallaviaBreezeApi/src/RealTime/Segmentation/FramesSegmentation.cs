@@ -92,10 +92,10 @@ public class FramesSegmentation : AbstractSegmentation, IRealtimeSampleDetection
         // The first frame is always accepted
         if (frameNumber == 0)
             return true;
-        // Frame 0 is already accepted above, so within each period positions 1 to frames-1 pass.
-        // With frames 10 and gap 2, frame 12 fails and frame 13 passes.
+        // Within each period, positions 0 to frames-1 pass.
+        // With frames 10 and gap 2, frame 12 passes and frame 10 fails.
         long quotient = frameNumber % _total;
-        return quotient > 0 && quotient < _frames;
+        return quotient < _frames;
     }
 
     public void PixelCountWithSampleInLine(RtFrameStack frameStack, SampleInLine line)
