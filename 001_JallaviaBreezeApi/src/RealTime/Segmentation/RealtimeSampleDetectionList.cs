@@ -33,9 +33,13 @@ public class RealtimeSampleDetectionList : IRealtimeSampleDetectionSegmentation
 
     public IRealtimeSampleDetectionSegmentation CreateCloneForThreadSafety(Jallavia.Breeze.Api.Entry.Workflows.WorkflowInfo workflowInfo, Jallavia.Breeze.Api.Entry.Tree.FunctionTree.FunctionTreeNode node)
     {
-        // The same instance is returned, so every caller shares localLine; calls from several
-        // threads at once can overwrite each other's scratch line.
-        return this;
+        // A new instance with cloned detectors is returned, so every caller gets its own localLine.
+        var clones = new List<IRealtimeSampleDetectionSegmentation>();
+        foreach (var seg in list)
+        {
+            clones.Add(seg.CreateCloneForThreadSafety(workflowInfo, node));
+        }
+        return new RealtimeSampleDetectionList(clones);
     }
 
     public void PixelCountWithSampleInLine(Jallavia.Breeze.Api.RealTime.Frames.RtFrameStack frameStack, SampleInLine line)
