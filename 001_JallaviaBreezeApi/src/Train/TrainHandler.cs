@@ -272,7 +272,7 @@ public partial class TrainHandler
 			// Cross-validation only yields fold models, so the best pipeline is refitted on the
 			// whole training view before export.
 			var fit = best.Estimator.Fit(_trainDataView);
-			using var fs = File.OpenWrite(_modelFilePath);
+			using var fs = File.Create(_modelFilePath);
 			_mlContext.Model.ConvertToOnnx(fit, _trainDataView, fs);
 
 			var evaluationResult = new EvaluationResult(
@@ -322,7 +322,7 @@ public partial class TrainHandler
 				labelColumnName: "Label"
 			);
 
-		using var fs1 = File.OpenWrite(_modelFilePath);
+		using var fs1 = File.Create(_modelFilePath);
 		_mlContext.Model.ConvertToOnnx(bestMl, _trainDataView, fs1);
 		var eval = new EvaluationResult(
 			algorithmName: overall.BestRun.TrainerName.TrimEnd("Multi"),
@@ -397,7 +397,7 @@ public partial class TrainHandler
 				numberOfCVFolds: _numberOfFolds,
 				labelColumnName: "LabelFeaturized");
 			var fit = crossVal.BestRun.Estimator.Fit(_trainDataView);
-			using var fs = File.OpenWrite(_modelFilePath);
+			using var fs = File.Create(_modelFilePath);
 			_mlContext.Model.ConvertToOnnx(fit, _trainDataView, fs);
 			var result = fit.Transform(_testDataView);
 			var metrics = _mlContext.Regression.Evaluate(result, "LabelFeaturized");
@@ -453,7 +453,7 @@ public partial class TrainHandler
 				chainedBestRun.BestRun.Estimator,
 				(int)_numberOfFolds,
 				labelColumnName: "LabelFeaturized");
-		using var fs1 = File.OpenWrite(_modelFilePath);
+		using var fs1 = File.Create(_modelFilePath);
 		_mlContext.Model.ConvertToOnnx(bestMl, _trainDataView, fs1);
 		var eval = new EvaluationResult(
 			algorithmName: chainedBestRun.BestRun.TrainerName.TrimEnd("Regression"),
