@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using MathNet.Numerics.LinearAlgebra.Double;
 using MathNet.Numerics.LinearAlgebra.Factorization;
 
@@ -12,10 +13,12 @@ namespace Jallavia.Breeze.Api.Util.Arc
         {
             public double[] Perform(double[] x, double[] y, int degree)
             {
-                // Positions are keyed only by their first three values, so x needs three or more
-                // entries, and calls sharing those values reuse the cached fit and its degree.
+                // Positions are keyed by their first three values, so x needs three or more
+                // entries; a cached fit is reused only when its degree and positions match.
                 double xs = x[0] + 1000 * x[1] + 1000 * 1000 * x[2];
                 polyfits.TryGetValue(xs, out Polyfit p);
+                if (p != null && (p.fitDegree != degree || !p.fitX.SequenceEqual(x)))
+                    return Polyfit.Perform(x, y, degree);
                 // Concurrent callers may each build a fit; TryAdd keeps one, and each uses its
                 // own.
                 if (p == null)
@@ -26,9 +29,13 @@ namespace Jallavia.Breeze.Api.Util.Arc
         }
         private readonly MathNet.Numerics.LinearAlgebra.Matrix<double> rInv;
         private readonly MathNet.Numerics.LinearAlgebra.Matrix<double> q;
+        private readonly double[] fitX;
+        private readonly int fitDegree;
 
         public Polyfit(double[] x, int degree)
         {
+            fitX = (double[])x.Clone();
+            fitDegree = degree;
             // Also see - https://stackoverflow.com/questions/31833539/qr-decomposition-for-polynomial-regression
             var vandermonde = new DenseMatrix(x.Length, degree + 1);
 
