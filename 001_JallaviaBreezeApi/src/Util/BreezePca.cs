@@ -77,14 +77,14 @@ namespace Jallavia.Breeze.Api.Util
 
 				var singularValuesCopy = svd.S;
 				int minRowCol = Math.Min(rows, columns);
-				// The values in S are squared here, even though they come from decomposing a Gram
+				// The values in S are used as they are, because they come from decomposing a Gram
 				// matrix.
-				float eigValsSum = singularValuesCopy.Take(minRowCol).Sum(x => x * x);
+				float eigValsSum = singularValuesCopy.Take(minRowCol).Sum(x => x);
 
 				ExplainedVariance = new float[minRowCol];
 				for (int i = 0; i < minRowCol; i++)
 				{
-					var temp = (singularValuesCopy[i] * singularValuesCopy[i]);
+					var temp = singularValuesCopy[i];
 					ExplainedVariance[i] = temp / eigValsSum;
 				}
 			}
