@@ -52,8 +52,8 @@ namespace Jallavia.Breeze.Api.Util.Image
         public RtPixelCube Add(int[][] idMatrix, int x, int y, int z)
         {
             idMatrix[y][x] = _id;
-            if (Min > z) Min = z;
-            if (Max < z) Max = z;
+            if (PointList.Length == 0 || Min > z) Min = z;
+            if (PointList.Length == 0 || Max < z) Max = z;
             return PointList.Add(x, y, z);
         }
 
