@@ -59,9 +59,16 @@ namespace Jallavia.Breeze.Api.Util.Raw
 
             public virtual FloatMatrix Read(FileStream channel)
             {
-                // A single Read can return fewer bytes than requested near the end of the file,
-                // and the count is not checked.
-                channel.Read(ByteBuffer);
+                // A single Read can return fewer bytes than requested, so reading repeats until
+                // the frame is full; an early end of file is an error.
+                int offset = 0;
+                while (offset < ByteBuffer.Length)
+                {
+                    int read = channel.Read(ByteBuffer, offset, ByteBuffer.Length - offset);
+                    if (read == 0)
+                        throw new EndOfStreamException("Raw file ends before the frame is complete");
+                    offset += read;
+                }
 
                 return WrapBufferIntoFrame();
             }
