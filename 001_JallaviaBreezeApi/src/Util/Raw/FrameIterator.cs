@@ -223,7 +223,7 @@ public class FrameIterator : IDisposable
         }
         else
         {
-            if (_bands == null)
+            if (_bands == null || !_interleave.Equals(Interleave.BIL))
             {
                 // BIL and BIP frames are contiguous, so a sequential read picks up right after the
                 // previous frame without seeking.
