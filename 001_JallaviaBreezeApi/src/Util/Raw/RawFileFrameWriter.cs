@@ -70,7 +70,7 @@ namespace Jallavia.Breeze.Api.Util.Raw
                 // The worker must be drained before the header is written, because the header seek
                 // shares the stream with frame writes.
                 rawFrames.CompleteAdding();
-                worker.Wait(TimeSpan.FromSeconds(30));
+                worker.Wait();
                 if (header != null)
                 {
                     // Writes the header again at offset 0 over the start of the file, so the
