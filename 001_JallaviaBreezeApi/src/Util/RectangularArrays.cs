@@ -14,9 +14,21 @@ namespace Jallavia.Breeze.Api.Util
 		public static int[][] ReturnRectangularIntArray(int size1, int size2)
 		{
 			// Tries to suspend garbage collection for roughly the size of the payload, for example
-			// 1000×1000 ints asks for 4,000,000 bytes. The product can overflow int, and a failed
-			// request only means the arrays are allocated normally.
-			bool noGc = GC.TryStartNoGCRegion(size1 * size2 * sizeof(int));
+			// 1000×1000 ints asks for 4,000,000 bytes. The product is computed as long, and a failed
+			// or rejected request only means the arrays are allocated normally.
+			bool noGc;
+			try
+			{
+				noGc = GC.TryStartNoGCRegion((long)size1 * size2 * sizeof(int));
+			}
+			catch (ArgumentOutOfRangeException)
+			{
+				noGc = false;
+			}
+			catch (InvalidOperationException)
+			{
+				noGc = false;
+			}
 			try
 			{
 				int[][] newArray = new int[size1][];
