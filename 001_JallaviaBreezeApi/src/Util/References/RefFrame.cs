@@ -86,6 +86,8 @@ public sealed class RefFrame
                 if (ZalneTiaHelper.HasData(hysHeader.background))
                 {
                     avgDarkMatrix = CreateHeaderMatrix(hysHeader.background, hysHeader, true);
+                    minMatrix = avgDarkMatrix;
+                    minRefMatrixList[0] = avgDarkMatrix;
                     // The after-scan background is kept only when it is present and differs from
                     // the first one, otherwise no after-scan frame is built.
                     if (hysHeader.backgroundLast != null && ZalneTiaHelper.BackgroundDifferent(hysHeader))
