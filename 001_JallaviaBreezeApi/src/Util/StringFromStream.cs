@@ -7,6 +7,7 @@ namespace Jallavia.Breeze.Api.Util
     {
         private readonly Stream _stream;
         private readonly Encoding _encoding;
+        private string _text;
 
         public StringFromStream(Stream stream, Encoding encoding)
         {
@@ -22,11 +23,11 @@ namespace Jallavia.Breeze.Api.Util
         }
 
         /// <summary>
-        /// Each call reads from the stream's current position to its end.
+        /// The first call reads from the stream's current position to its end; later calls return the same text.
         /// </summary>
         public override string ToString()
         {
-            return Read();
+            return _text ??= Read();
         }
 
     }
