@@ -194,9 +194,12 @@ namespace Jallavia.Hardware.Device
                 return fallbackValue;
             }
 
-            // An unparseable value gives NaN; casting NaN to int does not throw, so the result is
-            // not the fallback.
+            // An unparseable value gives NaN, which returns the fallback.
             var val = ToNumber(GetValueOrDefault<string>(key));
+            if (double.IsNaN(val))
+            {
+                return fallbackValue;
+            }
             return (int)val;
         }
 
