@@ -417,7 +417,7 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
         /// </summary>
         protected string? GetCustomWavelengthOrFromCamera(string? wavelength)
         {
-            if (WavelengthFile.Length <= 0) return wavelength;
+            if (string.IsNullOrEmpty(WavelengthFile)) return wavelength;
             if (_customWavelength != null || !File.Exists(WavelengthFile)) return _customWavelength ?? wavelength;
             var lines = File.ReadAllLines(WavelengthFile);
             var builder = new StringBuilder();
