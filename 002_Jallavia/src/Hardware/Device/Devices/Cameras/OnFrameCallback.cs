@@ -157,7 +157,7 @@ public class OnFrameCallback
 	    public void WaitFinished()
 	    {
 		    const double timeoutInMilliseconds = 5000;
-		    var t = new Seconds(timeoutInMilliseconds);
+		    var t = new Seconds(timeoutInMilliseconds / 1000);
 		    // Throws on timeout instead of blocking forever while the loop is still running.
 		    ThreadUtil.AwaitOrThrow(() => _callbackTask.IsCompleted, t, "Timeout (" + t.Compact() + ") waiting callback task to finish");
 	    }
