@@ -41,7 +41,7 @@ public class PixelLineWithTimestamp
 	public override string ToString()
 	{
 		// Throws if PixelData is null.
-		return $"{InTime:O}: {PixelData.DataSize} pixels";
+		return $"{InTime}: {PixelData.DataSize} pixels";
 	}
 
 	public PixelLineWithTimestamp Copy(bool skipData)
