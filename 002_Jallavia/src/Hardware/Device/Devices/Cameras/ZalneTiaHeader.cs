@@ -530,16 +530,35 @@ public class ZalneTiaHeader : ZalneTiaHelper
             buffer.Write(badPixelsPOINTER);
             buffer.Write(imageFormat);
             
-            // The first six arrays are written without consulting availableMatrices. Null arrays
-            // are written as zeros of the given size.
-            PutDoubleArray(buffer, spectralCalib, spectralSize);
-            PutDoubleArray(buffer, QE, spectralSize);
-            PutDoubleArray(buffer, RE, spectralSize * spatialSize);
-            PutDoubleArray(buffer, background, spectralSize * spatialSize);
-            // A null list becomes nobp zeros. A non-null list is written at its own length, so
-            // nobp must agree with it to read back.
-            PutIntArray(buffer, badPixels, nobp);
-            PutDoubleArray(buffer, backgroundLast, spectralSize * spatialSize);
+            // In the extended layout the first six arrays follow availableMatrices, as Parse reads
+            // them. In the plain layout they are always written. Null arrays are written as zeros
+            // of the given size.
+            if (extensionVersion > 0)
+            {
+                int m = 0;
+
+                PutDoubleArray(buffer, spectralCalib, spectralSize, m++);
+                PutDoubleArray(buffer, QE, spectralSize, m++);
+                PutDoubleArray(buffer, RE, spectralSize * spatialSize, m++);
+                PutDoubleArray(buffer, background, spectralSize * spatialSize, m++);
+                if (availableMatrices[m++] > 0)
+                {
+                    PutIntArray(buffer, badPixels, nobp);
+                }
+
+                PutDoubleArray(buffer, backgroundLast, spectralSize * spatialSize, m++);
+            }
+            else
+            {
+                PutDoubleArray(buffer, spectralCalib, spectralSize);
+                PutDoubleArray(buffer, QE, spectralSize);
+                PutDoubleArray(buffer, RE, spectralSize * spatialSize);
+                PutDoubleArray(buffer, background, spectralSize * spatialSize);
+                // A null list becomes nobp zeros. A non-null list is written at its own length, so
+                // nobp must agree with it to read back.
+                PutIntArray(buffer, badPixels, nobp);
+                PutDoubleArray(buffer, backgroundLast, spectralSize * spatialSize);
+            }
 
             // Uses >= 2 where Parse checks == 2, so a version above 2 writes matrices that Parse
             // will not read back.
