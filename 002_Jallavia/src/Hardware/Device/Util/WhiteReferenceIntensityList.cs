@@ -36,7 +36,7 @@ public class WhiteReferenceIntensityList
             var numberOfLines = int.Parse(firstLine);
             for (var i = 1; i <= numberOfLines; i++)
             {
-                list.Add(BandIntensity.FromZalneTia(lines[i], lines[i + numberOfLines]));
+                list.Add(BandIntensity.FromZalneTia(lines[lineWithFirstData + i], lines[lineWithFirstData + i + numberOfLines]));
             }
         }
         else
