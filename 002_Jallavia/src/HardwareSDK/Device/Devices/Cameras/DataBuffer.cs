@@ -84,7 +84,7 @@ namespace Jallavia.HardwareSDK.Device.Devices.Cameras
                 var data = new byte[length];
                 // The offset counts from DataStart, not from the array start.
                 Buffer.BlockCopy(Data, DataStart + offset, data, 0, length);
-                return new DataBuffer(data){DataStart = 0, Length = length, DataSize = DataSize}; 
+                return new DataBuffer(data){DataStart = 0, Length = length, DataSize = length}; 
             }
         }
         
