@@ -113,6 +113,7 @@ namespace Jallavia.HardwareSDK.Device.Devices.Motors
                 {
                     setLength = !setLength;
                     Stop();
+                    DemoRunning = true;
                     if (setLength)
                     {
                         // onScanDemo fires only after reaching the start end, which is once per
