@@ -36,7 +36,9 @@ namespace Jallavia.HardwareSDK.Device.Util
             return 1000.0f / Math.Max(Ms, 1);
         }
 
-        public TimeSpan TimeSpan => TimeSpan.FromMilliseconds(Ms);
+        public TimeSpan TimeSpan => Ms > TimeSpan.MaxValue.Ticks / TimeSpan.TicksPerMillisecond
+            ? TimeSpan.MaxValue
+            : TimeSpan.FromMilliseconds(Ms);
 
         public override bool Equals(object obj)
         {
