@@ -41,7 +41,7 @@ namespace Jallavia.HardwareSDK.Device.Util
 
                 for (int i = 1; i <= length; i++)
                 {
-                    list.Add(BandIntensity.FromZalneTia(lines[i], lines[i + length]));
+                    list.Add(BandIntensity.FromZalneTia(lines[firstLine + i], lines[firstLine + i + length]));
                 }
             }
             else
