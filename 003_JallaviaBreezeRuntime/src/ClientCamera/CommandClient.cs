@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Jallavia.Breeze.Api.ErrorHandling;
@@ -222,6 +224,9 @@ public class CommandClient : IDisposable
         private Action<CameraMethod> Action { get; }
         private bool _running = true;
 
+        // Text of an object that has not been received completely yet.
+        private string _pending = "";
+
 
         public ReplyListener(TcpClient tcpClient, Action<CameraMethod> action)
         {
@@ -243,24 +248,19 @@ public class CommandClient : IDisposable
         private bool HandleResponse()
         {
             var response = ReadResponseFromStream();
-            // A reply is split at every '}' and the brace is added back, so each piece is expected
-            // to be a flat JSON object. A nested object or a '}' inside a string value would split
-            // it wrongly.
-            var lines = response.Split(new[]
-            {
-                '}'
-            });
+            // A reply is split into complete top-level JSON objects; an unfinished object is kept
+            // and joined with the text of the next poll.
+            var lines = SplitObjects(_pending + response, out _pending);
             foreach (var line in lines)
             {
                 if (line.Length <= 0)
                     continue;
-                var nextLine = line + "}";
+                var nextLine = line;
                 Logger.Trace("Received response: " + nextLine);
                 try
                 {
-                    // The test is a case-insensitive substring match on the whole text, so any
-                    // piece containing "id" anywhere is parsed as a command result.
-                    if (nextLine.Contains("id", StringComparison.CurrentCultureIgnoreCase))
+                    // A piece with a top-level "id" property is parsed as a command result.
+                    if (HasIdProperty(nextLine))
                     {
                         var result = CommandResult.FromJson(nextLine);
                         _replyMap.TryAdd(result.Id, result);
@@ -278,6 +278,47 @@ public class CommandClient : IDisposable
             }
 
             return response.Length > 0;
+        }
+
+        private static bool HasIdProperty(string text)
+        {
+            using var document = JsonDocument.Parse(text);
+            foreach (var property in document.RootElement.EnumerateObject())
+            {
+                if (string.Equals(property.Name, "id", StringComparison.OrdinalIgnoreCase))
+                    return true;
+            }
+
+            return false;
+        }
+
+        private static List<string> SplitObjects(string text, out string rest)
+        {
+            var objects = new List<string>();
+            int depth = 0, start = -1;
+            bool inString = false, escaped = false;
+            for (int i = 0; i < text.Length; i++)
+            {
+                char c = text[i];
+                if (inString)
+                {
+                    if (escaped) escaped = false;
+                    else if (c == '\\') escaped = true;
+                    else if (c == '"') inString = false;
+                    continue;
+                }
+
+                if (c == '"' && depth > 0) inString = true;
+                else if (c == '{') { if (depth++ == 0) start = i; }
+                else if (c == '}' && depth > 0 && --depth == 0)
+                {
+                    objects.Add(text.Substring(start, i - start + 1));
+                    start = -1;
+                }
+            }
+
+            rest = start >= 0 ? text.Substring(start) : "";
+            return objects;
         }
 
         private string ReadResponseFromStream()
