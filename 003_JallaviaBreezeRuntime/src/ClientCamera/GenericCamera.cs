@@ -115,6 +115,9 @@ namespace Jallavia.Breeze.Runtime.ClientCamera
 			_commandClient.SendToServer(new CameraCommand("camera.windowing.reset"));
 			_bandCount = null;
 			_lineWidth = null;
+			_spectralWindow = null;
+			_spatialWindow = null;
+			_wavelength = null;
 		}
 
 		public override void OnTakeWhiteReference()
@@ -527,6 +530,7 @@ namespace Jallavia.Breeze.Runtime.ClientCamera
 				var index = GetBinningIndex(_commandClient.GetIndexValue("camera.binning.spectral"), value);
 				_commandClient.SetCurrentIndex("camera.binning.spectral", index);
 				_bandCount = null;
+				_wavelength = null;
                 _spectralWindow = null;
 			}
 		}
@@ -580,6 +584,7 @@ namespace Jallavia.Breeze.Runtime.ClientCamera
 			{
                 _bandCount = null;
                 _spectralWindow = null;
+                _wavelength = null;
                 if (string.IsNullOrEmpty(value))
 				{
 					ResetWindowing();
