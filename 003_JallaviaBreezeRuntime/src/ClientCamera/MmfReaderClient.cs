@@ -16,14 +16,15 @@ public class MmfReaderClient : DataReaderClient
         camera)
     {
         _file = file;
-        // Sized for the header, the largest allowed metadata and the data; the timestamps must fit
-        // within this total.
+        // Sized for the header, the largest allowed metadata and the data; this is also the line
+        // size of the ring shared with the camera.
         _dataBuffer = new byte[dataSize + HeaderSize + MaxMetaDataSize];
     }
 
     protected override int MaxPacketSize()
     {
-        return _dataBuffer.Length;
+        // The read buffer also holds the largest allowed number of timestamps after the line.
+        return _dataBuffer.Length + MaxNumberOfTimeStamps * 4;
     }
 
     protected override bool Handle(PixelLineWithTimestamp pixelLine, byte[] received, int size)
