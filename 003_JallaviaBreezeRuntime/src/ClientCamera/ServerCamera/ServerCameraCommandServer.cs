@@ -56,11 +56,13 @@ public class ServerCameraCommandServer : TcpServer<string> {
                 Result = GetCameraValue(command),
                 Id = cameraRequest.Id
             }, connectedClient);
+            return;
         } else if (cameraRequest.Method.Equals("cortex.current")) {
             SendReply(new CommandResult {
                 Result = GetCameraCurrent(cameraRequest.Params[0]),
                 Id = cameraRequest.Id
             }, connectedClient);
+            return;
         } else if (cameraRequest.Method.Equals("cortex.set") || cameraRequest.Method.Equals("cortex.command") ||
                    cameraRequest.Method.Equals("cortex.setCurrent")) {
             if (cameraRequest.Params[0].Equals("camera.framerate")) {
