@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Encodings.Web;
 using NLog;
+using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Hardware.Device;
 using Jallavia.Hardware.Device.Devices.Cameras;
@@ -27,6 +28,7 @@ public class DataServerCamera : Camera, ICameraDevice
     private DataSize _dataSize;
     private CameraCaptureType _captureType;
     private int _imageLines;
+    private Exception _startException;
     /// <summary>
     /// Initialize blocks on this until the listener is started, so the port accepts connections
     /// once Initialize returns.
@@ -101,11 +103,24 @@ public class DataServerCamera : Camera, ICameraDevice
         _serverThread = new Thread(ServerLoop);
         _serverThread.Start();
         _serverStartedEvent.Wait();
+        if (_startException != null)
+        {
+            throw new CodedException(CodedMessage.CameraErrorCode, $"Listener could not be started: {_startException.Message}");
+        }
     }
 
     private void ServerLoop()
     {
-        _listener.Start();
+        try
+        {
+            _listener.Start();
+        }
+        catch (Exception e)
+        {
+            _startException = e;
+            _serverStartedEvent.Set();
+            return;
+        }
         _isRunning = true;
         Logger.Info("Started. Waiting for connection...");
         _serverStartedEvent.Set();
@@ -119,8 +134,8 @@ public class DataServerCamera : Camera, ICameraDevice
                     // this throw, which ends the loop.
                     var client = _listener.AcceptTcpClient();
                     Logger.Info("Client connected.");
-                    // Each client runs on its own task, so several clients write into the same
-                    // frame buffer at once.
+                    // Each client runs on its own task; access to the shared frame buffer is
+                    // serialized.
                     Task.Run(() => HandleClient(client));
                 }
                 catch (SocketException e)
@@ -178,8 +193,11 @@ public class DataServerCamera : Camera, ICameraDevice
                     {
                         var timestamp = PrecisionTime.UtcTicks;
                         var frameNumber = BinaryPrimitives.ReadUInt32BigEndian(frameData[..4]);
-                        Buffer.BlockCopy(frameData, 4, _buffer.Data, 0, _buffer.DataSize);
-                        OnFrameCallback.OnFrame(_buffer, timestamp, frameNumber, 0, 0f);
+                        lock (_buffer)
+                        {
+                            Buffer.BlockCopy(frameData, 4, _buffer.Data, 0, _buffer.DataSize);
+                            OnFrameCallback.OnFrame(_buffer, timestamp, frameNumber, 0, 0f);
+                        }
                     }
                 }
             }
