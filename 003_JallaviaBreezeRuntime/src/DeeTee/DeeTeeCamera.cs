@@ -131,11 +131,13 @@ namespace Jallavia.Breeze.Runtime.DeeTee
                 
                 var reply = new byte[] { 0, 0, 0, 0, 0, 0 };
                 // The ack is recognised by a nonzero byte at index 5; replies with a zero there
-                // are dropped and the receive is armed again. The loop ends only on a matching
-                // reply or cancellation, so without a progress token it can block indefinitely.
+                // are dropped and the receive is armed again. The loop ends on a matching reply,
+                // on cancellation, or when the timeout elapses.
+                using var discoveryCts = CancellationTokenSource.CreateLinkedTokenSource(arguments.ProgressManager?.Token ?? CancellationToken.None);
+                discoveryCts.CancelAfter(arguments.GetValueInt("TimeoutExceptionMs", 5000));
                 while (reply[5] == 0)
                 {
-                    var ca = arguments.ProgressManager?.Token ?? CancellationToken.None;
+                    var ca = discoveryCts.Token;
                     udpReceiveTask.Wait(ca);
                     reply = udpReceiveTask.Result.Buffer;
                     if (reply[5] > 0)
