@@ -101,11 +101,14 @@ public class DeeTeeCommandClient
             commandId = packetToSend.Command;
             Logger.Trace($"Sending command 0x{commandId:X} {string.Join(",", packetToSend.DataHeader.Select(x => x.ToString("X2")))} {string.Join(",", packetToSend.DataPayload.Select(x => x.ToString("X2")))} to server");
             var packet = packetToSend.ToBytes().AsSpan();
+            _replyListener.GetResult(commandId);
             _udpClient.Send(packet, _hostIp, _sendPort);
-            // Polls the reply map for up to 10 seconds and throws on timeout; a late reply stays
-            // in the map and is returned to the next caller of that command.
+            // Polls the reply map for up to 10 seconds and throws on timeout; a late reply left
+            // in the map is discarded before the next send of that command.
             ThreadUtil.AwaitOrThrow(() => _replyListener.Contains(commandId), new Time.Seconds(10), $"Timeout waiting for command response 0x{commandId:x} ACK");
-            return _replyListener.GetResult(commandId);
+            var reply = _replyListener.GetResult(commandId);
+            if (reply.ErrorId != 0) throw new ArgumentException($"Error for command 0x{reply.Command:X} ErrorId: 0x{reply.ErrorId:X}");
+            return reply;
         }
     }
 
@@ -133,7 +136,7 @@ public class DeeTeeCommandClient
                     if (result.Length > 0)
                     {
                         var packet = new CommandPacket(result);
-                        // Only error-free replies are stored; TryAdd keeps the first reply if a
+                        // Error-free replies are stored here; TryAdd keeps the first reply if a
                         // duplicate arrives before it is taken.
                         if (packet.Command != 0xff && packet.ErrorId == 0)
                         {
@@ -145,9 +148,8 @@ public class DeeTeeCommandClient
                         }
                         else
                         {
-                            // An error reply ends the listener task, so later commands time out
-                            // instead of receiving replies.
-                            throw new ArgumentException($"Error for command 0x{packet.Command:X} ErrorId: 0x{packet.ErrorId:X}");
+                            // An error reply is filed like any other so the waiting caller raises it.
+                            _replyMap.TryAdd(packet.Command, packet);
                         }
                     }
                 }
