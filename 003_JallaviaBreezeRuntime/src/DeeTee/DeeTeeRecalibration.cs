@@ -25,8 +25,8 @@ namespace Jallavia.Breeze.Runtime.DeeTee
             var xLe = Enumerable.Range(0, numberOfPixelsToUse)
                 .Select(p => p * PixelSizeLe * (S0 / (SD + DLe)));
 
-            var xPhe = xHe.Sum();
-            var xPle = xLe.Sum();
+            var xPhe = xHe.Sum() / numberOfPixelsToUse;
+            var xPle = xLe.Sum() / numberOfPixelsToUse;
 
             // Least-squares fit of Haily positions against lens positions over half the pixels.
             var denominator = Enumerable.Range(0, numberOfPixelsToUse)
