@@ -68,9 +68,9 @@ public class DeeTeeStreamClient : DataReaderClient, IDisposable
     public void Dispose()
     {
         Stop();
-        // Throws if the client never connected, since the socket is only created in
+        // The socket may be absent if the client never connected, since it is only created in
         // OnServerConnect.
-        _udpUser!.Client.Close();
-        _udpUser.Dispose();
+        _udpUser?.Client.Close();
+        _udpUser?.Dispose();
     }
 }
