@@ -95,9 +95,9 @@ public class BroadcastAckPacket : DeeTeePacket
     public string Serial => Checksum.BytesToHexString(DataPayload.Take(32).ToArray());
     public string IP => $"{DataPayload[32]}.{DataPayload[33]}.{DataPayload[34]}.{DataPayload[35]}";
 
-    public int CommandPort => ByteHandler.ToShortBigEndian(DataPayload, 42);
+    public int CommandPort => (ushort)ByteHandler.ToShortBigEndian(DataPayload, 42);
     /// <summary>
     /// Reads 44..45 of the payload, which is imagePortOffset 48 minus the 4-byte header.
     /// </summary>
-    public int ImagePort => ByteHandler.ToShortBigEndian(DataPayload, 44);
+    public int ImagePort => (ushort)ByteHandler.ToShortBigEndian(DataPayload, 44);
 }
