@@ -61,20 +61,19 @@ public class HeartbeatPacket : DeeTeePacket
     public double Humidity
     {
         // Integer arithmetic runs first: raw*125/65536 is truncated before the 0.94 factor.
-        get => ByteHandler.ToShortBigEndian(DataPayload, 10) * 125 / 65536 * 0.94;
+        get => (ushort)ByteHandler.ToShortBigEndian(DataPayload, 10) * 125 / 65536 * 0.94;
         set
         {
-            var humidity1 = (short)Math.Floor(value / 0.94 * 524);
+            var humidity1 = unchecked((short)(ushort)Math.Floor(value / 0.94 * 524));
             ByteHandler.ToBytesShortBigEndian(DataPayload, 10, humidity1);
         }
     }
 
     public override string Crc
     {
-        // Unlike the base class, the byte values here are added as numbers, not joined as hex
-        // text.
+        // The byte values here are joined as hex text.
         get => Checksum.Crc32(
-            Command + ErrorId + DmId + Size.ToString("X2") + Checksum.BytesToHexString(DataPayload)
+            Command.ToString("X2") + ErrorId.ToString("X2") + DmId.ToString("X2") + Size.ToString("X2") + Checksum.BytesToHexString(DataPayload)
         );
     }
 
