@@ -27,7 +27,15 @@ public class DeeTeeBroadcastServer : IDisposable
     public async void WaitAndBroadCast() {
 
         // Any datagram on the port counts as discovery; its content is ignored.
-        await _udpClient.ReceiveAsync();
+        try
+        {
+            await _udpClient.ReceiveAsync();
+        }
+        catch (Exception e) when (e is ObjectDisposedException or SocketException)
+        {
+            // The socket was closed before any discovery datagram arrived.
+            return;
+        }
 
         // Advertises port 3000, which the client binds and the heartbeats go to (the server itself
         // listens on its CommandPort), and stream port 4001 that the simulated camera uses.
