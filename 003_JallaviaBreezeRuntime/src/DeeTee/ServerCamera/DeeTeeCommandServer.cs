@@ -187,7 +187,20 @@ public class DeeTeeCommandServer
     internal void StartHeartBeat()
     {
         // create the timer and a callback for when the timer elapses
-        _timer = new Timer(async _ => await _udpUser.SendAsync(_heartBeatPacket, "127.0.0.1", 3000), null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1)
+        _timer = new Timer(async _ =>
+        {
+            try
+            {
+                await _udpUser.SendAsync(_heartBeatPacket, "127.0.0.1", 3000);
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+            catch (SocketException ex)
+            {
+                Logger.Error(ex, ex.Message);
+            }
+        }, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1)
         );
     }
 }
