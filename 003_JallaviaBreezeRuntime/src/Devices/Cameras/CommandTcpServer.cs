@@ -89,10 +89,9 @@ namespace Jallavia.Breeze.Runtime.Devices.Cameras
                         return;
                     }
 
-                    // A request is treated as parallel whenever a command is already tracked, so
-                    // the busy check below never rejects anything and the new command does not
-                    // replace the tracked one.
-                    var isParallel = _currentCommand != null;
+                    // A request is treated as parallel only when its command is in the allowed
+                    // list; any other command is rejected below while one is already tracked.
+                    var isParallel = _allowedParallelCommands.Contains(commandName);
 
                     if (_currentCommand != null && !isParallel)
                     {
