@@ -93,7 +93,7 @@ public class EventTcpClient
                     Logger.Error(e);
                 }
 
-                // Polls every 100 ms for disconnect; nothing is read from the stream, the loop
+                // Polls every 100 ms for disconnect; incoming bytes are read and discarded, the loop
                 // only watches its state.
                 while (!_stop)
                 {
@@ -101,9 +101,9 @@ public class EventTcpClient
                     {
                         if (_tcpClient != null)
                         {
-                            // If data is available just continue listening for disconnect
+                            // If data is available discard it and keep listening for disconnect
                             if (_tcpClient.Available > 0)
-                                continue;
+                                _tcpClient.GetStream().Read(new byte[_tcpClient.Available], 0, _tcpClient.Available);
 
                             if (!_tcpClient.Connected ||
                                 (_tcpClient.Client.Poll(1, SelectMode.SelectRead) &&
