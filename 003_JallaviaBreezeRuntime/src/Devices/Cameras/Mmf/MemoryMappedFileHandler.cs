@@ -67,7 +67,7 @@ public class MemoryMappedFileHandler
             
             measuredFps.Increase();
             prevFrame = frameNumber;
-        } while (++count <= 10000);
+        } while (++count < 10000);
         
         
         Console.WriteLine(measuredFps.Actual);
