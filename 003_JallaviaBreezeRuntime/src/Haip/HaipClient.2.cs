@@ -59,9 +59,18 @@ public partial class HaipClient(string ipAddress = "192.168.7.1", int tcpPort = 
 
             // MarshalAs require a managed byte[]
             var recvBuf = new byte[Marshal.SizeOf<CamConfig>()];
-            // A single Receive may return fewer bytes than asked; any unfilled tail stays zero and
-            // is marshalled as such.
-            connection.Receive(recvBuf);
+            // A single Receive may return fewer bytes than asked, so reads repeat until the whole
+            // struct is in.
+            int received = 0;
+            while (received < recvBuf.Length)
+            {
+                int n = connection.Receive(recvBuf, received, recvBuf.Length - received, SocketFlags.None);
+                if (n <= 0)
+                {
+                    throw new SocketException((int)SocketError.ConnectionReset);
+                }
+                received += n;
+            }
             unsafe
             {
                 fixed (byte* p = recvBuf)
@@ -403,19 +412,30 @@ public partial class HaipClient(string ipAddress = "192.168.7.1", int tcpPort = 
 
                     // The flag is checked again under the lock so a reconnect never races a stop
                     // that began during the sleep.
-                    using (_streamLock.EnterScope())
+                    bool lockTaken = false;
+                    while (_recordRunning && !(lockTaken = _streamLock.TryEnter(10)))
                     {
-                        if (_recordRunning)
+                    }
+                    if (lockTaken)
+                    {
+                        try
                         {
-                            ReconnectStream();
-                            try
+                            if (_recordRunning)
                             {
-                                ReceiveHeader();
+                                try
+                                {
+                                    ReconnectStream();
+                                    ReceiveHeader();
+                                }
+                                catch
+                                {
+                                    // Will retry on next loop iteration
+                                }
                             }
-                            catch
-                            {
-                                // Will retry on next loop iteration
-                            }
+                        }
+                        finally
+                        {
+                            _streamLock.Exit();
                         }
                     }
                 }
@@ -523,7 +543,7 @@ public partial class HaipClient(string ipAddress = "192.168.7.1", int tcpPort = 
 
     public void SetGain(uint gain)
     {
-        SetCommand(0, Command.m_GET, gain, 0);
+        SetCommand(0, Command.f_GAIN, gain, 0);
     }
 
     public void SetMode(uint pMode)
