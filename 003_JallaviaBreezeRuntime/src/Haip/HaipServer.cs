@@ -145,7 +145,18 @@ namespace Jallavia.Breeze.Runtime.Haip
 
                         // A zero-byte read means the client closed without sending, so nothing is
                         // handled.
-                        if (handler.Receive(buffer) > 0)
+                        int received;
+                        try
+                        {
+                            received = handler.Receive(buffer);
+                        }
+                        catch (SocketException ex)
+                        {
+                            Logger.Error(ex);
+                            received = 0;
+                        }
+
+                        if (received > 0)
                         {
                             try
                             {
