@@ -29,7 +29,7 @@ namespace Jallavia.Breeze.Runtime.PredictionModes {
             foreach(var analysis in workflow.Analyses) {
                 bool objectOnly = analysis.PixelLineUsage == Workflow.Analysis.PixelLineUsageType.Object;
 
-                if(analysis.Categories != null) {
+                if(analysis.Categories != null && analysis.Categories.Count > 0) {
                     var category = analysis.Categories.First();
                     lines.Add(new global::Jallavia.Breeze.Runtime.Util.Prediction.Line.Line {
                         Type = "Category",
