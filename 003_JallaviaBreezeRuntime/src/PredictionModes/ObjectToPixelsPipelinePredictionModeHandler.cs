@@ -172,6 +172,7 @@ namespace Jallavia.Breeze.Runtime.PredictionModes
         public const byte DefaultShutterClosedClassId = 0;
 
         private readonly Lock _handleFrameLock = new Lock();
+        private readonly Lock _sendLineLock = new Lock();
 
         private readonly LineBinning _lineBinning;
         private readonly int _bufferSize;
@@ -650,6 +651,7 @@ namespace Jallavia.Breeze.Runtime.PredictionModes
 
         private void SendLine(PixelLineWithTimestamp pixelLine, ObjectToPixelPredictionLine dataLine)
         {
+            using var scope = _sendLineLock.EnterScope();
             dataLine.PixelLineWithTimestamp = pixelLine;
             var line = _lineBinning.Add(dataLine);
             if (line == null)
