@@ -47,7 +47,7 @@ namespace Jallavia.Breeze.Runtime.RemoteAccess.Commands
             catch (Exception e)
             {
                 Logger.Error(e, "Error getting camera types");
-                return new CommandResult("");
+                throw new CodedException("Error getting camera types for \"" + deviceName + "\": " + (e.InnerException ?? e).Message);
             }
         }
     }
