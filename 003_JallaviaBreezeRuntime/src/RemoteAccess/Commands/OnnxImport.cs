@@ -139,8 +139,8 @@ public class OnnxImport : Command
         }
         else
         {
-            // Regression reads only the "Score.output" name.
-            var scoreValue = results.First((r) => r.Name == "Score.output");
+            // Both the dotted and the underscored score output names are accepted.
+            var scoreValue = results.First((r) => r.Name == "Score.output" || r.Name == "Score_output");
             foreach (var index in Enumerable.Range(0, data.Count))
             {
                 var result = scoreValue.AsTensor<float>()[0, index];
