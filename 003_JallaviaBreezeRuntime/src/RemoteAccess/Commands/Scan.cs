@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Diagnostics;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Jallavia.Breeze.Api.ErrorHandling;
@@ -60,6 +61,7 @@ public class Scan : CommandDelayedResult
 
         var camera = runtime.GetCamera(firstCameraId);
         ManualResetEventSlim? waitCaptureFinished = null;
+        Exception? whiteReferenceError = null;
         bool setFinishedWhenReachedEnd = true;
 
         Action onScanStarted;
@@ -83,12 +85,22 @@ public class Scan : CommandDelayedResult
             setFinishedWhenReachedEnd = false;
             Task.Run(() =>
             {
-                runtime.TakeWhiteReference(new TakeWhiteReferenceCommand
+                try
                 {
-                    CameraId = firstCameraId,
-                    Action = "TakeIgnoreFrames"
-                }, args.ProgressManager);
-                waitCaptureFinished.Set();
+                    runtime.TakeWhiteReference(new TakeWhiteReferenceCommand
+                    {
+                        CameraId = firstCameraId,
+                        Action = "TakeIgnoreFrames"
+                    }, args.ProgressManager);
+                }
+                catch (Exception e)
+                {
+                    whiteReferenceError = e;
+                }
+                finally
+                {
+                    waitCaptureFinished.Set();
+                }
             });
             // Blocks until the camera is ignoring frames, so frames taken before the scan start
             // callback are discarded.
@@ -247,6 +259,10 @@ public class Scan : CommandDelayedResult
             if (waitCaptureFinished != null && frameCounts[0] > 0)  // const for never ending
             {
                 waitCaptureFinished.Wait(camera.TimeOut(frameCounts[0]).TimeSpan, args.ProgressManager.Token);
+            }
+            if (whiteReferenceError != null)
+            {
+                ExceptionDispatchInfo.Capture(whiteReferenceError).Throw();
             }
 
         }
