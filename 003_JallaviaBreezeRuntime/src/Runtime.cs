@@ -670,18 +670,22 @@ namespace Jallavia.Breeze.Runtime {
         public void InitPredict(ICamera camera, bool createObjectShape, FramePredictedEventHandler? framePredictedEventHandler, ObjectFoundEventHandler? objectFoundEventHandler, IReadOnlyList<int>? cameraIds = null)
         {
             // Validate state before allocating expensive predictor resources
+            bool alreadyPredicting = false;
             ChangeState(() => {
                 // The check and the predictor setup run under the state lock, so two callers
-                // cannot both pass the "already predicting" test; any failure resets the state to
+                // cannot both pass the "already predicting" test; any failure after that test resets the state to
                 // Idle and stops a half-started prediction before the exception is rethrown.
                 if (State == ReferenceHandler.RuntimeState.Predicting) {
+                    alreadyPredicting = true;
                     throw new CodedException("Already predicting");
                 }
 
                 WorkflowHandler.InitPredict(camera, createObjectShape, framePredictedEventHandler, objectFoundEventHandler,
                     Workspace.MeasurementSettings.RuntimeQueueSize, cameraIds);
             }, _ => {
-                SetStateToIdleAndStopPredictIfPredicting();
+                if (!alreadyPredicting) {
+                    SetStateToIdleAndStopPredictIfPredicting();
+                }
             });
         }
 
