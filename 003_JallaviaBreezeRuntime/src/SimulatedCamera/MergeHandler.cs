@@ -134,11 +134,16 @@ public class MergeHandler
 
         runtime.StopPredict();
         simulatorCameras.ForEach(c => c.Dispose());
-        // Cancellation through the progress token is not a timeout, so it falls through and relies
-        // on the output having been written.
+        // Cancellation through the progress token is not a timeout and is reported as a
+        // cancellation.
         if (waitHandle == WaitHandle.WaitTimeout)
         {
             throw new TimeoutException("Failed to merge expected measurements");
+        }
+
+        if (waitHandle == 1)
+        {
+            throw new OperationCanceledException(progress.Token);
         }
 
         return outmeasurement!.Folder;
