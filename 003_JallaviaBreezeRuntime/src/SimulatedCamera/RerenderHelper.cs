@@ -40,7 +40,7 @@ public class ReRenderHelper
             header.BandCount, header.LineWidth, header.BandNames, rgbBands,
             maxSignal, integrations, null, ApplyChangesHandler.DefaultChunks, null);
         var defaultRgbMode = new RgbPredictionModeHandler(workflow, framePredictor, measurement.ZalneTiaHeader);
-        defaultRgbMode.Initialize(runtime, null, header.RgbBands, runtime.BroadcastPredictionLines, false);
+        defaultRgbMode.Initialize(runtime, null, rgbBands, runtime.BroadcastPredictionLines, false);
         defaultRgbMode.VisualizationVariable = variable;
         defaultRgbMode.VisualizationBlend = blend;
         // The predictor is bound to the stored measurement so its recorded data is reused.
