@@ -95,6 +95,7 @@ public class SignalAction
         private readonly AutoResetEvent resetEvent = new (false);
 
         private AwaitLineCallbackWrapper? awaitLineCallback;
+        private readonly StringBuilder receiveBuffer = new();
 
         public void Connect(IBreezeProgress pManager, ComPort port)
         {
@@ -180,7 +181,7 @@ public class SignalAction
 
         /// <summary>
         /// Each read returns the bytes available at that moment, so a reply may arrive split across
-        /// calls and the callback sees fragments.
+        /// calls; fragments are buffered and the callback sees complete lines.
         /// </summary>
         public void SerialEvent(object sender, SerialDataReceivedEventArgs e)
         {
@@ -191,7 +192,20 @@ public class SignalAction
                 serialPortTemp.Read(bytes, 0, bytes.Length);
                 string line = Encoding.ASCII.GetString(bytes);
                 resetEvent.Set();
-                awaitLineCallback?.HandleMessage(line);
+                lock (receiveBuffer)
+                {
+                    receiveBuffer.Append(line);
+                    var text = receiveBuffer.ToString();
+                    var end = text.LastIndexOf(endOfInputChar);
+                    if (end >= 0)
+                    {
+                        receiveBuffer.Remove(0, end + 1);
+                        foreach (var completeLine in text.Substring(0, end).Split(endOfInputChar))
+                        {
+                            awaitLineCallback?.HandleMessage(completeLine);
+                        }
+                    }
+                }
             }
         }
     }
