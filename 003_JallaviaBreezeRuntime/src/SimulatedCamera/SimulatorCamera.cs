@@ -341,13 +341,13 @@ public class SimulatorCamera(IRuntime runtime) : Camera(runtime), ITemperatureCa
                 else
                 {
                     var rawHeader = measurement!.RawFile!.ReadHeader();
-                    // Later measurements whose data size, line width, band count or reference
-                    // availability differ from the first are skipped, so every replayed frame has
-                    // the same layout.
+                    // Later measurements whose data size, line width or band count differ from the
+                    // first, or that lack both references when references are used, are skipped, so
+                    // every replayed frame has the same layout.
                     if (firstRawHeader.DataSize != rawHeader.DataSize ||
                         firstRawHeader.LineWidth.Value != rawHeader.LineWidth.Value ||
                         firstRawHeader.BandCount.Value != rawHeader.BandCount.Value ||
-                        useReferences != measurement.HasBothReferences)
+                        (useReferences && !measurement.HasBothReferences))
                     {
                         continue;
                     }
