@@ -209,7 +209,7 @@ namespace Jallavia.Breeze.Runtime.SimulatedCamera
                     //Missing from measurement - will calculate
                 }
             }
-            return ApplyChangesHandler.GetOrCalculateMaxSignal(measurement, RgbBands, false);
+            return ApplyChangesHandler.GetOrCalculateMaxSignal(measurement, RgbBands ?? measurement.RawFile.ReadHeader().RgbBandsOrDefault(), false);
         }
 
         private static void CheckHeader(RawHeader rawHeader, string name)
@@ -260,6 +260,13 @@ namespace Jallavia.Breeze.Runtime.SimulatedCamera
                     var rawHeaderDark = darkReference.ReadHeader();
                     _darkReferenceFrameCount = rawHeaderDark.FrameCount.Value;
                     _darkIterator = new FrameIterator(darkReference.File, rawHeaderDark);
+                    if (_darkDataBuffer == null)
+                    {
+                        _darkDataSize = rawHeaderDark.DataSize;
+                        _darkByteOrder = rawHeaderDark.ByteOrder;
+                        _darkInterleave = rawHeaderDark.Interleave;
+                        _darkDataBuffer = new DataBuffer(ImageHeight * ImageWidth * (int)rawHeaderDark.DataSize, 0);
+                    }
                 }
                 if (referenceType.Equals(RtFramePredictor.ReferenceTypeEnum.OnlyWhite) || referenceType.Equals(RtFramePredictor.ReferenceTypeEnum.Both))
                 {
