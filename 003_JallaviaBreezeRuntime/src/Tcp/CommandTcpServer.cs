@@ -50,6 +50,7 @@ public class CommandTcpServer : TcpServer<string>
         try
         {
             var id = "-1"; // for log purpose
+            var isCurrent = false;
             try
             {
                 var commandArgs =
@@ -86,7 +87,7 @@ public class CommandTcpServer : TcpServer<string>
                     return;
                 }
 
-                var isParallel = _currentCommand != null;
+                var isParallel = AllowedParallelCommands.Contains(commandName);
 
                 if (_currentCommand != null && !isParallel)
                 {
@@ -104,6 +105,7 @@ public class CommandTcpServer : TcpServer<string>
                 {
                     _progress = commandArgs.ProgressManager;
                     _currentCommand = command;
+                    isCurrent = true;
                 }
 
                 if (command is CommandDelayedResult delayedResult && commandArgs.GetValue("Delayed", true))
@@ -124,7 +126,7 @@ public class CommandTcpServer : TcpServer<string>
                     Logger.Error(runtimeEvent);
 
                     var commandResult = new CommandResult(runtimeEvent);
-                    HandleDone(id, commandResult, true, connectedClient);
+                    HandleDone(id, commandResult, true, connectedClient, isCurrent);
                 }
                 catch
                 {
