@@ -37,6 +37,11 @@ public sealed class ConnectedClient : AbstractConnectedClient<string>, IDisposab
 
                 handleRequest.Invoke(data, this);
             }
+            catch (IOException e)
+            {
+                Logger.Error(e);
+                break;
+            }
             catch (Exception e)
             {
                 Logger.Error(e);
