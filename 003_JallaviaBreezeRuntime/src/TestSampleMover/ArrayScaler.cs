@@ -57,6 +57,7 @@ public static class ArrayScaler
             // maxSignal means the full range.
             float byteUpper = MathF.Min(byteMaxSignalF, byte.MaxValue);
 
+            if (byteSource.Length > 0)
             Parallel.ForEach(
                 Partitioner.Create(0, byteSource.Length),
                 range =>
@@ -90,6 +91,7 @@ public static class ArrayScaler
             float shortMaxSignalF = float.IsFinite(maxSignal) && maxSignal > 0f ? maxSignal : ushort.MaxValue;
             float shortUpper = MathF.Min(shortMaxSignalF, ushort.MaxValue);
 
+            if (shortSource.Length > 0)
             Parallel.ForEach(
                 Partitioner.Create(0, shortSource.Length),
                 range =>
@@ -121,6 +123,7 @@ public static class ArrayScaler
             float floatMaxSignalF = float.IsFinite(maxSignal) && maxSignal > 0f ? maxSignal : float.MaxValue;
             float floatUpper = MathF.Min(floatMaxSignalF, float.MaxValue);
 
+            if (floatSource.Length > 0)
             Parallel.ForEach(
                 Partitioner.Create(0, floatSource.Length),
                 range =>
