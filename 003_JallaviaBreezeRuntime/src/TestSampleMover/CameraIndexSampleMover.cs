@@ -146,7 +146,7 @@ public class CameraIndexSampleMover : Camera, IModes
             _rgbBands = header.RgbBands;
             // Max signal is derived from the recorded data itself, rounded up, so replayed values
             // never exceed it.
-            _maxSignal = Api.Util.Type.MaxSignal.FromMaxValue(Frames, header.RgbBands, Api.Util.Type.MaxSignal.MaxSignalRounding.CeilingUlp).Value;
+            _maxSignal = Api.Util.Type.MaxSignal.FromMaxValue(Frames, header.RgbBandsOrDefault(), Api.Util.Type.MaxSignal.MaxSignalRounding.CeilingUlp).Value;
 
             var darkRawFile = arguments.GetValue("DarkRawFile");
             if (!string.IsNullOrEmpty(darkRawFile))
@@ -352,10 +352,17 @@ public class CameraIndexSampleMover : Camera, IModes
                 return Convert.ToBase64String(SimulatorCameraHelper.ToBytes(_zalneTiaHeader.RE));
             }
 
-            // Without a header, this path reads DarkFrames[0] and overwrites the shared frame
-            // buffer.
-            ScaleAndCopy(_dataBuffer, DarkFrames[0], ref darkCopyBuffer);
-            return Convert.ToBase64String(SimulatorCameraHelper.Normalize(this, _dataBuffer.Data));
+            // Without a header, the value comes from the first dark frame, scaled into a buffer of
+            // its own so the frame buffer is left alone, or is empty if no dark frames were loaded.
+            if (DarkFrames == null)
+            {
+                return "";
+            }
+
+            var buffer = new DataBuffer((int)DataSize * _imageWidth * _imageHeight);
+            Array copyBuffer = null;
+            ScaleAndCopy(buffer, DarkFrames[0], ref copyBuffer);
+            return Convert.ToBase64String(SimulatorCameraHelper.Normalize(this, buffer.Data));
         }
     }
 
