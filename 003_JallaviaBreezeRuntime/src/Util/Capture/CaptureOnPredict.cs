@@ -159,8 +159,8 @@ namespace Jallavia.Breeze.Runtime.Util.Capture
             var measurement = await ExceptionHandlingTask.Run(OnError,
                 () => WriteFramesAndHeaderAndXmlToDisk(folder, frames, imageWriter));
             
-            // If the write failed the measurement is null and setting RootSample throws.
-            if (sample != null)
+            // If the write failed the measurement is null and the sample is not set.
+            if (sample != null && measurement != null)
             {
                 measurement.RootSample = sample;
                 measurement.Save();
