@@ -65,9 +65,9 @@ public class WorkflowWatcher
 
 	private void SendEventOnChange(object sender, FileSystemEventArgs e)
 	{
-		// Events run on watcher threads. For a deleted file the write time comes back as a fixed
-		// placeholder value, not the real time.
-		var lastWriteTime = File.GetLastWriteTime(e.FullPath);
+		// Events run on watcher threads. For a deleted file the write time would come back as a fixed
+		// placeholder value, so the current time is used instead.
+		var lastWriteTime = e.ChangeType == WatcherChangeTypes.Deleted ? DateTime.Now : File.GetLastWriteTime(e.FullPath);
 		if (!HasSentWorkflowListChangedInASecond(lastWriteTime))
 		{
 			_sendEvent.Invoke(new RuntimeEvent(CodedMessage.WorkflowListChanged));
