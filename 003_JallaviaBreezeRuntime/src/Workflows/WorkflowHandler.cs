@@ -367,10 +367,9 @@ namespace Jallavia.Breeze.Runtime.Workflows
                 _motor = null;
             }
 
-            Task.WaitAll(_startedTasks);
-            _startedTasks.Clear();
-
             Exception ex = null;
+            ErrorUtil.Run(() => Task.WaitAll(_startedTasks), e => { ex = e; });
+            _startedTasks.Clear();
             // Every session is stopped and waited for even if one fails. Only the last exception
             // is kept and rethrown after cleanup and after the state returns to Idle.
             Sessions.ForEach(s => ErrorUtil.Run(s.Stop, e => { ex = e; }));
