@@ -225,7 +225,7 @@ public class ZalneTiaStepperTableMotor : MotorDriver
     private static StageManager _stageManager;
     private StageWrapper _translationStage;
     private StageWrapper _focusStage;
-    private string _path;
+    private static string _path;
     private bool _isCoreScanner;
     private bool _togglePushBroom;
     private float _rgbLocation;
@@ -254,7 +254,7 @@ public class ZalneTiaStepperTableMotor : MotorDriver
         // file.
         if (_stageManager != null && str != _path)
         {
-            Dispose(false);
+            Dispose(true);
         }
 
         if (_stageManager == null)
@@ -273,7 +273,7 @@ public class ZalneTiaStepperTableMotor : MotorDriver
             {
                 Logger.Warn(ex, "Error reading stages");
                 // Clears the half-built manager so the next Initialize tries again from scratch.
-                Dispose(false);
+                Dispose(true);
                 throw;
             }
         }
@@ -434,9 +434,15 @@ public class ZalneTiaStepperTableMotor : MotorDriver
             
             //move to scan location with constant speed
             float lineScannerEnd = _lineScannersLocation - length - distanceDeceleration;
-            Move(lineScannerEnd, MotorDriveMode.Absolute, Direction.Inverse(), speed, timeout);
-            // A failing move throws before this line, leaving the flag set.
-            _togglePushBroom = false;
+            try
+            {
+                Move(lineScannerEnd, MotorDriveMode.Absolute, Direction.Inverse(), speed, timeout);
+            }
+            finally
+            {
+                // Cleared also when the move fails, so line scanners do not report ready later.
+                _togglePushBroom = false;
+            }
             onScanFinished();
 
         }
@@ -468,6 +474,8 @@ public class ZalneTiaStepperTableMotor : MotorDriver
     // Protected implementation of Dispose pattern.
     protected void Dispose(bool freeManagedObjectsAlso)
     {
+        if (!freeManagedObjectsAlso)
+            return;
         // Disposing the wrappers before the manager also wakes any blocked Move.
         _translationStage?.Dispose();
         _focusStage?.Dispose();
