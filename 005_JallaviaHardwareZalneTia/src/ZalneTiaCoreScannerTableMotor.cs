@@ -187,13 +187,24 @@ public class ZalneTiaCoreScannerTableMotor : ZalneTiaStepperTableMotor
                 direction = Direction.Inverse();
             }
             
-            Move(startLocation, MotorDriveMode.MoveTo, direction, motorSpeed, scanTimeout);
-            beforeScan();
+            try
+            {
+                Move(startLocation, MotorDriveMode.MoveTo, direction, motorSpeed, scanTimeout);
+                beforeScan();
             
-            Move(endLocation, MotorDriveMode.MoveTo, Direction.Inverse(), scanPerformanceSpeed, scanTimeout);
-            // Stops the profiler loop once the sweep ends; the task then closes its file and
-            // returns the frame count.
-            cts.Cancel();
+                Move(endLocation, MotorDriveMode.MoveTo, Direction.Inverse(), scanPerformanceSpeed, scanTimeout);
+            }
+            catch
+            {
+                _togglePushBroom = false;
+                throw;
+            }
+            finally
+            {
+                // Stops the profiler loop once the sweep ends or fails; the task then closes its
+                // file and returns the frame count.
+                cts.Cancel();
+            }
         }
 
         // post-processing
