@@ -31,6 +31,7 @@ public class ZalneTiaLineProfiler(string settingsFolder, IRuntime? runtime = nul
     public void Configure(string binDir)
     {
         _manager?.Dispose();
+        _profiler = null;
         var settingsPath = Path.Combine(settingsFolder, SettingsFileName);
         _manager = new ProfilerManager();
         // Exactly one profiler must be found; with none or several, _profiler stays null and a
