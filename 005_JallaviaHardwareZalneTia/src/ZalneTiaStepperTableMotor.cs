@@ -16,6 +16,7 @@ public class ZalneTiaStepperTableMotor : MotorDriver
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
     protected string AuxiliaryJsonFilePath = "";
     private static StageManager? _stageManager;
+    private static string _stageManagerPath = "";
 
     private StageWrapper? _translationStage;
     private StageWrapper? _focusStage;
@@ -40,12 +41,13 @@ public class ZalneTiaStepperTableMotor : MotorDriver
             Path.Combine(ZalneTiaHelper.GetFolderOrDefault(arguments), "zalnetia_auxiliary.json");
 
         // We need to reinitialize the stage manager if the path has changed.
-        if (_stageManager is not null && expectedAuxiliaryJsonFilePath != AuxiliaryJsonFilePath)
-            Dispose(false);
+        if (_stageManager is not null && expectedAuxiliaryJsonFilePath != _stageManagerPath)
+            Dispose(true);
 
         if (_stageManager is null)
         {
             AuxiliaryJsonFilePath = expectedAuxiliaryJsonFilePath;
+            _stageManagerPath = expectedAuxiliaryJsonFilePath;
 
             if (!File.Exists(AuxiliaryJsonFilePath)) 
                 throw new FileNotFoundException($"File not found {AuxiliaryJsonFilePath}");
@@ -63,7 +65,7 @@ public class ZalneTiaStepperTableMotor : MotorDriver
                 Logger.Warn(e,$"Error reading stages");
                 // The half-built manager is released so the next Initialize starts from nothing
                 // instead of reusing a broken one.
-                Dispose(false);
+                Dispose(true);
                 throw;
             }
         }
@@ -183,11 +185,13 @@ public class ZalneTiaStepperTableMotor : MotorDriver
 
     protected void Dispose(bool freeManagedObjectsAlso)
     {
+        if (!freeManagedObjectsAlso)
+            return;
         _translationStage?.Dispose();
         _focusStage?.Dispose();
         _stageManager?.Dispose();
         _stageManager = null;
-        // _focusStage is not nulled, so a later Dispose disposes it again.
+        _focusStage = null;
         _translationStage = null;
     }
 
