@@ -173,19 +173,27 @@ public class ZalneTiaTelopsCamera : Camera
         if (!File.Exists(partSc))
             throw new CodedException(CodedMessage.ZalneTiaTelopsError,"Failed to get sc data cube");
 
-        // The temp file is never deleted here; it becomes the raw file that the frame iterator
-        // reads back.
+        // The temp file becomes the raw file that the frame iterator reads back; it and its header
+        // are deleted once its frames are sent.
         var tempFile = Path.GetTempFileName();
         _converter!.open(tempFile);
         _converter.addInputFile(partSc);
         _converter.close();
         
         var fileName = tempFile;
-        var rawHeader = RawHeader.FindByRaw(tempFile);
-        
-        foreach (RawFrame rawFrame in FrameIterator.SingleReadFramesIterator(fileName, rawHeader))
+        try
         {
-            OnFrameCallback.OnFrame(rawFrame.PixelLine.PixelData, PrecisionTime.UtcTicks, FrameNumber++, 0, _temperature);
+            var rawHeader = RawHeader.FindByRaw(tempFile);
+
+            foreach (RawFrame rawFrame in FrameIterator.SingleReadFramesIterator(fileName, rawHeader))
+            {
+                OnFrameCallback.OnFrame(rawFrame.PixelLine.PixelData, PrecisionTime.UtcTicks, FrameNumber++, 0, _temperature);
+            }
+        }
+        finally
+        {
+            File.Delete(tempFile);
+            File.Delete(RawHeader.FindHeaderFileByRaw(tempFile));
         }
     }
 
