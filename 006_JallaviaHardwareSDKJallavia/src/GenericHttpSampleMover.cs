@@ -33,11 +33,13 @@ public class GenericHttpSampleMover : MotorDriver
             // Every drive mode ordered below Scan is a positioned move. Scan starts continuous
             // running, and any later mode throws.
             case < MotorDriveMode.Scan:
-                SendCommand("move", timeout, speed, location);
+                if (!SendCommand("move", timeout, speed, location))
+                {
+                    throw new Exception("Could not move to " + location);
+                }
                 break;
             case MotorDriveMode.Scan:
-                SendCommand("start", timeout, speed);
-                IsRunning = true;
+                IsRunning = SendCommand("start", timeout, speed);
                 break;
             default:
                 throw new ArgumentOutOfRangeException(nameof(driveMode), driveMode, null);
@@ -54,7 +56,11 @@ public class GenericHttpSampleMover : MotorDriver
     {
         var responseMessageTask =
             _client.PostAsync(_uri, SerializeContent(new(command, speed, destinationPosition)));
-        responseMessageTask.Wait(timeout.TimeSpan);
+        if (!responseMessageTask.Wait(timeout.TimeSpan))
+        {
+            Logger.Error("Timeout on {}", command);
+            return false;
+        }
         // A non-success HTTP status throws. A body whose status is "error" returns false instead.
         responseMessageTask.Result.EnsureSuccessStatusCode();
         var response = JsonSerializer.Deserialize<CommandResult>(responseMessageTask.Result.Content.ReadAsStringAsync().Result, _options);
