@@ -111,7 +111,7 @@ namespace Jallavia.Hardware.Jallavia
         /// exceed MaxSignal of 255.
         /// </summary>
         public override DataSize DataSize => DataSize._16Bit;
-        public override Interleave Interleave => Interleave.Pixel;
+        public override Interleave Interleave => Interleave.Line;
 
         public override string GetName => "Rgb USB Camera";
         public override string GetCameraType => _cameraType;
@@ -286,8 +286,8 @@ namespace Jallavia.Hardware.Jallavia
                         TakePicture();
                     }
 
-                    // The row argument is 0 here; _startFrame is not used to select the row.
-                    callback.OnFrame(DataFromMat(0), PrecisionTime.UtcTicks, FrameNumber++, 0, 0);
+                    // The row is selected by _startFrame.
+                    callback.OnFrame(DataFromMat(_startFrame), PrecisionTime.UtcTicks, FrameNumber++, 0, 0);
                 }
                 else
                 {
@@ -333,7 +333,7 @@ namespace Jallavia.Hardware.Jallavia
         private RateKeeper _snapshotRateKeeper;
 
         /// <summary>
-        /// Splits one BGR row, offset from column 0 rather than _startOffset, into three planar
+        /// Splits one BGR row, offset by _startOffset for live frames, into three planar
         /// 16-bit channels. Only the low byte of each sample is written, and the high bytes stay as
         /// allocated.
         /// </summary>
@@ -344,7 +344,8 @@ namespace Jallavia.Hardware.Jallavia
             {
                 long step = frame.Step();
                 var data = (byte*)frame.Data;
-                byte* row_ptr = & data[row * step];
+                long colOffset = ReferenceEquals(frame, _dataFrame) ? _startOffset * sizeof(OpenCvSharp.Vec3b) : 0;
+                byte* row_ptr = & data[row * step + colOffset];
 
                 fixed (byte* bulk = _result.Data)
                 {
