@@ -109,6 +109,7 @@ namespace Jallavia.Hardware.Jallavia
                     throw CreateMotorException("Set steps returned false");
                 }
 
+                _resetEvent.Reset();
                 if (!Motor.StartTravelProfile())
                 {
                     throw new Exception("Could not start travel profile");
