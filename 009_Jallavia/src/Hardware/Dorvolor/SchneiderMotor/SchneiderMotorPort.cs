@@ -103,11 +103,17 @@ namespace Jallavia.Hardware.Dorvolor.SchneiderMotor
                     dataRecivedBuffer.Remove(0, lastIndexOfEnd);
                     // Each complete line goes to every waiting callback, in the order the lines
                     // arrived.
-                    var messages = messagesInBffer.Split(endOfInputChar, StringSplitOptions.RemoveEmptyEntries);
+                    var messages = messagesInBffer.Substring(0, lastIndexOfEnd).Split(endOfInputChar, StringSplitOptions.RemoveEmptyEntries);
+                    AwaitLineCallbackWrapper[] callbacks;
+                    lock (awaitLineCallbackList.SyncRoot)
+                    {
+                        callbacks = new AwaitLineCallbackWrapper[awaitLineCallbackList.Count];
+                        awaitLineCallbackList.CopyTo(callbacks, 0);
+                    }
                     foreach (var message in messages)
                     {
                         Logger.Trace("Read line: " + message);
-                        foreach (var awaitLineCallback in awaitLineCallbackList)
+                        foreach (var awaitLineCallback in callbacks)
                         {
                             awaitLineCallback.HandleMessage(message);
                         }
@@ -139,6 +145,7 @@ namespace Jallavia.Hardware.Dorvolor.SchneiderMotor
             lock (_lockObject)
             {
                 var commandBytes = Encoding.ASCII.GetBytes($"{command}{commandEnd}");
+                resetEvent.Reset();
                 serialPort.Write(commandBytes, 0, commandBytes.Length);
 
                 bool waitForEcho = resetEvent.WaitOne(TimeSpan.FromSeconds(10));
