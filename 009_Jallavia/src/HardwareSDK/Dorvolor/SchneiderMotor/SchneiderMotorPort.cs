@@ -140,15 +140,14 @@ public class SchneiderMotorPort
             if (response.Contains(endOfInputChar))
             {
                 var lastNewlineIndex = response.LastIndexOf(endOfInputChar);
-                // Removal keeps the text from the last newline onwards; that tail is still present
-                // in the buffer when the next chunk arrives, so its lines can be split and handed
-                // to waits again.
-                dataRecivedBuffer.Remove(0, lastNewlineIndex);
-                var splitMessages = response.Split(endOfInputChar, StringSplitOptions.RemoveEmptyEntries);
+                // Removal keeps only the unterminated text after the last newline; it stays in the
+                // buffer until the next chunk completes it.
+                dataRecivedBuffer.Remove(0, lastNewlineIndex + 1);
+                var splitMessages = response.Substring(0, lastNewlineIndex).Split(endOfInputChar, StringSplitOptions.RemoveEmptyEntries);
                 foreach (var responseLine in splitMessages)
                 {
                     Logger.Trace("Read line: " + responseLine);
-                    foreach (var callback in awaitLineCallbackList)
+                    foreach (var callback in SnapshotCallbacks())
                     {
                         callback.HandleMessage(responseLine);
                     }
@@ -170,6 +169,16 @@ public class SchneiderMotorPort
         return comPort;
     }
 
+    private AwaitLineCallbackWrapper[] SnapshotCallbacks()
+    {
+        lock (awaitLineCallbackList.SyncRoot)
+        {
+            var snapshot = new AwaitLineCallbackWrapper[awaitLineCallbackList.Count];
+            awaitLineCallbackList.CopyTo(snapshot, 0);
+            return snapshot;
+        }
+    }
+
     private readonly object _lockObject = new();
 
     /// <summary>
@@ -181,6 +190,7 @@ public class SchneiderMotorPort
         lock (_lockObject)
         {
             var commandBytes = Encoding.ASCII.GetBytes($"{command}{commandEnd}");
+            resetEvent.Reset();
             serialPort.Write(commandBytes, 0, commandBytes.Length);
             // Wait for response first, should always return
             if (!resetEvent.WaitOne(TimeSpan.FromSeconds(10)))
