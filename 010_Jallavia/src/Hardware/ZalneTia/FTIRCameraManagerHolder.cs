@@ -20,7 +20,7 @@ public class FTIRCameraManagerHolder : IDisposable
 
 	private bool _disposed;
 	private FTIRCameraManager? _cameraManager;
-	private string? _settingsFile;
+	private volatile string? _settingsFile;
 	
 	public FTIRCameraManager? GetCameraManager(string settingsFile)
 	{
@@ -46,9 +46,9 @@ public class FTIRCameraManagerHolder : IDisposable
 			{
 				return _cameraManager;
 			}
-			// The file name is recorded before reading, so a failed read or detection is not
+			// The file name is recorded after reading and detection, even on failure, so a failed read or detection is not
 			// retried for the same file.
-			if (!_cameraManager.readCameraConfigFile(_settingsFile = settingsFile))
+			if (!_cameraManager.readCameraConfigFile(settingsFile))
 			{
 				Logger.Warn("Failed to read camera config file");
 			}
@@ -56,6 +56,7 @@ public class FTIRCameraManagerHolder : IDisposable
 			{
 				Logger.Warn("Failed to detect cameras");
 			}
+			_settingsFile = settingsFile;
 		}
 		return _cameraManager;
 	}
@@ -96,6 +97,7 @@ public class FTIRCameraManagerHolder : IDisposable
 			_disposed = true;
 			_cameraManager?.Dispose();
 			_cameraManager = null;
+			_settingsFile = null;
 		}
 	}
 	
