@@ -204,9 +204,9 @@ public class ZalneTiaCoreScannerTableMotor : ZalneTiaStepperTableMotor
 			profilerTask = ActivateLineScanners(scanDto);
 		}
 
-		// profilerTask is only assigned when SWIR or VNIR ran; with coalignment on and Profile
-		// active, skipping both leaves it null here.
-		if (!_disableCoalignment && _activeSensors.Contains(Sensor.Profile))
+		// profilerTask is only assigned when SWIR or VNIR ran; with both skipped, co-alignment is
+		// skipped too.
+		if (!_disableCoalignment && _activeSensors.Contains(Sensor.Profile) && profilerTask != null)
 		{
 			profilerTask.Wait(breezeProgress.Token);
 			var profilerData = profilerTask.Result;
@@ -310,21 +310,19 @@ public class ZalneTiaCoreScannerTableMotor : ZalneTiaStepperTableMotor
 				}
 
 				Move(endMoveTo, MotorDriveMode.GoTo, Direction.Inverse(), speed, timeout);
-				// Returns once every started camera signals or the progress token is cancelled;
-				// Distinct guards against the same handle being passed twice.
-				WaitHandle.WaitAll(cameras
-					.Select(mre => mre.WaitHandle)
-					.Concat(new []{breezeProgress.Token.WaitHandle})
-					.Distinct()
-					.ToArray());
+				// Returns once every started camera signals or the progress token is cancelled.
+				foreach (var mre in cameras)
+				{
+					WaitHandle.WaitAny(new[] { mre.WaitHandle, breezeProgress.Token.WaitHandle });
+				}
 				
-				// Stops profiler capture after the sweep; the task is returned to be awaited by
-				// the caller.
-				cameraToken.Cancel();
 				return task;
 			}
 			finally
 			{
+				// Stops profiler capture after the sweep, or when a move fails; the task is returned
+				// to be awaited by the caller.
+				cameraToken.Cancel();
 				cameraToken?.Dispose();
 			}
     }
