@@ -265,18 +265,26 @@ public class ZalneTiaTelopsCamera : Camera
         // The ENVI converter writes to a fresh temp file. It is opened, fed the one input and
         // closed before the frames are read back from it.
         var filePath = Path.GetTempFileName();
-        _converter.open(filePath);
-        _converter.addInputFile(sc);
-        _converter.close();
-
-        // Each line frame of the converted cube is delivered with its own increasing FrameNumber.
-        // Every frame gets the temperature sampled once before conversion, so one cube carries one
-        // temperature.
-        foreach (var rawFrame in FrameIterator.SingleReadFramesIterator(filePath,
-                     RawHeader.FindByRaw(filePath), null, 0, true))
+        try
         {
-            OnFrameCallback.OnFrame(rawFrame.PixelLine.PixelData, PrecisionTime.UtcTicks, FrameNumber++, 0,
-                temperature);
+            _converter.open(filePath);
+            _converter.addInputFile(sc);
+            _converter.close();
+
+            // Each line frame of the converted cube is delivered with its own increasing FrameNumber.
+            // Every frame gets the temperature sampled once before conversion, so one cube carries one
+            // temperature.
+            foreach (var rawFrame in FrameIterator.SingleReadFramesIterator(filePath,
+                         RawHeader.FindByRaw(filePath), null, 0, true))
+            {
+                OnFrameCallback.OnFrame(rawFrame.PixelLine.PixelData, PrecisionTime.UtcTicks, FrameNumber++, 0,
+                    temperature);
+            }
+        }
+        finally
+        {
+            File.Delete(filePath);
+            File.Delete(RawHeader.FindHeaderFileByRaw(filePath));
         }
 
         CurrentMotor?.SignalMovement();
