@@ -349,7 +349,7 @@ public class ZalneTiaCamera : Jallavia.HardwareSDK.Device.Devices.Cameras.Camera
 
     public void SetMode(string modeId)
     {
-        var result = _camera!.useLensId(uint.Parse(modeId));
+        var result = _camera!.useLensId(uint.Parse(modeId.Split('#')[0]));
         if (result != ReturnCode.Success) {
             throw new ArgumentException($"Could not set Lens id: '{modeId}', code: {(int)result}, reason: {FormatReturnCode(result)}");
         }  
