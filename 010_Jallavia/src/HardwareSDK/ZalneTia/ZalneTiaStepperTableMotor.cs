@@ -20,7 +20,7 @@ namespace Jallavia.HardwareSDK.ZalneTia
         private static zalnetia.StageManager _stageManager;
         private StageWrapper _translationStage;
         private StageWrapper _focusStage;
-        private string _path;
+        private static string _path;
 
         public ZalneTiaStepperTableMotor()
         { }
@@ -44,7 +44,7 @@ namespace Jallavia.HardwareSDK.ZalneTia
             if (_stageManager != null && path != _path)
             {
                 // reload with new configuration
-                Dispose(false);
+                Dispose(true);
             }
 
             if (_stageManager == null)
@@ -65,7 +65,7 @@ namespace Jallavia.HardwareSDK.ZalneTia
                     Logger.Warn(e, "Error reading stages");
                     // Clears the partly built manager so that the next Initialize starts over
                     // instead of using it.
-                    Dispose(false);
+                    Dispose(true);
                     throw;
                 }
             }
@@ -163,11 +163,13 @@ namespace Jallavia.HardwareSDK.ZalneTia
         }
 
         /// <summary>
-        /// Also reached from the finalizer and from Initialize. Nulling the fields lets a later
-        /// Initialize reload everything.
+        /// Also reached from Initialize; from the finalizer it frees nothing, as the manager is
+        /// shared. Nulling the fields lets a later Initialize reload everything.
         /// </summary>
         protected void Dispose(bool freeManagedObjectsAlso)
         {
+            if (!freeManagedObjectsAlso)
+                return;
             _translationStage?.Dispose();
             _focusStage?.Dispose();
             _stageManager?.Dispose();
