@@ -23,13 +23,8 @@ public sealed class DeviceManagerHolder : IDisposable
 
     public static DeviceManagerHolder GetInstance()
     {
-        // Fast path without the lock: an existing holder only gains a reference.
-        if (_instance is not null)
-        {
-            Interlocked.Increment(ref _instance._instanceCount);
-            return _instance;
-        }
-
+        // An existing holder only gains a reference; the lock keeps a teardown from running in
+        // between.
         using (LockObject.EnterScope())
         {
             _instance ??= new DeviceManagerHolder();
