@@ -113,7 +113,7 @@ public class IDSCamera : Camera
     public override float Temperature => _nodeMapService.GetValueFloat("DeviceTemperature");
 
     public override float MaxSignal => 255;
-    public override Interleave Interleave => Interleave.Bip;
+    public override Interleave Interleave => Interleave.Bil;
 
     public override string GetName => "IDS Camera";
 
