@@ -55,7 +55,7 @@ namespace Jallavia.Breeze.Api.Frames
                             var pos = c * Rows.Value;
                             for (var r = 0; r < Rows.Value; r++)
                             {
-                                var i = 2 * (pos + r);
+                                var i = pd.DataStart + 2 * (pos + r);
                                 OrigLine[r * Columns.Value + c] = (ushort)((pd.Data[i + 1] << 8) | (0xFF & pd.Data[i]));
                             }
                         }
@@ -88,7 +88,7 @@ namespace Jallavia.Breeze.Api.Frames
                             var pos = c * Rows.Value;
                             for (var r = 0; r < Rows.Value; r++)
                             {
-                                var i = 2 * (pos + r);
+                                var i = pd.DataStart + 2 * (pos + r);
                                 OrigLine[r * Columns.Value + c] = (ushort)((pd.Data[i] << 8) | (0xFF & pd.Data[i + 1]));
                             }
                         }
