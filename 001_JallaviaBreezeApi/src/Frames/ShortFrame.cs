@@ -278,9 +278,8 @@ namespace Jallavia.Breeze.Api.Frames
                 {
                     var p = i * Columns.Value + (int)j;
                     // ScaleDown averages each sampled pixel with its right neighbour. The
-                    // lineLength test only guards the last pixel of the whole frame, so at row
-                    // ends the average takes the first pixel of the next row.
-                    if (strategy == CombinationStrategy.ScaleDown && p < lineLength)
+                    // column check keeps the last pixel of a row from reading into the next row.
+                    if (strategy == CombinationStrategy.ScaleDown && p < lineLength && (int)j < Columns.Value - 1)
                     {
                         _multiCameraBuffer[c++] = (ushort)((OrigLine[p] + OrigLine[p + 1]) * 0.5);
                     }
