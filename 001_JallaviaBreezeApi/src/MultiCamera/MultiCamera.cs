@@ -181,7 +181,7 @@ public abstract partial class MultiCamera : Camera
         }
         else
         {
-            Cameras.ForEach(c => Task.Run(() => c.SynchronizeWithMotor(Motor, motorPosition + c.Offset)));
+            Cameras.ForEach(c => Task.Run(() => c.SynchronizeWithMotor(motor, motorPosition + c.Offset)));
         }
     }
 
