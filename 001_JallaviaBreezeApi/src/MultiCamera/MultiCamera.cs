@@ -436,6 +436,11 @@ public abstract partial class MultiCamera : Camera
 
         private int GetFrameCount(int frameCount)
         {
+            if (frameCount == -1)
+            {
+                return -1;
+            }
+
             float factor = 1;
             if (_mode == TakeMode.Reduce)
             {
@@ -445,7 +450,7 @@ public abstract partial class MultiCamera : Camera
             // Asks the camera for extra frames so the rate-matching queues never run dry. _factor
             // stays 0 in Normal mode, so the count is unchanged there. For example, 100 requested
             // frames in Reduce with factor 2 becomes 100*2+2 = 202, and in Duplicate with factor 2
-            // it becomes 100+2 = 102.
+            // it becomes 100+2 = 102. -1 (capture until stopped) is passed on in every mode.
             return (int)(frameCount * factor + Math.Ceiling(_factor));
         }
 
