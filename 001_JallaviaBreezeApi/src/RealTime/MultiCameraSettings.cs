@@ -354,16 +354,14 @@ public partial class MultiCameraSettings
                     var file = child.InnerText;
                     if (file.Length > 0)
                     {
-                        // Path.Combine throws on a null workspace path, so a non-empty
-                        // wavelengthFile needs a workspacePath.
-                        var path = Path.Combine(_workspacePath, file);
+                        var path = Path.Combine(_workspacePath ?? string.Empty, file);
                         if (File.Exists(path))
                         {
                             WavelengthFile = path;
                         }
                         else
                         {
-                            path = Path.Combine(_workspacePath, "Data", file);
+                            path = Path.Combine(_workspacePath ?? string.Empty, "Data", file);
                             if (File.Exists(path))
                             {
                                 WavelengthFile = path;
