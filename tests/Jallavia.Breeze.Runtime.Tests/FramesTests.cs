@@ -86,6 +86,19 @@ public class FramesTests
         }
     }
 
+    [Theory]
+    [InlineData(DataSize.Byte)]
+    [InlineData(DataSize.Short)]
+    public void PixelsTogetherAfterMetaDataAreReadFromWhereTheDataStarts(DataSize dataSize)
+    {
+        var frame = RawHelper.CreateFrame(dataSize, new BandCount(Bands), new LineWidth(Width), BandNames.FromIndex(Bands));
+        byte[] line = [9, 9, 9, 9, .. CameraLine(dataSize, true, false)];
+        frame.CopyFromBuffer(new PixelLineWithTimestamp(new DataBuffer(line) { DataStart = 4 }), Interleave.Bip, ByteOrder.LittleEndian);
+
+        Assert.Equal(Value(0, 0), frame[0, 0]);
+        Assert.Equal(Value(Bands - 1, Width - 1), frame[Bands - 1, Width - 1]);
+    }
+
     [Fact]
     public void PoolHandsReleasedFramesOutAgainUpToItsSize()
     {
