@@ -69,6 +69,24 @@ public class TrainTests : IDisposable
         Assert.True(rows.Where((r, i) => predicted[0, i] == (uint)r[0]).Count() > 0.95 * rows.Count);
     }
 
+    // Retraining to the path of an earlier, larger model file replaces that file whole.
+    [Fact]
+    public void RetrainingOverALargerModelFileWritesALoadableModel()
+    {
+        var model = Path.Combine(_dir, "old.onnx");
+        File.WriteAllBytes(model, Enumerable.Repeat((byte)0xFF, 1 << 22).ToArray());
+        var command = new TrainCommand
+        {
+            Type = "Quantification", Method = "StochasticDualCoordinateAscent", Metric = "RSquared", Time = 1,
+            NumberOfFolds = 3, DataFile = WriteData("quant.csv", 120, 3), ModelFilePath = model
+        };
+
+        new TrainHandler(command).Perform(BreezeProgressImpl.CreateEmpty());
+
+        using var session = new InferenceSession(model);
+        Assert.Equal(["Features"], session.InputMetadata.Keys);
+    }
+
     // A named method trains that trainer alone; SDCA comes back under its method name so it can be asked for again.
     [Fact]
     public void TrainsNamedRegressionWithOnnxScoreOutput()
