@@ -121,6 +121,24 @@ public class PredictionEngineTests : IDisposable
         Assert.Equal((7, 0.5f), (sample.SpatialObject.Count, sample.SpatialObject.Resolution));
     }
 
+    [Fact]
+    public void FramesSegmentationCutsBlocksOfFramesLinesFromEveryPeriod()
+    {
+        var workflow = Workflow("""
+            <function type="FramesSegmentation" id="s1"><param name="frames">3</param><param name="gap">1</param>
+            <function type="DefaultSegmentationPort"/></function>
+            """);
+        using var predictor = Predictor(workflow);
+        var identification = new RtObjectIdentification(workflow, predictor.WorkflowInfo, new ByObjectParallelIdentificationMeasurementStrategy());
+
+        // Lines 100 to 107 with a period of 4: 100 to 102 and 104 to 106 are blocks, 103 and 107 gaps.
+        var ends = Lines(Enumerable.Repeat("........", 8).ToArray())
+            .Select(line => identification.ApplyFrameAndReturnMeasurementEnd(predictor.Apply([line], new RtReference())[0]))
+            .Where(e => e.MeasurementEnded).ToList();
+
+        Assert.Equal([(3, 100L), (3, 104L)], ends.Select(e => (e.FrameStackList!.Count, e.FrameNumber)));
+    }
+
     /// <summary>
     /// The example workflow, with the functions given after its Function, predicting lines of 2 pixels in chunks of 2.
     /// </summary>
