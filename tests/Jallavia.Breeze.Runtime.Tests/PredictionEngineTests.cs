@@ -139,6 +139,24 @@ public class PredictionEngineTests : IDisposable
         Assert.Equal([(3, 100L), (3, 104L)], ends.Select(e => (e.FrameStackList!.Count, e.FrameNumber)));
     }
 
+    [Fact]
+    public void EvaluateWorkerWaitsUntilEveryQueuedJobHasRun()
+    {
+        using var predictor = Predictor(Workflow(""));
+        var worker = new EvaluateWorker(new Resolution(1), _ => false, predictor.WorkflowInfo);
+        var done = 0;
+        for (var i = 0; i < 3; i++)
+        {
+            worker.QueueJob(new EvaluateJob(new RtFramesAndRefs(new RtFrameStackList(), (WhiteReference)null!, (DarkReference)null!),
+                new SpatialRectangleObject(0, 0, Width, 1), 0, _ => { Thread.Sleep(100); Interlocked.Increment(ref done); }));
+        }
+
+        worker.WaitOrThrow(CancellationToken.None);
+
+        Assert.Equal(3, done);
+        worker.StopAndWaitUntilFinished();
+    }
+
     /// <summary>
     /// The example workflow, with the functions given after its Function, predicting lines of 2 pixels in chunks of 2.
     /// </summary>
