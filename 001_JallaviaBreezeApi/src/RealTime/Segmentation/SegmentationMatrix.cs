@@ -86,11 +86,20 @@ public class SegmentationMatrix : IDisposable
                 return;
             }
 
-            // Asks the runtime to suspend collection while the cube buffer is filled; failure only
-            // means the GC may run, so the result is merely remembered.
-            var noGc = GC.TryStartNoGCRegion(pixelSize *
+            // Asks the runtime to suspend collection while the cube buffer is filled; failure, an
+            // oversized request or a region already started by another thread only means the GC
+            // may run, so the result is merely remembered.
+            bool noGc;
+            try
+            {
+                noGc = GC.TryStartNoGCRegion((long)pixelSize *
                                              System.Runtime.InteropServices.Marshal
                                                  .SizeOf<RtPixelCube>());
+            }
+            catch (Exception e) when (e is ArgumentOutOfRangeException or InvalidOperationException)
+            {
+                noGc = false;
+            }
             try
             {
                 var pixelCubeBuffer = new RtPixelCube[pixelSize];
