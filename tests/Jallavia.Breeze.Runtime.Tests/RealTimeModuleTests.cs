@@ -73,6 +73,33 @@ public class RealTimeModuleTests
     }
 
     [Fact]
+    public void BackgroundInTheBinaryHeaderIsTheDarkOfTheRangeToo()
+    {
+        // A "NOFIMA S" header of 2 bands by 4 pixels whose background is 300 everywhere.
+        var bytes = new MemoryStream();
+        using (var writer = new BinaryWriter(bytes))
+        {
+            writer.Write("NOFIMA S"u8);
+            writer.Write(2u);
+            writer.Write(4u);
+            foreach (var v in new double[2 + 2 + 2 + 8].Concat(Enumerable.Repeat(300.0, 8)))
+                writer.Write(v);
+        }
+        var references = new RtReference(new WhiteReference([Frame(1100)]), new DarkReference([Frame(100)]));
+        references.BinaryHeader[0] = new ZalneTiaHeader(bytes.ToArray());
+        var info = new WorkflowInfo(true, new FieldOfView(4), new LineWidth(4), new BandCount(2), new MaxSignal(4095))
+            { ConvertTo = RtWorkflow.ReferenceConvertTo.Reflectance };
+        using var predictor = new RtFramePredictor(BreezeProgressImpl.CreateEmpty(), new RtWorkflow { UseDarkRefAfter = true }, info,
+            new BandCount(2), new LineWidth(4), BandNames.FromIndex(2), new RgbBands(0, 1, 1), new MaxSignal(4095),
+            new IntegrationTime.IntegrationTimes(null), null, 1, null);
+
+        var stack = predictor.Apply([Frame(600)], references)[0];
+
+        // (600 - 300) / (1100 - 300) = 0.375.
+        Assert.All(Enumerable.Range(0, 8).Select(i => stack.ReflectanceFrame![i / 4, i % 4]), v => Assert.Equal(0.375f, v, 4));
+    }
+
+    [Fact]
     public void AbsorbanceIsMinusLog10OfReflectanceAndBlankedPixelsStayZero()
     {
         var matrix = Matrix(2, 0.1f, 1f, 0.01f, 0f);
