@@ -121,6 +121,8 @@ public class RawFileTests : IDisposable
         iterator.SeekToFrame(1);
         Assert.Equal((1, Value(1, 0, 0)), (iterator.CurrentFrame, iterator.NextFrame()[0, 0]));
         AssertCube(FrameIterator.SingleReadFramesIterator(RawPath, header, reuseFrame: false).ToList());
+        // A band selection shrinks BIL frames only; the other layouts keep every band.
+        AssertCube(Copy(file.ReadFramesIterator(1, [3, 1])), interleave == "bil" ? [3, 1] : null);
     }
 
     private static IEnumerable<(int Line, int Band, int Sample)> Order(string interleave) =>
