@@ -1,6 +1,7 @@
 using System.Xml;
 using Jallavia.Breeze.Api.RealTime.Descriptor;
 using Jallavia.Breeze.Api.RealTime.Descriptor.Parameter;
+using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Polynom;
 
 namespace Jallavia.Breeze.Runtime.Tests;
@@ -74,5 +75,16 @@ public class DescriptorTests
 
         Assert.Equal((0.6f - 0.2f) / (0.6f + 0.2f), parser.Evaluate(), 5);
         Assert.True(b800.Included && b650.Included);
+    }
+
+    [Fact]
+    public void PcaExplainedVarianceIsEachEigenvaluesShare()
+    {
+        // Two uncorrelated centred bands whose sums of squares are 8 and 2.
+        var pca = new BreezePca(MathNet.Numerics.LinearAlgebra.Matrix<float>.Build.DenseOfArray(
+            new float[,] { { 2, 0 }, { -2, 0 }, { 0, 1 }, { 0, -1 } }));
+
+        Assert.Equal(0.8f, pca.ExplainedVariance[0], 5);
+        Assert.Equal(0.2f, pca.ExplainedVariance[1], 5);
     }
 }
