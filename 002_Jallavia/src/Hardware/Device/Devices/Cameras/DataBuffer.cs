@@ -82,7 +82,7 @@ namespace Jallavia.Hardware.Device.Devices.Cameras
             {
                 DataStart = 0,
                 Length = length,
-                DataSize = DataSize
+                DataSize = length
             };
         }
 
