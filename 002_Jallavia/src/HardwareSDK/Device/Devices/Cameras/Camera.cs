@@ -299,12 +299,12 @@ namespace Jallavia.HardwareSDK.Device.Devices.Cameras
         }
 
         /// <summary>
-        /// WavelengthFile must not be null here. The file is read once and cached, and a missing
-        /// file falls back to the camera value.
+        /// Without a WavelengthFile the camera value is used. The file is read once and cached, and a
+        /// missing file falls back to the camera value.
         /// </summary>
         protected string GetCustomWavelengthOrFromCamera(string wavelength)
         {
-            if (WavelengthFile.Length <= 0)
+            if (string.IsNullOrEmpty(WavelengthFile))
             {
                 return wavelength;
             }
