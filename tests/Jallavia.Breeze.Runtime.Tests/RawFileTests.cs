@@ -175,4 +175,17 @@ public class RawFileTests : IDisposable
         Assert.Equal("\n  IntegrationTime = 1500.5\n  MultiCameraMode = Parallel\n  1a_1 = x\n", read.ToDescription());
         Assert.Null(new MetaDataProperties().IntegrationTime());
     }
+
+    [Fact]
+    public void ExtendedZalneTiaHeaderReadsBackAMatrixThatFollowsAbsentOnes()
+    {
+        // Of the first six matrices only spectralCalib (0) and backgroundLast (5) are marked present.
+        var header = new ZalneTiaHeader(2, 3)
+            { name = "ZALNETIA", extensionVersion = 1, spectralCalib = [400, 500], backgroundLast = [1, 2, 3, 4, 5, 6] };
+        header.availableMatrices[0] = header.availableMatrices[5] = 1;
+
+        var read = new ZalneTiaHeader(header.CreateHeader());
+        Assert.Equal(header.spectralCalib, read.spectralCalib);
+        Assert.Equal(header.backgroundLast, read.backgroundLast);
+    }
 }
