@@ -178,6 +178,16 @@ public class ReferenceTests : IDisposable
     }
 
     [Fact]
+    public void ReflectanceTargetFileInTheCountLayoutIsReadAfterItsHeaderLine()
+    {
+        var file = Path.Combine(_folder, "target.txt");
+        File.WriteAllLines(file, ["Spectralon 99%", "2", "400", "410", "0.5", "0.25"]);
+        var camera = Connect(0);
+        camera.ReferenceTargetFile = file;
+        Assert.Equal("0.5;0.25", camera.ReferenceTargetValues);
+    }
+
+    [Fact]
     public void ReferenceOfOtherDimensionsIsRefused()
     {
         var handler = CreateHandler();
