@@ -44,6 +44,12 @@ public class CommandArgsTests
     }
 
     [Fact]
+    public void NonNumericIntegerArgumentGivesTheFallback()
+    {
+        Assert.Equal(30, new CommandArgs("""{"Command":"Move","Timeout":"soon"}""").GetValueInt("Timeout", 30));
+    }
+
+    [Fact]
     public void PropertyValueIsTheFirstCameraPropertyNamedByAnArgumentOtherThanTheIds()
     {
         var culture = CultureInfo.CurrentCulture;
