@@ -94,9 +94,13 @@ namespace Jallavia.Breeze.Runtime.ClientCamera
         public void ResetWindowing()
         {
             _commandClient.SendToServer(new CameraCommand("camera.windowing.reset"));
-            // Windowing changes the image size, so the cached sizes are cleared.
+            // Windowing changes the image size, so the cached sizes, windows and wavelengths are
+            // cleared.
             _bandCount = null;
             _lineWidth = null;
+            _spectralWindow = null;
+            _spatialWindow = null;
+            _wavelength = null;
         }
 
         public override void OnTakeWhiteReference()
@@ -428,10 +432,11 @@ namespace Jallavia.Breeze.Runtime.ClientCamera
                 // itself.
                 var index = GetBinningIndex(_commandClient.GetIndexValue("camera.binning.spectral"), value);
                 _commandClient.SetCurrentIndex("camera.binning.spectral", index);
-                // Spectral binning changes the band count and the spectral window, so both caches
-                // are cleared.
+                // Spectral binning changes the band count, the spectral window and the wavelengths,
+                // so their caches are cleared.
                 _bandCount = null;
                 _spectralWindow = null;
+                _wavelength = null;
             }
         }
 
@@ -478,6 +483,7 @@ namespace Jallavia.Breeze.Runtime.ClientCamera
             {
                 _bandCount = null;
                 _spectralWindow = null;
+                _wavelength = null;
                 if (string.IsNullOrEmpty(value))
                 {
                     ResetWindowing();
