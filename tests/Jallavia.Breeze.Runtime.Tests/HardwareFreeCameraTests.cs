@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Jallavia.Breeze.Api;
+using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.Util.Raw;
 using Jallavia.Breeze.Runtime.ClientCamera;
@@ -127,6 +128,25 @@ public class HardwareFreeCameraTests
         Assert.Equal(3, frames.Count);
         Assert.All(frames, f => Assert.Equal(Values(expected[(int)(f.FrameNumber % expected.Count)]), Values(f)));
         Assert.Equal([1, 2], frames.Skip(1).Select((f, i) => f.FrameNumber - frames[0].FrameNumber));
+    }
+
+    [Fact]
+    public void DataServerCameraRefusesAPortInUse()
+    {
+        var taken = new TcpListener(IPAddress.Loopback, 0);
+        taken.Start();
+        try
+        {
+            Assert.Throws<CodedException>(() => Create(typeof(DataServerCamera), new TestRuntime(), new()
+            {
+                ["Port"] = ((IPEndPoint)taken.LocalEndpoint).Port.ToString(), ["HostIp"] = "127.0.0.1", ["Width"] = "32",
+                ["Height"] = "16", ["Wavelength"] = "500;530",
+            }));
+        }
+        finally
+        {
+            taken.Stop();
+        }
     }
 
     [Fact]
