@@ -167,6 +167,26 @@ public class HardwareFreeCameraTests
     }
 
     [Fact]
+    public void CommandClientJoinsAReplyInTwoPiecesAndHandsOnANotificationNamingAWidth()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var notified = new List<string>();
+        using var client = new CommandClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, m => notified.Add(m.Method));
+        using var camera = listener.AcceptTcpClient();
+        listener.Stop();
+        var stream = camera.GetStream();
+        var sent = Task.Run(client.DisableStreaming);
+        Assert.Contains("\"id\":1", new StreamReader(stream).ReadLine());
+        const string reply = "{\"jsonrpc\":\"2.0\",\"result\":\"true\",\"id\":1}\r\n";
+        stream.Write(Encoding.ASCII.GetBytes("{\"jsonrpc\":\"2.0\",\"method\":\"valueChanged\",\"params\":[\"camera.windowing.width\",\"1\",320]}\r\n" + reply[..20]));
+        Thread.Sleep(300);
+        stream.Write(Encoding.ASCII.GetBytes(reply[20..]));
+        Assert.True(sent.Wait(TimeSpan.FromSeconds(5)));
+        Assert.Equal(["valueChanged"], notified);
+    }
+
+    [Fact]
     public void SimulatedCortexServerStreamsToTheHostTheMulticastAddressSettingNames()
     {
         var expected = new RawFile(ExampleFile("measurement")).ReadFrames()[12];
