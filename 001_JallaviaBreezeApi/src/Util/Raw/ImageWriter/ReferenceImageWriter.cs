@@ -11,7 +11,7 @@ public class ReferenceImageWriter : ImageWriter<SpectralReference>
         RawHeader header,
         MaxSignal maxSignal,
         ImageHistogram? imageHistogram)
-        : base(header.LineWidth, header.RgbBands, maxSignal, imageHistogram)
+        : base(header.LineWidth, header.RgbBandsOrDefault(), maxSignal, imageHistogram)
     {
     }
 
