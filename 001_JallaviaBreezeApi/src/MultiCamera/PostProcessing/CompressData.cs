@@ -57,7 +57,7 @@ public static class CompressData
         var thumbnailSettings = new ImageHistogram(0.01, 10000);
         var writer = new ReferenceImageWriter(header, maxSignal, thumbnailSettings);
 
-        int[] bands = header.RgbBands.Array();
+        int[] bands = header.RgbBandsOrDefault().Array();
         int chunks = DefaultChunks;
 
         // Progress advances one chunk at a time. The step count can go past the frame count when
