@@ -117,6 +117,28 @@ public class SimulatedCameraTests : IDisposable
     }
 
     [Fact]
+    public void SimulatorCameraWithoutReferencesReplaysEveryMeasurementOfAFolder()
+    {
+        // Two measurements with both references: the example, and its white reference as the data.
+        foreach (var (folder, data) in new[] { ("a", "measurement"), ("b", "whiteref_measurement") })
+        {
+            var target = Directory.CreateDirectory(Path.Combine(_workspace, "Measurements", folder)).FullName;
+            foreach (var name in new[] { "darkref_measurement", "whiteref_measurement" })
+                foreach (var ext in new[] { ".raw", ".hdr" })
+                    File.Copy(Path.Combine(Example, name + ext), Path.Combine(target, name + ext));
+            File.Copy(Path.Combine(Example, data + ".raw"), Path.Combine(target, "measurement.raw"));
+            File.Copy(Path.Combine(Example, data + ".hdr"), Path.Combine(target, "measurement.hdr"));
+        }
+        var camera = Initialize("SimulatorCamera", new()
+        {
+            ["DirectoryPath"] = Path.Combine(_workspace, "Measurements"), ["UseReferences"] = "false", ["FrameRate"] = "500",
+        });
+        var frames = Capture(camera, 45);
+        Assert.All(Values(Read("measurement"), 0, 40).Concat(Values(Read("whiteref_measurement"), 0, 5)),
+            f => Assert.Contains(frames, c => c.SequenceEqual(f)));
+    }
+
+    [Fact]
     public void MissingDataOrDeviceIsRefusedWithACodedError()
     {
         // Without files the simulator falls back to Data/measurement.raw of the working folder.
