@@ -4,11 +4,13 @@ using System.Net.Sockets;
 using System.Text.Json;
 using Jallavia.Breeze.Api.Entry;
 using Jallavia.Breeze.Api.Entry.Workflows;
+using Jallavia.Breeze.Api.ErrorHandling;
 using Jallavia.Breeze.Api.Frames;
 using Jallavia.Breeze.Api.RealTime;
 using Jallavia.Breeze.Api.Util;
 using Jallavia.Breeze.Api.Util.Measure;
 using Jallavia.Breeze.Api.Util.Raw;
+using Jallavia.Breeze.Api.Util.References;
 using Jallavia.Breeze.Api.Util.Type;
 using Jallavia.Breeze.Client.Core.Commands;
 using Jallavia.Breeze.Runtime.Devices.Cameras;
@@ -245,6 +247,15 @@ public class WorkflowJobTests : IDisposable
         while ((line = events.ReadLine()) != null && !line.Contains("outdated")) { }
         Assert.Contains("White reference is outdated", line);
         Assert.Equal(("0", "0"), (Property("DarkReferenceValidTime"), Property("WhiteReferenceValidTime")));
+    }
+
+    [Fact]
+    public void StartingAPredictionWhileOneRunsIsRefusedAndLeavesTheRunningOne()
+    {
+        var camera = InitializeCamera();
+        _runtime.ReferenceHandler.State = ReferenceHandler.RuntimeState.Predicting;
+        Assert.Throws<CodedException>(() => _runtime.InitPredict(camera, false, null, null));
+        Assert.Equal(ReferenceHandler.RuntimeState.Predicting, _runtime.State);
     }
 
     /// <summary>
