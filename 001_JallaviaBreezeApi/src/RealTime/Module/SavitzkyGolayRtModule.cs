@@ -60,7 +60,7 @@ namespace Jallavia.Breeze.Api.RealTime.Module
                 // The data is laid out column by column, so each column is a contiguous run of
                 // Rows floats starting at offset.
                 int rows = xMatrix.Rows;
-                int pretend = sizeof(float) * rows;
+                int columnBytes = sizeof(float) * rows;
                 int columns = xMatrix.Columns;
                 int left = Left;
                 int right = Right;
@@ -81,7 +81,7 @@ namespace Jallavia.Breeze.Api.RealTime.Module
                 {
                     // Copies the column into the buffer after the Left padding slots, so the
                     // window for row r starts at buffer index r.
-                    Buffer.BlockCopy(xdata, offset * sizeof(float), rowValues, left * sizeof(float), pretend);
+                    Buffer.BlockCopy(xdata, offset * sizeof(float), rowValues, left * sizeof(float), columnBytes);
                     // Edges are padded by repeating the first and last value, so every row gets a
                     // full window and the output keeps its length.
                     Array.Fill(rowValues, xdata[offset], 0, left);
@@ -119,7 +119,7 @@ namespace Jallavia.Breeze.Api.RealTime.Module
             else
             {
                 int rows = xMatrix.Rows;
-                int pretend = sizeof(float) * rows;
+                int columnBytes = sizeof(float) * rows;
                 int columns = xMatrix.Columns;
                 int left = Left;
                 int right = Right;
@@ -136,7 +136,7 @@ namespace Jallavia.Breeze.Api.RealTime.Module
                 int coefficientsLength = coefficients.Length;
                 for (int c = 0; c < columns; c++)
                 {
-                    Buffer.BlockCopy(xdata, offset * sizeof(float), rowValues, left * sizeof(float), pretend);
+                    Buffer.BlockCopy(xdata, offset * sizeof(float), rowValues, left * sizeof(float), columnBytes);
                     Array.Fill(rowValues, xdata[offset], 0, left);
                     Array.Fill(rowValues, xdata[offset + rows-1], offsetRight, right);
                     unsafe
@@ -211,7 +211,7 @@ namespace Jallavia.Breeze.Api.RealTime.Module
         {
 
             int rows = xMatrix.Rows;
-            int pretend = sizeof(float) * rows;
+            int columnBytes = sizeof(float) * rows;
             int columns = xMatrix.Columns;
             int offsetRight = rows - Right;
             int left = Left;
@@ -231,7 +231,7 @@ namespace Jallavia.Breeze.Api.RealTime.Module
             {
                 // The original column is kept in the buffer because xdata is overwritten while
                 // later windows still need the old values.
-                Buffer.BlockCopy(xdata, offset * sizeof(float), rowValues, 0, pretend);
+                Buffer.BlockCopy(xdata, offset * sizeof(float), rowValues, 0, columnBytes);
                 Array.Fill(xdata, 0, offset, left);
                 Array.Fill(xdata, 0, offset + offsetRight, right);
                 // With Rows no greater than Left + Right no row gets a filtered value and the
