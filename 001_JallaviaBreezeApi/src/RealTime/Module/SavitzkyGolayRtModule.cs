@@ -224,7 +224,6 @@ namespace Jallavia.Breeze.Api.RealTime.Module
                 _rowValuesBlock[block] = new float[rows];
             }
             var xdata = xMatrix.Data;
-            var rows2 = xMatrix.Rows;
             var rowValues = _rowValuesBlock[block];
             int offset = 0;
             for (int c = 0; c < columns; c++)
@@ -249,7 +248,7 @@ namespace Jallavia.Breeze.Api.RealTime.Module
                     xdata[i + offset] = sum;
                 }
 
-                offset += rows2;
+                offset += rows;
             }
         }
 

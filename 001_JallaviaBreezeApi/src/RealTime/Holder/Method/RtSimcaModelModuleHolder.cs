@@ -82,12 +82,10 @@ namespace Jallavia.Breeze.Api.RealTime.Holder.Method
 
             public void Apply(FloatMatrix xMatrix, FloatMatrix yMatrix, int thread, int block)
             {
-                FloatMatrix[] floatMatrixArray = _xCopy;
-                int index2 = block;
                 // The scratch matrix is created once per block on first use, with the size of that
                 // first input.
-                if (floatMatrixArray[index2] == null)
-                    floatMatrixArray[index2] = new FloatMatrix(xMatrix.Rows, xMatrix.Columns);
+                if (_xCopy[block] == null)
+                    _xCopy[block] = new FloatMatrix(xMatrix.Rows, xMatrix.Columns);
 
                 for (int index = 0; index < _modelInSimcaList.Count; ++index)
                 {
