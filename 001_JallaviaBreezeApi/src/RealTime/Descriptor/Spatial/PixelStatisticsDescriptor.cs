@@ -36,8 +36,7 @@ public sealed class PixelStatisticsDescriptor : AbstractDescriptor
         // Uses reference frames when present, otherwise raw frames; band selects the row inside
         // each frame.
         var list = framesAndRefs.Frames.ReferenceOrRawFrameList();
-        var values = PlsPredSpatialDescriptor.CalculateStatistics(spatialObject, list, _index);
-        return values;
+        return PlsPredSpatialDescriptor.CalculateStatistics(spatialObject, list, _index);
     }
 
     public class PixelStatisticsDescriptorInfo : AbstractDescriptorInfo
