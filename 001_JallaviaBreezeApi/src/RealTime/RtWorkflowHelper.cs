@@ -250,15 +250,15 @@ namespace Jallavia.Breeze.Api.RealTime
         {
             // A segmentation without an analyse UID has no module and returns null. A UID whose
             // analyse cannot be found throws with that UID.
-            string uid = ((AbstractBreezeFunction)segmentation).AnalyseUid;
+            string uid = segmentation.AnalyseUid;
             if (!string.IsNullOrEmpty(uid))
             {
-                var analyse = ((AbstractBreezeFunction)segmentation).Analyse ?? throw new Exception("Cannot find model with id = " + uid);
+                var analyse = segmentation.Analyse ?? throw new Exception("Cannot find model with id = " + uid);
                 var segModule = FromAnalyse(rtList, analyse);
                 if (segModule == null)
                 {
                     // Created but not listed here; the caller adds it to rtList.
-                    return CreateModelModuleHolder(predictor, analyse, ((AbstractBreezeFunction)segmentation), RtModelModuleHolder.ApplyTo.Pixel, segmentations);
+                    return CreateModelModuleHolder(predictor, analyse, segmentation, RtModelModuleHolder.ApplyTo.Pixel, segmentations);
                 }
                 return segModule;
             }

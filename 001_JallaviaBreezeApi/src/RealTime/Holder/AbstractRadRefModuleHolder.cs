@@ -53,7 +53,7 @@ namespace Jallavia.Breeze.Api.RealTime.Holder
                 this.framePool = new RtFramePool(frameRows, frameColumns, bandNames, blocks, 300);
             }
             _saturatedRtModule = saturatedRtModule; 
-            var initFrame = ((RtFrame)framePool.Frame(0));
+            var initFrame = framePool.Frame(0);
             // Pixel repair needs more than three bands and a max signal above 1000, otherwise it
             // stays off whatever the workflow says.
             _valueCorrectionPixels = new ValueCorrectionPixels(initFrame, workflow.ApplyValueCorrection && frameRows.Value > 3 && maxSignal.Value > 1000f);
@@ -166,7 +166,7 @@ namespace Jallavia.Breeze.Api.RealTime.Holder
 
         public override void PoolNewFrame(RtFrameStack frameStack, Jallavia.Breeze.Api.Frames.Frame frame, int chunk, int blocks)
         {
-            frameStack.ReflectanceFrame = (RtFrame)framePool.Frame(chunk);
+            frameStack.ReflectanceFrame = framePool.Frame(chunk);
             _radRefRtModule.SetFrameNumber(frameStack.FrameNumber);
             _dynamicCalibration?.CheckLine(true);
             _temperatureAdjustment?.Check(frameStack.PixelLine);
@@ -176,7 +176,7 @@ namespace Jallavia.Breeze.Api.RealTime.Holder
         {
             _optimizedIncIdxArray = optimizedIncIdxArray;
             framePool.Optimize(optimizedIncIdxArray);
-            var initFrame = ((RtFrame)framePool.Frame(0));
+            var initFrame = framePool.Frame(0);
             // Pixel lists are rebuilt for the reduced band set; they must follow the frame pool's
             // optimisation since they index its rows.
             _valueCorrectionPixels.Initiate(initFrame, optimizedIncIdxArray);

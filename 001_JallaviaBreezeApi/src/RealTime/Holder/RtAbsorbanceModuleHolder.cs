@@ -57,7 +57,7 @@ namespace Jallavia.Breeze.Api.RealTime.Holder
         }
     
         public override void PoolNewFrame(RtFrameStack frameStack, Frame frame, int chunk, int blocks)
-            => frameStack.AbsorbanceFrame = (RtFrame)framePool.Frame(chunk);
+            => frameStack.AbsorbanceFrame = framePool.Frame(chunk);
     
         public override void Optimize(int[] optimizedIncIdxArray)
         {

@@ -35,7 +35,7 @@ namespace Jallavia.Breeze.Api.RealTime.Holder
         /// </summary>
         public override void PoolNewFrame(RtFrameStack frameStack, Frame frame, int chunk, int blocks)
         {
-            frameStack.AddModelFrame((RtModelFrame)_classificationFramePool.Frame(chunk));
+            frameStack.AddModelFrame(_classificationFramePool.Frame(chunk));
             for (int i = 0; i < SubHolders.Count; i++)
             {
                 SubHolders[i].Holder.PoolNewFrame(frameStack, frame, chunk, blocks);

@@ -57,7 +57,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Summary
             var id = Id;
             foreach (var sibling in node.GetSiblingNodes(false))
             {
-                var descriptor = (DescriptorTreeNode)sibling;
+                var descriptor = sibling;
                 if (descriptor.Id.Equals(id))
                     return (descriptor);
             }
