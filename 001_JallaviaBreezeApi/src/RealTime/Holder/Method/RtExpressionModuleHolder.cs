@@ -63,15 +63,15 @@ public class RtExpressionModuleHolder : RtModelModuleHolder
     protected internal override void ApplyLocal(RtFrame preProcessingFrame, RtModelFrame resultFrame, BlockInfo blockInfo)
     {
         int thread = blockInfo.Thread;
-        int chunk = blockInfo.Block;
-        SegmentationList.SegmentationBlock sampleMask = _segmentations.IsWithinSample(preProcessingFrame, blockInfo.Chunk, thread, chunk);
+        int block = blockInfo.Block;
+        SegmentationList.SegmentationBlock sampleMask = _segmentations.IsWithinSample(preProcessingFrame, blockInfo.Chunk, thread, block);
         if (sampleMask.NumberWithin <= 0) return;
-        var data = preProcessingFrame.GetMatrix(chunk).Matrix;
-        var values = resultFrame.GetMatrix(chunk).Data;
+        var data = preProcessingFrame.GetMatrix(block).Matrix;
+        var values = resultFrame.GetMatrix(block).Data;
         var expression = _expressions[thread];
         // Before Init, the slot is null and the block is skipped without writing values.
         if (expression == null) return;
-        expression.SetFrameStack(blockInfo.FrameStack, chunk);
+        expression.SetFrameStack(blockInfo.FrameStack, block);
         for (int i = 0; i < data.ColumnCount; i++)
         {
             // Pixels outside the sample keep whatever value the pooled result matrix already
