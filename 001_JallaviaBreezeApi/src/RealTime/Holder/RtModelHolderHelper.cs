@@ -15,28 +15,28 @@ namespace Jallavia.Breeze.Api.RealTime.Holder
         /// </summary>
         public static void AddModulesFromSetupList(RtModelParameters.RtModuleSetupList setupList, IList<IRtModule> modules, int blocks)
         {
-            foreach (var a in setupList)
+            foreach (var setup in setupList)
             {
-                var name = a.Name;
+                var name = setup.Name;
                 if (name.Equals("snv", System.StringComparison.CurrentCultureIgnoreCase))
                 {
                     modules.Add(new SnvRtModule());
                 }
                 else if (name.Equals("center", System.StringComparison.CurrentCultureIgnoreCase))
                 {
-                    modules.Add(new CenterRtModule(a, blocks));
+                    modules.Add(new CenterRtModule(setup, blocks));
                 }
                 else if (name.Equals("uv", System.StringComparison.CurrentCultureIgnoreCase))
                 {
-                    modules.Add(new UvScaleRtModule(a));
+                    modules.Add(new UvScaleRtModule(setup));
                 }
                 else if (name.Equals("derivative", System.StringComparison.CurrentCultureIgnoreCase))
                 {
-                    modules.Add(new DerivateRtModule(a, blocks));
+                    modules.Add(new DerivateRtModule(setup, blocks));
                 }
                 else if (name.Equals("savitzky-golay", System.StringComparison.CurrentCultureIgnoreCase))
                 {
-                    modules.Add(new SavitzkyGolayRtModule(a, blocks));
+                    modules.Add(new SavitzkyGolayRtModule(setup, blocks));
                 }
                 else if (name.Equals("log", System.StringComparison.CurrentCultureIgnoreCase))
                 {
@@ -44,7 +44,7 @@ namespace Jallavia.Breeze.Api.RealTime.Holder
                 }
                 else if (name.Equals("continuumremoval", System.StringComparison.CurrentCultureIgnoreCase))
                 {
-                    modules.Add(new ContinuumRemovalRtModule(a));
+                    modules.Add(new ContinuumRemovalRtModule(setup));
                 }
                 else
                 {
