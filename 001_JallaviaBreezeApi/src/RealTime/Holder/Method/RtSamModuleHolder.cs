@@ -117,9 +117,9 @@ namespace Jallavia.Breeze.Api.RealTime.Holder.Method
                 for (int k = 0; k < _referenceList.Count; k++)
                 {
                     float[] library = _referenceList[k];
-                    double xx = 0;
-                    double ll = 0;
                     double xl = 0;
+                    double ll = 0;
+                    double xx = 0;
 
                     // j walks the cropped reference in step with the region bands. It also
                     // advances for bands past rows, so the two stay aligned.
@@ -135,11 +135,11 @@ namespace Jallavia.Breeze.Api.RealTime.Holder.Method
                             {
                                 float l = library[j];
                                 float x = xsData[add + wavelength];
-                                // xx collects the dot product l·x, ll the squared norm of l, and
-                                // xl the squared norm of x.
-                                xx += l * x;
+                                // xl collects the dot product l·x, ll the squared norm of l, and
+                                // xx the squared norm of x.
+                                xl += l * x;
                                 ll += l * l;
-                                xl += x * x;
+                                xx += x * x;
                             }
                             wavelength++;
                             j++;
@@ -149,7 +149,7 @@ namespace Jallavia.Breeze.Api.RealTime.Holder.Method
                     // The angle is in radians, in [0, π]. Example: parallel spectra give 0 and
                     // orthogonal ones give π/2. A zero-norm spectrum yields NaN, which fails every
                     // comparison below and is never chosen.
-                    float angle = (float) Math.Acos(xx / Math.Sqrt(ll * xl));
+                    float angle = (float) Math.Acos(xl / Math.Sqrt(ll * xx));
                     // minAngle follows the overall minimum even when it is above the threshold. So
                     // minIndex ends at 0 or higher only when the smallest angle is within the
                     // threshold.
