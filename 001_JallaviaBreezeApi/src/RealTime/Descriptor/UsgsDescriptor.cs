@@ -104,22 +104,22 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor
         {
             if (IsUsgsCategory(category))
             {
-                Dictionary<string, List<int>> testDictionary = new Dictionary<string, List<int>>();
+                Dictionary<string, List<int>> indexesByGroup = new Dictionary<string, List<int>>();
                 for (int i = 0; i < category.ClassCount; i++)
                 {
                     CatClass cat = category.GetClass(i);
                     // Classes with null or empty ExtraInfo are not grouped.
                     if (!string.IsNullOrEmpty(cat.ExtraInfo))
                     {
-                        testDictionary.TryGetValue(cat.ExtraInfo, out var list);
+                        indexesByGroup.TryGetValue(cat.ExtraInfo, out var list);
                         if (list == null)
-                            testDictionary.Add(cat.ExtraInfo, list = new List<int>());
+                            indexesByGroup.Add(cat.ExtraInfo, list = new List<int>());
                         list.Add(i);
                     }
                 }
 
                 int[][] group = new int[category.ClassCount][];
-                foreach (KeyValuePair<string, List<int>> pair in testDictionary)
+                foreach (KeyValuePair<string, List<int>> pair in indexesByGroup)
                 {
                     if (pair.Value.Count > 0)
                     {
@@ -142,12 +142,12 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor
         {
             if (IsUsgsCategory(category))
             {
-                var test = category.AllClasses()
+                var classesByGroup = category.AllClasses()
                     .GroupBy(x => x.ExtraInfo).Where(x => !string.IsNullOrEmpty(x.Key))
                     .ToDictionary(x => x.Key, x => x.ToList());
                 
                 Dictionary<string, IReadOnlyList<int>> result = new Dictionary<string, IReadOnlyList<int>>();
-                foreach (var item in test)
+                foreach (var item in classesByGroup)
                 {
                     var list = item.Value.Select(x => x.ValueIdx).ToList();
                     foreach (var cat in item.Value)
