@@ -255,12 +255,12 @@ public sealed class PlsPredClassificationDescriptor : PlsPredDescriptor
             {
                 for (var i = 0; i < group.Length; i++)
                 {
-                    var group2 = group[i];
-                    if (group2 != null)
+                    var groupedClasses = group[i];
+                    if (groupedClasses != null)
                     {
-                        for (var j = 0; j < group2.Length; j++)
+                        for (var j = 0; j < groupedClasses.Length; j++)
                         {
-                            var otherClassIndex = group2[j];
+                            var otherClassIndex = groupedClasses[j];
                             _classFactorSum[i] += _classFactorSum[otherClassIndex];
                             _classFactorSum[otherClassIndex] = 0;
                         }
