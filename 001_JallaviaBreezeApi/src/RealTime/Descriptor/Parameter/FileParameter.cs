@@ -28,7 +28,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Parameter
             var file = GetFile();
             // A workflow without an XML file gets the raw path with placeholders left in.
             if (workflow.XmlFile == null) return (file);
-            var force = workflow.WorkspacePath.WsPath;
+            var workspacePath = workflow.WorkspacePath.WsPath;
             if (file == null || file.Length <= 0) return (file);
             foreach (FileConstant value in Enum.GetValues(typeof(FileConstant)))
             {
@@ -37,7 +37,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Parameter
                 if (file.Contains(constant))
                 {
                     // With workspace "/ws", "$play/a.bin" becomes "/ws/Play/a.bin".
-                    file = file.Replace(constant, Path.Combine(force, GetPath(workflow, value)));
+                    file = file.Replace(constant, Path.Combine(workspacePath, GetPath(workflow, value)));
                 }
             }
             return (file);
