@@ -8,12 +8,12 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Parameter
     /// </summary>
     public class AnalyseParameter : TextParameter
     {
-        private readonly IList<Analyse.ModelType>? _ppInfos = null;
+        private readonly IList<Analyse.ModelType>? _modelTypes = null;
 
-        public AnalyseParameter(string name, IList<Analyse.ModelType>? ppInfos = null) : base(
+        public AnalyseParameter(string name, IList<Analyse.ModelType>? modelTypes = null) : base(
             name, "id")
         {
-            _ppInfos = ppInfos;
+            _modelTypes = modelTypes;
         }
 
         public override object ValueObj => Analyse;
@@ -35,7 +35,7 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Parameter
                 return;
             }
             // The allowed types may be null from the constructor; any type is then accepted.
-            var analyses= GetCompatibleAnalyseList(_ppInfos);
+            var analyses= GetCompatibleAnalyseList(_modelTypes);
             if (analyses.Count > 0)
             {
                 SetValue(analyses[0]);
