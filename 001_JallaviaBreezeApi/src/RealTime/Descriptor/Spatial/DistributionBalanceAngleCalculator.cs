@@ -60,7 +60,7 @@ public abstract class DistributionBalanceAngleCalculator
     /// Called once per Calculate before any GetNormalizedValue call.
     /// </summary>
     protected internal abstract void Prepare(Sample parentSample, RtFrameStackList frameStackList, ISpatialObject spatialObjec);
-    protected internal abstract float GetNormalizedValue(int xi, int yi);
+    protected internal abstract float GetNormalizedValue(int yi, int xi);
 
     public virtual float[] Calculate(Sample parentSample, RtFrameStackList frameStackList, ISpatialObject spatialObject, int[] grid, DistType distType)
     {
