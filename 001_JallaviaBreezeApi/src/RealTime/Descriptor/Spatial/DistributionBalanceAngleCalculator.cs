@@ -65,8 +65,8 @@ public abstract class DistributionBalanceAngleCalculator
     public virtual float[] Calculate(Sample parentSample, RtFrameStackList frameStackList, ISpatialObject spatialObject, int[] grid, DistType distType)
     {
         var boundingBox = spatialObject.BoundingBox;
-        var grow = grid[0];
-        var gcolumn = grid[1];
+        var gridRows = grid[0];
+        var gridColumns = grid[1];
         var massCenter = new float[2];
         var totalValue = 0;
         //Find center
@@ -77,7 +77,7 @@ public abstract class DistributionBalanceAngleCalculator
         //Find max dist
         float maxDistSquare = 0;
 
-        IList<GridBucket> buckets = CreateGridBuckets(boundingBox, grow, gcolumn);
+        IList<GridBucket> buckets = CreateGridBuckets(boundingBox, gridRows, gridColumns);
         // Each pixel is offered to every bucket; the half-open bounds keep buckets from sharing
         // pixels unless their ranges overlap.
         spatialObject.ForEveryPixel((x, y) =>
