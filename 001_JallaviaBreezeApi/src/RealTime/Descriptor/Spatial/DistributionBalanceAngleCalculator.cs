@@ -127,14 +127,14 @@ public abstract class DistributionBalanceAngleCalculator
         var count = buckets.Count;
         double max = 0;
         double average = 0;
-        var i = true;
+        var first = true;
         foreach (var gridBucket in buckets)
         {
             double value = gridBucket.AverageValue;
-            if (i)
+            if (first)
             {
                 max = value;
-                i = false;
+                first = false;
             }
             else if (value > max)
             {
