@@ -81,14 +81,14 @@ public class ConstrainedSpectralUnmixerSegmentation : AbstractHolderSegmentation
             if (root.Type == '=' && root.Left is not null && root.Right is not null)
             {
                 RtPolyNode left = root.Left;
-                if (!left.HasChildren() && left.Type == 6)
+                if (!left.HasChildren() && left.Type == RtPolynomInterfaceFields.Id)
                 {
                     string variable = left.Variable;
                     string name = "class";
                     if (StringHelper.EqualsIgnoreCase(variable, in name))
                     {
                         RtPolyNode right = root.Right;
-                        if (!right.HasChildren() && right.Type == 6)
+                        if (!right.HasChildren() && right.Type == RtPolynomInterfaceFields.Id)
                             return (int)right.Num;
                     }
                 }
