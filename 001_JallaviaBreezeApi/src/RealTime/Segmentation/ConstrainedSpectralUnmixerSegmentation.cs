@@ -242,8 +242,8 @@ public class ConstrainedSpectralUnmixerSegmentation : AbstractHolderSegmentation
             baseArea.ForEveryPixel(
                 (x, y) =>
                 {
-                    var frames = GetRealtimeFrame(allFrames[y]);
-                    avg += frames[rawPropertyIndex, x];
+                    var frame = GetRealtimeFrame(allFrames[y]);
+                    avg += frame[rawPropertyIndex, x];
                 }
             );
 
