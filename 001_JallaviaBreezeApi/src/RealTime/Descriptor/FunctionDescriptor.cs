@@ -168,13 +168,11 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor
             protected internal override RtPolyNode[] IdArray()
             {
 
-                List<ISamplePolyNode> tmp = new List<ISamplePolyNode>();
-                tmp.AddRange(polyNodes);
                 Unit[] units = Unit.Values.ToArray();
 
                 // With 5 units and 3 poly nodes the array has 8 entries: indices 0-4 for units,
                 // 5-7 for poly nodes.
-                RtPolyNode[] ret = new RtPolyNode[units.Length + tmp.Count];
+                RtPolyNode[] ret = new RtPolyNode[units.Length + polyNodes.Count];
 
                 for (int i = 0; i < units.Length; i++)
                 {
@@ -182,11 +180,11 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor
                     ret[i] = new RtPolyNode(units[i].Name.ToUpper());
                 }
 
-                for (int i = 0; i < tmp.Count; i++)
+                for (int i = 0; i < polyNodes.Count; i++)
                 {
                     // The cast relies on every ISamplePolyNode in the list also being an
                     // RtPolyNode, which holds for both nested node classes.
-                    ret[units.Length + i] = (RtPolyNode)tmp[i];
+                    ret[units.Length + i] = (RtPolyNode)polyNodes[i];
                 }
 
                 return ret;

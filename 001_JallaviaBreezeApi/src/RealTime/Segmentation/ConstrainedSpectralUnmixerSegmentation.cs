@@ -159,9 +159,7 @@ public class ConstrainedSpectralUnmixerSegmentation : AbstractHolderSegmentation
 
         protected internal override RtPolyNode[] IdArray()
         {
-            List<RtPolyNode> target = [];
-            target.AddRange(PolyNodes);
-            return [.. target];
+            return [.. PolyNodes];
         }
 
         public override bool Inside(float v, int p)
