@@ -93,8 +93,8 @@ public class LogAction : AbstractActionFunction
 
             // Category values are written as class names, with the float truncated to an index.
             // Other values go through RtDataFormat with argument 6.
-            if (descriptorTreeNode.Factor is CategoryFactor catIndex)
-                s = catIndex.GetClass((int)v).Name;
+            if (descriptorTreeNode.Factor is CategoryFactor category)
+                s = category.GetClass((int)v).Name;
             else
                 s = RtDataFormat.ToString(v, 6);
 
