@@ -83,9 +83,9 @@ namespace Jallavia.Breeze.Api.RealTime
             }
 
             int num = (SupportNode(node, predictor.WorkflowInfo) ? 1 : 0);
-            foreach (FunctionTreeNode childList in node.ChildList)
+            foreach (FunctionTreeNode child in node.ChildList)
             {
-                num += CountSupportedNodes(childList, predictor);
+                num += CountSupportedNodes(child, predictor);
             }
 
             return num;
@@ -187,9 +187,9 @@ namespace Jallavia.Breeze.Api.RealTime
 
                 // Children are visited after this node's Init, so they see its module and its
                 // segmentation.
-                foreach (var childList in node.ChildList)
+                foreach (var child in node.ChildList)
                 {
-                    InitAndAddToList(pManager, predictor, childList, rtList, holder, segmentations);
+                    InitAndAddToList(pManager, predictor, child, rtList, holder, segmentations);
                 }
 
                 // Popped after the children so that siblings do not see it. AddObjectModes runs
@@ -345,19 +345,19 @@ namespace Jallavia.Breeze.Api.RealTime
         /// </summary>
         private static void AddHierarchicalModels(RtClassificationModelModuleHolder parentHolder, FunctionTreeNode node)
         {
-            foreach (var childList in node.ChildList)
+            foreach (var child in node.ChildList)
             {
-                if (childList is DescriptorTreeNode && childList.Function is PlsPredClassificationDescriptor pls)
+                if (child is DescriptorTreeNode && child.Function is PlsPredClassificationDescriptor pls)
                 {
                     string connectClass = pls.ConnectionClass;
                     if (string.IsNullOrEmpty(connectClass))
                         continue;
-                    var holder = (RtClassificationModelModuleHolder)CreateModelModuleHolder(pls.Analyse, childList.Function,
+                    var holder = (RtClassificationModelModuleHolder)CreateModelModuleHolder(pls.Analyse, child.Function,
                         new LineWidth(1), parentHolder.BandCount, parentHolder.RowsBandNames,
                         RtModelModuleHolder.ApplyTo.Object, new SegmentationList(),
                         null, 1, 1, 1);
                     parentHolder.AddSubHolder(holder, connectClass);
-                    AddHierarchicalModels(holder, childList);
+                    AddHierarchicalModels(holder, child);
                 }
             }
         }
