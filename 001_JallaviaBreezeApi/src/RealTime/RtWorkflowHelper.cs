@@ -43,9 +43,9 @@ namespace Jallavia.Breeze.Api.RealTime
             {
                 // With CloneAnalyseTree the copy is walked and initialised. Info and predictor
                 // both point at the tree that is walked.
-                var tree2 = predictor.WorkflowInfo.CloneAnalyseTree ? tree.Clone(true) : tree;
-                predictor.WorkflowInfo.AnalyseTree = tree2;
-                predictor.AnalyseTree = tree2;
+                var analyseTree = predictor.WorkflowInfo.CloneAnalyseTree ? tree.Clone(true) : tree;
+                predictor.WorkflowInfo.AnalyseTree = analyseTree;
+                predictor.AnalyseTree = analyseTree;
                 // A zero line width means the reader has no data. This is checked before any
                 // holder is built, because holders are sized by LineWidth.
                 if (predictor.LineWidth.Value == 0)
@@ -55,11 +55,11 @@ namespace Jallavia.Breeze.Api.RealTime
                 pManager.InfoText = "Loading Workflow";
                 // The progress maximum is the number of nodes that SupportNode accepts anywhere in
                 // the tree.
-                pManager.SetMaximumAndReset(CountSupportedNodes(tree2.Root, predictor));
+                pManager.SetMaximumAndReset(CountSupportedNodes(analyseTree.Root, predictor));
                 // Stack of the segmentation nodes enclosing the current node. It starts empty at
                 // the root.
                 var list = new List<SegmentationNode>();
-                InitAndAddToList(pManager, predictor, tree2.Root, _rtList, null, list);
+                InitAndAddToList(pManager, predictor, analyseTree.Root, _rtList, null, list);
             }
             else
             {
