@@ -111,7 +111,7 @@ namespace Jallavia.Breeze.Api.RealTime.Module
         {
             public static FloatMatrix CalculatePixelMaskMatrix(FloatMatrix[] darkMatrix)
             {
-                return CalculatePixelMatrix(darkMatrix, 2.5758291030596365D, 9.783276965227206D);
+                return CalculatePixelMatrix(darkMatrix, StdevTvalue, 9.783276965227206D);
             }
 
             /// <summary>
