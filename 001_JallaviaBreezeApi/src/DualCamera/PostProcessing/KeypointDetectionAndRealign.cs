@@ -106,7 +106,7 @@ public static class KeypointDetectionAndRealign
 
         // Keeps a match only if the keypoints lie within maxDistance pixels and their orientations
         // within maxAngleDifference degrees. For example, 350 and 5 degrees differ by 15, not 345.
-        bool Arq(DMatch[] match)
+        bool IsCloseAndAligned(DMatch[] match)
         {
             var p1 = keyPoints1[match[0].QueryIdx];
             var p2 = keyPoints2[match[0].TrainIdx];
@@ -126,7 +126,7 @@ public static class KeypointDetectionAndRealign
         // The best match must be clearly closer than the second best.
         var goodMatches = matches
             .Where(match => match[0].Distance < 0.7f * match[1].Distance)
-            .Where(Arq)
+            .Where(IsCloseAndAligned)
             .Select(match => match[0])
             .ToList();
         
@@ -136,14 +136,14 @@ public static class KeypointDetectionAndRealign
             throw new CodedException(CodedMessage.TooFewFeatureMatches, LogType.Error);
         }
 
-        KeyPoint Ars(DMatch m) => keyPoints1[m.QueryIdx];
-        KeyPoint Art(DMatch m) => keyPoints2[m.TrainIdx];
+        KeyPoint QueryKeyPoint(DMatch m) => keyPoints1[m.QueryIdx];
+        KeyPoint TrainKeyPoint(DMatch m) => keyPoints2[m.TrainIdx];
         
         using var sourcePoints =
-            InputArray.Create(goodMatches.Select(Ars).Select(k => k.Pt));
+            InputArray.Create(goodMatches.Select(QueryKeyPoint).Select(k => k.Pt));
 
         using var warpedPoints =
-            InputArray.Create(goodMatches.Select(Art).Select(k => k.Pt));
+            InputArray.Create(goodMatches.Select(TrainKeyPoint).Select(k => k.Pt));
 
         // RANSAC with a 5-pixel reprojection threshold discards the matches that still disagree.
         using var transformerMatrix = Cv2.FindHomography(sourcePoints, warpedPoints, HomographyMethods.Ransac,
