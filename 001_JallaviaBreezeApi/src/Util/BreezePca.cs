@@ -385,7 +385,7 @@ namespace Jallavia.Breeze.Api.Util
 				Parallel.For(0, pointsCount, i =>
 				{
 					Point point = points[i];
-					var frame = (RtFrame)frameList[point.Y];
+					var frame = frameList[point.Y];
 					int x = point.X;
 					FloatMatrix frameD = frame.FloatMatrix[frame.Block[x]];
 					int frameDx = frame.Index[x];

@@ -289,7 +289,7 @@ public class Sample : ObjectWithChildrenAndParent<Sample, Sample>
                 return idProp.Value(this);
             }
 
-            CategoryFactor? factor = (CategoryFactor)w.CategoryFactors.FirstOrDefault();
+            CategoryFactor? factor = w.CategoryFactors.FirstOrDefault();
             return factor != null ? factor.GetStringValue(this) : m.ToString();
         }
 

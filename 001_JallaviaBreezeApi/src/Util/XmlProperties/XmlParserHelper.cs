@@ -79,7 +79,7 @@ public static class XmlParserHelper
     /// <summary>
     /// Creates the document's root element.
     /// </summary>
-    public static XmlElement AddRoot(string name, XmlDocument document) => (XmlElement)document.AddElement(name);
+    public static XmlElement AddRoot(string name, XmlDocument document) => document.AddElement(name);
 
     public static void Save(string file, XmlDocument document) => document.Save(file);
 
