@@ -19,9 +19,7 @@ public class MaskData
 
     public IEnumerable<Jallavia.Breeze.Api.RealTime.Segmentation.Onnx.IModelProcessing.Box> BatchedMaskToBox()
     {
-        var list = new List<Jallavia.Breeze.Api.RealTime.Segmentation.Onnx.IModelProcessing.Box>();
-
-        return list;
+        return new List<Jallavia.Breeze.Api.RealTime.Segmentation.Onnx.IModelProcessing.Box>();
     }
 }
 

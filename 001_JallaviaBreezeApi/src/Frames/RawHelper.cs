@@ -131,13 +131,12 @@ namespace Jallavia.Breeze.Api.Frames
 
         public static int MaxValue(Hardware.Device.Devices.Cameras.DataSize dataSize)
         {
-            int result = dataSize switch
+            return dataSize switch
             {
                 DataSize.UINT8 => 255,
                 DataSize.UINT16 => 65535,
                 _ => int.MaxValue,
             };
-            return result;
         }
 
         public static FloatFrame CreateFromValue(RawHeader header, float value)

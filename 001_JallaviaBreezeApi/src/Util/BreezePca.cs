@@ -84,8 +84,7 @@ namespace Jallavia.Breeze.Api.Util
 				ExplainedVariance = new float[minRowCol];
 				for (int i = 0; i < minRowCol; i++)
 				{
-					var temp = singularValuesCopy[i];
-					ExplainedVariance[i] = temp / eigValsSum;
+					ExplainedVariance[i] = singularValuesCopy[i] / eigValsSum;
 				}
 			}
 			finally
@@ -458,9 +457,7 @@ namespace Jallavia.Breeze.Api.Util
 		{
 			var pca = CreatePcaFromSubset(fullMatrix, sampleSize);
 
-			var scores = pca.Predict(fullMatrix);
-
-			return scores;
+			return pca.Predict(fullMatrix);
 		}
 
 

@@ -17,14 +17,13 @@ public class FrameStackCreator
     {
         // The same frame instance fills all four slots, so a change made through one slot shows in
         // the others.
-        RtFrameStack returnFrame = new RtFrameStack(null)
+        return new RtFrameStack(null)
         {
             RawFrame = specificRawRefAndAbsRealtimeFrame,
             ReflectanceFrame = specificRawRefAndAbsRealtimeFrame,
             AbsorbanceFrame = specificRawRefAndAbsRealtimeFrame,
             Frame = specificRawRefAndAbsRealtimeFrame
         };
-        return returnFrame;
     }
 
     public static RtFrameStack FrameStackWith_EmptyRawRefAndAbs_SpecificModelFrame(RtModelFrame specificModelFrame)

@@ -100,11 +100,10 @@ namespace Jallavia.Breeze.Api.Util.Raw
                 // write leaves no new header beside the raw file.
                 header.Save(Path.Combine(folder, name + ".hdr"));
 
-                var cachedRawFile = new CachedRawFile(frames, header)
+                return new CachedRawFile(frames, header)
                 {
                     File = raw
                 };
-                return cachedRawFile;
             }
         }
         
