@@ -292,13 +292,13 @@ public class Measurement : DataEntry
 
     public string ThumbnailFile()
     {
-        var jg = ThumbnailJpgFile;
-        if (File.Exists(jg)) return jg;
-        var pf = ThumbnailPngFile;
-        if (File.Exists(pf)) return pf;
-        var r = Path.Combine(Folder, "measurement_raw.png");
+        var jpgFile = ThumbnailJpgFile;
+        if (File.Exists(jpgFile)) return jpgFile;
+        var pngFile = ThumbnailPngFile;
+        if (File.Exists(pngFile)) return pngFile;
+        var rawPngFile = Path.Combine(Folder, "measurement_raw.png");
         // Falls back to the PNG path even when it does not exist, so callers get a path to create.
-        return File.Exists(r) ? r : pf;
+        return File.Exists(rawPngFile) ? rawPngFile : pngFile;
     }
 
     public string ThumbnailJpgFile => Path.Combine(Folder, BaseName + ".jpg");
