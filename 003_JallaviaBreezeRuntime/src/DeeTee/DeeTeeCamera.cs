@@ -509,19 +509,19 @@ namespace Jallavia.Breeze.Runtime.DeeTee
         public byte PixelOrderMode
         {
             get => (byte)_commandClient.GetValueInt(CommandPacket.CommandType.PixelOrderMode);
-            set => _commandClient.SetValue(CommandPacket.CommandType.PixelOrderMode,(byte) value);
+            set => _commandClient.SetValue(CommandPacket.CommandType.PixelOrderMode,value);
         }
 
         public byte EnergyMode
         {
             get => (byte)_commandClient.GetValueInt(CommandPacket.CommandType.EnergyMode);
-            set => _commandClient.SetValue(CommandPacket.CommandType.EnergyMode,(byte) value);
+            set => _commandClient.SetValue(CommandPacket.CommandType.EnergyMode,value);
         }
 
         public byte CameraLinkDataFormat
         {
             get => (byte)_commandClient.GetValueInt(CommandPacket.CommandType.CameraLinkDataFormat);
-            set => _commandClient.SetValue(CommandPacket.CommandType.CameraLinkDataFormat,(byte) value);
+            set => _commandClient.SetValue(CommandPacket.CommandType.CameraLinkDataFormat,value);
         }
 
         public int XGCUType

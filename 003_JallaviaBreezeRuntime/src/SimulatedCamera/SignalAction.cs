@@ -188,7 +188,7 @@ public class SignalAction
             var serialPortTemp = (SerialPort)sender;
             if (serialPortTemp?.BytesToRead > 0)
             {
-                var bytes = new byte[(int)serialPortTemp.BytesToRead];
+                var bytes = new byte[serialPortTemp.BytesToRead];
                 serialPortTemp.Read(bytes, 0, bytes.Length);
                 string line = Encoding.ASCII.GetString(bytes);
                 resetEvent.Set();

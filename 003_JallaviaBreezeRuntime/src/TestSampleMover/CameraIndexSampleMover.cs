@@ -303,7 +303,7 @@ public class CameraIndexSampleMover : Camera, IModes
         // replayed data unscaled.
         var integrationTime = IntegrationTime / 1000;
         Buffer.BlockCopy(ArrayScaler.ScaleArray(frame.OrigArray, integrationTime, MaxSignal, ref copyBuffer), 0,
-            dataBuffer.Data, 0, (int)frame.FrameSize * (int)frame.DataType);
+            dataBuffer.Data, 0, frame.FrameSize * (int)frame.DataType);
     }
 
     float GetValue()

@@ -46,7 +46,7 @@ namespace Jallavia.Breeze.Runtime.Util
 		{
 			// The copy keeps the timestamp and metadata. Its pixel data is then replaced by the
 			// shared RGB buffer.
-			var lineWithoutPixelData = (PixelLineWithTimestamp) pixelLine.Copy(true);
+			var lineWithoutPixelData = pixelLine.Copy(true);
 			frame.CopyFromBuffer(pixelLine, interleave);
 			SetRgbArray();
 			dataBuffer.SetData(byteBuffer);

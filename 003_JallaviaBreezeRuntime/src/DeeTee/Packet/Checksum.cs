@@ -34,7 +34,7 @@ public class Checksum
 
         if (numberOfBytes > hexString.Length / 2)
         {
-            for (var i = numberOfBytes - ((int)(hexString.Length) / 2); i > 0; i--)
+            for (var i = numberOfBytes - (hexString.Length / 2); i > 0; i--)
             {
                 hexString = "00" + hexString;
             }

@@ -117,7 +117,7 @@ namespace Jallavia.Breeze.Runtime.RemoteAccess.Commands
         }
 
         public string VisualizationVariable => GetHandler()?.VisualizationVariable ?? "";
-        public string VisualizationBlend => ((GetHandler() as PredictionModeHandler)?.VisualizationBlend.ToString()) ?? "";
+        public string VisualizationBlend => GetHandler()?.VisualizationBlend.ToString() ?? "";
         public string RawValueThreshold => (_runtime.PredictionModeHandler is ObjectToPixelsPipelinePredictionModeHandler h) ? h.RawValueThreshold.ToString(CultureInfo.InvariantCulture) : "0";
 
         public RtWorkflow GetWorkflowOrThrowIfNotLoaded()

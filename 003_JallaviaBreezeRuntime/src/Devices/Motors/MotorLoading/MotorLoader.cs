@@ -132,7 +132,7 @@ public class MotorLoader : DeviceLoader, IDisposable
             var motorType = GetMotorInformation(AvailableDevices, deviceName)
                             ?? throw new CodedException("Could not find the specified motor.\n" + ListAvailableDevices(AvailableDevices));
 
-            var comboMotor = (MotorDriver)CreateMotorInstance(motorType)
+            var comboMotor = CreateMotorInstance(motorType)
                                 ?? throw new CodedException($"Could not find any motor with the name {deviceName}\n" + ListAvailableDevices(AvailableDevices));
 
             Logger.Info("Initializing motor");
