@@ -387,12 +387,12 @@ namespace Jallavia.Breeze.Runtime.SimulatedCamera
             switch (_state)
             {
                 case StateType.Raw:
-                    var tmp = _frameIndex.CurrentFrameIndex;
+                    var previousIndex = _frameIndex.CurrentFrameIndex;
                     // SetCurrentFrameIndex is given the frame count. A smaller index after the
                     // call means it wrapped past the last frame, which triggers the next
                     // measurement.
                     _frameIndex.SetCurrentFrameIndex(_frameCount.Value);
-                    if (tmp > _frameIndex.CurrentFrameIndex)
+                    if (previousIndex > _frameIndex.CurrentFrameIndex)
                     {
                         SetNextMeasurement();
                     }
