@@ -165,13 +165,13 @@ namespace Jallavia.Breeze.Runtime.SimulatedCamera
                 var referenceType = firstMeasurement.ReferenceType();
                 if (referenceType.Equals(RtFramePredictor.ReferenceTypeEnum.OnlyDark) || referenceType.Equals(RtFramePredictor.ReferenceTypeEnum.Both))
                 {
-                    var rawHeader1 = firstMeasurement.DarkReference.ReadHeader();
-                    _darkDataSize = rawHeader1.DataSize;
-                    _darkByteOrder = rawHeader1.ByteOrder;
+                    var rawHeaderDark = firstMeasurement.DarkReference.ReadHeader();
+                    _darkDataSize = rawHeaderDark.DataSize;
+                    _darkByteOrder = rawHeaderDark.ByteOrder;
                     // Reference buffers use the reference's own sample size with the raw image
                     // dimensions, e.g. 100 bands x 640 pixels x 2 bytes = 128000 bytes.
-                    _darkDataBuffer = new DataBuffer(ImageHeight * ImageWidth * (int)rawHeader1.DataSize, 0);
-                    _darkInterleave = rawHeader1.Interleave;
+                    _darkDataBuffer = new DataBuffer(ImageHeight * ImageWidth * (int)rawHeaderDark.DataSize, 0);
+                    _darkInterleave = rawHeaderDark.Interleave;
                 }
                 if (referenceType.Equals(RtFramePredictor.ReferenceTypeEnum.OnlyWhite) || referenceType.Equals(RtFramePredictor.ReferenceTypeEnum.Both))
                 {
@@ -180,11 +180,11 @@ namespace Jallavia.Breeze.Runtime.SimulatedCamera
                     // no white iterator, FillDataBuffer returns the buffer unchanged.
                     var whiteReferenceBuffer = FillDataBuffer(_rawDataBuffer, 0, _whiteIterator);
                     FirstWhiteFrame = whiteReferenceBuffer != null ? (byte[])whiteReferenceBuffer.Data.Clone() : null;
-                    var rawHeader1 = firstMeasurement.WhiteReference.ReadHeader();
-                    _whiteDataSize = rawHeader1.DataSize;
-                    _whiteByteOrder = rawHeader1.ByteOrder;
-                    _whiteDataBuffer = new DataBuffer(ImageHeight * ImageWidth * (int)rawHeader1.DataSize, 0);
-                    _whiteInterleave = rawHeader1.Interleave;
+                    var rawHeaderWhite = firstMeasurement.WhiteReference.ReadHeader();
+                    _whiteDataSize = rawHeaderWhite.DataSize;
+                    _whiteByteOrder = rawHeaderWhite.ByteOrder;
+                    _whiteDataBuffer = new DataBuffer(ImageHeight * ImageWidth * (int)rawHeaderWhite.DataSize, 0);
+                    _whiteInterleave = rawHeaderWhite.Interleave;
                 }
             }
 
