@@ -54,7 +54,6 @@ public class FletcherChecksum
 
         // The second sum goes in the high half. With 1-byte blocks, values 5 and projectIndex 3
         // give 5 + 3*256 = 773.
-        var code = values + (projectIndex * (maxPower + 1));
-        return code;
+        return values + (projectIndex * (maxPower + 1));
     }
 }

@@ -47,8 +47,7 @@ namespace Jallavia.Breeze.Runtime.DeeTee
             // Mirrors the first half around the centre and offsets the second half by the half
             // count, so the result has 2 * (numberOfPixels / 2) entries; with an odd count the
             // last pixel is left out.
-            var reordering2 = yRe.Reverse().Select(i => numberOfPixelsToUse - 1 - i).Concat(yRe.Select(i => i + numberOfPixelsToUse)).ToArray();
-            return reordering2;
+            return yRe.Reverse().Select(i => numberOfPixelsToUse - 1 - i).Concat(yRe.Select(i => i + numberOfPixelsToUse)).ToArray();
         }
 
 

@@ -409,8 +409,7 @@ public class CameraIndexSampleMover : Camera, IModes
         float timePeriodMs = new FrameRate(FrameRate).FramePeriodFloat();
         // Integration time is capped at the frame period minus readout and never drops below 1,
         // e.g. 100 fps gives 10 ms, minus 2 ms readout gives 8.
-        var newIntegrationTime = MathF.Max(1, MathF.Min(integrationTime, timePeriodMs - _readoutTime));
-        return newIntegrationTime;
+        return MathF.Max(1, MathF.Min(integrationTime, timePeriodMs - _readoutTime));
     }
 
     public sealed override float MaxFrameRate => _maxFrameRate;
