@@ -12,8 +12,8 @@ public class HeartbeatPacket : DeeTeePacket
         set
         {
             // Floor makes a setter then getter round trip come out a little low.
-            var v11 = (short)MathF.Floor((value * 1.5f / 24 * 2047) / 2.048f);
-            ByteHandler.ToBytesShortBigEndian(DataPayload, 0, v11);
+            var raw = (short)MathF.Floor((value * 1.5f / 24 * 2047) / 2.048f);
+            ByteHandler.ToBytesShortBigEndian(DataPayload, 0, raw);
         }
     }
 
@@ -22,8 +22,8 @@ public class HeartbeatPacket : DeeTeePacket
         get => ByteHandler.ToShortBigEndian(DataPayload, 2) * 2.048f / 2047 * 2;
         set
         {
-            var v21 = (short)MathF.Floor((value / 2 * 2047) / 2.048f);
-            ByteHandler.ToBytesShortBigEndian(DataPayload, 2, v21);
+            var raw = (short)MathF.Floor((value / 2 * 2047) / 2.048f);
+            ByteHandler.ToBytesShortBigEndian(DataPayload, 2, raw);
         }
     }
 
@@ -32,8 +32,8 @@ public class HeartbeatPacket : DeeTeePacket
         get => ByteHandler.ToShortBigEndian(DataPayload, 4) * 2.048f / 2047 * 2;
         set
         {
-            var v31 = (short)MathF.Floor((value / 2 * 2047) / 2.048f);
-            ByteHandler.ToBytesShortBigEndian(DataPayload, 4, v31);
+            var raw = (short)MathF.Floor((value / 2 * 2047) / 2.048f);
+            ByteHandler.ToBytesShortBigEndian(DataPayload, 4, raw);
         }
     }
 
@@ -42,8 +42,8 @@ public class HeartbeatPacket : DeeTeePacket
         get => ByteHandler.ToShortBigEndian(DataPayload, 6) * 2.048f / 2047;
         set
         {
-            var v41 = (short)MathF.Floor((value * 2047) / 2.048f);
-            ByteHandler.ToBytesShortBigEndian(DataPayload, 6, v41);
+            var raw = (short)MathF.Floor((value * 2047) / 2.048f);
+            ByteHandler.ToBytesShortBigEndian(DataPayload, 6, raw);
         }
     }
 
@@ -53,8 +53,8 @@ public class HeartbeatPacket : DeeTeePacket
         get => ByteHandler.ToShortBigEndian(DataPayload, 8) * 0.125f;
         set
         {
-            var Temp1 = (short)Math.Floor(value * 8);
-            ByteHandler.ToBytesShortBigEndian(DataPayload, 8, Temp1);
+            var raw = (short)Math.Floor(value * 8);
+            ByteHandler.ToBytesShortBigEndian(DataPayload, 8, raw);
         }
     }
 
@@ -64,8 +64,8 @@ public class HeartbeatPacket : DeeTeePacket
         get => (ushort)ByteHandler.ToShortBigEndian(DataPayload, 10) * 125 / 65536 * 0.94;
         set
         {
-            var humidity1 = unchecked((short)(ushort)Math.Floor(value / 0.94 * 524));
-            ByteHandler.ToBytesShortBigEndian(DataPayload, 10, humidity1);
+            var raw = unchecked((short)(ushort)Math.Floor(value / 0.94 * 524));
+            ByteHandler.ToBytesShortBigEndian(DataPayload, 10, raw);
         }
     }
 
