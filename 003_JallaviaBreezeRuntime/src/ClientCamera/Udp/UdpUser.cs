@@ -25,8 +25,8 @@ public class UdpUser : UdpBase {
         }
         if (hostIp.Equals("127.0.0.1")) {
             UdpUser udpUserLocal = ConnectToMultiCast(new IPEndPoint(IPAddress.Any, port));
-            IPAddress ipAddress1 = IPAddress.Parse(multicastIp);
-            udpUserLocal.JoinMulti(ipAddress1);
+            IPAddress multicastAddress = IPAddress.Parse(multicastIp);
+            udpUserLocal.JoinMulti(multicastAddress);
             return udpUserLocal;
         }
 
