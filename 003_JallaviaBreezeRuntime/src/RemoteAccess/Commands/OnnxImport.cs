@@ -79,8 +79,8 @@ public class OnnxImport : Command
                 // Without a PredictedLabel output, the predicted class is the argmax of the scores
                 // for each row plus one. Labels are expected to start at 1.
                 var scoreValue = results.First((r) => r.Name == "Score.output" || r.Name == "Score_output");
-                var nmd = session.OutputMetadata;
-                var dims = nmd.First((n) => n.Key == "Score.output" || n.Key == "Score_output")
+                var outputMetadata = session.OutputMetadata;
+                var dims = outputMetadata.First((n) => n.Key == "Score.output" || n.Key == "Score_output")
                     .Value.Dimensions;
                 // The first fixed (not -1) dimension is taken as the class count. Example: [-1, 4]
                 // gives 4 scores per row.
