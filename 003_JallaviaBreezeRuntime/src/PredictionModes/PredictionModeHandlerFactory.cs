@@ -40,12 +40,12 @@ namespace Jallavia.Breeze.Runtime.PredictionModes
             // Order matters: RgbPredictionModeHandler derives from NormalPredictionModeHandler, so
             // the Rgb check must stay above the Normal one. Otherwise it would miss its band
             // setup.
-            if (predictionModeHandler is ObjectToPixelsPipelinePredictionModeHandler break2Handler)
+            if (predictionModeHandler is ObjectToPixelsPipelinePredictionModeHandler pipelineHandler)
             {
                 // Cleared first, so the caller only gets a handler if the pipeline handler assigns
                 // one through the ref.
                 objectFoundEventHandler = null;
-                break2Handler.Initialize(runtime, breezeApi, rtWorkflow, camera, framePredictedEventHandler, ref objectFoundEventHandler, runtime.GetMeasurementSettings.UsePipelineRateKeeper);
+                pipelineHandler.Initialize(runtime, breezeApi, rtWorkflow, camera, framePredictedEventHandler, ref objectFoundEventHandler, runtime.GetMeasurementSettings.UsePipelineRateKeeper);
             }
             else if (predictionModeHandler is RgbPredictionModeHandler rgbHandler)
             {
