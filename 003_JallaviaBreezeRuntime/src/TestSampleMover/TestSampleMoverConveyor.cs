@@ -12,7 +12,7 @@ namespace Jallavia.Breeze.Runtime.TestSampleMover;
 /// </summary>
 public class TestSampleMoverConveyor : BaseConveyor
 {
-    float _maxSpeedMn = 500;
+    float _maxSpeedMm = 500;
     float _position;
     Task? _belt;
 
@@ -23,10 +23,10 @@ public class TestSampleMoverConveyor : BaseConveyor
 
     public override void Initialize(CommandArgs arguments)
     {
-        _maxSpeedMn = arguments.GetValueFloat("MaxSpeedMm", _maxSpeedMn);
+        _maxSpeedMm = arguments.GetValueFloat("MaxSpeedMm", _maxSpeedMm);
     }
 
-    public override float MaxSpeedMm => _maxSpeedMn;
+    public override float MaxSpeedMm => _maxSpeedMm;
 
     public override float Position => _position;
 
