@@ -194,7 +194,7 @@ namespace Jallavia.Breeze.Runtime.ClientCamera
                 MetaDataSize = metaDataSize;
                 DataSize = dataSize;
                 TimeStamps = timeStamps;
-                FrameLength = dataSize + MetaDataSize + (TimeStamps * 4);
+                FrameLength = dataSize + MetaDataSize + (TimeStamps * sizeOfInt);
                 AllLength = FrameLength + HeaderSize;
             }
         }

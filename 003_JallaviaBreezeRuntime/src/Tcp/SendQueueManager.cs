@@ -43,8 +43,8 @@ public class SendQueueManager<T>
             _queueOverflowJsonMessage = new byte[byteCount + 2];
             Encoding.UTF8.GetBytes(eventJson, 0, eventJson.Length, _queueOverflowJsonMessage, 0);
             // Append \r\n
-            _queueOverflowJsonMessage[^2] = 13;
-            _queueOverflowJsonMessage[^1] = 10;
+            _queueOverflowJsonMessage[^2] = TcpServer<T>.CR;
+            _queueOverflowJsonMessage[^1] = TcpServer<T>.LF;
             EventAggregator.Instance.QueueOverflowEvent += OnQueueOverflow;
         }
         else
