@@ -308,7 +308,7 @@ namespace Jallavia.Hardware.Device
                 var values = new List<string>(val?.ToString().Split(';'));
                 var culture = CultureInfo.InvariantCulture;
 
-                return values.Select(ztring => (T)Convert.ChangeType(ztring.Trim(), typeof(T), culture)).ToList();
+                return values.Select(item => (T)Convert.ChangeType(item.Trim(), typeof(T), culture)).ToList();
             }
             else
             {
