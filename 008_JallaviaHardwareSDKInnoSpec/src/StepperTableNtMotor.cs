@@ -578,16 +578,16 @@ namespace Jallavia.Hardware.InnoSpec
             }
             // Exactly one Purpose entry must match the address; none or duplicates both count as a
             // corrupt file.
-            var asd = XElement.Load(settingsFile)
+            var purposes = XElement.Load(settingsFile)
                 .Element("PurposeList")
                 .Elements("Purpose")
                 .Where(x => x.Element("ID").Value == motorAddress.ToString()).ToList();
-            if (asd.Count() != 1)
+            if (purposes.Count() != 1)
             {
                 throw new Exception("SMCI error: Corrupt factory settings file.");
             }
-            var speedMax = Convert.ToInt32(asd[0].Element("SpeedMax").Value);
-            var distancePerTurn = Convert.ToInt32(asd[0].Element("DistancePerTurn").Value);
+            var speedMax = Convert.ToInt32(purposes[0].Element("SpeedMax").Value);
+            var distancePerTurn = Convert.ToInt32(purposes[0].Element("DistancePerTurn").Value);
 
             // Zero in either field means the address has no usable setup, the same rule used to
             // filter probe addresses.
