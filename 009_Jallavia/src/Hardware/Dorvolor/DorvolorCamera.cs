@@ -34,7 +34,7 @@ namespace Jallavia.Hardware.Dorvolor
         /// Native code keeps a pointer to it after SI_RegisterDataCallback, and a collected
         /// delegate would leave that pointer dangling.
         /// </summary>
-        private readonly SpecSensorLib.DataCallbackFunction _hr = DataCallback;
+        private readonly SpecSensorLib.DataCallbackFunction _dataCallback = DataCallback;
         private DataBuffer _buffer;
         private long _currentFrame;
         private SpecSensorLib _lib;
@@ -414,7 +414,7 @@ namespace Jallavia.Hardware.Dorvolor
             {
                 if (CameraPushesFrames)
                 {
-                    _lib.SI_RegisterDataCallback(_handle, _hr, new IntPtr());
+                    _lib.SI_RegisterDataCallback(_handle, _dataCallback, new IntPtr());
                 }
 
                 _lib.SI_Command(_handle, "Acquisition.Start");

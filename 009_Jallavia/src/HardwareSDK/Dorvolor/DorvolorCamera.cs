@@ -25,7 +25,7 @@ namespace Jallavia.HardwareSDK.Dorvolor {
         /// Held in a field so the delegate stays alive as long as the camera; native code keeps
         /// only a function pointer to it.
         /// </summary>
-        private readonly SpecSensorLib.DataCallbackFunction _hr = DataCallback;
+        private readonly SpecSensorLib.DataCallbackFunction _dataCallback = DataCallback;
         private SpecSensorLib _lib;
         private IntPtr _handle;
         private bool _isInitialized;
@@ -360,7 +360,7 @@ namespace Jallavia.HardwareSDK.Dorvolor {
                 _acquisitionState.Equals(AcquisitionState.stopped)) {
                 if (CameraPushesFrames) {
                     // Registered before starting so the first frames already reach the callback.
-                    _lib.SI_RegisterDataCallback(_handle, _hr, new IntPtr(0));
+                    _lib.SI_RegisterDataCallback(_handle, _dataCallback, new IntPtr(0));
                 }
 
                 _lib.SI_Command(_handle, "Acquisition.Start");
