@@ -58,7 +58,7 @@ public class SpecSensorLib
     private static extern int SI_IsWritableNative(IntPtr handle, StringBuilder feature, out bool isWritable);
 
     [DllImport("SpecSensor.dll", CharSet = CharSet.Auto, EntryPoint = "SI_IsReadable")]
-    private static extern int SI_IsReadableNative(IntPtr handle, StringBuilder feature, out bool isWritable);
+    private static extern int SI_IsReadableNative(IntPtr handle, StringBuilder feature, out bool isReadable);
 
     [DllImport("SpecSensor.dll", CharSet = CharSet.Auto, EntryPoint = "SI_GetInt")]
     private static extern int SI_GetIntNative(IntPtr handle, StringBuilder feature, out long returnValue);
@@ -327,8 +327,8 @@ public class SpecSensorLib
     public bool SI_IsReadable(IntPtr handle, string feature)
     {
         LogNativeCallForDebug("SI_IsReadable", handle, feature);
-        CheckError(SI_IsReadableNative(handle, new StringBuilder(feature), out var isWritable));
-        return isWritable;
+        CheckError(SI_IsReadableNative(handle, new StringBuilder(feature), out var isReadable));
+        return isReadable;
     }
 
     public long SI_GetInt(IntPtr handle, string feature)
