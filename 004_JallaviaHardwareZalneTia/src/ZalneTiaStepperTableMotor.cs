@@ -134,7 +134,7 @@ public class ZalneTiaStepperTableMotor : MotorDriver
             switch (driveMode)
             {
                 case MotorDriveMode.Absolute:
-                    returnCode = _stage.moveAbsolute((float)location / _factor);
+                    returnCode = _stage.moveAbsolute(location / _factor);
                     break;
                 case MotorDriveMode.Home:
                     if (_type == "rotation")

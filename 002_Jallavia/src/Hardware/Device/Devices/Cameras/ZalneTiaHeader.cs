@@ -158,7 +158,7 @@ public class ZalneTiaHeader : ZalneTiaHelper
     /// Sits at byte offset 32 of the 200-byte supplier block. Finding it there means the block
     /// holds the extended layout instead of a plain supplier string.
     /// </summary>
-    private static readonly int extensionMarker = (int)0xBEEF;
+    private static readonly int extensionMarker = 0xBEEF;
     
     public ZalneTiaHeader(string file)
     {
@@ -384,7 +384,7 @@ public class ZalneTiaHeader : ZalneTiaHelper
     {
         // A short read returns fewer bytes than size, and GetString then throws ArgumentException
         // because it still asks for size bytes.
-        byte[] tempbuffer = buffer.ReadBytes((int)size);
+        byte[] tempbuffer = buffer.ReadBytes(size);
         return Encoding.UTF8.GetString(tempbuffer, 0, size).TrimEnd('\0');
     }
 
