@@ -10,9 +10,8 @@ namespace Jallavia.Breeze.Client.Core
         /// <param name="rosTime">Seconds in the upper 32 bits, nanoseconds in the lower 32 bits</param>
         public static DateTimeOffset FromRosTime(ulong rosTime)
         {
-            var pos = rosTime;
-            var sec = (uint)((pos & 0xFFFFFFFF00000000ul) >> 32);
-            var nsec = (uint)(pos & 0x00000000FFFFFFFFul);
+            var sec = (uint)((rosTime & 0xFFFFFFFF00000000ul) >> 32);
+            var nsec = (uint)(rosTime & 0x00000000FFFFFFFFul);
             // One tick is 100 ns, so seconds times 10,000,000 and rounded nsec/100 give ticks. For
             // example, nsec 150 becomes 2 ticks. Multiplying uint by int literals is done in long,
             // so it cannot overflow.

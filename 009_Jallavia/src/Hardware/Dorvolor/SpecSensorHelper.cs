@@ -29,12 +29,10 @@ namespace Jallavia.Hardware.Dorvolor {
             if (Directory.Exists(lumoSensorPath))
                 installDirs.AddRange(Directory.GetDirectories(lumoSensorPath, "*", SearchOption.AllDirectories));
 
-            var versions = installDirs.Select(ExtractVersion) // Extract the version segment
+            return installDirs.Select(ExtractVersion) // Extract the version segment
                 .Where(version => version != null) // Filter out invalid versions
                 .OrderByDescending(version => version) // Sort by version descending
                 .ToList();
-
-            return versions;
         }
 
         private static System.Version ExtractVersion(string directoryPath) {
