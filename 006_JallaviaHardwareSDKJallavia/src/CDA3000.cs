@@ -215,28 +215,28 @@ public class CDA3000 : BaseConveyor
             index2++;
         }
 
-        int num2 = index2;
+        int position = index2;
         int index3 = 0;
         while (index3 < 8)
         {
-            b[num2] = (byte)hex[index3];
+            b[position] = (byte)hex[index3];
 
             index3++;
-            num2++;
+            position++;
         }
 
-        int num3 = num2 + 1;
-        b[num2] = 3;
-        byte b2 = 0;
+        int checksumIndex = position + 1;
+        b[position] = 3;
+        byte checksum = 0;
         // The checksum XORs every byte from index 4 through the 0x03 terminator, so the first four
         // bytes are excluded.
-        for (int index4 = 4; index4 < num3; index4++)
+        for (int index4 = 4; index4 < checksumIndex; index4++)
         {
-            b2 = (byte)(b2 ^ b[index4]);
+            checksum = (byte)(checksum ^ b[index4]);
 
         }
 
-        b[num3] = b2;
+        b[checksumIndex] = checksum;
         serialPort.Write(b, 0, b.Length);
         
         // The reply is two bytes and the second one is the status. An EOT is sent after every
