@@ -98,9 +98,9 @@ public class ZalneTiaStepperTableMotor : MotorDriver
         {
             get
             {
-                double location1 = 0;
-                _stage.getPosition(ref location1);
-                return (float)(location1 * _factor);
+                double current = 0;
+                _stage.getPosition(ref current);
+                return (float)(current * _factor);
             }
         }
 
@@ -127,10 +127,10 @@ public class ZalneTiaStepperTableMotor : MotorDriver
             _stage.getMaxSpeed(ref maxSpeed);
             // Speed is capped at 95% of the stage maximum; a request of 500 against a maximum of
             // 40 stage units (factor 10) becomes 38.
-            double speed1 = Math.Min(maxSpeed * 0.95, speed / _factor);
-            ReturnCode returnCode = _stage.setSpeed(speed1);
+            double speedMmps = Math.Min(maxSpeed * 0.95, speed / _factor);
+            ReturnCode returnCode = _stage.setSpeed(speedMmps);
             if (returnCode != ReturnCode.SUCCESS)
-                throw new Exception($"Unable to set speed {speed1}. Error code: {returnCode}");
+                throw new Exception($"Unable to set speed {speedMmps}. Error code: {returnCode}");
             switch (driveMode)
             {
                 case MotorDriveMode.Absolute:
@@ -201,11 +201,11 @@ public class ZalneTiaStepperTableMotor : MotorDriver
             }
             // Ramp length is v² / (2a): a speed of 20 with acceleration 100 needs 0.2 s and covers
             // 2.
-            double num1 = (scanningSpeed - 0) / acceleration;
-            double num2 = (scanningSpeed - 0) / deceleration;
-            double num3 = 0.5 * acceleration * (num1 * num1);
-            double num4 = 0.5 * deceleration * (num2 * num2);
-            return ((float)num3, (float)num4);
+            double accelerationTime = (scanningSpeed - 0) / acceleration;
+            double decelerationTime = (scanningSpeed - 0) / deceleration;
+            double accelerationDistance = 0.5 * acceleration * (accelerationTime * accelerationTime);
+            double decelerationDistance = 0.5 * deceleration * (decelerationTime * decelerationTime);
+            return ((float)accelerationDistance, (float)decelerationDistance);
         }
 
         public Stage Stage => _stage;
@@ -249,17 +249,17 @@ public class ZalneTiaStepperTableMotor : MotorDriver
     public override void Initialize(CommandArgs arguments)
     {
         string zalneTiaDefaultHome = ZalneTiaHelper.ZalneTiaDefaultHome(arguments);
-        string str = Path.Combine(zalneTiaDefaultHome, "zalnetia_auxiliary.json");
+        string expectedAuxiliaryJsonFilePath = Path.Combine(zalneTiaDefaultHome, "zalnetia_auxiliary.json");
         // A changed settings path forces the shared manager and stages to be rebuilt from the new
         // file.
-        if (_stageManager != null && str != _path)
+        if (_stageManager != null && expectedAuxiliaryJsonFilePath != _path)
         {
             Dispose(true);
         }
 
         if (_stageManager == null)
         {
-            _path = str;
+            _path = expectedAuxiliaryJsonFilePath;
             if (!File.Exists(_path))
                 throw new FileNotFoundException("File not found " + _path);
             Logger.Info("Loading settings from " + _path);
@@ -297,19 +297,19 @@ public class ZalneTiaStepperTableMotor : MotorDriver
         {
             for (int index = 0; index < stageCount; ++index)
             {
-                Stage stage3 = _stageManager.getStageByIndex((uint)index);
-                stage3.getType(out string type);
+                Stage stage = _stageManager.getStageByIndex((uint)index);
+                stage.getType(out string type);
 
                 // Only a stage typed "focus" becomes the focus stage; if several others exist, the
                 // last one read becomes the translation stage.
                 if (type.Equals("focus"))
                 {
-                    _focusStage = new StageWrapper(stage3, type);
+                    _focusStage = new StageWrapper(stage, type);
                     Logger.Info("Focus stage available");
                 }
                 else
                 {
-                    _translationStage = new StageWrapper(stage3, type);
+                    _translationStage = new StageWrapper(stage, type);
                 }
             }
 
