@@ -114,10 +114,10 @@ public class SchneiderMotor
 
         // GetVariable always returns null, so DataFormat decides whether a length is set; when it
         // is not a number the result stays 0.
-        var tmp = GetVariable("PZ");
-        if (DataFormat.IsNumber(tmp))
+        var pzValue = GetVariable("PZ");
+        if (DataFormat.IsNumber(pzValue))
         {
-            length = (int) Math.Abs(DataFormat.ToNumber(tmp) / trayStepsPerMillimeter);
+            length = (int) Math.Abs(DataFormat.ToNumber(pzValue) / trayStepsPerMillimeter);
         }
 
         return length;
