@@ -150,21 +150,21 @@ namespace Jallavia.HardwareSDK.Device.Util
             // intensity is returned. At or above the last band, the last intensity is returned.
             for (int i = 0; i < list.Count; i++)
             {
-                int gt = list[i].Band;
-                if (gt > number)
+                int curBand = list[i].Band;
+                if (curBand > number)
                 {
-                    float gy = list[i].Intensity;
+                    float curIntensity = list[i].Intensity;
                     if (i > 0)
                     {
-                        int lt = list[i - 1].Band;
-                        float ly = list[i - 1].Intensity;
+                        int prevBand = list[i - 1].Band;
+                        float prevIntensity = list[i - 1].Intensity;
                         // Avoids dividing by zero when the previous band is not lower.
-                        if (gt > lt)
+                        if (curBand > prevBand)
                         {
-                            return Interpolate(lt, gt, ly, gy, number);
+                            return Interpolate(prevBand, curBand, prevIntensity, curIntensity, number);
                         }
                     }
-                    return gy;
+                    return curIntensity;
                 }
             }
             return list[^1].Intensity;
