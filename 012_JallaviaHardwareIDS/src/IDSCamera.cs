@@ -329,7 +329,7 @@ public class IDSCamera : Camera
         }
     }
 
-    public static CameraTypeItem[] GetAvailableDevices(CommandArgs d)
+    public static CameraTypeItem[] GetAvailableDevices(CommandArgs arguments)
     {
         try
         {
