@@ -1,5 +1,5 @@
 // Stands in for the zalnetia SWIG wrapper over the ZalneTia native library, as far as the ZalneTia
-// drivers (005, 010 Hardware) call it: the native library and the ZalneTia cameras, Telops cameras,
+// drivers (JallaviaHardwareZalneTia, Jallavia/src/Hardware/ZalneTia) call it: the native library and the ZalneTia cameras, Telops cameras,
 // stages and line profilers are not on these machines. The managers detect no device, so the drivers
 // run their own not-found paths; the types that only a detected device hands out (cameras, stages,
 // profilers, image lines) are abstract, as no instance of them can exist here.

@@ -26,7 +26,7 @@ public class HardwareFreeCameraTests
 
     // The example measurement lies in the repository beside this source file's folder.
     private static string FindExample([CallerFilePath] string source = "") =>
-        Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "003_JallaviaBreezeRuntime", "workspace", "Data", "Simulator");
+        Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "JallaviaBreezeRuntime", "workspace", "Data", "Simulator");
 
     private static string ExampleFile(string name) => Path.Combine(Example, name + ".raw");
 

@@ -29,7 +29,7 @@ public class MeasurementWriterTests : IDisposable
     private readonly RtWorkflow _workflow = new(ExampleWorkflow());
 
     private static string ExampleWorkflow([CallerFilePath] string source = "") =>
-        Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "003_JallaviaBreezeRuntime", "workspace", "Data", "Runtime", "ExampleIndex.xml");
+        Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "JallaviaBreezeRuntime", "workspace", "Data", "Runtime", "ExampleIndex.xml");
 
     private readonly List<RtFramePredictor> _predictors = [];
 

@@ -41,7 +41,7 @@ public class OfflineJobTests : IDisposable
     private string Workflow => Path.Combine(_workspace, "Data", "Runtime", "ExampleIndex.xml");
 
     private static string Example([CallerFilePath] string source = "") =>
-        Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "003_JallaviaBreezeRuntime", "workspace", "Data", "Simulator");
+        Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "JallaviaBreezeRuntime", "workspace", "Data", "Simulator");
 
     private string CopyExample(string name)
     {

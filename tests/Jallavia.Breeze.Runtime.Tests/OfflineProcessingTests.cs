@@ -23,7 +23,7 @@ public class OfflineProcessingTests : IDisposable
     public void Dispose() => Directory.Delete(_root, true);
 
     private static string FindExample([CallerFilePath] string source = "") =>
-        Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "003_JallaviaBreezeRuntime", "workspace", "Data", "Simulator");
+        Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "JallaviaBreezeRuntime", "workspace", "Data", "Simulator");
 
     private string CopyExample(string name)
     {

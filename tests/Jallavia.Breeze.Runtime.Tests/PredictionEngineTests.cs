@@ -37,7 +37,7 @@ public class PredictionEngineTests : IDisposable
     public void Dispose() => Directory.Delete(_folder, true);
 
     private static string Workspace([CallerFilePath] string source = "") =>
-        Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "003_JallaviaBreezeRuntime", "workspace");
+        Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "JallaviaBreezeRuntime", "workspace");
 
     private RtWorkflow Workflow(string graph, string settings = "", string analyses = "")
     {

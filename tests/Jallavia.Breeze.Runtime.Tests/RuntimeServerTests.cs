@@ -29,7 +29,7 @@ public class RuntimeServerTests
     internal static string CopyExampleWorkspace(int commandPort, int eventPort, int streamPort,
         [CallerFilePath] string here = "")
     {
-        var source = Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "003_JallaviaBreezeRuntime", "workspace");
+        var source = Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "JallaviaBreezeRuntime", "workspace");
         var target = Path.Combine(Path.GetTempPath(), "ws-" + Guid.NewGuid().ToString("N"));
         foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
         {

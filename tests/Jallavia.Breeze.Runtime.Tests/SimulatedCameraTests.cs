@@ -29,7 +29,7 @@ public class SimulatedCameraTests : IDisposable
     private static string Example => Path.Combine(Workspace, "Data", "Simulator");
 
     private static string FindWorkspace([CallerFilePath] string source = "") =>
-        Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "003_JallaviaBreezeRuntime", "workspace");
+        Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "JallaviaBreezeRuntime", "workspace");
 
     private static List<RawFrame> Read(string name) => new RawFile(Path.Combine(Example, name + ".raw")).ReadFrames();
 

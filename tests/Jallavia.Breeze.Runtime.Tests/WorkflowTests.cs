@@ -14,7 +14,7 @@ public class WorkflowTests : IDisposable
     public void Dispose() => Directory.Delete(_runtime, true);
 
     private static string ExampleWorkflow([CallerFilePath] string source = "") =>
-        Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "003_JallaviaBreezeRuntime", "workspace", "Data", "Runtime", "ExampleIndex.xml");
+        Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "JallaviaBreezeRuntime", "workspace", "Data", "Runtime", "ExampleIndex.xml");
 
     private string Copy(string name)
     {

@@ -20,7 +20,7 @@ public class WorkspaceSettingsTests : IDisposable
     private string Properties => Path.Combine(_workspace, "BreezeProperties.xml");
 
     private static string ExampleProperties([CallerFilePath] string source = "") =>
-        Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "003_JallaviaBreezeRuntime", "workspace", "BreezeProperties.xml");
+        Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "JallaviaBreezeRuntime", "workspace", "BreezeProperties.xml");
 
     private void WriteProperties(string content) => File.WriteAllText(Properties, $"<root>{content}</root>");
 
