@@ -102,24 +102,22 @@ public class DetectorJump
                     // mean of the bands before it. For example, 1200 before and 1000 after gives
                     // 1.2. A zero or negative mean leaves the bands unscaled, since it would make the
                     // division meaningless.
+                    float adjustment = afterOverlapAverage > 0 ? beforeOverlapAverage / afterOverlapAverage : 1;
+
+                    int outputBand = 0;
+
+                    // Bands below the overlap are copied unchanged. Bands from the overlap's
+                    // end onward are scaled and packed straight after them.
+                    for (int band = 0; band < overlap.Item1; band++)
                     {
-                        float adjustment = afterOverlapAverage > 0 ? beforeOverlapAverage / afterOverlapAverage : 1;
+                        overlapFrame[outputBand * columns + j] = frame[band * columns + j];
+                        outputBand++;
+                    }
 
-                        int outputBand = 0;
-
-                        // Bands below the overlap are copied unchanged. Bands from the overlap's
-                        // end onward are scaled and packed straight after them.
-                        for (int band = 0; band < overlap.Item1; band++)
-                        {
-                            overlapFrame[outputBand * columns + j] = frame[band * columns + j];
-                            outputBand++;
-                        }
-
-                        for (int band = overlap.Item2; band < bandCount; band++)
-                        {
-                            overlapFrame[outputBand * columns + j] = frame[band * columns + j] * adjustment;
-                            outputBand++;
-                        }
+                    for (int band = overlap.Item2; band < bandCount; band++)
+                    {
+                        overlapFrame[outputBand * columns + j] = frame[band * columns + j] * adjustment;
+                        outputBand++;
                     }
                 }
             }).Execute(columns);
