@@ -15,10 +15,9 @@ namespace Jallavia.Breeze.Api.ML.Clustering
               in List<ClusterXYArray> xMatrix, in int[] yMatrix, CancellationToken cancellationToken)
         {
             // Samples are ordered by SortValue, and each feature is widened to double for the
-            // distance function.
-            var input = xMatrix.OrderBy(xy => xy.SortValue()).Select(x => x.Array.Select(xx => (double)xx).ToArray()).ToArray();
-            // Original index of each sample in sorted order, used to place labels back.
-            var order = xMatrix.Select((xy, i) => (Key: xy.SortValue(), Index: i)).OrderBy(p => p.Key).Select(p => p.Index).ToArray();
+            // distance function. Each keeps its index in xMatrix, where its label is placed back.
+            var sorted = xMatrix.Select((xy, index) => (xy, index)).OrderBy(p => p.xy.SortValue()).ToArray();
+            var input = sorted.Select(p => p.xy.Array.Select(xx => (double)xx).ToArray()).ToArray();
 
 
             // distance can be precalculated to use more memory in order to speed up processing
@@ -44,7 +43,7 @@ namespace Jallavia.Breeze.Api.ML.Clustering
             // yMatrix must hold one entry per label. Labels follow the sorted order, so each label
             // is written back at the caller's index of its sample.
             for (var i = 0; i < result.Labels.Length; i++)
-                yMatrix[order[i]] = result.Labels[i];
+                yMatrix[sorted[i].index] = result.Labels[i];
 
         }
 
