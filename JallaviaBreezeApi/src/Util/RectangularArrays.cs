@@ -21,11 +21,7 @@ namespace Jallavia.Breeze.Api.Util
 			{
 				noGc = GC.TryStartNoGCRegion((long)size1 * size2 * sizeof(int));
 			}
-			catch (ArgumentOutOfRangeException)
-			{
-				noGc = false;
-			}
-			catch (InvalidOperationException)
+			catch (Exception e) when (e is ArgumentOutOfRangeException or InvalidOperationException)
 			{
 				noGc = false;
 			}

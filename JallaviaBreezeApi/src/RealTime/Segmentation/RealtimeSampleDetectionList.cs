@@ -34,12 +34,7 @@ public class RealtimeSampleDetectionList : IRealtimeSampleDetectionSegmentation
     public IRealtimeSampleDetectionSegmentation CreateCloneForThreadSafety(Jallavia.Breeze.Api.Entry.Workflows.WorkflowInfo workflowInfo, Jallavia.Breeze.Api.Entry.Tree.FunctionTree.FunctionTreeNode node)
     {
         // A new instance with cloned detectors is returned, so every caller gets its own localLine.
-        var clones = new List<IRealtimeSampleDetectionSegmentation>();
-        foreach (var seg in list)
-        {
-            clones.Add(seg.CreateCloneForThreadSafety(workflowInfo, node));
-        }
-        return new RealtimeSampleDetectionList(clones);
+        return new RealtimeSampleDetectionList(list.Select(seg => seg.CreateCloneForThreadSafety(workflowInfo, node)).ToList());
     }
 
     public void PixelCountWithSampleInLine(Jallavia.Breeze.Api.RealTime.Frames.RtFrameStack frameStack, SampleInLine line)

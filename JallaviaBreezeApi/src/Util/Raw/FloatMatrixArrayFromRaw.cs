@@ -60,15 +60,8 @@ namespace Jallavia.Breeze.Api.Util.Raw
             public virtual FloatMatrix Read(FileStream channel)
             {
                 // A single Read can return fewer bytes than requested, so reading repeats until
-                // the frame is full; an early end of file is an error.
-                int offset = 0;
-                while (offset < ByteBuffer.Length)
-                {
-                    int read = channel.Read(ByteBuffer, offset, ByteBuffer.Length - offset);
-                    if (read == 0)
-                        throw new EndOfStreamException("Raw file ends before the frame is complete");
-                    offset += read;
-                }
+                // the frame is full; an early end of file throws EndOfStreamException.
+                channel.ReadExactly(ByteBuffer);
 
                 return WrapBufferIntoFrame();
             }

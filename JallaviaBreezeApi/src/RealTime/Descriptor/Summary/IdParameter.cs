@@ -55,9 +55,8 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor.Summary
         public DescriptorTreeNode? GetNode(FunctionTreeNode node)
         {
             var id = Id;
-            foreach (var sibling in node.GetSiblingNodes(false))
+            foreach (var descriptor in node.GetSiblingNodes(false))
             {
-                var descriptor = sibling;
                 if (descriptor.Id.Equals(id))
                     return (descriptor);
             }
