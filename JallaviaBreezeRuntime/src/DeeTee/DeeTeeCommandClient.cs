@@ -136,19 +136,15 @@ public class DeeTeeCommandClient
                     if (result.Length > 0)
                     {
                         var packet = new CommandPacket(result);
-                        // Error-free replies are stored here; TryAdd keeps the first reply if a
-                        // duplicate arrives before it is taken.
-                        if (packet.Command != 0xff && packet.ErrorId == 0)
-                        {
-                            _replyMap.TryAdd(packet.Command, packet);
-                        }
-                        else if (packet.Command == 0xff)
+                        if (packet.Command == 0xff)
                         {
                             heartBeatAction.Invoke(new HeartbeatPacket(result));
                         }
                         else
                         {
-                            // An error reply is filed like any other so the waiting caller raises it.
+                            // Replies, error replies too, are stored for the waiting caller, which
+                            // raises an error reply; TryAdd keeps the first reply if a duplicate
+                            // arrives before it is taken.
                             _replyMap.TryAdd(packet.Command, packet);
                         }
                     }

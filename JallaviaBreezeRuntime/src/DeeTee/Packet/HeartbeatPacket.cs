@@ -69,14 +69,6 @@ public class HeartbeatPacket : DeeTeePacket
         }
     }
 
-    public override string Crc
-    {
-        // The byte values here are joined as hex text.
-        get => Checksum.Crc32(
-            Command.ToString("X2") + ErrorId.ToString("X2") + DmId.ToString("X2") + Size.ToString("X2") + Checksum.BytesToHexString(DataPayload)
-        );
-    }
-
     /// <summary>
     /// Twelve payload bytes carry six big-endian shorts at offsets 0,2,4,6,8,10.
     /// </summary>
