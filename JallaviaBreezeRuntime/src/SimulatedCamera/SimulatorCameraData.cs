@@ -165,13 +165,7 @@ namespace Jallavia.Breeze.Runtime.SimulatedCamera
                 var referenceType = firstMeasurement.ReferenceType();
                 if (referenceType.Equals(RtFramePredictor.ReferenceTypeEnum.OnlyDark) || referenceType.Equals(RtFramePredictor.ReferenceTypeEnum.Both))
                 {
-                    var rawHeaderDark = firstMeasurement.DarkReference.ReadHeader();
-                    _darkDataSize = rawHeaderDark.DataSize;
-                    _darkByteOrder = rawHeaderDark.ByteOrder;
-                    // Reference buffers use the reference's own sample size with the raw image
-                    // dimensions, e.g. 100 bands x 640 pixels x 2 bytes = 128000 bytes.
-                    _darkDataBuffer = new DataBuffer(ImageHeight * ImageWidth * (int)rawHeaderDark.DataSize, 0);
-                    _darkInterleave = rawHeaderDark.Interleave;
+                    SetDarkFormat(firstMeasurement.DarkReference.ReadHeader());
                 }
                 if (referenceType.Equals(RtFramePredictor.ReferenceTypeEnum.OnlyWhite) || referenceType.Equals(RtFramePredictor.ReferenceTypeEnum.Both))
                 {
@@ -193,6 +187,16 @@ namespace Jallavia.Breeze.Runtime.SimulatedCamera
         }
 
         public int BufferSize => ImageHeight * ImageWidth * (int)DataSize;
+
+        private void SetDarkFormat(RawHeader rawHeaderDark)
+        {
+            _darkDataSize = rawHeaderDark.DataSize;
+            _darkByteOrder = rawHeaderDark.ByteOrder;
+            // Reference buffers use the reference's own sample size with the raw image
+            // dimensions, e.g. 100 bands x 640 pixels x 2 bytes = 128000 bytes.
+            _darkDataBuffer = new DataBuffer(ImageHeight * ImageWidth * (int)rawHeaderDark.DataSize, 0);
+            _darkInterleave = rawHeaderDark.Interleave;
+        }
 
         private MaxSignal GetMaxSignal(Measurement measurement)
         {
@@ -262,10 +266,7 @@ namespace Jallavia.Breeze.Runtime.SimulatedCamera
                     _darkIterator = new FrameIterator(darkReference.File, rawHeaderDark);
                     if (_darkDataBuffer == null)
                     {
-                        _darkDataSize = rawHeaderDark.DataSize;
-                        _darkByteOrder = rawHeaderDark.ByteOrder;
-                        _darkInterleave = rawHeaderDark.Interleave;
-                        _darkDataBuffer = new DataBuffer(ImageHeight * ImageWidth * (int)rawHeaderDark.DataSize, 0);
+                        SetDarkFormat(rawHeaderDark);
                     }
                 }
                 if (referenceType.Equals(RtFramePredictor.ReferenceTypeEnum.OnlyWhite) || referenceType.Equals(RtFramePredictor.ReferenceTypeEnum.Both))
