@@ -168,6 +168,9 @@ public class OfflineJobTests : IDisposable
         var folder = CopyExample("scan");
         AssertDone(Run("ApplyChanges", new { XmlFile = Workflow, FoldersList = new[] { folder } }));
         Assert.Equal(Index(folder, .., ..), Value(Samples(folder).First(), "d1"));
+        // The saved root spectrum is the mean reflectance of the whole scan.
+        var profile = Samples(folder).First().Element("settings")!.Element("averageprofile")!.Value.Split(' ');
+        Assert.Equal(Index(folder, .., .., (b800, _) => b800), (float)Math.Round(float.Parse(profile[10], System.Globalization.CultureInfo.InvariantCulture), 3));
         // Without references, of the raw lines.
         var raw = CopyExample("raw");
         foreach (var reference in Directory.GetFiles(raw, "*ref_measurement.*")) File.Delete(reference);

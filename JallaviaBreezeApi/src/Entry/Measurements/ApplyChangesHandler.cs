@@ -87,10 +87,9 @@ public static class ApplyChangesHandler
 
 		EvaluateWorker evaluateWorker = new EvaluateWorker(ResolutionFromMeasurement(MeasurementWithDataOrThrow(measurements)), new ExceptionHandlingThread.ThreadExceptionCallback(_ => false), predictor.WorkflowInfo);
 		RtModuleHolder holder = predictor.AverageHolder();
-		// An average module is only attached when metadata is being updated and the average holder
-		// is a fixed pool with live averaging on; otherwise averageRtModule stays null and no
-		// spectrum is computed.
-		bool addMeasurementMetaData = updateMeasurementXmls && holder.IsFixedPool && predictor.WorkflowInfo.LiveAverage;
+		// An average module is only attached when metadata is being updated; otherwise
+		// averageRtModule stays null and no spectrum is computed.
+		bool addMeasurementMetaData = updateMeasurementXmls;
 		// Each measurement gets its own thumbnail writer, so one thumbnail holds only its frames.
 		Func<MeasurementImageWriter.Live> newLiveWriter = () => new MeasurementImageWriter.Live(
 			rawHeader.LineWidth, 
