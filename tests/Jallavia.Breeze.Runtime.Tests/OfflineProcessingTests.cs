@@ -61,6 +61,17 @@ public class OfflineProcessingTests : IDisposable
     }
 
     [Fact]
+    public void MaxEndDepthOfAGroupStartsTheRegistrationAtItsLoggedStartDepth()
+    {
+        var group = Path.Combine(_root, "group");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(group, "core")).FullName, "measurement.xml"),
+            "<measurement><metadata><property name=\"Resolution\">2</property></metadata><settings><logging><startDepth>500</startDepth></logging></settings>" +
+            "<depth version=\"1\"><line><area type=\"Core\" start=\"0\" end=\"3\" /></line></depth></measurement>");
+        // 500 pixels of 2 mm are 1 m, and the core area adds its 3.
+        Assert.Equal(4, CoreReg.GetMaxEndDepth([new Group(group)]), 6);
+    }
+
+    [Fact]
     public void SpectrumCropKeepsTheBandRangeInTheMeasurementAndItsReferencesAfterABackup()
     {
         var folder = CopyExample("scan");

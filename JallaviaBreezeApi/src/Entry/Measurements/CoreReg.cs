@@ -73,7 +73,7 @@ public class CoreReg
                 if (entry.CoreReg != null)
                 {
                     var fileVersion = entry.CoreReg.Version;
-                    var spatialUnit = entry.Workflow.DefaultUnit;
+                    var spatialUnit = entry.Workflow?.DefaultUnit;
                     var siFactor = SpatialDescriptor.GetSiFactor(spatialUnit, fileVersion);
                     // The resolution times the SI factor turns pixels into depth units. For
                     // example, a resolution of 2 and a factor of 0.001 give 0.002 per pixel.
@@ -288,8 +288,8 @@ public class CoreReg
     }
 
     /// <summary>
-    /// A light reader that loads only metadata and depth registration, enough for GetMaxEndDepth.
-    /// Workflow is null here.
+    /// A light reader that loads only metadata, settings and depth registration, enough for
+    /// GetMaxEndDepth. Workflow is null here, so the depth takes the default unit.
     /// </summary>
     public class DepthMeasurement : Measurement
     {
@@ -304,6 +304,10 @@ public class CoreReg
                 if (localName.Equals("metadata"))
                 {
                     MetaDataProperties.Parse(childNode);
+                }
+                else if (localName.Equals("settings"))
+                {
+                    Properties.SetRootProperty(childNode);
                 }
                 else if (localName.Equals("depth"))
                 {
