@@ -275,4 +275,30 @@ public class CameraJobTests : IDisposable
         Assert.True(Run("DisconnectCamera", ",\"CameraId\":1").Success);
         Assert.Equal((MultiCamera.MultiCameraMode.None, 1), (loader.MultiCameraSetting.Mode, loader.NumberOfCameras));
     }
+
+    [Fact]
+    public void AWiderFasterCameraIsReducedInScaleDownAndANarrowerSlowerOneRepeatedInScaleUp()
+    {
+        // Slot 1 replays the measurement with each pixel twice (64 wide) at 100 fps, twice the rate of slot 0.
+        var wide = Path.Combine(_workspace, "Data", "Simulator", "wide.raw");
+        File.WriteAllText(Path.ChangeExtension(wide, "hdr"), File.ReadAllText(Path.ChangeExtension(Example("measurement"), "hdr")).Replace("samples = 32", "samples = 64"));
+        File.WriteAllBytes(wide, File.ReadAllBytes(Example("measurement")).Chunk(2).SelectMany(p => p.Concat(p)).ToArray());
+        var properties = Path.Combine(_workspace, "BreezeProperties.xml");
+        File.WriteAllText(properties, File.ReadAllText(properties).Replace($"<rawFile>{Example("whiteref_measurement")}</rawFile>", $"<frameRate>100</frameRate><rawFile>{wide}</rawFile>"));
+        var cameras = new List<Camera> { FromSlot(0), FromSlot(1) };
+        Assert.Equal((32, 64), (cameras[0].ImageWidth, cameras[1].ImageWidth));
+        Assert.Equal((50f, 100f), (cameras[0].FrameRate, cameras[1].FrameRate));
+
+        var measurement = Read("measurement");
+        var scaled = MultiCamera.Create(MultiCamera.MultiCameraMode.ScaleDown, cameras, null!);
+        // The first ten lines are background; the merged lines go on into the sample.
+        Assert.Equal(Enumerable.Range(0, 13).Select(n => measurement[n].Concat(measurement[2 * n + 1]).ToArray()), Capture(scaled, 13));
+
+        // In ScaleUp the narrower camera at half the rate gives each of its frames twice, widened.
+        Assert.True(SpinWait.SpinUntil(() => cameras.All(c => !c.IsCapturing()), 5000));
+        cameras = [FromSlot(0), FromSlot(1)];
+        static IEnumerable<float> Widened(float[] frame) => frame.SelectMany(v => new[] { v, v });
+        Assert.Equal(Enumerable.Range(0, 24).Select(n => Widened(measurement[n / 2]).Concat(Widened(measurement[n])).ToArray()),
+            Capture(MultiCamera.Create(MultiCamera.MultiCameraMode.ScaleUp, cameras, null!), 24));
+    }
 }

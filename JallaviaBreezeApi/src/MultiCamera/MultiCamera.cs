@@ -418,12 +418,12 @@ public abstract partial class MultiCamera : Camera
                 if (mode.Equals(MultiCameraMode.ScaleDown) && width > imageWidth)
                 {
                     _mode = TakeMode.Reduce;
-                    _factor = otherRate / rate;
+                    _factor = rate / otherRate;
                 }
                 else if (mode.Equals(MultiCameraMode.ScaleUp) && width < imageWidth)
                 {
                     _mode = TakeMode.Duplicate;
-                    _factor = rate / otherRate;
+                    _factor = otherRate / rate;
                     _value = -1.0f;
                 }
             }
