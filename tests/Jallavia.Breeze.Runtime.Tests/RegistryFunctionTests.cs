@@ -55,6 +55,14 @@ public class RegistryFunctionTests
     }
 
     [Fact]
+    public void MassCenterRectangleHoldingNoPixelOfTheAreaGivesNoObject()
+    {
+        // Without a size (the defaults of 0 by 0) the rectangle holds none of the area's pixels.
+        var segmentation = new MassCenterSegmentation(new MassCenterSegmentation.MassCenterSegmentationInfo());
+        Assert.Empty(segmentation.Perform(Lines("xx", "xx"), new SpatialRectangleObject(0, 0, 2, 2), "seg-center"));
+    }
+
+    [Fact]
     public void AxisPercentagesRunAlongTheLongAxisFromStartToEnd()
     {
         // A horizontal bar 10 wide and 2 high: the axis runs along x.

@@ -70,9 +70,11 @@ public class MassCenterSegmentation : AbstractSegmentation {
                 obj.Add(x + bbox.X, y + bbox.Y, 1);
             }
         }
-        // An object is added even when it holds no pixels.
-        obj.AnalyseObject(ObjectModes, false);
-        objectList.Add(obj);
+        // An object that holds no pixels is not added.
+        if (obj.Count > 0) {
+            obj.AnalyseObject(ObjectModes, false);
+            objectList.Add(obj);
+        }
         return objectList;
     }
 
