@@ -75,6 +75,9 @@ public class DescriptorTests
 
         Assert.Equal((0.6f - 0.2f) / (0.6f + 0.2f), parser.Evaluate(), 5);
         Assert.True(b800.Included && b650.Included);
+
+        // exp is defined at and below zero too.
+        Assert.Equal(1 + MathF.Exp(-0.4f), new RtPolynomParser("exp(B650 - B650) + exp(B650 - B800)", [b800, b650]).Evaluate(), 5);
     }
 
     [Fact]

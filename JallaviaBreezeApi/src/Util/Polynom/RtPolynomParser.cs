@@ -236,8 +236,8 @@ public class RtPolynomParser : IRtPolynomInterface
     }
 
     /// <summary>
-    /// Unknown types evaluate to 0. Log, Log10, Sqrt and Exp return 0 for arguments at or below
-    /// zero, so exp(-1) gives 0.
+    /// Unknown types evaluate to 0. Log, Log10 and Sqrt return 0 for arguments at or below zero,
+    /// so log(-1) gives 0.
     /// </summary>
     private static float RecExecute(RtPolyNode node)
     {
@@ -261,7 +261,7 @@ public class RtPolynomParser : IRtPolynomInterface
             Log => RecExecute(node.Right) > 0 ? MathF.Log(RecExecute(node.Right)) : 0,
             Log10 => RecExecute(node.Right) > 0 ? MathF.Log10(RecExecute(node.Right)) : 0,
             Sqrt => RecExecute(node.Right) > 0 ? MathF.Sqrt(RecExecute(node.Right)) : 0,
-            Exp => RecExecute(node.Right) > 0 ? MathF.Exp(RecExecute(node.Right)) : 0,
+            Exp => MathF.Exp(RecExecute(node.Right)),
             INTEGER => (int)RecExecute(node.Right),
             ROUND => MathF.Round(RecExecute(node.Right)),
             '^' => MathF.Pow(RecExecute(node.Left), RecExecute(node.Right)),
