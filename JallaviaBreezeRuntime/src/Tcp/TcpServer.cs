@@ -152,10 +152,9 @@ public abstract class TcpServer<T> : IDisposable
 
             listener.Start();
             IsRunning = true;
-            _startListeningEvent.Set();
-            // Cleared only after the bind, so a Stop issued before the listener was up is
-            // overwritten here.
+            // Cleared before Start returns, so a Stop issued right after Start is not overwritten.
             _stop = false;
+            _startListeningEvent.Set();
             while (!_stop)
             {
                 try

@@ -107,8 +107,8 @@ namespace Jallavia.Breeze.Runtime.Devices.Cameras
                 // _stoppedListeningEvent starts signalled, so Stop before Start does not block. It
                 // is reset here so that Stop waits until the finally block has run.
                 _stoppedListeningEvent.Reset();
-                _startListeningEvent.Set();
                 _stop = false;
+                _startListeningEvent.Set();
                 while (!_stop)
                 {
                     try
