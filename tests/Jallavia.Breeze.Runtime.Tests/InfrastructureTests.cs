@@ -92,6 +92,18 @@ public class InfrastructureTests
     }
 
     [Fact]
+    public void ClearedSendQueueTakesTheBytesOfAPackageSharedByThreeClientsOffOnce()
+    {
+        // As BroadcastData queues one pooled buffer for three clients: only the last counts its bytes.
+        var queue = new SendQueueManager<string>("test");
+        var shared = new SharedArray(System.Buffers.ArrayPool<byte>.Shared.Rent(10), 3);
+        for (var i = 0; i < 3; i++) queue.Enqueue(new SendQueueManager<string>.SendDataDto(shared, i == 2, 10, null!));
+        Assert.Equal(10, queue.SendQueueCurrentSize);
+        queue.Clear();
+        Assert.Equal(0, queue.SendQueueCurrentSize);
+    }
+
+    [Fact]
     public void BigEndianConversionsChainPositionsAndKeepTheSign()
     {
         var packet = new byte[8];

@@ -143,11 +143,11 @@ public class SendQueueManager<T>
             {
                 var element = _sendQueue[0];
                 _sendQueue.RemoveAt(0);
-                element.Dispose();
                 if (element.ShouldReturnArray)
                 {
                     AddQueueByteSize(-element.ByteCount);
                 }
+                element.Dispose();
             }
         }
         // Clears the client list too, so the manager is left with no clients.
