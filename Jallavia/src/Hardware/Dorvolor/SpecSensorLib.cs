@@ -252,14 +252,14 @@ public class SpecSensorLib
                 return;
             }
         }
-        // When no name matches, the message is assembled but nothing is thrown, and the feature is
-        // left unchanged.
+        // When no name matches, the feature is left unchanged and the available names are thrown.
         var msgBuilder = new StringBuilder();
         msgBuilder.Append($"The specified enum '{enumToSet}' did not exist within the feature '{feature}'. List of available enums to use:\n");
         foreach (var enum1 in enumList)
         {
             msgBuilder.Append(" -" + enum1);
         }
+        throw new Exception(msgBuilder.ToString());
     }
 
     /// <summary>
