@@ -187,6 +187,27 @@ public class HardwareFreeCameraTests
     }
 
     [Fact]
+    public void StreamPacketsOfAFrameWhoseLastPacketIsLostGiveNoFrameAndTheNextFrameWhole()
+    {
+        // As StreamClient joins it: the start marker and a 35-byte header, then 20 data bytes, in packets of 5.
+        static byte[][] Packets(byte frameNumber)
+        {
+            var data = Enumerable.Range(0, 20).Select(i => (byte)(frameNumber * 20 + i)).ToArray();
+            var header = new byte[35];
+            new byte[] { 104, 221, 62, 244, 0, 0, 0, frameNumber }.CopyTo(header, 0);
+            return [[.. header, .. data[..5]], data[5..10], data[10..15], data[15..]];
+        }
+        var handler = new PacketHandler(35, 50, 2, 20);
+        var line = new PixelLineWithTimestamp(20, 0);
+        var frames = new List<(long, string)>();
+        foreach (var packet in Packets(1)[..3].Concat(Packets(2)))
+        {
+            if (handler.Handle(line, packet, packet.Length)) frames.Add((line.FrameNumber, Convert.ToHexString(line.PixelData.Data, 0, 20)));
+        }
+        Assert.Equal([(2L, Convert.ToHexString(Enumerable.Range(40, 20).Select(i => (byte)i).ToArray()))], frames);
+    }
+
+    [Fact]
     public void SimulatedCortexServerStreamsToTheHostTheMulticastAddressSettingNames()
     {
         var expected = new RawFile(ExampleFile("measurement")).ReadFrames()[12];

@@ -288,12 +288,12 @@ namespace Jallavia.Breeze.Runtime.ClientCamera
                 // the frame.
                 var copyLength = Math.Min(dataBuffer.AvailableFrame, size);
                 dataBuffer.Append(packet, 0, copyLength);
+                // The same bytes were buffered by Append, so they are removed from the buffer as
+                // well.
+                _tempBuffer.Shift(copyLength, false);
 
                 if (0 == dataBuffer.AvailableFrame)
                 {
-                    // The same bytes were buffered by Append, so they are removed from the buffer
-                    // as well.
-                    _tempBuffer.Shift(copyLength, false);
                     _headerFound = false;
                     return true;
                 }
