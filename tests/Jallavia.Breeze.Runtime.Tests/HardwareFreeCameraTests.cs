@@ -224,6 +224,12 @@ public class HardwareFreeCameraTests
             Assert.True(received.Wait(TimeSpan.FromSeconds(5)));
             var message = DiscoveryMessage.FromJson(Encoding.UTF8.GetString(received.Result.Buffer));
             Assert.Equal(("Loopback", "127.0.0.1"), (message.System!.Name, message.Services!.Multicast!.Address));
+            using (var rpc = new TcpClient("127.0.0.1", message.Services.Rpc!.Port))
+            {
+                // The example's 16-bit pixels.
+                rpc.GetStream().Write(Encoding.ASCII.GetBytes("{\"jsonrpc\":\"2.0\",\"method\":\"cortex.get\",\"params\":[\"camera.data.bitsperpixel\"],\"id\":1}\r\n"));
+                Assert.Contains("\"result\":\"16\"", new StreamReader(rpc.GetStream()).ReadLine());
+            }
 
             var client = new StreamClient(message.Services.Multicast.Address!, (int)message.Services.Multicast.Port!, "127.0.0.1",
                 expected.FrameSize * 2, 10, camera, 5000, e => throw e);

@@ -208,7 +208,7 @@ public class ServerCameraCommandServer : TcpServer<string> {
         }
 
         if (command.Equals("camera.data.bitsperpixel")) {
-            return ((int)_camera.DataSize).ToString(CultureInfo.InvariantCulture);
+            return ((int)_camera.DataSize * 8).ToString(CultureInfo.InvariantCulture);
         }
 
         if (command.Equals("camera.data.bytesperpixel")) {
