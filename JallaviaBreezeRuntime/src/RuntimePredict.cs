@@ -56,6 +56,8 @@ namespace Jallavia.Breeze.Runtime
         {
             var referenceHandler = _runtime.ReferenceHandler;
             var workflowHandler = _runtime.WorkflowHandler;
+            // Refused before anything is reconfigured, so a running prediction keeps its settings.
+            referenceHandler.ThrowIfNotIdle();
             // References are validated for this camera only when the workflow uses references.
             if(!_breezeApi.ReferenceType.Equals(Api.RealTime.RtFramePredictor.ReferenceTypeEnum.NoRef))
                 referenceHandler.References.ValidateReferences(camera.CameraId);
@@ -73,7 +75,6 @@ namespace Jallavia.Breeze.Runtime
             // Runs after the mode handler is initialized, which may replace
             // objectFoundEventHandler through the ref argument, so the stored handler is the final
             // one.
-            referenceHandler.ThrowIfNotIdle();
             _objectFoundEventHandler = objectFoundEventHandler;
 
             _stopPredict = false;
