@@ -81,6 +81,22 @@ public class DescriptorTests
     }
 
     [Fact]
+    public void PythonScriptResultIsItsPrintedListAndAFailingScriptThrows()
+    {
+        var script = Path.GetTempFileName();
+        try
+        {
+            File.WriteAllText(script, "import sys\nv = [float(x) for x in open(sys.argv[1]).read().split(';')]\nif v[0] < 0: sys.exit(1)\nprint([x * 2 for x in v])\n");
+            Assert.Equal([2f, 5f], PythonHelper.ExecutePythonScript("", script, [1f, 2.5f]));
+            Assert.Throws<System.Runtime.InteropServices.ExternalException>(() => PythonHelper.ExecutePythonScript("", script, [-1f]));
+        }
+        finally
+        {
+            File.Delete(script);
+        }
+    }
+
+    [Fact]
     public void PcaExplainedVarianceIsEachEigenvaluesShare()
     {
         // Two uncorrelated centred bands whose sums of squares are 8 and 2.

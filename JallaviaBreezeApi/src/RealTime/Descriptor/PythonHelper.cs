@@ -137,11 +137,18 @@ namespace Jallavia.Breeze.Api.RealTime.Descriptor
             // Waiting for exit also waits for the asynchronous output to finish, so pythonOutput
             // is complete before it is parsed.
             process.WaitForExit();
+            var exitCode = process.ExitCode;
             process.Close();
 
             if (errorLine != null)
             {
                 throw new ExternalException(errorLine);
+            }
+
+            // A script that fails without an error line gives no result from what it printed.
+            if (exitCode != 0)
+            {
+                throw new ExternalException($"Python script exited with code {exitCode}", exitCode);
             }
 
             return pythonOutput.ToString()
