@@ -342,8 +342,8 @@ public class ZalneTiaStepperTableMotor : MotorDriver
             {
                 _resetEvent.Reset();
                 // This blocks until the stage stops or Stop/Dispose sets the event; it polls every
-                // 100 ms with no timeout.
-                DetectRunFinished();
+                // 100 ms and throws once the timeout has passed.
+                DetectRunFinished(timeout);
 
                 return;
             }
@@ -375,11 +375,16 @@ public class ZalneTiaStepperTableMotor : MotorDriver
             return false;
         }
 
-        private void DetectRunFinished()
+        private void DetectRunFinished(Time timeout)
         {
+            var stopwatch = System.Diagnostics.Stopwatch.StartNew();
             while (!_resetEvent.WaitOne(100))
+            {
                 if (!IsRunning)
                     break;
+                if (stopwatch.Elapsed > timeout.TimeSpan)
+                    throw new TimeoutException($"Movement did not end within {timeout.Compact()}");
+            }
         }
 
         public (float AccelerationDistance, float DecelerationDistance) CalcDistance(float scanningSpeed)

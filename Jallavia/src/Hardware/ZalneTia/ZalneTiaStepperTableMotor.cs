@@ -154,8 +154,9 @@ public class ZalneTiaStepperTableMotor : MotorDriver
                 throw new Exception($"Movement failed. Error code: {returnCode}");
             // Cleared before waiting so a Set from an earlier Stop does not end this wait at once.
             _resetEvent.Reset();
-            // Blocks the caller until the stage stops or Stop/Dispose signals the event.
-            DetectRunFinished();
+            // Blocks the caller until the stage stops or Stop/Dispose signals the event, or throws
+            // once the timeout has passed.
+            DetectRunFinished(timeout);
         }
 
         public bool Stop()
@@ -178,12 +179,15 @@ public class ZalneTiaStepperTableMotor : MotorDriver
             return true;
         }
 
-        private void DetectRunFinished()
+        private void DetectRunFinished(Time timeout)
         {
             // Wakes every 100 ms to recheck motion, so a missed signal delays exit by at most one
             // poll.
+            var stopwatch = System.Diagnostics.Stopwatch.StartNew();
             while (!_resetEvent.WaitOne(100) && IsRunning)
             {
+                if (stopwatch.Elapsed > timeout.TimeSpan)
+                    throw new TimeoutException($"Movement did not end within {timeout.Compact()}");
             }
         }
 
