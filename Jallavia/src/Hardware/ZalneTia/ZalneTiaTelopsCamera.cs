@@ -362,8 +362,8 @@ public class ZalneTiaTelopsCamera : Camera
             progress.InfoText = $"Cooling... (current temperature {RtDataFormat.ToString(temperature)} K, target {targetTemperature} K)";
 
             // This loop has no timeout. It polls every 2 s until the camera reports spectrometer
-            // mode.
-            while (_camera.getState() != zalnetia.State.FTIR_STATE_SPECTROMETER_MODE)
+            // mode or the progress is cancelled.
+            while (_camera.getState() != zalnetia.State.FTIR_STATE_SPECTROMETER_MODE && !progress.Token.IsCancellationRequested)
             {
                 Thread.Sleep(TimeSpan.FromSeconds(2));
 
