@@ -39,11 +39,6 @@ namespace Jallavia.Breeze.Api.RealTime
         public List<RtModuleHolder> Holders { get; } = new();
 
         /// <summary>
-        /// True when the pool hands out one frame per chunk again and again (frames are not kept).
-        /// </summary>
-        public bool IsFixedPool => framePool is RtFramePoolFixed;
-
-        /// <summary>
         /// Processes one block of the line; returns the result matrix of the block, or null for
         /// holders whose result is a whole frame (see GetResultFrame).
         /// </summary>
