@@ -277,7 +277,7 @@ public class CameraJobTests : IDisposable
     }
 
     [Fact]
-    public void AWiderFasterCameraIsReducedInScaleDownAndANarrowerSlowerOneRepeatedInScaleUp()
+    public void AWiderFasterCameraIsReducedInScaleDownAndANarrowerSlowerOneRepeatedInScaleUpAndBothStandWholeSideBySideInParallel()
     {
         // Slot 1 replays the measurement with each pixel twice (64 wide) at 100 fps, twice the rate of slot 0.
         var wide = Path.Combine(_workspace, "Data", "Simulator", "wide.raw");
@@ -300,5 +300,12 @@ public class CameraJobTests : IDisposable
         static IEnumerable<float> Widened(float[] frame) => frame.SelectMany(v => new[] { v, v });
         Assert.Equal(Enumerable.Range(0, 24).Select(n => Widened(measurement[n / 2]).Concat(Widened(measurement[n])).ToArray()),
             Capture(MultiCamera.Create(MultiCamera.MultiCameraMode.ScaleUp, cameras, null!), 24));
+
+        // In Parallel each band row holds the narrower camera's 32 pixels, then the wider one's 64.
+        Assert.True(SpinWait.SpinUntil(() => cameras.All(c => !c.IsCapturing()), 5000));
+        cameras = [FromSlot(0), FromSlot(1)];
+        Assert.Equal(Enumerable.Range(0, 3).Select(n => Enumerable.Range(0, 16).SelectMany(b =>
+            measurement[n].Skip(b * 32).Take(32).Concat(Widened(measurement[n].Skip(b * 32).Take(32).ToArray()))).ToArray()),
+            Capture(MultiCamera.Create(MultiCamera.MultiCameraMode.Parallel, cameras, null!), 3));
     }
 }

@@ -184,20 +184,22 @@ namespace Jallavia.Breeze.Api.Frames
             var combinedCameraSize = Columns.Value + frames.Sum(f => f.Columns.Value);
             for (var i = 0; i < destinationRows; i++)
             {
-                // Destination row i starts at element 2 * i * combinedCameraSize. That value
-                // counts pixels but is used as a byte offset, which leaves a gap the size of one
-                // combined row between written rows.
+                // Destination row i starts at byte 2 * i * combinedCameraSize, two bytes for each
+                // pixel of the combined width.
                 var interleavedRowNumber = i * 2;
                 //copy single camera half to left
                 CopyToBuffer(destinationArray, singleCameraSize * i, interleavedRowNumber * combinedCameraSize, singleCameraSize);
+                var destinationOffset = interleavedRowNumber * combinedCameraSize + singleCameraSize;
                 for (var j = 0; j < frames.Length; j++)
                 {
                     //copy remaining cameras to the right
+                    var frameSize = frames[j].Columns.Value * 2;
                     frames[j].CopyToBuffer(
                         destinationArray,
-                        singleCameraSize * i,
-                        interleavedRowNumber * combinedCameraSize + (singleCameraSize * (j + 1)),
-                        (frames[j].Columns.Value * 2));
+                        frameSize * i,
+                        destinationOffset,
+                        frameSize);
+                    destinationOffset += frameSize;
                 }
             }
         }
