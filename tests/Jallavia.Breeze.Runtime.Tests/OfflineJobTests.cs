@@ -246,6 +246,8 @@ public class OfflineJobTests : IDisposable
         var jumped = Frames(folder)[7];
         AssertDone(Transform("DetectorJump", folder));
         Assert.Equal(12, Header(folder).BandCount.Value);
+        // The references, read through the measurement's DarkReference and WhiteReference, are cut alike.
+        Assert.Equal((12, 12), (Header(folder, "darkref_measurement").BandCount.Value, Header(folder, "whiteref_measurement").BandCount.Value));
         // The file keeps its 16-bit integers.
         Assert.Equal(MathF.Floor(jumped[6, 9] * jumped[3, 9] / jumped[5, 9]), Frames(folder)[7][4, 9]);
         Assert.Equal("True", new Measurement(folder, new RtWorkflow()).MetaDataProperties.GetValue("DetectorJumpAdjustment"));
